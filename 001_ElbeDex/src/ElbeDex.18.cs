@@ -1,0 +1,106 @@
+using System;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.NetworkInformation;
+using System.Net.WebSockets;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
+using Npgsql;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ElbeDex;
+
+public sealed record DranedorEnrollmentTabletView(
+    string TabletId,
+    string Name,
+    string Color,
+    int SeatCount,
+    bool IsConnected,
+    bool CanConnect);
+
+public sealed record DranedorEnrollmentTabletList(string StoreName, IReadOnlyList<DranedorEnrollmentTabletView> Tablets);
+
+public sealed record DranedorEnrollmentClaimRequest(string DeviceId, string DeviceName, string? ProposedToken = null);
+
+public sealed record DranedorCreateTabletRequest(string Name, string Color);
+
+public static partial class DranedorEnrollmentTicket
+{
+    public const string Header = "X-PcCafe-Dranedor-Enrollment";
+    public static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(2);
+    private const string Version = "v1";
+    private const int MaxLength = 1024;
+    private static readonly byte[] KeyPurpose = Encoding.ASCII.GetBytes("pccafe-dranedor-enrollment-v1");
+
+    public static string Create(string storeId, string storeApiToken, string actor, DateTime utcNow)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(storeId);
+        ArgumentException.ThrowIfNullOrWhiteSpace(storeApiToken);
+        var normalizedActor = InputSecurity.NormalizePlainText(actor, 80, false);
+        if (normalizedActor.Length == 0)
+            throw new ArgumentException("연결 표에 남길 계정이 없습니다.", nameof(actor));
+        var payload = new JsonObject
+        {
+            ["s"] = storeId.Trim(),
+            ["a"] = normalizedActor,
+            ["n"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
+            ["e"] = new DateTimeOffset(DateTime.SpecifyKind(utcNow, DateTimeKind.Utc).Add(Lifetime)).ToUnixTimeSeconds(),
+        }.ToJsonString();
+        // The signature covers the version prefix too, so "v1" cannot be swapped without breaking
+        // it.
+        var signed = Version + "." + ToBase64Url(Encoding.UTF8.GetBytes(payload));
+        return signed + "." + ToBase64Url(Sign(storeApiToken, signed));
+    }
+
+    public static DranedorEnrollmentClaims? Verify(string ticket, string storeId, IEnumerable<string> storeApiTokens, DateTime utcNow) =>
+        Verify(ticket, storeId, storeApiTokens, utcNow, out _);
+
+    private static byte[] Sign(string storeApiToken, string signed)
+    {
+        // The MAC key is derived from the trimmed token plus a fixed purpose label, so the raw
+        // token is never the key. Tokens that differ only in surrounding whitespace sign alike.
+        var key = HMACSHA256.HashData(Encoding.UTF8.GetBytes(storeApiToken.Trim()), KeyPurpose);
+        return HMACSHA256.HashData(key, Encoding.ASCII.GetBytes(signed));
+    }
+
+    /// <summary>
+    /// Padding is stripped here and restored by FromBase64Url.
+    /// </summary>
+    private static string ToBase64Url(byte[] value) =>
+        Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    private static byte[]? FromBase64Url(string value)
+    {
+        // Reject empty, over-long or non-base64url input before decoding. A length of 1 mod 4 can
+        // never be valid, so it gets a "!" suffix that forces a FormatException and therefore
+        // null.
+        if (value.Length is > MaxLength or 0 || value.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not '-' and not '_'))
+            return null;
+        var base64 = value.Replace('-', '+').Replace('_', '/')
+            + (value.Length % 4) switch { 0 => "", 2 => "==", 3 => "=", _ => "!" };
+        try
+        {
+            return Convert.FromBase64String(base64);
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+    }
+}

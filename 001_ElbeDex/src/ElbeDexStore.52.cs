@@ -1,0 +1,373 @@
+using Npgsql;
+using PcCafe.Protocol;
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.Marshalling;
+using System.Security.Principal;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace ElbeDex;
+
+public sealed partial class ElbeDexStore
+{
+    private sealed partial class arb
+    {
+        /// <summary>
+        /// Runs one pass of the loyalty-point policy inside the caller's transaction and returns
+        /// the state object, which is changed in place. It returns early when expiry exchange and
+        /// notices are both off, or when no member needs work. Its "revision" goes up only if
+        /// something was written.
+        /// </summary>
+        internal JsonObject zxk(NpgsqlConnection connection, NpgsqlTransaction transaction, string key, JsonObject state)
+        {
+            arc a = new arc();
+            a.zxl = this;
+            a.state = state;
+            JsonNode? policy = a.state["policy"];
+            a.exchange = RewardMarketingRules.Flag(policy, "exchange");
+            a.notify = RewardMarketingRules.Flag(policy, "notifyExpire");
+            // With both exchange and notices off there is nothing to expire or queue, so no locks
+            // are taken and nothing is read.
+            if (!a.exchange && !a.notify) return a.state;
+            a.points = RewardMarketingRules.Number(policy, "exPoint", MaxFirstMemberDirectoryPageExcludedIds);
+            int minutes = RewardMarketingRules.Number(policy, "exMin", 60);
+            // Checked only when exchange is on, so a bad exchange setting does not stop
+            // notice-only runs. For example, 0 points or 43,201 minutes throws and rolls back the
+            // caller's transaction.
+            if (a.exchange && (a.points <= 0 || minutes < 1 || minutes > 43200))
+                throw new ArgumentException("자동 교환 마일리지는 1P 이상, 이용시간은 1~43,200분이어야 합니다.");
+            committedVersion = zxj.zxg.ReadRewardMileagePolicyInputVersion(connection, transaction, a.state);
+            committedPolicy = policy?.ToJsonString() ?? "";
+            // A policy text that differs from the last applied one makes every near-due grant and
+            // pending notice a candidate again.
+            a.policyChanged = zxj.zxg._rewardMileagePolicyConfiguration != committedPolicy;
+            zxj.zxg._rewardMileageChangedOwners.Clear();
+            IReadOnlyList<MemberProfileSnapshot> members = zxj.zxg.LoadRewardMileagePolicyMembers(connection, transaction, key);
+            IReadOnlyList<MemberMileageGrantSnapshot> grants = zxj.zxg.LoadRewardMileagePolicyGrants(connection, transaction, key)
+                .Where(a.zxn)
+                .ToList();
+            zxj.zxg._rewardMileagePolicyEvaluations++;
+            foreach (MemberMileageGrantSnapshot grant in grants.Where(i => i.RemainingAmount > 0))
+            {
+                DateTime due = RewardMarketingRules.Utc(grant.ExpiresAtUtc);
+                if (due > zxj.nowUtc && due < nextDue) nextDue = due;
+                // A notice falls due 30 days before expiry. DateTime.MinValue marks a grant with
+                // no expiry, which never schedules a notice.
+                DateTime notice = due == DateTime.MinValue ? DateTime.MinValue : due.AddDays(-30);
+                if (a.notify && notice > zxj.nowUtc && notice < nextDue) nextDue = notice;
+            }
+            HashSet<string> exchangeOwners = members.Where(a.zxo).Select(m => m.MemberId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // Candidates are members with a grant already expired or due for a notice, plus every
+            // member who can afford an exchange.
+            IEnumerable<string> candidates = grants.Where(a.zxp).Select(i => i.MemberId).Concat(exchangeOwners);
+            if (a.notify)
+                candidates = candidates.Concat(RewardMarketingRules.Array(a.state, "mileageExpiryNotices").Where(a.zxq).Select(n => RewardMarketingRules.Text(n, "memberId")));
+            HashSet<string> targets = candidates.ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // When no member needs work, the state goes back unchanged and no locks are taken.
+            if (targets.Count == 0) return a.state;
+            // Exchange owners are locked in a fixed ordinal, case-insensitive order, so concurrent
+            // runs take these locks in the same sequence.
+            AcquireFinalSettlementCommitLocks(connection, transaction, exchangeOwners.OrderBy(i => i, StringComparer.OrdinalIgnoreCase).Select(apb.yqe.zpx));
+            Dictionary<string, (MemberProfileSnapshot Member, string StoredId, int Position, string PreviousRowKey)> loadedMembers = new(StringComparer.OrdinalIgnoreCase);
+            // Members load in the same sorted order as the locks. An owner whose row cannot be
+            // loaded is skipped for the rest of the pass.
+            foreach (string owner in targets.OrderBy(i => i, StringComparer.OrdinalIgnoreCase))
+                if (TryLoadMemberForMileageTransactionUpdate(connection, transaction, key, owner, out MemberProfileSnapshot member, out string storedId, out int position, out string previousRowKey)) loadedMembers[owner] = (member, storedId, position, previousRowKey);
+            AcquireMemberMileageGrantTransactionLock(connection, transaction);
+            List<MemberMileageGrantSnapshot> allGrants = LoadRewardMileageOwnerGrants(connection, key, targets.ToArray(), transaction).ToList();
+            // This copy keeps the grants as read, so the save step can compare them with the
+            // edited list and write only rows that changed.
+            IReadOnlyList<MemberMileageGrantSnapshot> committedGrants = allGrants.ToArray();
+            zxj.zxg._rewardMileagePolicyGrantRowsRead += allGrants.Count;
+            bool stateChanged = false, grantChanged = false;
+            string nowText = zxj.nowUtc.ToString("O", CultureInfo.InvariantCulture);
+            foreach ((string ownerKey, (MemberProfileSnapshot Member, string StoredId, int Position, string PreviousRowKey) cachedMember) in loadedMembers.OrderBy(i => i.Key, StringComparer.OrdinalIgnoreCase))
+            {
+                string memberId = ownerKey;
+                MemberProfileSnapshot member = cachedMember.Member;
+                bool memberChanged = false;
+                long expiredTotal = 0;
+                // The positions are collected with ToArray before any entry is replaced, so the
+                // loop writes into allGrants while walking a fixed list.
+                foreach (int index in allGrants.Select((g, n) => (Grant: g, Position: n)).Where(new ard { memberId = memberId, zxs = a }.zxu).Select(p => p.Position).ToArray())
+                {
+                    expiredTotal += allGrants[index].RemainingAmount;
+                    // The entry is replaced with a zeroed copy. The exchange below and the notice
+                    // checks then see the expired grant as empty.
+                    allGrants[index] = allGrants[index] with { RemainingAmount = 0 };
+                    grantChanged = true;
+                }
+                // The deduction never exceeds the current balance and never goes below zero. For
+                // example, 800P expired against a 500P balance takes 500P, and a negative balance
+                // takes nothing.
+                int total = (int)Math.Min(Math.Max(0, member.MileageBalance), expiredTotal);
+                if (total > 0)
+                {
+                    member = member with { MileageBalance = member.MileageBalance - total };
+                    memberChanged = true;
+                    ElbeDexStore.InsertOperationLog(connection, transaction, key, new OperationLogSnapshot($"mxe{Guid.NewGuid():N}", "mileage", "server", "-", memberId, member.MemberName, "마일리지 만료", $"유효기간 경과 {total:N0}P / 잔액 {member.MileageBalance:N0}P", total, nowText));
+                }
+                // Eligibility is checked again against the balance after expiry, because the list
+                // of exchange owners was built from balances read before expiry.
+                if (exchangeOwners.Contains(memberId) && RewardMarketingRules.IsGrantEligible(member) && member.MileageBalance >= a.points)
+                {
+                    IReadOnlyList<TimeCouponSnapshot> coupons = LoadTimeCouponsForOwnerForSettlementCommit(connection, transaction, key, "Member", memberId);
+                    long activeMinutes = coupons.Where(zxj.zxi).Sum(i => (long)i.RemainingMinutes);
+                    foreach (TimeCouponSnapshot coupon in coupons.Where(i => i.ExpiresAtLocal != null))
+                    {
+                        DateTime couponDue = ElbeDexStore.RewardMileageLocalExpiry(coupon.ExpiresAtLocal);
+                        if (couponDue > zxj.nowUtc && couponDue < nextDue) nextDue = couponDue;
+                    }
+                    // Coupons are capped both by points and by the room left under 35,791,393
+                    // active minutes. For example, a 2,500P balance at 1,000P gives 2 by points.
+                    // With 35,791,000 minutes active and 60 minutes per coupon, the room is 393 /
+                    // 60 = 6, so 2 coupons are issued.
+                    long couponCount = Math.Min(member.MileageBalance / a.points, Math.Max(0L, 35791393L - activeMinutes) / minutes);
+                    // A member who can afford coupons but has no minute room left sets a flag to
+                    // watch for coupon changes.
+                    if (couponCount == 0) watchTimeCouponChanges = true;
+                    if (couponCount > 0)
+                    {
+                        (member, bool exchangeGrantChanged) = zxj.zxg.ApplyRewardMileageExchange(connection, transaction, key, a.state, member, allGrants, couponCount, a.points, minutes, zxj.nowUtc, $"mx{Guid.NewGuid():N}", "마일리지 자동 시간교환");
+                        grantChanged |= exchangeGrantChanged;
+                        memberChanged = true;
+                        stateChanged = true;
+                    }
+                }
+                if (memberChanged)
+                {
+                    // When the member was loaded from a different row key, the old row is deleted
+                    // first, so the upsert under the stored id leaves a single row.
+                    if (!string.IsNullOrWhiteSpace(cachedMember.PreviousRowKey))
+                    {
+                        using NpgsqlCommand deleteOriginal = connection.CreateCommand();
+                        deleteOriginal.Transaction = transaction;
+                        deleteOriginal.CommandText = "DELETE FROM members WHERE row_key=@id;";
+                        deleteOriginal.Parameters.AddWithValue("id", cachedMember.PreviousRowKey);
+                        deleteOriginal.ExecuteNonQuery();
+                    }
+                    // The member is written back under the id it was stored with, not under the
+                    // lookup key used in this pass.
+                    ElbeDexStore.UpsertMember(connection, transaction, ElbeDexStore.NormalizeMemberForStorage(member with { MemberId = cachedMember.StoredId }), key, cachedMember.StoredId, cachedMember.Position, zxj.nowUtc);
+                    ElbeDexStore.UpsertMeta(connection, transaction, ElbeDexStore.LastMembersSavedKey, nowText);
+                    stateChanged = true;
+                }
+                if (a.notify)
+                {
+                    // Notice checks use the grants after expiry and exchange, so a lot already
+                    // spent does not get a notice.
+                    IReadOnlyList<MemberMileageGrantSnapshot> currentGrants = allGrants.Where(a.zxr).ToList();
+                    stateChanged |= ElbeDexStore.ReconcileRewardMileageNoticeSuppression(a.state, member, currentGrants, zxj.nowUtc);
+                    // Notices are queued only for eligible members who still hold points.
+                    // Suppression is reconciled for every member first.
+                    if (RewardMarketingRules.IsGrantEligible(member) && member.MileageBalance > 0)
+                        stateChanged |= ElbeDexStore.EnqueueRewardMileageExpiryNotices(a.state, member, currentGrants, zxj.nowUtc);
+                }
+            }
+            if (grantChanged)
+            {
+                // Only grants that differ from the snapshot read under the lock are saved.
+                ElbeDexStore.SaveRewardMileageChangedGrants(connection, transaction, key, committedGrants, allGrants);
+                ElbeDexStore.UpsertMeta(connection, transaction, ElbeDexStore.LastMemberMileageGrantsSavedKey, nowText);
+                stateChanged = true;
+            }
+            if (stateChanged)
+                a.state["revision"] = checked(RewardMarketingRules.Number(a.state, "revision") + 1);
+            return a.state;
+        }
+    }
+
+    private sealed class arc
+    {
+        public JsonObject state = null!;
+        public bool exchange;
+        public int points;
+        public bool notify;
+        public bool policyChanged;
+        public arb zxl = null!;
+
+        internal bool zxn(MemberMileageGrantSnapshot g)
+        {
+            return ElbeDexStore.RewardMileageGrantBelongsToCurrentMember(state, g);
+        }
+
+        internal bool zxo(MemberProfileSnapshot m)
+        {
+            return exchange && RewardMarketingRules.IsGrantEligible(m) && m.MileageBalance >= points;
+        }
+
+        internal bool zxp(MemberMileageGrantSnapshot g)
+        {
+            if (g.RemainingAmount <= 0) return false;
+            DateTime due = RewardMarketingRules.Utc(g.ExpiresAtUtc);
+            // A grant qualifies once it has expired. With notices on, it also qualifies inside its
+            // 30-day window, but only when the policy changed, the owner changed, this is the
+            // first run, or the notice time is later than the last run.
+            return due != DateTime.MinValue && (due <= zxl.zxj.nowUtc || notify && due <= zxl.zxj.nowUtc.AddDays(30) && (policyChanged || zxl.zxj.zxg._rewardMileageChangedOwners.Contains(g.MemberId) || zxl.zxj.zxg._rewardMileagePolicyLastRunUtc == DateTime.MinValue || due.AddDays(-30) > zxl.zxj.zxg._rewardMileagePolicyLastRunUtc));
+        }
+
+        internal bool zxq(JsonNode n)
+        {
+            // Pending notices are reopened only for members that still exist and have not been
+            // told yet, and only when the policy or that owner changed.
+            return !RewardMarketingRules.Flag(n, "memberDeleted") && RewardMarketingRules.Text(n, "clientNotifiedAtUtc").Length == 0 && (policyChanged || zxl.zxj.zxg._rewardMileageChangedOwners.Contains(RewardMarketingRules.Text(n, "memberId")));
+        }
+
+        internal bool zxr(MemberMileageGrantSnapshot g)
+        {
+            return ElbeDexStore.RewardMileageGrantBelongsToCurrentMember(state, g);
+        }
+    }
+
+    private sealed class ard
+    {
+        public string memberId = null!;
+        public arc zxs = null!;
+
+        internal bool zxu((MemberMileageGrantSnapshot Grant, int Position) p)
+        {
+            // A grant counts only if it belongs to a current member, has the same owner and still
+            // has points left. A grant with no expiry never counts.
+            if (!ElbeDexStore.RewardMileageGrantBelongsToCurrentMember(zxs.state, p.Grant) || !ElbeDexStore.SameRewardMileageOwner(p.Grant.MemberId, memberId) || p.Grant.RemainingAmount <= 0) return false;
+            DateTime due = RewardMarketingRules.Utc(p.Grant.ExpiresAtUtc);
+            return due != DateTime.MinValue && due <= zxs.zxl.zxj.nowUtc;
+        }
+    }
+
+    private sealed class ari
+    {
+        public MemberProfileSnapshot member = null!;
+        public DateTime nowUtc;
+
+        internal bool zyi(MemberMileageGrantSnapshot g)
+        {
+            DateTime due = RewardMarketingRules.Utc(g.ExpiresAtUtc);
+            // This is the 30-day window before expiry. Grants already expired are excluded.
+            return ElbeDexStore.SameRewardMileageOwner(g.MemberId, member.MemberId) && g.RemainingAmount > 0 && due > nowUtc && due <= nowUtc.AddDays(30);
+        }
+    }
+
+    private sealed class arj
+    {
+        public IGrouping<string, MemberMileageGrantSnapshot> group = null!;
+        public ari zyj = null!;
+
+        internal bool zyk(JsonObject n)
+        {
+            return ElbeDexStore.SameRewardMileageOwner(RewardMarketingRules.Text(n, "memberId"), zyj.member.MemberId) && RewardMarketingRules.Text(n, "bucket") == group.Key && !RewardMarketingRules.Flag(n, "memberDeleted");
+        }
+    }
+
+    private sealed class ark
+    {
+        public JsonObject existing = null!;
+
+        internal bool zyl(JsonNode row)
+        {
+            return RewardMarketingRules.Text(row, "eventId") == RewardMarketingRules.Text(existing, "id");
+        }
+    }
+
+    private sealed class arl
+    {
+        public MemberProfileSnapshot member = null!;
+        public DateTime nowUtc;
+
+        internal bool zyn(JsonObject n)
+        {
+            return !RewardMarketingRules.Flag(n, "memberDeleted") && ElbeDexStore.SameRewardMileageOwner(RewardMarketingRules.Text(n, "memberId"), member.MemberId) && RewardMarketingRules.Text(n, "clientNotifiedAtUtc").Length == 0;
+        }
+    }
+
+    private sealed class arm
+    {
+        public JsonObject notice = null!;
+        public arl zyo = null!;
+
+        internal bool zyp(MemberMileageGrantSnapshot g)
+        {
+            return ElbeDexStore.SameRewardMileageOwner(g.MemberId, zyo.member.MemberId) && ElbeDexStore.IsRewardMileageNoticeLot(g, RewardMarketingRules.Text(notice, "bucket"), zyo.nowUtc);
+        }
+    }
+
+    private sealed class arv
+    {
+        public StaffMealRequest request = null!;
+        public ElbeDexStore zzh = null!;
+
+        /// <summary>
+        /// Registers a staff meal order, or returns the plan already stored for it. The plans list
+        /// is changed in place.
+        /// </summary>
+        internal StaffMealPlan zzk(List<StaffMealPlan> plans)
+        {
+            arw a = new arw();
+            // Total quantity across the lines is limited to 500, and the order id to 90
+            // characters.
+            if (string.IsNullOrWhiteSpace(request.OrderId) || request.OrderId.Length > 90 || string.IsNullOrWhiteSpace(request.StaffName) || request.Items is null || request.Items.Count == 0 || request.Items.Any(i => i.Quantity == 0) || request.Items.Sum(i => (long)i.Quantity) > 500)
+                throw new InvalidOperationException("직원식사 신청 정보가 올바르지 않습니다.");
+            // A repeated request is matched by order id first. Otherwise it matches an open plan
+            // for the same staff name, ignoring case, so one staff member keeps at most one open
+            // plan.
+            StaffMealPlan? existing = plans.FirstOrDefault(p => p.OrderId == request.OrderId)
+                ?? plans.FirstOrDefault(p => !p.Completed && string.Equals(p.StaffName, request.StaffName.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (existing is not null)
+            {
+                // A matched plan is returned only if its name and items serialize the same as the
+                // request, so the stored result is never reused for a different order.
+                if (existing.StaffName != request.StaffName.Trim() || JsonSerializer.Serialize(existing.Items, SerializerOptions) != JsonSerializer.Serialize(request.Items, SerializerOptions))
+                    throw new InvalidOperationException("기존 결제 결과 확인이 필요한 신청입니다. 처음 신청한 상품으로 다시 확인해 주세요.");
+                return existing;
+            }
+            a.shifts = zzh.LoadCashVaultShiftSnapshots();
+            a.name = request.StaffName.Trim();
+            if (!a.shifts.Any(a.zzn))
+                throw new InvalidOperationException("출근 중인 근무자만 직원식사를 등록할 수 있습니다.");
+            // A staff member with no dailyMealAllowance gives null. Null passes the negative check
+            // below, and the allowance is then applied by the meal policy.
+            int? allowance = (((JsonArray)StaffSettingsProtocol.Parse(zzh.LoadStaffSettingsJson(), false)["staffMembers"]!).OfType<JsonObject>().FirstOrDefault(a.zzo) ?? throw new InvalidOperationException("근무자 정보를 찾을 수 없습니다."))["dailyMealAllowance"]?.GetValue<int?>();
+            if (allowance < 0) throw new InvalidOperationException("식대 한도를 확인해 주세요.");
+            DateTime now = DateTime.UtcNow;
+            a.day = StaffMealPolicy.WorkDate(now, a.shifts, a.name);
+            a.knownIds = plans.Select(p => p.OrderId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            // "used" adds up today's spending already recorded in order history plus meal plans
+            // not yet recorded, so the allowance cannot be counted twice.
+            long used = zzh.QueryProductOrderHistory(null, null, null, null, null, null, 0, false, null, false).Orders.Where(a.zzp).Where(a.zzq).Sum(o => (long)o.Items.Sum(i => (long)i.Quantity) * o.UnitPrice);
+            used += plans.Where(a.zzr).Sum(p => (long)p.MealAmount);
+            // checked makes an order total above int.MaxValue throw instead of wrapping.
+            int amount = checked((int)request.Items.Sum(i => (long)i.Quantity * i.UnitPrice));
+            int discount = StaffMealPolicy.Allowance(amount, allowance, used);
+            // The amount charged is the total minus the allowance discount. For example, 9,000
+            // with a 6,000 discount charges 3,000.
+            StaffMealPlan plan = new(request.OrderId, a.name, a.day, now.ToString("O"), amount, discount, amount - discount, request.Items, false, false, "");
+            plans.Add(plan);
+            return plan;
+        }
+    }
+
+    private sealed partial class arw
+    {
+        public string name = null!;
+        public HashSet<string> knownIds = null!;
+        public IReadOnlyList<CashVaultShiftSnapshot> shifts = null!;
+        public string day = null!;
+
+        internal bool zzn(CashVaultShiftSnapshot s)
+        {
+            return CashVaultDefaults.IsStaffShiftOpen(s) && string.Equals(s.StaffName, name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        internal bool zzo(JsonObject s)
+        {
+            return string.Equals(s["staffName"]!.GetValue<string>(), name, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}

@@ -1,0 +1,53 @@
+namespace ElbeDex;
+
+/// <summary>
+/// One day's totals for one game process on one machine; the Seconds fields are time-weighted sums,
+/// so an average is the sum divided by its matching time, e.g. CpuPercentSeconds 1800 over
+/// SensorSeconds 60 gives 30%. Optional parameters default to empty or zero so records without them
+/// still construct.
+/// </summary>
+public sealed record GamePerformanceCounter(
+    string Id,
+    string Day,
+    string ProcessName,
+    string Caption,
+    string Cpu,
+    string Gpu,
+    int RamGb,
+    string Resolution,
+    double ActiveSeconds,
+    double FpsSeconds,
+    long Frames,
+    double? MinFps,
+    double? MaxFps,
+    double CpuPercentSeconds,
+    double GpuPercentSeconds,
+    double CpuTemperatureSeconds,
+    double GpuTemperatureSeconds,
+    double SensorSeconds,
+    string UpdatedAtUtc,
+    string FpsStatus,
+    string RuntimeId = "",
+    string ProcessStartedAtUtc = "",
+    double RuntimeSeconds = 0,
+    string FirstSeenAtUtc = "",
+    double? CpuMinPercent = null,
+    double? CpuMaxPercent = null,
+    double? GpuMinPercent = null,
+    double? GpuMaxPercent = null,
+    double? CpuMinTemperatureC = null,
+    double? CpuMaxTemperatureC = null,
+    double? GpuMinTemperatureC = null,
+    double? GpuMaxTemperatureC = null,
+    double CpuTemperatureMeasuredSeconds = 0,
+    double GpuTemperatureMeasuredSeconds = 0,
+    double[]? HourlyActiveSeconds = null,
+    double[]? FpsBucketSeconds = null,
+    double FpsSampleSeconds = 0,
+    double FpsUnknownRefreshRateSeconds = 0,
+    double RamPercentSeconds = 0,
+    double RamMeasuredSeconds = 0,
+    double? RamMinPercent = null,
+    double? RamMaxPercent = null,
+    double? MonitorRefreshHz = null,
+    IReadOnlyDictionary<string, double>? FpsMissingReasonSeconds = null);

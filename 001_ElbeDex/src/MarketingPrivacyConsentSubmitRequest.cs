@@ -1,0 +1,16 @@
+using Npgsql;
+using ElbeDex.Api;
+
+namespace ElbeDex;
+
+/// <summary>
+/// Consent title, content and time default to empty strings when omitted.
+/// </summary>
+public sealed record MarketingPrivacyConsentSubmitRequest(
+    string MemberId,
+    string MemberName,
+    string PcNumber,
+    string ConsentTitle = "",
+    string ConsentContent = "",
+    string ConsentedAtUtc = ""
+);

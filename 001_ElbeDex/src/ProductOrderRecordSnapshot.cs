@@ -1,0 +1,111 @@
+using System.Text.Json.Serialization;
+using System.Collections.Generic;
+
+namespace ElbeDex;
+
+/// <summary>
+/// Positional record: the first eleven parameters are required, and every later one has a default,
+/// so a saved payload that lacks a newer field still reads back with an empty string, zero, false
+/// or null. New fields therefore belong at the end with a default, because inserting one earlier
+/// would shift every positional call. Reviews and TimePaymentCouponDeductions default to null
+/// rather than an empty list, so readers must handle null. Timestamps are kept as strings, and an
+/// empty string means the event has not happened. Being a sealed record, it compares by value, but
+/// the lists compare by reference, so two snapshots with equal items can still differ.
+/// </summary>
+public sealed record ProductOrderRecordSnapshot(
+    string OrderId,
+    string SeatLabel,
+    string OrderedByMemberId,
+    string OrderedByName,
+    string PaymentMethod,
+    int TotalAmount,
+    string OrderedAtUtc,
+    string Status,
+    int? CashReceivedAmount,
+    int? ChangeAmount,
+    IReadOnlyList<ProductOrderLineSnapshot> Items,
+    string CancellationType = "",
+    bool IsPrepaid = false,
+    string OrderKind = "product",
+    string TimeChargeOwnerType = "",
+    string TimeChargeOwnerId = "",
+    string TimeChargePlanId = "",
+    string TimeChargePlanType = "",
+    string TimeChargePlanName = "",
+    int TimeChargeMinutes = 0,
+    int TimeChargeValidDays = 0,
+    IReadOnlyList<ProductReviewSnapshot>? Reviews = null,
+    string TimePaymentOwnerType = "",
+    string TimePaymentOwnerId = "",
+    int TimePaymentDeductedMinutes = 0,
+    int TimePaymentDeductedAmount = 0,
+    bool TimePaymentRefunded = false,
+    string TimePaymentRefundedAtUtc = "",
+    string ParkingVehicleNumber = "",
+    string ParkingUsageStartedAtUtc = "",
+    string ParkingUsageEndedAtUtc = "",
+    string ParkingCompletedAtUtc = "",
+    int MileageUsedAmount = 0,
+    string MileagePaymentMemberId = "",
+    string MileagePaymentMemberName = "",
+    string MileagePaymentLogId = "",
+    bool MileagePaymentRefunded = false,
+    string MileagePaymentRefundedAtUtc = "",
+    int MileageBalanceBeforeUse = 0,
+    int MileageBalanceAfterUse = 0,
+    string OrderedByCustomerType = "",
+    bool ProductBonusGranted = false,
+    string ProductBonusGrantedAtUtc = "",
+    int ProductBonusMileageAmount = 0,
+    string ProductBonusMileageLogId = "",
+    int ProductBonusTimeMinutes = 0,
+    string ProductBonusTimeCouponIds = "",
+    string EquipmentRentalEquipmentId = "",
+    string EquipmentRentalEquipmentName = "",
+    int EquipmentRentalDepositAmount = 0,
+    int EquipmentRentalFeeAmount = 0,
+    string EquipmentRentalReturnedAtUtc = "",
+    string EquipmentRentalReturnMemo = "",
+    bool EquipmentRentalDepositRefunded = false,
+    string EquipmentRentalDepositRefundedAtUtc = "",
+    bool EquipmentRentalFeeRepaid = false,
+    string EquipmentRentalFeeRepaidAtUtc = "",
+    string BankTransferDepositorName = "",
+    string BankTransferProcessedAtUtc = "",
+    string PaidPrinterJobKey = "",
+    string PaidPrinterClientJobId = "",
+    string PaidPrinterPrinterName = "",
+    string PaidPrinterDocumentName = "",
+    int PaidPrinterPageCount = 0,
+    int PaidPrinterCopyCount = 0,
+    string PreparingStartedAtUtc = "",
+    string CompletedAtUtc = "",
+    int PreparationDurationSeconds = 0,
+    string OriginChannel = "",
+    string CanceledAtUtc = "",
+    string BankTransferDepositKey = "",
+    string CustomerRequest = "",
+    IReadOnlyList<ProductTimePaymentCouponDeductionSnapshot>? TimePaymentCouponDeductions = null,
+    bool TimeChargeConditionsRecorded = false,
+    int TimePaymentDeductedSeconds = 0,
+    string ParkingAutoRegistrationNote = "",
+    string OriginalSeatLabel = "",
+    string UsageEndedAtUtc = "",
+    int ProductMileageUsedAmount = 0,
+    string ProductMileagePaymentLogId = "",
+    int ProductMileageRefundedAmount = 0,
+    int ProductMileageBalanceBeforeUse = 0,
+    int ProductMileageBalanceAfterUse = 0,
+    string DiscountCouponId = "",
+    int DiscountCouponAmount = 0,
+    string ParkingFeeState = "",
+    string ParkingRegistrationOrderId = "",
+    int ParkingFeeSupportMinutes = 0,
+    string TeamRoomPaymentKind = "",
+    string TeamRoomRevenueAtUtc = "")
+{
+    // JsonIgnore keeps this evidence out of serialized output and out of deserialization, so it
+    // exists only on the in-memory instance that set it and is always null after a reload.
+    [JsonIgnore]
+    public KioskRewardCouponCommitEvidence? KioskRewardCouponEvidence { get; init; }
+}
