@@ -14,7 +14,7 @@ public static class AiProductImagePromptBuilder
             return BuildMenuTilePrompt(request, layout);
         var productName = InputSecurity.NormalizePlainText(request.ProductName, 120);
         var category = InputSecurity.NormalizePlainText(request.Category, 80);
-        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowMultiline: true);
+        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowLineBreaks: true);
         // Each flag can be set by the purpose or by marker phrases in the normalized description
         // or name. When several are true, the ternary chains below decide which one wins: menu
         // background first, then cutout, best card, set menu and slide.
@@ -127,7 +127,7 @@ public static class AiProductImagePromptBuilder
         var purpose = AiProductImagePurposes.Normalize(request.ImagePurpose);
         if (purpose == "menu-tile" || purpose == "product-upscale") return false;
         var productName = InputSecurity.NormalizePlainText(request.ProductName, 120);
-        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowMultiline: true);
+        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowLineBreaks: true);
         return string.Equals(purpose, "menu-background", StringComparison.OrdinalIgnoreCase)
             || description.Contains("Purpose: menu background image", StringComparison.OrdinalIgnoreCase)
             || productName.Contains("메뉴 배경", StringComparison.OrdinalIgnoreCase);
@@ -137,7 +137,7 @@ public static class AiProductImagePromptBuilder
     {
         var purpose = AiProductImagePurposes.Normalize(request.ImagePurpose);
         if (purpose == "menu-tile" || purpose == "product-upscale") return false;
-        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowMultiline: true);
+        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowLineBreaks: true);
         // Any canvas more than 1.3 times as wide as it is tall counts as a slide even without a
         // slide purpose. A 1920x1080 target (ratio about 1.78) qualifies, while 1200x1000 (1.2)
         // does not.
@@ -151,7 +151,7 @@ public static class AiProductImagePromptBuilder
     {
         var purpose = AiProductImagePurposes.Normalize(request.ImagePurpose);
         if (purpose == "menu-tile" || purpose == "product-upscale") return false;
-        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowMultiline: true);
+        var description = InputSecurity.NormalizePlainText(request.Description, 1200, allowLineBreaks: true);
         var isBestCard = string.Equals(AiProductImagePurposes.Normalize(request.ImagePurpose), "best", StringComparison.OrdinalIgnoreCase)
             || description.Contains("Purpose: best menu card image", StringComparison.OrdinalIgnoreCase);
         // Background, best card and slide all take priority over cutout, so the cutout marker
@@ -182,7 +182,7 @@ public static class AiProductImagePromptBuilder
             "Edit the supplied product photo as an identity-preserving high-quality upscale and restoration, never as a new product or promotional banner.",
             "Product name (identity context only, do not render as added text): " + InputSecurity.NormalizePlainText(request.ProductName, 120),
             "Category: " + InputSecurity.NormalizePlainText(request.Category, 80),
-            InputSecurity.NormalizePlainText(request.Description, 1200, allowMultiline: true),
+            InputSecurity.NormalizePlainText(request.Description, 1200, allowLineBreaks: true),
             $"Target product order card: {Math.Max(1, request.TargetWidth)} x {Math.Max(1, request.TargetHeight)} px. Match this aspect ratio with comfortable safe margins around the entire product or complete set.",
             "Presentation context: " + ProductOrderLayouts.ToDisplayName(layout) + ". Preserve the source composition and product identity; only improve clarity, lighting and distracting background artifacts.",
             "Use high output quality. Preserve original packaging and visible markings, but never invent text or add a title, description, prices, UI, badges, people, hands or a watermark. Return one restored product image."
@@ -203,7 +203,7 @@ public static class AiProductImagePromptBuilder
             "Create a complete product photograph for one individually sized PC cafe menu tile.",
             "Product name: " + InputSecurity.NormalizePlainText(request.ProductName, 120),
             "Category: " + InputSecurity.NormalizePlainText(request.Category, 80),
-            "Product description and requested composition: " + InputSecurity.NormalizePlainText(request.Description, 1200, allowMultiline: true),
+            "Product description and requested composition: " + InputSecurity.NormalizePlainText(request.Description, 1200, allowLineBreaks: true),
             "Theme: " + ProductOrderLayouts.ToDisplayName(layout),
             $"Target menu tile image canvas: {width} x {height} px, {orientation}, aspect ratio {ratio}:1.",
             "Compose for this exact target aspect ratio. Keep the entire intended product or complete set of items comfortably inside the canvas, with useful breathing room on every edge.",

@@ -19,8 +19,7 @@ public static class BankTransferDepositorNameRules
         var maximum = Math.Clamp(maxLength, 1, 2000);
         return InputSecurity.NormalizePlainText(
                 depositorName,
-                maximum,
-                rejectSuspiciousText: false)
+                maximum)
             .Trim();
     }
 

@@ -43,8 +43,8 @@ public static class BankTransferRefundDefaults
             OwnerMemberId = InputSecurity.NormalizeMemberIdentifier(request.OwnerMemberId,
                 80, string.Empty),
             OwnerName = InputSecurity.NormalizePlainText(request.OwnerName, MaxPaymentReferenceLength,
-                removeLineBreaks: false),
-            OrderSummary = InputSecurity.NormalizePlainText(request.OrderSummary, 200, removeLineBreaks: false),
+                allowLineBreaks: true),
+            OrderSummary = InputSecurity.NormalizePlainText(request.OrderSummary, 200, allowLineBreaks: true),
             ConfirmedTransferAmount = confirmedAmount,
             PreviouslyRefundedAmount = previouslyRefundedAmount,
             RequestedAmount = Math.Clamp(request.RequestedAmount, 0, maximumRequestAmount),
@@ -52,11 +52,11 @@ public static class BankTransferRefundDefaults
             CompletedAmount = Math.Clamp(request.CompletedAmount, 0, maximumRequestAmount),
             ReasonCode = BankTransferRefundReasonCodes.Normalize(request.ReasonCode),
             ReasonDetail = InputSecurity.NormalizePlainText(request.ReasonDetail, MaxReasonDetailLength,
-                removeLineBreaks: true),
-            BankName = InputSecurity.NormalizePlainText(request.BankName, MaxBankNameLength, removeLineBreaks: false),
+                allowLineBreaks: false),
+            BankName = InputSecurity.NormalizePlainText(request.BankName, MaxBankNameLength, allowLineBreaks: true),
             AccountNumber = NormalizeAccountNumber(request.AccountNumber),
             AccountHolderName = InputSecurity.NormalizePlainText(request.AccountHolderName, MaxHolderNameLength,
-                removeLineBreaks: false),
+                allowLineBreaks: true),
             ContactNumber = NormalizeContactNumber(request.ContactNumber),
             Status = BankTransferRefundRequestStatuses.Normalize(request.Status),
             RequestedAtUtc = NormalizeTimestamp(request.RequestedAtUtc),
@@ -64,16 +64,16 @@ public static class BankTransferRefundDefaults
             RejectedAtUtc = NormalizeTimestamp(request.RejectedAtUtc),
             CompletedAtUtc = NormalizeTimestamp(request.CompletedAtUtc),
             ProcessedBy = InputSecurity.NormalizePlainText(request.ProcessedBy, MaxPaymentReferenceLength,
-                removeLineBreaks: false),
-            ProcessMemo = InputSecurity.NormalizePlainText(request.ProcessMemo, MaxMemoLength, removeLineBreaks: true),
+                allowLineBreaks: true),
+            ProcessMemo = InputSecurity.NormalizePlainText(request.ProcessMemo, MaxMemoLength, allowLineBreaks: false),
             PaymentReference = InputSecurity.NormalizePlainText(request.PaymentReference, MaxPaymentReferenceLength,
-                removeLineBreaks: false),
+                allowLineBreaks: true),
             DepositKeyToken = InputSecurity.NormalizeIdentifier(request.DepositKeyToken, 80,
                 string.Empty),
             RefundMethod = request.RefundMethod == "cash" ? "cash" : "bank-transfer",
             SourceKind = CounterBankTransferRefundTargetKinds.IsKnown(request.SourceKind) ? request.SourceKind : "order",
             SourceId = InputSecurity.NormalizeExternalText(request.SourceId, 300,
-                allowControl: false, allowUnicodeFormatting: false),
+                allowLineBreaks: false),
             RelatedOrderIds = (request.RelatedOrderIds ?? [])
                 .Select(id => InputSecurity.NormalizeIdentifier(id, 80, string.Empty))
                 .Where(id => id.Length > 0)
@@ -168,7 +168,7 @@ public static class BankTransferRefundDefaults
             return false;
         }
 
-        var bank = InputSecurity.NormalizePlainText(submission.BankName, MaxBankNameLength, removeLineBreaks: false);
+        var bank = InputSecurity.NormalizePlainText(submission.BankName, MaxBankNameLength, allowLineBreaks: true);
         if (bank.Length == 0)
         {
             error = "환불받을 은행을 선택해 주세요.";
@@ -185,7 +185,7 @@ public static class BankTransferRefundDefaults
         }
 
         var holder = InputSecurity.NormalizePlainText(submission.AccountHolderName, MaxHolderNameLength,
-            removeLineBreaks: false);
+            allowLineBreaks: true);
         if (holder.Length < 2)
         {
             error = "예금주 이름을 입력해 주세요.";
@@ -214,7 +214,7 @@ public static class BankTransferRefundDefaults
 
         var reasonCode = BankTransferRefundReasonCodes.Normalize(submission.ReasonCode);
         var reasonDetail = InputSecurity.NormalizePlainText(submission.ReasonDetail, MaxReasonDetailLength,
-            removeLineBreaks: true);
+            allowLineBreaks: false);
         // Only the "other" reason demands a written detail of at least two non-blank characters.
         if (string.Equals(reasonCode, "other", StringComparison.Ordinal) &&
             reasonDetail.Trim().Length < 2)

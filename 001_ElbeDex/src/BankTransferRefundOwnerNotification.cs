@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using ElbeDex.WebSettings;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

@@ -28,7 +28,7 @@ public sealed partial class BatteryHistory : IDisposable
     readonly Dictionary<string, Entry> devices = new(StringComparer.Ordinal);
     readonly Dictionary<string, List<BatteryPoint>> points = new(StringComparer.Ordinal);
     readonly List<Entry> pending = [];
-    readonly Timer timer;
+    readonly System.Threading.Timer timer;
     DateTime pruned;
     bool historyHealthy = true, writeHealthy = true, capacityHealthy = true;
     bool disposed;
@@ -91,7 +91,7 @@ public sealed partial class BatteryHistory : IDisposable
         // Flush runs once before the timer so anything loaded is saved straight away; it then
         // repeats every 10 seconds.
         Flush();
-        timer = new Timer(_ => Flush(), null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
+        timer = new System.Threading.Timer(_ => Flush(), null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
     }
     static bool Day(string path, out DateTime day) => DateTime.TryParseExact(Path.GetFileNameWithoutExtension(path), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out day);
     /// <summary>

@@ -84,6 +84,13 @@ public static partial class ClientMarketingEventEvaluator
             cutoff = result.Cutoff;
             return result.Found;
         }
+
+        /// <summary>A lookup without a cutoff map does not restrict records.</summary>
+        public bool Enabled => cutoffs is not null;
+
+        /// <summary>A record counts only when the member consented at or before its time.</summary>
+        public bool Allows(string memberId, DateTime playedAtUtc)
+            => TryGet(memberId, out var cutoff) && cutoff <= playedAtUtc;
     }
 
     public sealed partial class PreparedGameMissionRecords

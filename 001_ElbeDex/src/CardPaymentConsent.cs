@@ -7,6 +7,10 @@ using System.Text.RegularExpressions;
 
 namespace ElbeDex;
 
+using Color = System.Drawing.Color;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
+using Rectangle = System.Drawing.Rectangle;
+
 /// <summary>
 /// Consent for one card payment; at 50,000 and above it must hold either a screen bitmap or a
 /// terminal hex signature.

@@ -161,8 +161,8 @@ public static class CctvIntegrationDefaults
     public static CctvDeviceSettingsSnapshot NormalizeDevice(CctvDeviceSettingsSnapshot device)
     {
         var vendor = CctvVendorIds.Normalize(device.Vendor);
-        var host = InputSecurity.NormalizePlainText(device.Host, 253, collapseWhitespace: false).Trim();
-        var displayName = InputSecurity.NormalizePlainText(device.DisplayName, 80, collapseWhitespace: false).Trim();
+        var host = InputSecurity.NormalizePlainText(device.Host, 253, allowLineBreaks: true).Trim();
+        var displayName = InputSecurity.NormalizePlainText(device.DisplayName, 80, allowLineBreaks: true).Trim();
         if (string.IsNullOrWhiteSpace(displayName))
         {
             displayName = CctvVendorIds.GetDisplayName(vendor) + (host.Length == 0 ? string.Empty : " " + host);
@@ -175,8 +175,8 @@ public static class CctvIntegrationDefaults
             DisplayName = displayName,
             Host = host,
             Port = device.Port is > 0 and <= 65535 ? device.Port : CctvVendorIds.GetDefaultPort(vendor),
-            UserName = InputSecurity.NormalizePlainText(device.UserName, 64, collapseWhitespace: false).Trim(),
-            Password = InputSecurity.NormalizePlainText(device.Password, 256, collapseWhitespace: false),
+            UserName = InputSecurity.NormalizePlainText(device.UserName, 64, allowLineBreaks: true).Trim(),
+            Password = InputSecurity.NormalizePlainText(device.Password, 256, allowLineBreaks: true),
             ChannelNumber = Math.Clamp(device.ChannelNumber, 1, 4096)
         };
     }
@@ -184,7 +184,7 @@ public static class CctvIntegrationDefaults
     public static CctvChannelSettingsSnapshot NormalizeChannel(CctvChannelSettingsSnapshot channel)
     {
         var number = Math.Clamp(channel.ChannelNumber, 1, 4096);
-        var displayName = InputSecurity.NormalizePlainText(channel.DisplayName, 80, collapseWhitespace: false).Trim();
+        var displayName = InputSecurity.NormalizePlainText(channel.DisplayName, 80, allowLineBreaks: true).Trim();
         var monitoringDaysMask = channel.MonitoringDaysMask & AllDaysMask;
         // Unlike schedules, a channel with no day bits set is treated as monitored every day, not
         // as switched off.
@@ -207,8 +207,8 @@ public static class CctvIntegrationDefaults
     public static CctvRecorderSettingsSnapshot NormalizeRecorder(CctvRecorderSettingsSnapshot recorder)
     {
         var vendor = CctvVendorIds.Normalize(recorder.Vendor);
-        var host = InputSecurity.NormalizePlainText(recorder.Host, 253, collapseWhitespace: false).Trim();
-        var displayName = InputSecurity.NormalizePlainText(recorder.DisplayName, 80, collapseWhitespace: false).Trim();
+        var host = InputSecurity.NormalizePlainText(recorder.Host, 253, allowLineBreaks: true).Trim();
+        var displayName = InputSecurity.NormalizePlainText(recorder.DisplayName, 80, allowLineBreaks: true).Trim();
         if (string.IsNullOrWhiteSpace(displayName))
         {
             displayName = CctvVendorIds.GetDisplayName(vendor) + (host.Length == 0 ? " 녹화기" : " " + host);
@@ -231,8 +231,8 @@ public static class CctvIntegrationDefaults
             DisplayName = displayName,
             Host = host,
             Port = recorder.Port is > 0 and <= 65535 ? recorder.Port : CctvVendorIds.GetDefaultPort(vendor),
-            UserName = InputSecurity.NormalizePlainText(recorder.UserName, 64, collapseWhitespace: false).Trim(),
-            Password = InputSecurity.NormalizePlainText(recorder.Password, 256, collapseWhitespace: false),
+            UserName = InputSecurity.NormalizePlainText(recorder.UserName, 64, allowLineBreaks: true).Trim(),
+            Password = InputSecurity.NormalizePlainText(recorder.Password, 256, allowLineBreaks: true),
             Channels = channels
         };
     }
@@ -305,7 +305,7 @@ public static class CctvIntegrationDefaults
     public static CctvCaptureScheduleSnapshot NormalizeSchedule(CctvCaptureScheduleSnapshot schedule)
     {
         var scheduleId = InputSecurity.NormalizeIdentifier(schedule.ScheduleId, 80, Guid.NewGuid().ToString("N"));
-        var displayName = InputSecurity.NormalizePlainText(schedule.DisplayName, 80, collapseWhitespace: false).Trim();
+        var displayName = InputSecurity.NormalizePlainText(schedule.DisplayName, 80, allowLineBreaks: true).Trim();
         return schedule with
         {
             ScheduleId = scheduleId,
@@ -321,12 +321,12 @@ public static class CctvIntegrationDefaults
         EventId = InputSecurity.NormalizeIdentifier(item.EventId, 120, Guid.NewGuid().ToString("N")),
         Vendor = CctvVendorIds.Normalize(item.Vendor),
         DeviceId = InputSecurity.NormalizeIdentifier(item.DeviceId, 80, string.Empty),
-        DeviceName = InputSecurity.NormalizePlainText(item.DeviceName, 100, collapseWhitespace: false).Trim(),
-        DeviceAddress = InputSecurity.NormalizePlainText(item.DeviceAddress, 260, collapseWhitespace: false).Trim(),
+        DeviceName = InputSecurity.NormalizePlainText(item.DeviceName, 100, allowLineBreaks: true).Trim(),
+        DeviceAddress = InputSecurity.NormalizePlainText(item.DeviceAddress, 260, allowLineBreaks: true).Trim(),
         CameraNumber = Math.Clamp(item.CameraNumber, 0, 4096),
         AlarmKind = CctvAlarmKinds.Normalize(item.AlarmKind),
-        AlarmType = InputSecurity.NormalizePlainText(item.AlarmType, 120, collapseWhitespace: false).Trim(),
-        Detail = InputSecurity.NormalizePlainText(item.Detail, 500, collapseWhitespace: false).Trim(),
+        AlarmType = InputSecurity.NormalizePlainText(item.AlarmType, 120, allowLineBreaks: true).Trim(),
+        Detail = InputSecurity.NormalizePlainText(item.Detail, 500, allowLineBreaks: true).Trim(),
         TriggerKind = CctvTriggerKinds.Normalize(item.TriggerKind),
         OccurredAtUtc = NormalizeTimestamp(item.OccurredAtUtc, DateTime.UtcNow),
         RecordingStartedAtUtc = NormalizeTimestamp(item.RecordingStartedAtUtc),
@@ -337,7 +337,7 @@ public static class CctvIntegrationDefaults
         VideoFileName = NormalizeRelativePath(item.VideoFileName),
         ThumbnailSizeBytes = Math.Max(0, item.ThumbnailSizeBytes),
         VideoSizeBytes = Math.Max(0, item.VideoSizeBytes),
-        ErrorMessage = InputSecurity.NormalizePlainText(item.ErrorMessage, 500, collapseWhitespace: false).Trim(),
+        ErrorMessage = InputSecurity.NormalizePlainText(item.ErrorMessage, 500, allowLineBreaks: true).Trim(),
         CreatedAtUtc = NormalizeTimestamp(item.CreatedAtUtc, DateTime.UtcNow),
         AcknowledgedAtUtc = NormalizeTimestamp(item.AcknowledgedAtUtc)
     };
@@ -433,7 +433,7 @@ public static class CctvIntegrationDefaults
 
     private static string NormalizeRelativePath(string? value)
     {
-        var normalized = InputSecurity.NormalizePlainText(value, 500, collapseWhitespace: false)
+        var normalized = InputSecurity.NormalizePlainText(value, 500, allowLineBreaks: true)
             .Replace('/', Path.DirectorySeparatorChar)
             .Replace('\\', Path.DirectorySeparatorChar)
             .Trim();

@@ -31,7 +31,8 @@ public enum ClientSessionProbeState
 {
     Valid,
     Rejected,
-    Transient
+    Transient,
+    Unhealthy
 }
 
 /// <summary>

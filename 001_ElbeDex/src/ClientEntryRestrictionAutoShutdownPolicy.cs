@@ -412,7 +412,7 @@ public static class ClientEntryRestrictionAutoShutdownPolicy
 
         // A null incoming snapshot yields a default snapshot carrying only the existing values of
         // the listed fields. Every other field takes the record's defaults.
-        return (incoming ?? new ClientOperationSettingsSnapshot()) with
+        return (incoming ?? new ClientOperationSettingsSnapshot(string.Empty)) with
         {
             YouthRestrictionAutoShutdownEnabled =
                 incoming?.YouthRestrictionAutoShutdownEnabled

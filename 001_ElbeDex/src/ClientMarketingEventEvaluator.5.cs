@@ -113,11 +113,11 @@ public static partial class ClientMarketingEventEvaluator
                     false,
                     false,
                     null,
-                    completion.PlayedAt,
+                    completion.PlayedAt.ToString("O", CultureInfo.InvariantCulture),
                     completion.DataId,
-                    completion.Win == true ? 1 : 0) with { Qualified = qualified };
+                    completion.Win == true ? 1 : 0) with { IsRankEligible = qualified };
             })
-            .OrderByDescending(item => item.Score)
+            .OrderByDescending(item => item.ProgressValue)
             .ThenBy(item => item.Wins)
             .ThenBy(item => item.MemberId, StringComparer.Ordinal)
             .ToList();
@@ -128,7 +128,7 @@ public static partial class ClientMarketingEventEvaluator
             var rank = 0;
             members = members.Select(item => item with
             {
-                Rank = item.Qualified ? ++rank : 0
+                Rank = item.IsRankEligible ? ++rank : 0
             }).ToList();
             // Prizes are proposed only after the period has ended and only when no member has a
             // resolved record. If anyone has one, ranking is left to the server and no local

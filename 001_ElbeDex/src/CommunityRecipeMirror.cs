@@ -115,9 +115,9 @@ public static class CounterRecipeMapping
             SalePrice: Math.Max(0, product.SalePrice),
             DiscountPrice: Math.Max(0, product.DiscountPrice),
             Description: product.Description ?? string.Empty,
-            PhotoCid: hasPhoto ? ProductPhotoCid : string.Empty,
+            ImageUrl: hasPhoto ? ProductPhotoCid : string.Empty,
             FeatureTags: tags,
-            HasOptionGroups: optionGroups.Count > 0,
+            IsOptionMenuEnabled: optionGroups.Count > 0,
             OptionGroups: optionGroups,
             SetComponents: ProductCatalogProductKinds.IsSet(product.ProductKind)
                 ? setComponents

@@ -7,6 +7,12 @@ public sealed class MemberAlreadyExistsException : System.Exception
 {
     /// <summary>Member ID that had already been registered.</summary>
     public string MemberId { get; }
+
+    public MemberAlreadyExistsException(string memberId)
+        : base($"이미 등록된 회원 아이디입니다: {memberId}")
+    {
+        MemberId = memberId;
+    }
 }
 
 /// <summary>
@@ -19,6 +25,13 @@ public sealed class MemberRenamedException : System.Exception
 
     /// <summary>Replacement member ID.</summary>
     public string RenamedToMemberId { get; }
+
+    public MemberRenamedException(string memberId, string renamedToMemberId)
+        : base($"회원 아이디가 {memberId}에서 {renamedToMemberId}(으)로 변경되었습니다.")
+    {
+        MemberId = memberId;
+        RenamedToMemberId = renamedToMemberId;
+    }
 }
 
 /// <summary>

@@ -31,7 +31,7 @@ public sealed record CounterPaymentSnapshot(
     /// <summary>
     /// Defaults to an empty array, so readers can iterate without a null check.
     /// </summary>
-    public IReadOnlyList<CounterPaymentLineSnapshot> LineItems { get; init; } = Array.Empty<CounterPaymentLineSnapshot>();
+    public IReadOnlyList<CashVaultLineItemSnapshot> LineItems { get; init; } = Array.Empty<CashVaultLineItemSnapshot>();
     public string EventKind { get; init; } = "sale";
     public string OriginalSourceId { get; init; } = string.Empty;
 

@@ -12,8 +12,8 @@ public sealed partial class CounterServerClient
         using HttpResponseMessage response = Send(client =>
             client.PostAsJsonAsync("api/app-payment-cancel-requests", normalizedRequest, SerializerOptions).GetAwaiter().GetResult(),
             requestTimeout: null,
-            replayUnsafeRequests: true,
-            replayForcesNoCache: false);
+            allowAlternateEndpoints: true,
+            countTransportFailureAsUnhealthy: false);
         response.EnsureSuccessStatusCode();
         // An empty body is an error here, unlike most loads below, which substitute a default
         // snapshot.
@@ -30,8 +30,8 @@ public sealed partial class CounterServerClient
         using HttpResponseMessage response = Send(
             client => client.GetAsync("api/app-payment-cancel-requests/pending?" + query).GetAwaiter().GetResult(),
             requestTimeout: null,
-            replayUnsafeRequests: true,
-            replayForcesNoCache: false);
+            allowAlternateEndpoints: true,
+            countTransportFailureAsUnhealthy: false);
         response.EnsureSuccessStatusCode();
         var result = response.Content.ReadFromJsonAsync<AppPaymentCancelRequestHistorySnapshot>(SerializerOptions).GetAwaiter().GetResult();
         // The raw result, possibly null, is handed to the normalizer, which decides the empty

@@ -25,7 +25,7 @@ public sealed partial class CounterServerClient
             message.Headers.TryAddWithoutValidation("X-PcCafe-Mobile-Owner-Token", deviceToken ?? string.Empty);
             message.Content = JsonContent.Create(request, options: SerializerOptions);
             return client.Send(message);
-        }, timeout: TimeSpan.FromSeconds(8));
+        }, requestTimeout: TimeSpan.FromSeconds(8));
         response.EnsureSuccessStatusCode();
         var snapshot = response.Content.ReadFromJsonAsync<MobileOwnerProductOrderItem>(SerializerOptions).GetAwaiter().GetResult();
         if (snapshot is null)
@@ -51,7 +51,7 @@ public sealed partial class CounterServerClient
             using var message = new HttpRequestMessage(HttpMethod.Post, $"api/mobile-owner/seats/{encodedPcNumber}/remote-control/rustdesk");
             message.Headers.TryAddWithoutValidation("X-PcCafe-Mobile-Owner-Token", deviceToken ?? string.Empty);
             return client.Send(message);
-        }, timeout: TimeSpan.FromSeconds(95));
+        }, requestTimeout: TimeSpan.FromSeconds(95));
         response.EnsureSuccessStatusCode();
         // An empty body becomes a failed snapshot with status "empty-response" and the requested
         // seat number, so callers always get a non-null result.
@@ -80,7 +80,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client =>
         {
             return client.PostAsJsonAsync("api/guest-remote/lock-link", request, SerializerOptions).GetAwaiter().GetResult();
-        }, timeout: TimeSpan.FromSeconds(15));
+        }, requestTimeout: TimeSpan.FromSeconds(15));
         var responseText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
         GuestRemoteSessionCreateResult? result = null;
         if (!string.IsNullOrWhiteSpace(responseText))
@@ -165,7 +165,7 @@ public sealed partial class CounterServerClient
                 $"api/guest-remote/seats/{encodedPcNumber}/remote-control/moonlight",
                 request,
                 SerializerOptions).GetAwaiter().GetResult();
-        }, timeout: TimeSpan.FromSeconds(95));
+        }, requestTimeout: TimeSpan.FromSeconds(95));
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<GuestRemoteConnectResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new GuestRemoteConnectResult(
@@ -202,7 +202,7 @@ public sealed partial class CounterServerClient
             message.Headers.TryAddWithoutValidation("X-PcCafe-Mobile-Owner-Token", deviceToken ?? string.Empty);
             message.Content = JsonContent.Create(request, options: SerializerOptions);
             return client.Send(message);
-        }, timeout: TimeSpan.FromSeconds(20));
+        }, requestTimeout: TimeSpan.FromSeconds(20));
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<MobileOwnerIotDeviceControlResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new MobileOwnerIotDeviceControlResult(
@@ -229,7 +229,7 @@ public sealed partial class CounterServerClient
             message.Headers.TryAddWithoutValidation("X-PcCafe-Mobile-Owner-Token", deviceToken ?? string.Empty);
             message.Content = JsonContent.Create(request, options: SerializerOptions);
             return client.Send(message);
-        }, timeout: TimeSpan.FromSeconds(12));
+        }, requestTimeout: TimeSpan.FromSeconds(12));
         response.EnsureSuccessStatusCode();
         // The fallback echoes the requested action and stamps the current UTC time in round-trip
         // "O" format, for example 2024-01-02T03:04:05.0000000Z.
@@ -252,7 +252,7 @@ public sealed partial class CounterServerClient
             using var message = new HttpRequestMessage(HttpMethod.Get, $"api/mobile-owner/seats/{encodedPcNumber}/settlement-details");
             message.Headers.TryAddWithoutValidation("X-PcCafe-Mobile-Owner-Token", deviceToken ?? string.Empty);
             return client.Send(message);
-        }, timeout: TimeSpan.FromSeconds(12));
+        }, requestTimeout: TimeSpan.FromSeconds(12));
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<MobileOwnerSeatSettlementDetailResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new MobileOwnerSeatSettlementDetailResult(
@@ -285,7 +285,7 @@ public sealed partial class CounterServerClient
         {
             var httpResult = client.PostAsJsonAsync("api/field-logs/result", result, SerializerOptions).GetAwaiter().GetResult();
             return httpResult;
-        }, timeout: TimeSpan.FromSeconds(6), retryOnFailure: false);
+        }, requestTimeout: TimeSpan.FromSeconds(6), allowAlternateEndpoints: false);
         response.EnsureSuccessStatusCode();
     }
 
@@ -298,7 +298,7 @@ public sealed partial class CounterServerClient
         {
             var result = client.PostAsJsonAsync("api/counter-heartbeat", request, SerializerOptions).GetAwaiter().GetResult();
             return result;
-        }, timeout: TimeSpan.FromSeconds(5), retryOnFailure: false);
+        }, requestTimeout: TimeSpan.FromSeconds(5), allowAlternateEndpoints: false);
         response.EnsureSuccessStatusCode();
         // A 204 or any other non-200 success, or a declared zero-length body, means the server has
         // nothing to send back. The method returns null instead of trying to parse an empty body.
@@ -329,7 +329,7 @@ public sealed partial class CounterServerClient
                 machineName
             }, SerializerOptions).GetAwaiter().GetResult();
             return result;
-        }, timeout: TimeSpan.FromSeconds(5), retryOnFailure: false);
+        }, requestTimeout: TimeSpan.FromSeconds(5), allowAlternateEndpoints: false);
         // These statuses are treated as "no identity available" and return null rather than
         // throwing. Every other failure status still throws below.
         if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed)
@@ -347,7 +347,7 @@ public sealed partial class CounterServerClient
         {
             var result = client.PostAsJsonAsync("api/kiosk-critical-errors", request, SerializerOptions).GetAwaiter().GetResult();
             return result;
-        }, timeout: TimeSpan.FromSeconds(10));
+        }, requestTimeout: TimeSpan.FromSeconds(10));
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralCriticalErrorReportResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralCriticalErrorReportResult(false, false, "The local server did not return a kiosk error report result.", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));

@@ -36,7 +36,7 @@ public sealed partial class CounterServerClient
                 $"api/members/{encodedMemberId}/vehicle-number",
                 request,
                 SerializerOptions).GetAwaiter().GetResult(),
-            useDefaultTimeout: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<MemberProfileSnapshot>(SerializerOptions)
@@ -57,7 +57,7 @@ public sealed partial class CounterServerClient
                 "api/members/mileage-transactions",
                 request,
                 SerializerOptions).GetAwaiter().GetResult(),
-            useDefaultTimeout: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var responseText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -87,8 +87,8 @@ public sealed partial class CounterServerClient
             // for the full default timeout.
             using var response = Send(
                 client => client.GetAsync("api/health").GetAwaiter().GetResult(),
-                timeout: TimeSpan.FromSeconds(6),
-                useDefaultTimeout: true);
+                requestTimeout: TimeSpan.FromSeconds(6),
+                allowAlternateEndpoints: true);
             if (!response.IsSuccessStatusCode)
             {
                 return false;
@@ -122,7 +122,7 @@ public sealed partial class CounterServerClient
                 client => client.GetAsync("api/product-mileage/capabilities")
                     .GetAwaiter()
                     .GetResult(),
-                useDefaultTimeout: true);
+                allowAlternateEndpoints: true);
             if (!response.IsSuccessStatusCode)
             {
                 return false;
@@ -150,7 +150,7 @@ public sealed partial class CounterServerClient
                 "api/guest-numbers/issue",
                 new GuestNumberIssueRequest(),
                 SerializerOptions).GetAwaiter().GetResult(),
-            useDefaultTimeout: true);
+            allowAlternateEndpoints: true);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             throw new NotSupportedException("이 서버는 비회원 번호 발급 API를 제공하지 않습니다.");
@@ -195,7 +195,7 @@ public sealed partial class CounterServerClient
                 "api/guest-numbers/release",
                 new GuestNumberReleaseRequest(guestNumber.Trim(), claimId.Trim()),
                 SerializerOptions).GetAwaiter().GetResult(),
-            useDefaultTimeout: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var responseText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -215,7 +215,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/rate-plans",
             ratePlans.ToList(),
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         if (response.IsSuccessStatusCode)
         {
             return;
@@ -237,7 +237,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/time-coupons",
             timeCoupons.ToList(),
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         InvalidateTimeCouponCache();
     }
@@ -251,7 +251,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             "api/time-coupons",
             timeCoupon,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         var submitted = response.Content.ReadFromJsonAsync<TimeCouponSnapshot>(SerializerOptions)
             .GetAwaiter()
@@ -271,7 +271,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             "api/guest-pass-inheritance",
             request,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var responseText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -298,7 +298,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/time-billing-policy",
             policy,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -307,7 +307,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/client-operation-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -316,7 +316,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/counter-announcement-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -331,7 +331,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/seat-announcement-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed)
         {
             return null;
@@ -349,7 +349,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/company-info-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -358,7 +358,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/paid-game-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -369,7 +369,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/paid-game-settings/auto-recommendation",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed)
         {
             return false;
@@ -384,7 +384,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/seat-charge-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -398,7 +398,7 @@ public sealed partial class CounterServerClient
             client => client.GetAsync("api/remote-control-vnc-settings")
                 .GetAwaiter()
                 .GetResult(),
-            useDefaultTimeout: true);
+            allowAlternateEndpoints: true);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return RemoteControlVncSettingsDefaults.CreateDefaultSettings();
@@ -416,7 +416,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/remote-control-vnc-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -425,7 +425,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/kiosk-payment-method-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -434,7 +434,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PutAsJsonAsync(
             "api/van-payment-settings",
             settings,
-            SerializerOptions).GetAwaiter().GetResult(), useDefaultTimeout: true);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
     }
 
@@ -446,8 +446,8 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync("api/staff-settings").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(6),
+            allowAlternateEndpoints: true);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
@@ -469,8 +469,8 @@ public sealed partial class CounterServerClient
             client => client.PostAsync("api/staff-settings/initialize", content)
                 .GetAwaiter()
                 .GetResult(),
-            timeout: TimeSpan.FromSeconds(15),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(15),
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
     }
@@ -482,8 +482,8 @@ public sealed partial class CounterServerClient
                 "api/staff-settings/validate-password",
                 request,
                 SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(6),
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<StaffPasswordValidationResult>(SerializerOptions)
@@ -504,8 +504,8 @@ public sealed partial class CounterServerClient
             client => client.PutAsync("api/staff-settings", content)
                 .GetAwaiter()
                 .GetResult(),
-            timeout: TimeSpan.FromSeconds(30),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(30),
+            allowAlternateEndpoints: true);
         if (response.StatusCode == HttpStatusCode.Conflict)
         {
             throw new StaffSettingsConflictException();
@@ -520,8 +520,8 @@ public sealed partial class CounterServerClient
             client => client.GetAsync("api/monthly-sales-goal")
                 .GetAwaiter()
                 .GetResult(),
-            timeout: TimeSpan.FromSeconds(6),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(6),
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return MonthlySalesGoalSettings.Normalize(response.Content
             .ReadFromJsonAsync<MonthlySalesGoalSettings>(SerializerOptions)
@@ -543,8 +543,8 @@ public sealed partial class CounterServerClient
                     SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            timeout: TimeSpan.FromSeconds(15),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(15),
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return MonthlySalesGoalSettings.Normalize(response.Content
             .ReadFromJsonAsync<MonthlySalesGoalSettings>(SerializerOptions)
@@ -565,8 +565,8 @@ public sealed partial class CounterServerClient
                     $"date={Uri.EscapeDataString(dateKey)}")
                 .GetAwaiter()
                 .GetResult(),
-            timeout: TimeSpan.FromSeconds(6),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(6),
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<DailySalesCloseCheckDay>(SerializerOptions)
@@ -587,8 +587,8 @@ public sealed partial class CounterServerClient
                     SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            timeout: TimeSpan.FromSeconds(10),
-            useDefaultTimeout: true);
+            requestTimeout: TimeSpan.FromSeconds(10),
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<DailySalesCloseCheckDay>(SerializerOptions)

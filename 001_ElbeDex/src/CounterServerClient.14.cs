@@ -54,7 +54,7 @@ public sealed partial class CounterServerClient
         // Reads use a short 6-second timeout, while saves use 15 seconds.
         using var response = Send(
             client => client.GetAsync("api/team-room/settings").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6));
+            requestTimeout: TimeSpan.FromSeconds(6));
         response.EnsureSuccessStatusCode();
         return ReadTeamRoomSettingsResponse(response);
     }
@@ -66,7 +66,7 @@ public sealed partial class CounterServerClient
         var normalized = TeamRoomDefaults.NormalizeSettings(settings);
         using var response = Send(
             client => client.PutAsJsonAsync("api/team-room/settings", normalized, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         // On failure the server's response text goes into the message, and the status code is kept
         // on the exception.
         if (!response.IsSuccessStatusCode)
@@ -84,7 +84,7 @@ public sealed partial class CounterServerClient
     {
         using var queueResponse = Send(
             client => client.GetAsync("api/team-room/queue").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6));
+            requestTimeout: TimeSpan.FromSeconds(6));
         queueResponse.EnsureSuccessStatusCode();
         var queueJsonText = queueResponse.Content.ReadAsStringAsync().GetAwaiter().GetResult();
         using var queueDocument = JsonDocument.Parse(queueJsonText);
@@ -106,7 +106,7 @@ public sealed partial class CounterServerClient
             client => client.PostAsJsonAsync("api/team-room/settings/auto-call",
                 new TeamRoomAutoCallRequest(enabled, revision),
                 SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         // A 404 from this endpoint marks auto-call as unsupported before the error is thrown. The
         // flag stays false until a later settings response contains the field again.
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -158,7 +158,7 @@ public sealed partial class CounterServerClient
         var normalizedEntryId = Uri.EscapeDataString((entryId ?? string.Empty).Trim());
         using var response = Send(
             client => client.PostAsJsonAsync($"api/team-room/queue/{normalizedEntryId}/unassign", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         if (!response.IsSuccessStatusCode)
         {
             var responseText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -179,7 +179,7 @@ public sealed partial class CounterServerClient
         var normalizedEntryId = Uri.EscapeDataString((entryId ?? string.Empty).Trim());
         using var response = Send(
             client => client.PostAsJsonAsync($"api/team-room/queue/{normalizedEntryId}/status", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         EnsureTeamRoomQueueSuccess(response);
 
         return response.Content.ReadFromJsonAsync<TeamRoomQueueEntrySnapshot>(SerializerOptions).GetAwaiter().GetResult()
@@ -197,7 +197,7 @@ public sealed partial class CounterServerClient
         }
         using var response = Send(
             client => client.PostAsJsonAsync("api/team-room/queue", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         if (!response.IsSuccessStatusCode)
         {
             var responseText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -213,7 +213,7 @@ public sealed partial class CounterServerClient
         var normalizedEntryId = Uri.EscapeDataString((entryId ?? string.Empty).Trim());
         using var response = Send(
             client => client.PostAsJsonAsync($"api/team-room/queue/{normalizedEntryId}/assign", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         EnsureTeamRoomQueueSuccess(response);
 
         return response.Content.ReadFromJsonAsync<TeamRoomQueueEntrySnapshot>(SerializerOptions).GetAwaiter().GetResult()
@@ -226,7 +226,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client =>
                 client.PostAsJsonAsync($"api/team-room/rooms/{normalizedRoomId}/control", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         EnsureTeamRoomQueueSuccess(response);
 
         // As with the queue load, a null body gives an empty list snapshot so callers can always
@@ -239,7 +239,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync("api/cash-vault-settings").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6));
+            requestTimeout: TimeSpan.FromSeconds(6));
         response.EnsureSuccessStatusCode();
         return CashVaultPolicySettings.Normalize(response.Content.ReadFromJsonAsync<CashVaultPolicySettings>(SerializerOptions).GetAwaiter().GetResult());
     }
@@ -249,7 +249,7 @@ public sealed partial class CounterServerClient
         var normalized = CashVaultPolicySettings.Normalize(settings);
         using var response = Send(
             client => client.PutAsJsonAsync("api/cash-vault-settings", normalized, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         response.EnsureSuccessStatusCode();
         // If the body deserializes to null, the normalized request is echoed back as the result,
         // so a successful save never returns null.
@@ -260,7 +260,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync("api/member-grade-settings").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6));
+            requestTimeout: TimeSpan.FromSeconds(6));
         // A 404 means the server has no such settings or does not offer the endpoint. It yields
         // null instead of an exception, so callers can fall back to local settings.
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -276,7 +276,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync("api/member-grade-settings/product-discounts").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6));
+            requestTimeout: TimeSpan.FromSeconds(6));
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             // A 404 gives an empty list, and a null body or null Grades gives an empty list too,
@@ -294,7 +294,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync($"api/tts-audio-cache/{Uri.EscapeDataString(hash)}").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(8));
+            requestTimeout: TimeSpan.FromSeconds(8));
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
@@ -352,7 +352,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.PostAsJsonAsync("api/parking-integration-settings/test", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(90));
+            requestTimeout: TimeSpan.FromSeconds(90));
         // An unsupported server returns a failed result instead of throwing, so the test dialog
         // can show the message.
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -372,7 +372,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.PutAsJsonAsync($"api/tts-audio-cache/{Uri.EscapeDataString(hash)}/meta", meta, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(8));
+            requestTimeout: TimeSpan.FromSeconds(8));
         response.EnsureSuccessStatusCode();
     }
 
@@ -384,7 +384,7 @@ public sealed partial class CounterServerClient
         content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("audio/wav");
         using var response = Send(
             client => client.PutAsync($"api/tts-audio-cache/{Uri.EscapeDataString(hash)}", content).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         response.EnsureSuccessStatusCode();
     }
 
@@ -392,7 +392,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.PostAsJsonAsync("api/door-broadcast/kiosk-play", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6));
+            requestTimeout: TimeSpan.FromSeconds(6));
         response.EnsureSuccessStatusCode();
     }
 
@@ -400,7 +400,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync("api/door-broadcast-settings").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(6));
+            requestTimeout: TimeSpan.FromSeconds(6));
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             return null;
@@ -416,7 +416,7 @@ public sealed partial class CounterServerClient
         using var content = new StringContent(deviceSettingsJson, Encoding.UTF8, "application/json");
         using var response = Send(
             client => client.PutAsync($"api/door-broadcast-settings/device/{Uri.EscapeDataString(deviceKey)}", content).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         response.EnsureSuccessStatusCode();
     }
 
@@ -425,7 +425,7 @@ public sealed partial class CounterServerClient
         using var content = new StringContent(doorBroadcastSettingsJson, Encoding.UTF8, "application/json");
         using var response = Send(
             client => client.PutAsync("api/door-broadcast-settings", content).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         // 409 Conflict means the server already has door-broadcast settings, so this seed is not
         // applied and false is returned. Any other failure still throws.
         if (response.StatusCode == HttpStatusCode.Conflict)
@@ -442,7 +442,7 @@ public sealed partial class CounterServerClient
         using var content = new StringContent(memberGradeSettingsJson, Encoding.UTF8, "application/json");
         using var response = Send(
             client => client.PutAsync("api/member-grade-settings", content).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         response.EnsureSuccessStatusCode();
     }
 
@@ -450,7 +450,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync("api/dormant-member-cleanup-settings").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         response.EnsureSuccessStatusCode();
         return DormantMemberCleanupSettings.Normalize(response.Content.ReadFromJsonAsync<DormantMemberCleanupSettings>(SerializerOptions).GetAwaiter().GetResult());
     }
@@ -460,7 +460,7 @@ public sealed partial class CounterServerClient
         var normalized = DormantMemberCleanupSettings.Normalize(settings);
         using var response = Send(
             client => client.PutAsJsonAsync("api/dormant-member-cleanup-settings", normalized, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         response.EnsureSuccessStatusCode();
         // Same fallback as the cash vault save: a null body returns the settings that were sent,
         // after normalization.

@@ -636,7 +636,7 @@ public sealed partial class CounterServerClient
     /// Every field is trimmed and length-capped before sending. Identifier fields use the stricter
     /// identifier rules; PcNumber falls back to "-" when empty.
     /// </summary>
-    private static SeatLayoutSnapshot NormalizeSeatLayoutForTransfer(SeatLayoutSnapshot seat)
+    internal static SeatLayoutSnapshot NormalizeSeatLayoutForTransfer(SeatLayoutSnapshot seat)
     {
         return seat with
         {

@@ -13,7 +13,7 @@ public sealed partial class CounterServerClient
         // Customer push requests get a 150 second timeout. On failure the server's error message
         // is preferred, with a fallback that mentions both the DB server and the central server
         // link.
-        using var response = Send(send, TimeSpan.FromSeconds(150), throwOnHttpError: false);
+        using var response = Send(send, TimeSpan.FromSeconds(150), allowAlternateEndpoints: false);
         if (!response.IsSuccessStatusCode)
         {
             throw new InvalidOperationException(ReadApiErrorMessageAndCode(response).Message
@@ -26,7 +26,7 @@ public sealed partial class CounterServerClient
 
     public JsonObject LoadGameMissionCapabilities()
     {
-        using var response = Send(client => client.GetAsync("api/marketing/game-missions/capabilities").GetAwaiter().GetResult(), throwOnHttpError: false);
+        using var response = Send(client => client.GetAsync("api/marketing/game-missions/capabilities").GetAwaiter().GetResult(), allowAlternateEndpoints: false);
         // 404 means the server predates game missions; schema version 0 tells the caller the
         // feature is absent instead of failing.
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -133,18 +133,18 @@ public sealed partial class CounterServerClient
             // bytes are buffered. Automatic retry is off for these image notice GETs.
             return client.Send(
                 request, HttpCompletionOption.ResponseHeadersRead);
-        }, timeout, allowAutomaticRetry: false, throwOnHttpError: false);
+        }, timeout, countTransportFailureAsUnhealthy: false, allowAlternateEndpoints: false);
 
     public IReadOnlyList<KioskManagedDeviceSnapshot> LoadKioskDeviceSettings()
     {
-        using var response = Send(client => client.GetAsync("api/kiosk-device-settings").GetAwaiter().GetResult(), throwOnHttpError: false);
+        using var response = Send(client => client.GetAsync("api/kiosk-device-settings").GetAwaiter().GetResult(), allowAlternateEndpoints: false);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<KioskManagedDeviceSnapshot>>(SerializerOptions).GetAwaiter().GetResult() ?? [];
     }
 
     public KioskDeviceSettingsCommand SaveKioskDeviceSettings(string kioskId, KioskDeviceSettingsSaveRequest request)
     {
-        using var response = Send(client => client.PutAsJsonAsync($"api/kiosk-device-settings/{Uri.EscapeDataString(kioskId)}", request, SerializerOptions).GetAwaiter().GetResult(), throwOnHttpError: false);
+        using var response = Send(client => client.PutAsJsonAsync($"api/kiosk-device-settings/{Uri.EscapeDataString(kioskId)}", request, SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: false);
         // 409 means another counter saved this kiosk's settings first; the message asks the user
         // to reload rather than overwrite.
         if (response.StatusCode == HttpStatusCode.Conflict)
@@ -180,7 +180,7 @@ public sealed partial class CounterServerClient
                 request.Headers.Add("X-PcCafe-Kiosk-Reward-Proof", proof);
             }
             return client.Send(request);
-        }, throwOnHttpError: false);
+        }, allowAlternateEndpoints: false);
         if (!response.IsSuccessStatusCode)
         {
             var serverMessage = response.Content.ReadAsStringAsync()
@@ -255,7 +255,7 @@ public sealed partial class CounterServerClient
         // different casing, has coupons loaded once; zero-minute coupons are included as well.
         foreach (var memberId in result.Members.Select(m => m.MemberId!).Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            coupons.AddRange(LoadTimeCouponsForOwner("Member", memberId, includeZeroMinutes: true));
+            coupons.AddRange(LoadTimeCouponsForOwner("Member", memberId, includeCompleted: true));
         }
 
         return result with
@@ -268,7 +268,7 @@ public sealed partial class CounterServerClient
     public MemberProfileSnapshot UpdateMemberUsageSummary(string memberId, MemberUsageSummaryUpdateRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
-        var normalizedMemberId = InputSecurity.NormalizeMemberIdentifier(memberId, maximumLength: 100);
+        var normalizedMemberId = InputSecurity.NormalizeMemberIdentifier(memberId, maxLength: 100);
         if (string.IsNullOrWhiteSpace(normalizedMemberId))
         {
             throw new ArgumentException("Member id is required.", nameof(memberId));
@@ -277,7 +277,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             $"api/members/{Uri.EscapeDataString(normalizedMemberId)}/settlement-summary",
             request,
-            SerializerOptions).GetAwaiter().GetResult(), throwOnHttpError: false);
+            SerializerOptions).GetAwaiter().GetResult(), allowAlternateEndpoints: false);
         if (!response.IsSuccessStatusCode)
         {
             var responseDetail = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -507,7 +507,7 @@ public sealed partial class CounterServerClient
             if (proof is not null) request.Headers.TryAddWithoutValidation("X-PcCafe-Monitoring-Staff", proof);
             if (body is not null) request.Content = JsonContent.Create(body, options: SerializerOptions);
             return client.Send(request);
-        }, timeoutOverride: TimeSpan.FromSeconds(45), throwOnHttpError: false);
+        }, requestTimeout: TimeSpan.FromSeconds(45), allowAlternateEndpoints: false);
         if (!response.IsSuccessStatusCode)
         {
             var (message, code) = ReadApiErrorMessageAndCode(response);

@@ -225,7 +225,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.GetAsync("api/unused-guests").GetAwaiter().GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<List<UnusedGuestSnapshot>>(SerializerOptions)
@@ -243,7 +243,7 @@ public sealed partial class CounterServerClient
                 SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<UnusedGuestExpirationResult>(SerializerOptions)
@@ -264,7 +264,7 @@ public sealed partial class CounterServerClient
                     + Uri.EscapeDataString(machineName))
                 .GetAwaiter()
                 .GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         EnsureWirelessCounterRecoveryResponse(response);
         return response.Content
             .ReadFromJsonAsync<List<WirelessCounterPaymentLockSnapshot>>(SerializerOptions)
@@ -309,7 +309,7 @@ public sealed partial class CounterServerClient
                     SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         EnsureWirelessCounterRecoveryResponse(response);
         try
         {
@@ -364,7 +364,7 @@ public sealed partial class CounterServerClient
         var identity = "?deviceKind=counter&deviceId=" + Uri.EscapeDataString(Environment.MachineName);
         using var currentResponse = Send(
             client => client.GetAsync(path + identity).GetAwaiter().GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         // A missing order returns false without acquiring anything; every other failure, including
         // another device holding the lock, throws instead.
         if (currentResponse.StatusCode == HttpStatusCode.NotFound)
@@ -410,7 +410,7 @@ public sealed partial class CounterServerClient
                 SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             throw new WirelessPaymentLockRejectedException(
@@ -441,7 +441,7 @@ public sealed partial class CounterServerClient
                     SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             throw new InvalidOperationException(
@@ -467,7 +467,7 @@ public sealed partial class CounterServerClient
                     SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             throw new InvalidOperationException(
@@ -498,7 +498,7 @@ public sealed partial class CounterServerClient
                     "api/wireless/order-payment-lock?orderId=" + Uri.EscapeDataString(orderId))
                 .GetAwaiter()
                 .GetResult(),
-            allowRefresh: true);
+            allowAlternateEndpoints: true);
         // A 404 here counts as unlocked, so an order the server does not know never blocks the
         // caller.
         if (response.StatusCode == HttpStatusCode.NotFound)

@@ -16,7 +16,7 @@ public sealed partial class CounterServerClient
 {
     public CounterBoardLayoutSnapshot LoadCounterBoardLayout()
     {
-        using HttpResponseMessage response = Send(client => client.GetAsync("api/counter-board/layout").GetAwaiter().GetResult(), timeout: TimeSpan.FromSeconds(15));
+        using HttpResponseMessage response = Send(client => client.GetAsync("api/counter-board/layout").GetAwaiter().GetResult(), requestTimeout: TimeSpan.FromSeconds(15));
         // A missing layout gives an empty snapshot marked false instead of an exception. A null
         // body gives the same result.
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -35,7 +35,7 @@ public sealed partial class CounterServerClient
         string requestUri = allowWidgetRemoval
             ? "api/counter-board/layout?allowWidgetRemoval=true"
             : "api/counter-board/layout";
-        using HttpResponseMessage response = Send(client => client.PutAsJsonAsync(requestUri, snapshot, SerializerOptions).GetAwaiter().GetResult(), timeout: TimeSpan.FromSeconds(20));
+        using HttpResponseMessage response = Send(client => client.PutAsJsonAsync(requestUri, snapshot, SerializerOptions).GetAwaiter().GetResult(), requestTimeout: TimeSpan.FromSeconds(20));
         // A 404 on save returns false, while other failures throw.
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
@@ -89,7 +89,7 @@ public sealed partial class CounterServerClient
         // also cancels reading the body.
         using var response = await SendAsync(
             (client, token) => client.GetAsync(requestUri, token),
-            timeout: TimeSpan.FromSeconds(5),
+            requestTimeout: TimeSpan.FromSeconds(5),
             cancellationToken: cancellationToken,
             false,
             false).ConfigureAwait(false);
@@ -107,7 +107,7 @@ public sealed partial class CounterServerClient
         var encodedPcNumber = Uri.EscapeDataString(pcNumber ?? string.Empty);
         using var response = await SendAsync(
             (client, token) => client.GetAsync($"api/client-process-snapshots/{encodedPcNumber}", token),
-            timeout: TimeSpan.FromSeconds(6),
+            requestTimeout: TimeSpan.FromSeconds(6),
             cancellationToken: cancellationToken,
             false,
             false).ConfigureAwait(false);
@@ -148,7 +148,7 @@ public sealed partial class CounterServerClient
         // Type is always forced to "request", whatever the caller set.
         var normalizedRequest = request with { Type = "request", RequestId = requestId, Action = (request.Action ?? string.Empty).Trim() };
 
-        using var response = Send(client => client.PostAsJsonAsync("api/client-actions", normalizedRequest, SerializerOptions).GetAwaiter().GetResult(), timeout: TimeSpan.FromSeconds(5));
+        using var response = Send(client => client.PostAsJsonAsync("api/client-actions", normalizedRequest, SerializerOptions).GetAwaiter().GetResult(), requestTimeout: TimeSpan.FromSeconds(5));
         // Any non-success status, including 404, throws here with the server body attached, unlike
         // the loaders that map 404 to null.
         if (!response.IsSuccessStatusCode)

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using PcCafeCounter;
 
 namespace ElbeDex;
 
@@ -318,7 +317,7 @@ public sealed partial class CounterServerClient
             client => client.GetAsync("api/seat-announcements/" + Uri.EscapeDataString(key ?? string.Empty) + "/audio")
                 .GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(90),
-            tryVehicleConfiguredRoute: false);
+            allowAlternateEndpoints: false);
         if (response.Headers.TryGetValues("X-Tts-Audio-Hash", out IEnumerable<string>? hashes))
         {
             audioHash = hashes.FirstOrDefault() ?? string.Empty;

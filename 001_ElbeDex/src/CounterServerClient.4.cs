@@ -225,7 +225,7 @@ public sealed partial class CounterServerClient
                        null,
                        null,
                        null,
-                       allowCommunity: true);
+                       CommunityFeedEnabled: true);
         // Collection members that come back null from JSON are replaced with empty lists, and the
         // payout history is normalized, so callers never need null checks on these.
         return tabs with
@@ -369,7 +369,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync($"api/iot/smartthings/devices/{encodedDeviceId}/status").GetAwaiter().GetResult(),
             SmartThingsDeviceStatusTimeout,
-            throwImmediatelyIfUnavailable: false);
+            allowAlternateEndpoints: false);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<SmartThingsDeviceStatusSnapshot>(SerializerOptions).GetAwaiter().GetResult()
                ?? new SmartThingsDeviceStatusSnapshot(deviceId, []);

@@ -1,4 +1,3 @@
-using PcCafeOperation;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -136,7 +135,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(10),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         // With swallowFailure set the outcome of a failed call is decided inside Send; a null body
         // here falls back to the default display settings.
         response.EnsureSuccessStatusCode();
@@ -154,7 +153,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(10),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<ProductPaymentAvailabilitySnapshot>(SerializerOptions)
@@ -195,7 +194,7 @@ public sealed partial class CounterServerClient
 		                return client.Send(request);
 		            },
 		            timeout ?? TimeSpan.FromSeconds(30),
-		            swallowFailure: true);
+		            allowAlternateEndpoints: true);
 
 		        // A 304 without a cached catalog falls through to EnsureSuccessStatusCode, which
 		        // does not throw for 304, and the empty body is then read and normalized.
@@ -455,7 +454,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(10),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<List<CentralWeatherLocationSnapshot>>(SerializerOptions)
@@ -471,7 +470,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(10),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<CentralWeatherLocationSnapshot>(SerializerOptions)
@@ -516,7 +515,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(10),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<CentralOutdoorWeatherSnapshot>(SerializerOptions)
@@ -558,7 +557,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(8),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<SnmpTrafficSnapshot>(SerializerOptions)
@@ -598,7 +597,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(8),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<SnmpTrafficHistorySnapshot>(SerializerOptions)
@@ -624,7 +623,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(8),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<SnmpTrafficInterfaceListSnapshot>(SerializerOptions)
@@ -647,7 +646,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromSeconds(8),
-            swallowFailure: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<NetworkPingHistoryEntry>(SerializerOptions)

@@ -20,7 +20,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PostAsJsonAsync("api/network/ping/history", request, SerializerOptions).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(8),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         // A non-success status throws HttpRequestException here, while the Riot calls below throw
         // InvalidOperationException that carries the server's body.
         response.EnsureSuccessStatusCode();
@@ -35,7 +35,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync("api/iot/indoor-average/sensors").GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(8),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<IndoorAverageTemperatureSensorOption>>(SerializerOptions).GetAwaiter().GetResult()
                ?? [];
@@ -55,7 +55,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PostAsJsonAsync("api/iot/indoor-average/latest", request, SerializerOptions).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         // A null body becomes a failed snapshot with placeholder display text. It still reports
         // how many sensors were requested.
@@ -85,7 +85,7 @@ public sealed partial class CounterServerClient
             : $"api/central-store/paid-game-recommendations?companyId={encodedCompanyId}";
         using var response = Send(
             client => client.GetAsync(path).GetAwaiter().GetResult(),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         response.EnsureSuccessStatusCode();
         return response.Content
                    .ReadFromJsonAsync<CentralPaidGameRecommendationCatalogSnapshot>(SerializerOptions)
@@ -104,7 +104,7 @@ public sealed partial class CounterServerClient
         var encodedCompanyId = Uri.EscapeDataString((companyId ?? string.Empty).Trim());
         using var response = Send(
             client => client.GetAsync($"api/central-store/paid-game-companies/{encodedCompanyId}/icon").GetAwaiter().GetResult(),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         // A 404 means there is no icon, and a not-found result with empty fields is returned.
         // Every other failure status throws from EnsureSuccessStatusCode.
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -131,7 +131,7 @@ public sealed partial class CounterServerClient
         var encodedRecommendationId = Uri.EscapeDataString((recommendationId ?? string.Empty).Trim());
         using var response = Send(
             client => client.GetAsync($"api/central-store/paid-game-recommendations/{encodedRecommendationId}/thumbnail").GetAwaiter().GetResult(),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         // As with icons, only 404 becomes a not-found result. Other failures throw.
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
@@ -163,7 +163,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PostAsJsonAsync("api/central-store/paid-game-registration-requests", request, SerializerOptions).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
 
         // On failure the response body is read and added to the message so the server's
         // explanation reaches the user.
@@ -311,7 +311,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PostAsJsonAsync("api/riot/league/game-data", snapshot, SerializerOptions).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var detail = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -338,7 +338,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync($"api/riot/league/game-data?maxCount={limit}{userNameQuery}").GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var detail = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -367,7 +367,7 @@ public sealed partial class CounterServerClient
                 $"api/riot/league/game-data?page={normalizedPage}&pageSize={normalizedPageSize}" +
                 (includeUnverified ? "&includeUnverified=true" : string.Empty)).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var detail = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -433,7 +433,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PostAsJsonAsync("api/riot/valorant/game-data", snapshot, SerializerOptions).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var detail = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -459,7 +459,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync($"api/riot/valorant/game-data?maxCount={limit}{userNameQuery}").GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var detail = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -485,7 +485,7 @@ public sealed partial class CounterServerClient
                 $"api/riot/valorant/game-data?page={normalizedPage}&pageSize={normalizedPageSize}" +
                 (includeUnverified ? "&includeUnverified=true" : string.Empty)).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            requiresAdminKey: true);
+            allowAlternateEndpoints: true);
         if (!response.IsSuccessStatusCode)
         {
             var detail = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();

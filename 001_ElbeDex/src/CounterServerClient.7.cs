@@ -9,7 +9,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.PostAsJsonAsync("api/pubg/sessions", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(8),
+            requestTimeout: TimeSpan.FromSeconds(8),
             false);
         if (!response.IsSuccessStatusCode)
         {
@@ -29,7 +29,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(
             client => client.PostAsJsonAsync("api/pubg/game-data", snapshot, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -49,7 +49,7 @@ public sealed partial class CounterServerClient
         var userNameQuery = string.IsNullOrWhiteSpace(userName)
             ? string.Empty
             : "&userName=" + Uri.EscapeDataString(userName.Trim());
-        using var response = Send(client => client.GetAsync($"api/pubg/game-data?maxCount={limit}{userNameQuery}").GetAwaiter().GetResult(), timeout: TimeSpan.FromSeconds(10));
+        using var response = Send(client => client.GetAsync($"api/pubg/game-data?maxCount={limit}{userNameQuery}").GetAwaiter().GetResult(), requestTimeout: TimeSpan.FromSeconds(10));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -68,7 +68,7 @@ public sealed partial class CounterServerClient
         var normalizedPageSize = Math.Clamp(pageSize, 1, 200);
         using var response = Send(
             client => client.GetAsync($"api/pubg/game-data?page={normalizedPage}&pageSize={normalizedPageSize}{(includeUnverified ? "&includeUnverified=true" : string.Empty)}").GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         if (!response.IsSuccessStatusCode)
         {
             var errorBody = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -137,7 +137,7 @@ public sealed partial class CounterServerClient
             "");
         using var response = Send(
             client => client.PostAsJsonAsync("api/marketing/game-data/refresh", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(20),
+            requestTimeout: TimeSpan.FromSeconds(20),
             false);
         if (!response.IsSuccessStatusCode)
         {
@@ -182,7 +182,7 @@ public sealed partial class CounterServerClient
         // The request sends no body; the server needs no input to start a verification.
         using var response = Send(
             client => client.PostAsync("api/central-store/identity-verifications/start", null).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -200,7 +200,7 @@ public sealed partial class CounterServerClient
         var encodedVerificationId = Uri.EscapeDataString((verificationId ?? string.Empty).Trim());
         using var response = Send(
             client => client.GetAsync("api/central-store/identity-verifications/" + encodedVerificationId).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -238,7 +238,7 @@ public sealed partial class CounterServerClient
         var request = new ClientPhoneVerificationStartRequest(phoneNumber ?? string.Empty);
         using var response = Send(
             client => client.PostAsJsonAsync("api/central-store/phone-verifications/start", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -255,7 +255,7 @@ public sealed partial class CounterServerClient
         var request = new ClientPhoneVerificationConfirmRequest(verificationId ?? string.Empty, phoneNumber ?? string.Empty, code ?? string.Empty);
         using var response = Send(
             client => client.PostAsJsonAsync("api/central-store/phone-verifications/confirm", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(10));
+            requestTimeout: TimeSpan.FromSeconds(10));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -273,7 +273,7 @@ public sealed partial class CounterServerClient
         var request = new ClientMemberAccountRecoveryLookupRequest(verificationId ?? string.Empty);
         using var response = Send(
             client => client.PostAsJsonAsync("api/member-account-recovery/lookup", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -290,7 +290,7 @@ public sealed partial class CounterServerClient
         var request = new ClientMemberPasswordRecoveryResetRequest(recoveryToken ?? string.Empty, memberId ?? string.Empty, newPassword ?? string.Empty);
         using var response = Send(
             client => client.PostAsJsonAsync("api/member-account-recovery/reset-password", request, SerializerOptions).GetAwaiter().GetResult(),
-            timeout: TimeSpan.FromSeconds(15));
+            requestTimeout: TimeSpan.FromSeconds(15));
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();

@@ -137,7 +137,7 @@ public sealed partial class CounterServerClient
             InputSecurity.NormalizeIdentifier(request.ProductId),
             InputSecurity.NormalizePlainText(request.ProductName, 120),
             InputSecurity.NormalizePlainText(request.AuthorName, 120),
-            InputSecurity.NormalizeRichTextPayload(request.Body, maxLength: 6 * 1024 * 1024),
+            InputSecurity.NormalizeRichTextPayload(request.Body, maxCharacters: 6 * 1024 * 1024),
             Math.Clamp(request.Rating, 1, 5));
         var requestPath = $"api/product-orders/{Uri.EscapeDataString(normalizedOrderId)}/reviews";
         using var response = Send(httpClient => httpClient.PostAsJsonAsync(requestPath, normalizedRequest, SerializerOptions).GetAwaiter().GetResult());

@@ -348,7 +348,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync(requestPath).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(10),
-            throwIfFailed: false);
+            allowAlternateEndpoints: false);
 
         // Forbidden, NotFound and MethodNotAllowed all return null, so callers must treat null as
         // "duplicate check unavailable" rather than "no duplicate". Sending with throwIfFailed:

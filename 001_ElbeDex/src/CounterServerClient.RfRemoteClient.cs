@@ -11,7 +11,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync("api/rf/status").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(10),
-            useCache: true);
+            allowAlternateEndpoints: true);
         // The status check comes before reading the body, so an error reply is never parsed as a
         // snapshot.
         EnsureIotResponseSuccess(response, "RF 연결 상태를 확인하지 못했습니다.");
@@ -40,7 +40,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync($"api/rf/remotes/{encodedProfileId}/status{purpose}").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(10),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 리모콘 연결 상태를 확인하지 못했습니다.");
         return response.Content.ReadFromJsonAsync<RfBridgeStatusSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("DB 서버가 RF 리모콘 연결 상태를 반환하지 않았습니다.");
@@ -51,7 +51,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync("api/rf/settings").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(10),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 송수신 설정을 불러오지 못했습니다.");
         // A null settings body falls back to local defaults instead of throwing, so the settings
         // screen can still open with usable values.
@@ -64,7 +64,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PutAsJsonAsync("api/rf/settings", settings, SerializerOptions).GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(30),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 송수신 설정을 저장하지 못했습니다.");
         // Saving returns the bridge status rather than the saved settings, so callers read the
         // applied state from this result.
@@ -77,7 +77,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync("api/rf/boards").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(15),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "무선 RF 보드 목록을 불러오지 못했습니다.");
         // A null list body becomes an empty list, so callers never get null.
         return response.Content.ReadFromJsonAsync<List<RfWirelessBoardSnapshot>>(SerializerOptions).GetAwaiter().GetResult()
@@ -89,7 +89,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync("api/rf/boards/provisioning-defaults").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(15),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "무선 RF 보드 기본 설정을 불러오지 못했습니다.");
         // A null body falls back to empty strings, the listed port number and no serial ports, so
         // callers still get a complete defaults record.
@@ -106,7 +106,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PostAsJsonAsync("api/rf/boards/firmware", request, SerializerOptions).GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromMinutes(8),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 펌웨어 업로드에 실패했습니다.");
         return response.Content.ReadFromJsonAsync<RfBoardFirmwareUploadResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("DB 서버가 RF 펌웨어 업로드 결과를 반환하지 않았습니다.");
@@ -120,7 +120,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.DeleteAsync($"api/rf/boards/{encodedBoardId}").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(20),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "무선 RF 보드를 삭제하지 못했습니다.");
     }
 }

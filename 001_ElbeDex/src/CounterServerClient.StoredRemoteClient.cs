@@ -10,7 +10,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync("api/rf/signals").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(15),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 신호 목록을 불러오지 못했습니다.");
         // A null body gives an empty list rather than null.
         return response.Content.ReadFromJsonAsync<List<RfSignalSnapshot>>(SerializerOptions).GetAwaiter().GetResult()
@@ -24,7 +24,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.DeleteAsync($"api/rf/signals/{encodedSignalId}").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(15),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 신호를 삭제하지 못했습니다.");
     }
 
@@ -33,7 +33,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync("api/rf/remotes").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(15),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 리모콘 목록을 불러오지 못했습니다.");
         return response.Content.ReadFromJsonAsync<List<RfRemoteProfileSnapshot>>(SerializerOptions).GetAwaiter().GetResult()
             ?? new List<RfRemoteProfileSnapshot>();
@@ -45,7 +45,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.GetAsync($"api/rf/remotes/{encodedProfileId}").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(15),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 리모콘 정보를 불러오지 못했습니다.");
         // Unlike the list calls, a single profile that comes back null is an error, not an empty
         // default.
@@ -65,7 +65,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PutAsJsonAsync(savePath, profile, SerializerOptions).GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(20),
-            useCache: true);
+            allowAlternateEndpoints: true);
         // This check must come before EnsureIotResponseSuccess. 404 or 405 on the fan route shows
         // the server does not know that route, and it gets its own message telling the user to
         // update both servers.
@@ -99,7 +99,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             requestTimeout: TimeSpan.FromSeconds(20),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 고유주소를 초기화하지 못했습니다.");
         return response.Content.ReadFromJsonAsync<RfRemoteAddressResetResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("DB 서버가 RF 고유주소 초기화 결과를 반환하지 않았습니다.");
@@ -111,7 +111,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.DeleteAsync($"api/rf/remotes/{encodedProfileId}").GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(15),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 리모콘을 삭제하지 못했습니다.");
     }
 
@@ -120,7 +120,7 @@ public sealed partial class CounterServerClient
         using var response = Send(
             client => client.PostAsJsonAsync("api/rf/capture", request, SerializerOptions).GetAwaiter().GetResult(),
             requestTimeout: ResolveRfCaptureRequestTimeout(request),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 신호를 학습하지 못했습니다.");
         return response.Content.ReadFromJsonAsync<RfCaptureSignalResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("DB 서버가 RF 신호 학습 결과를 반환하지 않았습니다.");
@@ -137,7 +137,7 @@ public sealed partial class CounterServerClient
             (client, token) => client.PostAsJsonAsync("api/rf/capture", request, SerializerOptions, token),
             requestTimeout: ResolveRfCaptureRequestTimeout(request),
             cancellationToken: cancellationToken,
-            useCache: true).ConfigureAwait(false);
+            allowAlternateEndpoints: true).ConfigureAwait(false);
         EnsureIotResponseSuccess(response, "RF 신호를 학습하지 못했습니다.");
         return await response.Content.ReadFromJsonAsync<RfCaptureSignalResult>(SerializerOptions, cancellationToken)
             .ConfigureAwait(false)
@@ -167,7 +167,7 @@ public sealed partial class CounterServerClient
             (client, token) => client.PostAsJsonAsync("api/rf/pattern-analysis/start", request, SerializerOptions, token),
             requestTimeout: TimeSpan.FromSeconds(30),
             cancellationToken: cancellationToken,
-            useCache: true).ConfigureAwait(false);
+            allowAlternateEndpoints: true).ConfigureAwait(false);
         EnsureIotResponseSuccess(response, "10회 RF 패턴 분석을 시작하지 못했습니다.");
         return await response.Content.ReadFromJsonAsync<RfRollingPatternSessionSnapshot>(
             SerializerOptions,
@@ -187,7 +187,7 @@ public sealed partial class CounterServerClient
             (client, token) => client.PostAsync($"api/rf/pattern-analysis/{encodedSessionId}/capture", null, token),
             requestTimeout: TimeSpan.FromSeconds(105),
             cancellationToken: cancellationToken,
-            useCache: true).ConfigureAwait(false);
+            allowAlternateEndpoints: true).ConfigureAwait(false);
         EnsureIotResponseSuccess(response, "RF 패턴 샘플을 수신하지 못했습니다.");
         return await response.Content.ReadFromJsonAsync<RfRollingPatternCaptureResult>(
             SerializerOptions,
@@ -206,7 +206,7 @@ public sealed partial class CounterServerClient
             (client, token) => client.PostAsJsonAsync($"api/rf/pattern-analysis/{encodedSessionId}/apply", request, SerializerOptions, token),
             requestTimeout: TimeSpan.FromSeconds(30),
             cancellationToken: cancellationToken,
-            useCache: true).ConfigureAwait(false);
+            allowAlternateEndpoints: true).ConfigureAwait(false);
         EnsureIotResponseSuccess(response, "RF 롤링 패턴을 적용하지 못했습니다.");
         return await response.Content.ReadFromJsonAsync<RfRollingPatternApplyResult>(
             SerializerOptions,
@@ -226,7 +226,7 @@ public sealed partial class CounterServerClient
             (client, token) => client.DeleteAsync($"api/rf/pattern-analysis/{encodedSessionId}", token),
             requestTimeout: TimeSpan.FromSeconds(15),
             cancellationToken: cancellationToken,
-            useCache: true).ConfigureAwait(false);
+            allowAlternateEndpoints: true).ConfigureAwait(false);
         EnsureIotResponseSuccess(response, "RF 패턴 분석을 중지하지 못했습니다.");
     }
 
@@ -249,7 +249,7 @@ public sealed partial class CounterServerClient
                 .GetAwaiter()
                 .GetResult(),
             requestTimeout: TimeSpan.FromSeconds(45),
-            useCache: true);
+            allowAlternateEndpoints: true);
         // The guest-seat protection check runs before the general status check, so that rejection
         // gets its own exception rather than the generic send failure.
         ThrowIfRfGuestSeatAutomationProtected(response);
@@ -277,7 +277,7 @@ public sealed partial class CounterServerClient
             (client, token) => client.PostAsync($"api/rf/remotes/{encodedProfileId}/buttons/{encodedButtonId}/transmit?{query}", content: null, token),
             requestTimeout: TimeSpan.FromSeconds(45),
             cancellationToken: cancellationToken,
-            useCache: true).ConfigureAwait(false);
+            allowAlternateEndpoints: true).ConfigureAwait(false);
         // The order is the same as in the sync path: first the protection check, then the generic
         // status check.
         ThrowIfRfGuestSeatAutomationProtected(response);
@@ -295,7 +295,7 @@ public sealed partial class CounterServerClient
                 new RfRetuneProfileSignalsRequest(frequencyHz),
                 SerializerOptions).GetAwaiter().GetResult(),
             requestTimeout: TimeSpan.FromSeconds(20),
-            useCache: true);
+            allowAlternateEndpoints: true);
         EnsureIotResponseSuccess(response, "RF 리모콘 주파수를 변경하지 못했습니다.");
         return response.Content.ReadFromJsonAsync<RfRetuneProfileSignalsResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("DB 서버가 RF 주파수 변경 결과를 반환하지 않았습니다.");
@@ -311,7 +311,7 @@ public sealed partial class CounterServerClient
                 "api/client-operation-settings/validate-admin-password",
                 request,
                 SerializerOptions).GetAwaiter().GetResult(),
-            useCache: true);
+            allowAlternateEndpoints: true);
         // A throttled check (429) reports the password as invalid instead of throwing, so repeated
         // attempts just fail.
         if (response.StatusCode == HttpStatusCode.TooManyRequests)

@@ -292,7 +292,7 @@ public ClientSessionProbeResult ProbeClientSession()
         // Only 401 and 403 mean the session was rejected; every other non-success status is
         // reported as an unhealthy server, and exceptions are reported as transient.
         var state = response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
-            ? ClientSessionProbeState.Unauthorized
+            ? ClientSessionProbeState.Rejected
             : ClientSessionProbeState.Unhealthy;
 
         return new ClientSessionProbeResult(

@@ -69,7 +69,7 @@ public static class CustomerRewardProjection
         var minimumMinutes = attendanceCampaigns.Select(RewardMarketingAttendance.MinimumMinutes).DefaultIfEmpty(0).Min();
         // Observations at or before the retirement cutoff are excluded, so a re-joined member
         // starts with a clean calendar.
-        var daily = RewardMarketingAttendance.DailyMinutes(observations, nowUtc, cutoff: retired);
+        var daily = RewardMarketingAttendance.DailyMinutes(observations, nowUtc, retiredAtUtc: retired);
         var visitDates = daily.Where(d => d.Value >= minimumMinutes).Select(d => d.Key).ToHashSet();
         var days = daily.Where(d => visitDates.Contains(d.Key) && d.Key >= start && d.Key < start.AddMonths(1)).Select(d => new CustomerRewardAttendanceDay(d.Key.Day, d.Value)).OrderBy(d => d.Day).ToArray();
         var streakDate = RewardMarketingRules.Korean(nowUtc).Date;

@@ -3,7 +3,12 @@ using Npgsql;
 using NpgsqlTypes;
 
 namespace ElbeDex;
-public sealed record DranedorPaymentSource(string SourceId, string Kind, int Amount, string Revision, RatePlanSnapshot? RatePlan = null, string OwnerType = "", string OwnerId = "", DranedorTeamPaymentPlan? TeamRoom = null);
+public sealed record DranedorPaymentSource(string SourceId, string Kind, int Amount, string Revision, RatePlanSnapshot? RatePlan = null, string OwnerType = "", string OwnerId = "", DranedorTeamPaymentPlan? TeamRoom = null, string? VoucherCode = null)
+{
+    /// <summary>What one intent claims for this source: its kind and id.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string SourceKey => Kind + ":" + SourceId;
+}
 public sealed record DranedorIntentRecord(string IntentId, string TabletId, string ClientRequestId, string SeatNumber, string MemberId, string SessionIdentity, int Amount, string Status, DateTime CreatedAtUtc, DateTime ExpiresAtUtc, string TerminalTransactionId, IReadOnlyList<DranedorPaymentSource> Sources, string ResultHash = "", string FailureCode = "", string ProviderId = "nice-nvcat", bool ProviderBound = false)
 {
     /// <summary>

@@ -48,4 +48,3 @@ internal sealed record DranedorStaffPasswordRecord(string Salt, string Hash, int
 /// Keeps both snapshots of the order, as it was before the seat move and after it.
 /// </summary>
 public sealed record ProductOrderSeatRelabelResult(ProductOrderRecordSnapshot PreviousOrder, ProductOrderRecordSnapshot MovedOrder);
-public sealed record RewardMileageExpiryNoticeSnapshot(string EventId, string MemberId, string Title, string Body, int Amount, DateTime ExpiresAtUtc);

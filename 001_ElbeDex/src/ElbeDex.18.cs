@@ -71,6 +71,53 @@ public static partial class DranedorEnrollmentTicket
     public static DranedorEnrollmentClaims? Verify(string ticket, string storeId, IEnumerable<string> storeApiTokens, DateTime utcNow) =>
         Verify(ticket, storeId, storeApiTokens, utcNow, out _);
 
+    /// <summary>
+    /// Accepts a ticket of Create's form signed with any of the given store API tokens, for the
+    /// given store, not yet expired (2 minutes of clock skew allowed either way). error names the
+    /// first failed check.
+    /// </summary>
+    public static DranedorEnrollmentClaims? Verify(string ticket, string storeId, IEnumerable<string> storeApiTokens, DateTime utcNow, out string error)
+    {
+        var parts = (ticket ?? string.Empty).Trim().Split('.');
+        var payload = parts.Length == 3 && parts[0] == Version ? FromBase64Url(parts[1]) : null;
+        var signature = payload is null ? null : FromBase64Url(parts[2]);
+        if (payload is null || signature is null) { error = "malformed"; return null; }
+        var signed = parts[0] + "." + parts[1];
+        if (!storeApiTokens.Any(token => !string.IsNullOrWhiteSpace(token) && CryptographicOperations.FixedTimeEquals(Sign(token, signed), signature)))
+        {
+            error = "signature";
+            return null;
+        }
+        string store, actor, nonce;
+        DateTime expiresAtUtc;
+        try
+        {
+            var claims = JsonNode.Parse(payload)!.AsObject();
+            store = claims["s"]!.GetValue<string>();
+            actor = claims["a"]!.GetValue<string>();
+            nonce = claims["n"]!.GetValue<string>();
+            expiresAtUtc = DateTimeOffset.FromUnixTimeSeconds(claims["e"]!.GetValue<long>()).UtcDateTime;
+        }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException or FormatException or NullReferenceException or ArgumentOutOfRangeException)
+        {
+            error = "malformed";
+            return null;
+        }
+        if (!string.Equals(store, (storeId ?? string.Empty).Trim(), StringComparison.Ordinal) || actor.Length == 0 || nonce.Length == 0)
+        {
+            error = "store";
+            return null;
+        }
+        var now = DateTime.SpecifyKind(utcNow, DateTimeKind.Utc);
+        if (now > expiresAtUtc + ClockSkew || expiresAtUtc - Lifetime > now + ClockSkew)
+        {
+            error = "expired";
+            return null;
+        }
+        error = string.Empty;
+        return new DranedorEnrollmentClaims(store, actor, nonce, expiresAtUtc);
+    }
+
     private static byte[] Sign(string storeApiToken, string signed)
     {
         // The MAC key is derived from the trimmed token plus a fixed purpose label, so the raw

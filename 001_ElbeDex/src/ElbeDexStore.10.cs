@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Globalization;
 using System.Linq;
 using System.Text.Json;
-using ElbeDex.RemoteUsers;
 using Npgsql;
 
 namespace ElbeDex;
@@ -89,7 +88,7 @@ public sealed partial class ElbeDexStore
             // stored log so the entry mirrors what was originally committed. Member and grant rows
             // are left untouched.
             var cashVaultEntry = includeCounterMileageCashWithdrawal
-                ? CashVaultAuthoritativeEntryBuilder.BuildForMileageWithdrawal(existingOperationLog, insertMissingOperationLog: true)
+                ? CashVaultAuthoritativeEntryBuilder.BuildForMileageWithdrawal(existingOperationLog, requireWithdrawalMarker: true)
                 : null;
             if (cashVaultEntry != null)
                 InsertAuthoritativeCashVaultEntries(connection, transaction, key, new[] { cashVaultEntry });
@@ -178,7 +177,7 @@ public sealed partial class ElbeDexStore
         var counterWithdrawalEntry = includeCounterMileageCashWithdrawal
             ? CashVaultAuthoritativeEntryBuilder.BuildForMileageWithdrawal(
                 normalizedLog,
-                insertMissingOperationLog: true)
+                requireWithdrawalMarker: true)
             : null;
         if (counterWithdrawalEntry != null)
         {
@@ -302,7 +301,7 @@ FOR UPDATE;
                 var decryptedExact = EncryptionServices.Decrypt(exactReader.GetString(2), key);
                 var exactMember = DeserializeMemberProfile(
                     decryptedExact,
-                    normalizeEmptyMemberId: true);
+                    includeHistoryFields: true);
                 if (exactMember != null)
                 {
                     member = exactMember;
@@ -360,7 +359,7 @@ FOR UPDATE;
             var decrypted = EncryptionServices.Decrypt(reader.GetString(2), key);
             var loadedMember = DeserializeMemberProfile(
                 decrypted,
-                normalizeEmptyMemberId: true);
+                includeHistoryFields: true);
             // The payload id is compared after the same normalization as the requested id, because
             // the encrypted payload is the only place the member id is readable.
             var loadedMemberId = InputSecurity.NormalizeMemberIdentifier(loadedMember?.MemberId, 100, string.Empty);
@@ -536,7 +535,7 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
             CashVaultAuthoritativeEntryBuilder.BuildForTimeCoupon(
                 normalized,
                 persistedAtUtc,
-                insertWhenUnchanged: existingCoupon == null));
+                allowPersistedPurchaseTime: existingCoupon == null));
         UpsertMeta(connection, transaction, LastTimeCouponsSavedKey, persistedAtUtc.ToString("O", CultureInfo.InvariantCulture));
 
         // A waiting ticket is created only for a newly inserted coupon, so re-saving a coupon

@@ -98,7 +98,7 @@ public sealed partial class ElbeDexStore
 
         // Order rows are rewritten first, and the ledger entries below are inserted in the same
         // transaction, so the two commit or roll back together.
-        RewriteProductOrderHistory(connection, transaction, normalized, encryptionKey, rowIntegrityOnly: false, rowRewriteOrderIds: rewriteIds);
+        RewriteProductOrderHistory(connection, transaction, normalized, encryptionKey, forceRowRewrite: false, rowRewriteOrderIds: rewriteIds);
         InsertAuthoritativeCashVaultEntries(connection, transaction, encryptionKey, accountedOrders.SelectMany(order =>
         {
             var provenSellingTransition = rewriteIds is not null

@@ -250,7 +250,7 @@ public sealed partial class ElbeDexStore
         var confirmedVisitCount = confirmedDetails
             .Select(detail =>
             {
-                var usedUtc = CoerceUnspecifiedTimestampAsUtc(detail.SeatUsageStartedAtUtc);
+                var usedUtc = CoerceUnspecifiedTimestampAsUtc(detail.SettledAtUtc);
                 if (!databaseLocalDateCache.TryGetValue(usedUtc, out var localDate))
                 {
                     localDate = TimeZoneInfo.ConvertTimeFromUtc(

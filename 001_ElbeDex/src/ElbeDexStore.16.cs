@@ -62,9 +62,9 @@ ORDER BY created_at_utc DESC, row_key DESC;";
         // Totals cover every event that passed the search, not just the returned page. They are
         // summed as long and clamped into int, so an overflowing sum reads as int.MaxValue instead
         // of wrapping negative.
-        int cashInSum = (int)Math.Clamp(searchedEvents.Where(item => item.HasCashIn).Sum(item => item.CashReceivedAmount), 0L, int.MaxValue);
-        int cashOutSum = (int)Math.Clamp(searchedEvents.Where(item => item.HasCashOut).Sum(item => item.ExpectedChangeAmount), 0L, int.MaxValue);
-        int chargeTotal = (int)Math.Clamp(searchedEvents.Where(item => item.HasPurchase).Sum(item => item.PurchaseAmount), 0L, int.MaxValue);
+        int cashInSum = (int)Math.Clamp(searchedEvents.Where(item => item.CashReceivedAmount > 0).Sum(item => item.CashReceivedAmount), 0L, int.MaxValue);
+        int cashOutSum = (int)Math.Clamp(searchedEvents.Where(item => item.ExpectedChangeAmount > 0).Sum(item => item.ExpectedChangeAmount), 0L, int.MaxValue);
+        int chargeTotal = (int)Math.Clamp(searchedEvents.Where(item => item.PurchaseAmount > 0).Sum(item => item.PurchaseAmount), 0L, int.MaxValue);
         int pageOffset = CalculateQueryPageOffset(query.Page, query.PageSize);
         // The total count is taken after the search filter. Filtering happens in memory, so every
         // row in the date range is decrypted on each call, whatever the page size.
@@ -566,8 +566,8 @@ ORDER BY updated_at_utc ASC, order_id ASC;";
             entries.AddRange(CashVaultAuthoritativeEntryBuilder.BuildForProductOrder(
                 record,
                 reader.GetDateTime(1),
-                suppressedOrigin: false,
-                suppressLedgerForMissingOriginalIncome: suppressLedgerForMissingOriginalIncome));
+                allowEquipmentSellingPersistenceTime: false,
+                suppressProductSale: suppressLedgerForMissingOriginalIncome));
         }
 
         return entries;
@@ -607,7 +607,7 @@ ORDER BY updated_at_utc ASC, row_key ASC;";
                     entries.AddRange(CashVaultAuthoritativeEntryBuilder.BuildForTimeCoupon(
                         snapshot,
                         reader.GetDateTime(1),
-                        suppressedOrigin: false));
+                        allowPersistedPurchaseTime: false));
                 }
             }
             catch

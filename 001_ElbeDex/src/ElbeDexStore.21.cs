@@ -247,13 +247,13 @@ WHERE order_id = @orderId;";
                 {
                     update.Parameters.Clear();
                     update.Parameters.AddWithValue("orderId", item.OrderId);
-                    update.Parameters.Add("completedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+                    update.Parameters.Add("completedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                         item.CompletedAtUtc.HasValue ? item.CompletedAtUtc.Value : DBNull.Value;
-                    update.Parameters.Add("canceledAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+                    update.Parameters.Add("canceledAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                         item.CanceledAtUtc.HasValue ? item.CanceledAtUtc.Value : DBNull.Value;
-                    update.Parameters.Add("timePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+                    update.Parameters.Add("timePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                         item.TimePaymentRefundedAtUtc.HasValue ? item.TimePaymentRefundedAtUtc.Value : DBNull.Value;
-                    update.Parameters.Add("mileagePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+                    update.Parameters.Add("mileagePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                         item.MileagePaymentRefundedAtUtc.HasValue ? item.MileagePaymentRefundedAtUtc.Value : DBNull.Value;
                     update.ExecuteNonQuery();
                 }
@@ -280,7 +280,7 @@ WHERE order_id = @orderId;";
     {
         var normalized = ProductOrderDefaults.NormalizeHistory(history);
         var targetedOrderIds = rowRewriteOrderIds?
-            .Select(orderId => InputSecurity.NormalizeIdentifier(orderId, maximumLength: 120))
+            .Select(orderId => InputSecurity.NormalizeIdentifier(orderId, maxLength: 120))
             .Where(orderId => !string.IsNullOrWhiteSpace(orderId))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A non-null but empty target set means "rewrite none", not "rewrite all"; only a null
@@ -397,23 +397,23 @@ ON CONFLICT (order_id) DO UPDATE SET
             // with mileage 5000 stores 3000, and total -100 with mileage 50 stores 0.
             command.Parameters.AddWithValue("mileageUsedAmount", Math.Clamp(normalizedOrder.MileageUsedAmount, 0, Math.Max(0, normalizedOrder.TotalAmount)));
             command.Parameters.AddWithValue("isPrepaid", normalizedOrder.IsPrepaid);
-            command.Parameters.Add("bankTransferProcessedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+            command.Parameters.Add("bankTransferProcessedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                 TryParseTimestampUtc(normalizedOrder.BankTransferProcessedAtUtc, out var bankTransferProcessedAtUtc)
                     ? bankTransferProcessedAtUtc
                     : DBNull.Value;
-            command.Parameters.Add("completedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+            command.Parameters.Add("completedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                 TryParseTimestampUtc(normalizedOrder.CompletedAtUtc, out var completedAtUtc)
                     ? completedAtUtc
                     : DBNull.Value;
-            command.Parameters.Add("canceledAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+            command.Parameters.Add("canceledAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                 TryParseTimestampUtc(normalizedOrder.CanceledAtUtc, out var canceledAtUtc)
                     ? canceledAtUtc
                     : DBNull.Value;
-            command.Parameters.Add("timePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+            command.Parameters.Add("timePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                 TryParseTimestampUtc(normalizedOrder.TimePaymentRefundedAtUtc, out var timePaymentRefundedAtUtc)
                     ? timePaymentRefundedAtUtc
                     : DBNull.Value;
-            command.Parameters.Add("mileagePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTZ).Value =
+            command.Parameters.Add("mileagePaymentRefundedAtUtc", NpgsqlTypes.NpgsqlDbType.TimestampTz).Value =
                 TryParseTimestampUtc(normalizedOrder.MileagePaymentRefundedAtUtc, out var mileagePaymentRefundedAtUtc)
                     ? mileagePaymentRefundedAtUtc
                     : DBNull.Value;

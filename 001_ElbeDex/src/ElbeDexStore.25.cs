@@ -26,8 +26,8 @@ public sealed partial class ElbeDexStore
         var marketing = ReadGameMissionMarketingSettings(connection, transaction, encryptionKey);
         var current = GameMissionEvents(marketing)
             .FirstOrDefault(item => string.Equals(
-                    GameMissionCompatibility.ProviderId(item.Item2.GameMission?.GameId),
-                    eventItem.GameMission?.GameId,
+                    GameMissionCompatibility.ProviderId(item.GameKind),
+                    GameMissionCompatibility.ProviderId(gameKind),
                     StringComparison.Ordinal) &&
                 string.Equals(item.Item2.EventId, eventItem.EventId, StringComparison.Ordinal)).Item2;
         var enabled = gameKind switch
@@ -109,7 +109,7 @@ public sealed partial class ElbeDexStore
             // Pending record ids accumulate across commits: new pending ids are added and resolved
             // ones removed, so a period stays pending until every recorded id resolves.
             var pendingIds = RewardMarketingRules.Array(period, "pendingDataIds")
-                .Select(RewardMarketingRules.Text)
+                .Select(node => node?.ToString() ?? "")
                 .ToHashSet(StringComparer.Ordinal);
             foreach (var id in evaluation.PendingDataIds ?? [])
             {
@@ -211,7 +211,7 @@ public sealed partial class ElbeDexStore
         var candidates = effectiveCandidates
             .OrderBy(item => isRanking ? item.PrizeRank : GameMissionMetrics.TierRank(
                 (current.GameMission.Tiers ?? [])
-                    .First(tier => string.Equals(tier.Id, item.TierId, StringComparison.Ordinal))))
+                    .First(tier => string.Equals(tier.TierId, item.TierId, StringComparison.Ordinal))))
             .ThenBy(item => item.MemberId, StringComparer.OrdinalIgnoreCase)
             .ToList();
         var settlementCommitCandidateMemberIds = candidates
@@ -266,7 +266,7 @@ public sealed partial class ElbeDexStore
                     : null
                 : verifiedMember.AchievedTierIds.Contains(requestedCandidate.TierId)
                     ? (current.GameMission.Tiers ?? [])
-                        .FirstOrDefault(tier => tier.Id == requestedCandidate.TierId)?.Rewards
+                        .FirstOrDefault(tier => tier.TierId == requestedCandidate.TierId)?.Rewards
                     : null;
             if (verifiedRewards is null)
             {
@@ -328,7 +328,7 @@ public sealed partial class ElbeDexStore
             {
                 ["type"] = reward.RewardType,
                 ["name"] = reward.RewardName,
-                ["amount"] = reward.RewardAmount
+                ["amount"] = reward.Amount
             }).ToArray());
             var grant = new JsonObject
             {
@@ -370,7 +370,7 @@ public sealed partial class ElbeDexStore
                 var resourceId = "rwr" + RewardMarketingRules.Id(ack + "|" + day);
                 // The resource id depends only on the grant slot and reward index, so a rewritten
                 // payout replaces any earlier row with the same id instead of adding a second one.
-                payouts.RemoveAll(existing => existing.ResourceId == resourceId);
+                payouts.RemoveAll(existing => existing.PayoutId == resourceId);
                 var rewardType = RewardMarketingRules.Text(rewardJson, "type");
                 var amount = RewardMarketingRules.Number(rewardJson, "amount");
                 var product = rewardType == "product"
@@ -399,7 +399,7 @@ public sealed partial class ElbeDexStore
                         ? candidate.PrizeRank
                         : (current.GameMission.Tiers ?? [])
                         .ToList()
-                        .FindIndex(tier => string.Equals(tier.Id, candidate.TierId, StringComparison.Ordinal)) + 1,
+                        .FindIndex(tier => string.Equals(tier.TierId, candidate.TierId, StringComparison.Ordinal)) + 1,
                     1,
                     candidate.SourceDataId,
                     now.ToString("O"),
@@ -428,7 +428,7 @@ public sealed partial class ElbeDexStore
                 catalog,
                 isRanking
                     ? $"최종 순위 {candidate.PrizeRank}위 달성"
-                    : $"{GameMissionMetrics.DisplayName(current.GameMission.ProgressMetric)} {(current.GameMission.Tiers ?? []).First(tier => tier.Id == candidate.TierId).TargetValue.ToString("#,0.########", System.Globalization.CultureInfo.GetCultureInfo("ko-KR"))}{GameMissionMetrics.Unit(current.GameMission.ProgressMetric)} 달성");
+                    : $"{GameMissionMetrics.DisplayName(current.GameMission.ProgressMetric)} {(current.GameMission.Tiers ?? []).First(tier => tier.TierId == candidate.TierId).TargetValue.ToString("#,0.########", System.Globalization.CultureInfo.GetCultureInfo("ko-KR"))}{GameMissionMetrics.Unit(current.GameMission.ProgressMetric)} 달성");
             grants[ack] = new JsonObject
             {
                 ["gameKind"] = gameKind,

@@ -495,7 +495,7 @@ public sealed partial class ElbeDexStore
                 string? payloadMemberId;
                 try
                 {
-                    payloadMemberId = DeserializeMemberProfileWithReader(decryptedReader, json, includeHistory: false)?.MemberId;
+                    payloadMemberId = DeserializeMemberProfileWithReader(decryptedReader, json, includeHistoryFields: false)?.MemberId;
                 }
                 catch (System.Exception exception) when (IsUnreadableStoredPayloadException(exception))
                 {
@@ -633,7 +633,7 @@ public sealed partial class ElbeDexStore
         // The first row in sort order, then key order, is kept and renamed. The other matching
         // rows are deleted below.
         var row = currentMatches[0];
-        var profileToUpdate = DeserializeMemberProfile(row.Json, includeHistory: true)
+        var profileToUpdate = DeserializeMemberProfile(row.Json, includeHistoryFields: true)
             ?? throw new System.InvalidOperationException($"Member '{normalizedCurrentMemberId}' payload could not be read.");
         var updatedProfile = NormalizeMemberForStorage(profileToUpdate with { MemberId = normalizedNewMemberId });
         var timestamp = System.DateTime.UtcNow;

@@ -107,7 +107,7 @@ public sealed partial class ElbeDexStore
                     var payload = reader.GetString(4);
                     // Purchase summaries are not hydrated here, so cached members carry only
                     // summary data.
-                    var member = DeserializeMemberProfileWithReader(decrypt, payload, hydratePurchaseSummary: false);
+                    var member = DeserializeMemberProfileWithReader(decrypt, payload, includeHistoryFields: false);
                     merged[rowKey] = new MemberSummarySnapshotRow(updatedAt, storedSize, rowVersion, member);
                 }
             }
@@ -143,7 +143,7 @@ public sealed partial class ElbeDexStore
             var storedSize = reader.IsDBNull(2) ? -1 : reader.GetInt32(2);
             var rowVersion = reader.GetString(3);
             var payload = reader.GetString(4);
-            var member = DeserializeMemberProfileWithReader(decrypt, payload, hydratePurchaseSummary: false);
+            var member = DeserializeMemberProfileWithReader(decrypt, payload, includeHistoryFields: false);
             rows[rowKey] = new MemberSummarySnapshotRow(updatedAt, storedSize, rowVersion, member);
             order.Add(rowKey);
         }

@@ -33,8 +33,8 @@ public sealed partial class ElbeDexStore
     private string _rewardMileagePolicyConfiguration = "";
     private DateTime _rewardMileagePolicyLastRunUtc;
     private DateTime _rewardMileagePolicyNextDueUtc;
-    private readonly Dictionary<string, (DateTime LoadedAtUtc, MemberProfileSnapshot Member)> _rewardMileageMemberInputs = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (DateTime LoadedAtUtc, string DedupeKey, MemberMileageGrantSnapshot Grant)> _rewardMileageGrantInputs = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (DateTime Version, MemberProfileSnapshot Snapshot)> _rewardMileageMemberInputs = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (DateTime Version, string MemberId, MemberMileageGrantSnapshot? Active)> _rewardMileageGrantInputs = new(StringComparer.Ordinal);
     private readonly HashSet<string> _rewardMileageChangedOwners = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _dranedorSchemaGate = new();
     private readonly object _timeCouponOwnerSnapshotSync = new();

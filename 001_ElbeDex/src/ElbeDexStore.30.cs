@@ -453,12 +453,12 @@ public sealed partial class ElbeDexStore
         var snapshot = JsonSerializer.Deserialize<ProductMileageLedgerSnapshot>(document, SerializerOptions)
             ?? throw new InvalidDataException("상품마일리지 원장이 손상되었습니다.");
         if (snapshot.Grants is null || snapshot.Payments is null
-            || snapshot.Grants.Any(grant => grant.Balance < 0 || grant.Balance > grant.Points
-                || string.IsNullOrWhiteSpace(grant.GrantId) || string.IsNullOrWhiteSpace(grant.SourceLogId))
-            || snapshot.Payments.Any(payment => payment.Points == 0 || Math.Abs((long)payment.Points) > ProductMileageAccountService.MaximumPoints
-                || string.IsNullOrWhiteSpace(payment.LogId))
+            || snapshot.Grants.Any(grant => grant.RemainingAmount < 0 || grant.RemainingAmount > grant.OriginalAmount
+                || string.IsNullOrWhiteSpace(grant.GrantId))
+            || snapshot.Payments.Any(payment => payment.Amount == 0
+                || string.IsNullOrWhiteSpace(payment.PaymentLogId))
             || snapshot.Grants.Select(grant => grant.GrantId).Distinct(StringComparer.Ordinal).Count() != snapshot.Grants.Count
-            || snapshot.Payments.Select(payment => payment.LogId).Distinct(StringComparer.OrdinalIgnoreCase).Count() != snapshot.Payments.Count)
+            || snapshot.Payments.Select(payment => payment.PaymentLogId).Distinct(StringComparer.OrdinalIgnoreCase).Count() != snapshot.Payments.Count)
         {
             throw new InvalidDataException("상품마일리지 원장 잔액 또는 거래 번호가 손상되었습니다.");
         }
@@ -521,7 +521,7 @@ public sealed partial class ElbeDexStore
     /// trim and case folding of SameProductMileageMember.
     /// </summary>
     private static int ProductMileageBalance(ProductMileageLedgerSnapshot ledger, string memberId)
-        => checked((int)ledger.Grants.Where(grant => grant.MemberId == memberId).Sum(grant => (long)grant.Balance));
+        => checked((int)ledger.Grants.Where(grant => grant.MemberId == memberId).Sum(grant => (long)grant.RemainingAmount));
 
     private static bool SameProductMileageMember(string first, string second)
         => string.Equals(first.Trim(), second.Trim(), StringComparison.OrdinalIgnoreCase);

@@ -20,9 +20,9 @@ public sealed partial class ElbeDexStore
             // snapshot. Without it, a concurrent writer could land between the reads and the count
             // check would fail on rows that are actually fine.
             using var transactionScope = connection.BeginTransaction(IsolationLevel.RepeatableRead);
-            var retained = ReadRewardHistoryDocument(connection, transactionScope, key, metaKey, area, empty, sections, selected, memberId, pendingOnly, expiresAfter, verifyScopedCounts);
+            var scoped = ReadRewardHistoryDocument(connection, transactionScope, key, metaKey, area, empty, sections, selected, memberId, pendingOnly, expiresAfter, verifyScopedCounts);
             transactionScope.Commit();
-            return retained;
+            return scoped;
         }
 
         var encoded = ReadRewardHistoryMeta(connection, transaction, metaKey);

@@ -356,7 +356,7 @@ public sealed partial class ElbeDexStore
     public JsonObject LoadRewardMileagePendingOperationalState(DateTime? nowUtc = null)
     {
         EnsureCreated(); using var connection = OpenConnection(); var key = GetCurrentEncryptionKey();
-        var notices = ReadRewardHistoryDocument(connection, null, key, RewardMarketingMetaKey, "reward", RewardMarketingRules.CreateState(), RewardHistorySections, ["mileageExpiryNotices"], pendingExpiryOnly: true, nowUtc: nowUtc ?? DateTime.UtcNow);
+        var notices = ReadRewardHistoryDocument(connection, null, key, RewardMarketingMetaKey, "reward", RewardMarketingRules.CreateState(), RewardHistorySections, ["mileageExpiryNotices"], pendingOnly: true, expiresAfter: nowUtc ?? DateTime.UtcNow);
         var noticeIds = RewardMarketingRules.Array(notices, "mileageExpiryNotices").Select(n => RewardMarketingRules.Text(n, "id", "")).ToHashSet(StringComparer.Ordinal);
         notices["deliveryOutbox"] = ReadRewardHistoryIdentities(connection, null, key, "deliveryOutbox", noticeIds); return notices;
     }
@@ -370,7 +370,7 @@ public sealed partial class ElbeDexStore
             var selected = wanted.ToHashSet(StringComparer.Ordinal);
             // Identity is eventId for the delivery outbox and id for every other section here,
             // which matches only part of the mapping used on write.
-            return [.. RewardMarketingRules.Array(ReadRewardMarketing(connection, transaction, key, section), section).Where(n => selected.Contains(RewardMarketingRules.Text(n, section == "deliveryOutbox" ? "eventId" : "id", ""))).Select(n => n.DeepClone())];
+            return [.. RewardMarketingRules.Array(ReadRewardMarketing(connection, transaction, key, [section]), section).Where(n => selected.Contains(RewardMarketingRules.Text(n, section == "deliveryOutbox" ? "eventId" : "id", ""))).Select(n => n.DeepClone())];
         }
         var result = new JsonArray();
         using var command = connection.CreateCommand(); command.Transaction = transaction; command.CommandText = "SELECT payload FROM pccafe_reward_history_v2 WHERE area='reward' AND section=@section AND record_id=ANY(@ids) ORDER BY sort_order;"; command.Parameters.AddWithValue("section", section); command.Parameters.AddWithValue("ids", wanted);
@@ -382,7 +382,7 @@ public sealed partial class ElbeDexStore
         EnsureCreated(); var key = GetCurrentEncryptionKey(); using var connection = OpenConnection();
         // The old format has no pending column, so queued or sending status is checked on
         // decrypted rows.
-        if (!HasRewardHistoryMeta(connection, null, RewardMarketingMetaKey + ".rows.v2")) return RewardMarketingRules.Array(ReadRewardMarketing(connection, null, key, "deliveryOutbox"), "deliveryOutbox").Any(n => RewardMarketingRules.Text(n, "status", "") is "queued" or "sending");
+        if (!HasRewardHistoryMeta(connection, null, RewardMarketingMetaKey + ".rows.v2")) return RewardMarketingRules.Array(ReadRewardMarketing(connection, null, key, ["deliveryOutbox"]), "deliveryOutbox").Any(n => RewardMarketingRules.Text(n, "status", "") is "queued" or "sending");
         using var command = connection.CreateCommand(); command.CommandText = "SELECT EXISTS(SELECT 1 FROM pccafe_reward_history_v2 WHERE area='reward' AND section='deliveryOutbox' AND pending);";
         return command.ExecuteScalar() is bool exists && exists;
     }

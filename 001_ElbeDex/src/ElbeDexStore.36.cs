@@ -119,7 +119,7 @@ public sealed partial class ElbeDexStore
                         var payout = payouts.FirstOrDefault(p => p.PayoutId == resourceId);
                         var memberIdForOrders = memberId;
                         var orders = QueryProductOrderHistory(
-                            memberId: memberIdForOrders).Orders ?? [];
+                            orderedByMemberId: memberIdForOrders).Orders ?? [];
                         // A missing payout blocks cancellation just like one that already has an
                         // order.
                         if (payout is null || (ClientMarketingEventEvaluator.BuildProductCouponsFromPayoutHistory(memberId,
@@ -237,7 +237,7 @@ public sealed partial class ElbeDexStore
     /// </summary>
     private void ApplyRewardMarketingAccounting(NpgsqlConnection connection, NpgsqlTransaction transaction,
         string key, JsonObject state, JsonObject log, MemberProfileSnapshot member,
-        ProductCatalogSnapshot catalog, DateTime nowUtc, bool revoke)
+        ProductCatalogSnapshot catalog, DateTime nowUtc, bool revoke = false)
     {
         if (!SameProductMileageMember(member.MemberId, RewardMarketingRules.Text(log, "memberId", "")))
             throw new RewardMarketingConflictException("보상 이력의 회원 번호와 실제 회원 번호가 일치하지 않습니다.");
@@ -346,7 +346,7 @@ public sealed partial class ElbeDexStore
                     if (payoutIndex < 0) throw new RewardMarketingConflictException("상품 교환권을 찾을 수 없습니다.");
                     var memberIdForOrders = memberId;
                     var orders = QueryProductOrderHistory(
-                        memberId: memberIdForOrders).Orders ?? [];
+                        orderedByMemberId: memberIdForOrders).Orders ?? [];
                     if (ClientMarketingEventEvaluator.BuildProductCouponsFromPayoutHistory(memberId,
                         new MarketingRewardPayoutHistorySnapshot([payouts[payoutIndex]]), orders, 8)
                         ?.FirstOrDefault() is { HasOrder: true })

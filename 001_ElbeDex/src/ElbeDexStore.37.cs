@@ -122,9 +122,7 @@ namespace ElbeDex
                     connection,
                     transaction,
                     key,
-                    state,
-                    expectedRowDigests: null,
-                    removedSections: null);
+                    state);
             }
 
             transaction.Commit();
@@ -195,7 +193,7 @@ namespace ElbeDex
                     }
                 }
                 return state;
-            }, deferPersistence: true, ["deliveryOutbox", "logs"]);
+            }, skipUnchanged: true, ["deliveryOutbox", "logs"]);
             return result;
         }
 
@@ -254,7 +252,7 @@ namespace ElbeDex
                     row["uncertain"] = receipt.Uncertain;
                 }
                 return state;
-            }, deferPersistence: true, ["deliveryOutbox"]);
+            }, skipUnchanged: true, ["deliveryOutbox"]);
         }
 
         public bool IsRewardMarketingDeliveryCurrent(
@@ -517,7 +515,7 @@ namespace ElbeDex
                 else if (request.WasLinkedBeforeTracking)
                     message = "기존 앱 연동 회원으로 확인했습니다. 최초 연동 보상은 소급 지급하지 않습니다.";
                 return state;
-            }, deferPersistence: false);
+            }, skipUnchanged: false);
             return new CustomerStoreRewardLinkResult(recorded, message);
         }
 

@@ -4,19 +4,6 @@ namespace ElbeDex;
 
 public sealed partial class ElbeDexStore
 {
-    private bool _rewardMileageWatchTimeCouponChanges;
-    private readonly object _rewardMileagePolicySync = new();
-    private string _rewardMileagePolicyInputVersion = "";
-    private string _rewardMileagePolicyConfiguration = "";
-    private DateTime _rewardMileagePolicyLastRunUtc = DateTime.MinValue;
-    private DateTime _rewardMileagePolicyNextDueUtc = DateTime.MinValue;
-
-    private static readonly System.Text.Json.JsonSerializerOptions SerializerOptions = new()
-    {
-        PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
-    };
-
     // Rebuild the link ledger from the committed canonical member identities so stale
     // client observations never survive a delete/recreate cycle.
     public static System.Text.Json.Nodes.JsonArray CreateRewardMarketingTrustedLinkObservations(
@@ -535,67 +522,23 @@ public sealed partial class ElbeDexStore
             var committedPolicy = "";
             var nextDue = DateTime.MaxValue;
             var watchTimeCouponChanges = false;
+            // One pass of the policy runs inside the mutation (arb.zxk); it records the version,
+            // policy, next due time and coupon watch it committed in the closure's fields.
+            var pass = new arb
+            {
+                committedVersion = committedVersion,
+                committedPolicy = committedPolicy,
+                nextDue = nextDue,
+                zxj = new CouponScope { zxg = this, nowUtc = nowUtc }
+            };
+            pass.zxj.zxi = pass.zxj.IsActiveCoupon;
             var processedState = MutateRewardMarketing(
-                (connection, transaction, key, state) =>
-                {
-                    var beforeExchanges = RewardMarketingRules.Array(state, "mileageExchanges").Count;
-                    var beforeNotices = RewardMarketingRules.Array(state, "mileageExpiryNotices").Count;
-                    var beforeOutbox = RewardMarketingRules.Array(state, "deliveryOutbox").Count;
-                    var changed = RewardMileagePolicyRunner.Process(
-                        state,
-                        nowUtc,
-                        lot => NormalizeMemberMileageGrant(lot),
-                        grantIds => LoadMemberMileageGrants(connection, transaction, key, grantIds),
-                        (memberId, amount, occurredAtUtc, entryType) => ApplyMemberMileageDelta(
-                            connection,
-                            transaction,
-                            key,
-                            state,
-                            memberId,
-                            amount,
-                            occurredAtUtc,
-                            entryType,
-                            mutateRewardMarketing: false),
-                        createCoupon: (memberId, _) =>
-                        {
-                            if (LoadMember(memberId) is not { } member)
-                            {
-                                return null;
-                            }
-                            var grade = GetGradeSettings();
-                            var coupon = !grade.BirthdayCouponEnabled
-                                ? null
-                                : RewardMarketingRules.CreateBirthdayCoupon(
-                                    member,
-                                    DateTime.Now,
-                                    grade.BirthdayCouponAmount,
-                                    grade.BirthdayCouponValidDays);
-                            // This records only whether the most recent coupon call produced a
-                            // coupon. The value is copied out before commit so a rolled-back
-                            // mutation leaves the cached field unchanged.
-                            _rewardMileageWatchTimeCouponChanges = coupon is not null;
-                            return coupon;
-                        },
-                        wallClock: WallTime,
-                        timestampText: Stamp);
-                    // The revision is bumped only when an exchange, notice or outbox entry was
-                    // added or removed. Edits that keep the counts the same do not bump it.
-                    if (RewardMarketingRules.Array(state, "mileageExchanges").Count != beforeExchanges ||
-                        RewardMarketingRules.Array(state, "mileageExpiryNotices").Count != beforeNotices ||
-                        RewardMarketingRules.Array(state, "deliveryOutbox").Count != beforeOutbox)
-                    {
-                        state["revision"] = RewardMarketingRules.Number(state, "revision", 0) + 1;
-                    }
-                    // The version, policy and next due time are captured inside the mutation so
-                    // the cache matches what was committed.
-                    committedVersion = ReadRewardMileagePolicyInputVersion(connection, transaction, state);
-                    committedPolicy = state["policy"]?.ToJsonString() ?? "";
-                    nextDue = RewardMileagePolicyRunner.NextDueUtc(state, nowUtc);
-                    watchTimeCouponChanges = _rewardMileageWatchTimeCouponChanges;
-                    return state;
-                },
-                protectExpiryNotices: true,
-                "deliveryOutbox", "mileageExchanges", "mileageExpiryNotices");
+                pass.zxk,
+                sections: ["deliveryOutbox", "mileageExchanges", "mileageExpiryNotices"]);
+            committedVersion = pass.committedVersion;
+            committedPolicy = pass.committedPolicy;
+            nextDue = pass.nextDue;
+            watchTimeCouponChanges = pass.watchTimeCouponChanges;
             // The cache fields are updated only after MutateRewardMarketing returns. If it throws,
             // the next call retries.
             _rewardMileagePolicyInputVersion = committedVersion;

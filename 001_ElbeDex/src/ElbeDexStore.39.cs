@@ -498,7 +498,7 @@ WHERE lower(member_id) = ANY(@owners);
                         transaction,
                         retiredCoupon,
                         key,
-                        bumpMutationVersion: false);
+                        allowCounterRefundRestore: false);
                     InsertOperationLog(
                         connection,
                         transaction,

@@ -696,7 +696,7 @@ ON kiosk_cash_events (kiosk_id, created_at_utc DESC, row_key DESC);";
                 // that any recovery reading those rows sees backfilled values. The unique index on
                 // cash_vault_entries.source_event_id lets the database reject a second entry for
                 // the same source event.
-                RecoverAuthoritativeCashVaultEntries(connection, key, rebuild: true);
+                RecoverAuthoritativeCashVaultEntries(connection, key, force: true);
                 // The flag is set only after every step above has returned. If the script, a
                 // backfill or the recovery throws, the flag stays false and the next call runs the
                 // whole sequence again. That retry is harmless because every statement uses IF NOT

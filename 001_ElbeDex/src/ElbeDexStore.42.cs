@@ -40,7 +40,7 @@ public sealed partial class ElbeDexStore
         }
         if (current.Status is not ("processing" or "needs-review")) throw InvalidDranedor("not-started", "결제가 시작되지 않았습니다.", 409);
         DranedorPolicy.ValidateResult(current, result);
-        ValidateDranedorSources(connection, transaction, current, requireAvailable: true);
+        ValidateDranedorSources(connection, transaction, current, approved: true);
         var foods = current.Sources.Where(s => s.Kind == "food" || s.Kind.StartsWith("team-", StringComparison.Ordinal)).ToArray();
         var topup = current.Sources.SingleOrDefault(s => s.Kind == "topup");
         // Paid orders must match the food and team sources one-to-one by id, and each must be
@@ -72,7 +72,7 @@ public sealed partial class ElbeDexStore
         // never mixed with these rows.
         if (!AreProductOrderRowsBackfilled(connection) || !AreVanTransactionRowsBackfilled(connection)) throw InvalidDranedor("storage-not-ready", "결제 저장소 초기화가 필요합니다.", 409);
         var key = GetCurrentEncryptionKey();
-        UpsertProductOrderRows(connection, transaction, new ProductOrderHistorySnapshot(allOrders), key, replaceDatabase: false, replacedOrderIds: allOrders.Select(o => o.OrderId).ToHashSet(StringComparer.OrdinalIgnoreCase));
+        UpsertProductOrderRows(connection, transaction, new ProductOrderHistorySnapshot(allOrders), key, forceRewrite: false, rowRewriteOrderIds: allOrders.Select(o => o.OrderId).ToHashSet(StringComparer.OrdinalIgnoreCase));
         InsertAuthoritativeCashVaultEntries(connection, transaction, key, allOrders.SelectMany(o => CashVaultAuthoritativeEntryBuilder.BuildForProductOrder(o, now, true, false)));
         if (timeCoupon is not null) { UpsertTimeCoupon(connection, transaction, timeCoupon, key, false); InsertAuthoritativeCashVaultEntries(connection, transaction, key, CashVaultAuthoritativeEntryBuilder.BuildForTimeCoupon(timeCoupon, now, true)); UpsertMeta(connection, transaction, LastTimeCouponsSavedKey, now.ToString("O", CultureInfo.InvariantCulture)); }
         UpsertMeta(connection, transaction, LastProductOrdersSavedKey, now.ToString("O", CultureInfo.InvariantCulture));
@@ -139,7 +139,7 @@ ORDER BY i.created_at DESC LIMIT 500;
         // All rows are read before the resolution queries run, because the same connection cannot
         // run commands while a reader is open. When cancel_state is "canceling" or a coupon cancel
         // lock exists, the item shows as "canceling" regardless of intent status.
-        var rows = new List<(DranedorIntentRecord Intent,string CancelState,bool CouponLock)>(); using (var reader = command.ExecuteReader()) while (reader.Read()) rows.Add((UnprotectDranedor<DranedorIntentRecord>(reader.GetString(0)),reader.GetString(1),reader.GetBoolean(2))); var items=new List<DranedorReconciliationItem>(); foreach(var (intent,cancelState,couponLock) in rows) { var resolution=DranedorNoChargeResolutionAvailability(connection,null,intent,cancelState,couponLock); items.Add(new(intent.IntentId,intent.TabletId,intent.SeatNumber,intent.Amount,cancelState is "canceling" || couponLock?"canceling":intent.Status,intent.CreatedAtUtc,resolution.AutomaticOrder,resolution.AutomaticTeam,resolution.Manual,resolution.Reason)); } return items; }
+        var rows = new List<(DranedorIntentRecord Intent,string CancelState,bool CouponLock)>(); using (var reader = command.ExecuteReader()) while (reader.Read()) rows.Add((UnprotectDranedor<DranedorIntentRecord>(reader.GetString(0)),reader.GetString(1),reader.GetBoolean(2))); var items=new List<DranedorReconciliationItem>(); foreach(var (intent,cancelState,couponLock) in rows) { var resolution=DranedorNoChargeResolutionAvailability(connection,null,intent,cancelState,couponLock); items.Add(new(intent.IntentId,intent.TabletId,intent.SeatNumber,intent.Amount,cancelState is "canceling" || couponLock?"canceling":intent.Status,intent.CreatedAtUtc,resolution.Available,resolution.CardApprovalEvidence,resolution.ResolvedLocally,resolution.Message)); } return items; }
 
     public DranedorStaffRequestView AddDranedorStaffRequest(string tabletId, DranedorStaffRequest request, string actor, DateTime now)
     {

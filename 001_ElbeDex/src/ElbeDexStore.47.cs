@@ -89,8 +89,7 @@ public sealed partial class ElbeDexStore
             RewardMarketingRules.CreateState(),
             RewardHistorySections,
             new[] { "observations", "logs" },
-            memberId,
-            includeMemberlessLegacy: false);
+            memberId);
         var consent = LoadMarketingPrivacyConsentHistory();
         // The notice boundary is the latest consent time among this member's granted, unrevoked
         // records, matched case-insensitively; with no such record it stays null.
@@ -128,8 +127,7 @@ public sealed partial class ElbeDexStore
             RewardMarketingRules.CreateState(),
             RewardHistorySections,
             new[] { "logs" },
-            memberId,
-            includeMemberlessLegacy: false);
+            memberId);
         // Only the "logs" section is loaded for this read, so the projection here sees no
         // observations.
         return RewardMarketingPublication.ProjectMemberLogs(state, memberId, maxCount);

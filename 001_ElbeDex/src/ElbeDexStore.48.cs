@@ -1,4 +1,3 @@
-using PcCafeContracts;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
@@ -174,15 +173,4 @@ public sealed partial class ElbeDexStore
         int PageSize,
         bool IncludeSummary = false,
         bool SortOldestFirst = false);
-
-    private sealed partial record ProductOrderHistoryRowQuery(
-        string Column,
-        IReadOnlyCollection<string> Values,
-        IReadOnlyCollection<string>? ExcludedValues,
-        IReadOnlyCollection<string>? PcNumberValues,
-        DateTime? FromInclusiveUtc,
-        DateTime? ToExclusiveUtc,
-        int PageSize,
-        string OrderByDirection,
-        bool ExcludeReturnedOrders);
 }

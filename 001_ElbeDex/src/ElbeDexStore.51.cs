@@ -807,11 +807,11 @@ public sealed partial class ElbeDexStore
 
     private sealed class CouponScope
     {
-        public ElbeDexStore store;
+        public ElbeDexStore zxg;
 
         public DateTime nowUtc;
 
-        public Func<TimeCouponSnapshot, bool> activeFilter;
+        public Func<TimeCouponSnapshot, bool> zxi;
 
         internal bool IsActiveCoupon(TimeCouponSnapshot c)
         {
@@ -839,6 +839,6 @@ public sealed partial class ElbeDexStore
 
         public bool watchTimeCouponChanges;
 
-        public CouponScope couponScope;
+        public CouponScope zxj;
     }
 }

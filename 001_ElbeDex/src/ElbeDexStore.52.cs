@@ -1,5 +1,4 @@
 using Npgsql;
-using PcCafe.Protocol;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -340,8 +339,8 @@ public sealed partial class ElbeDexStore
             a.knownIds = plans.Select(p => p.OrderId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // "used" adds up today's spending already recorded in order history plus meal plans
             // not yet recorded, so the allowance cannot be counted twice.
-            long used = zzh.QueryProductOrderHistory(null, null, null, null, null, null, 0, false, null, false).Orders.Where(a.zzp).Where(a.zzq).Sum(o => (long)o.Items.Sum(i => (long)i.Quantity) * o.UnitPrice);
-            used += plans.Where(a.zzr).Sum(p => (long)p.MealAmount);
+            long used = zzh.QueryProductOrderHistory(null, null, null, null, null, null, 0, false, null, false).Orders.Where(a.zzp).Where(a.zzq).Sum(o => Math.Max(0L, o.TotalAmount));
+            used += plans.Where(a.zzr).Sum(p => (long)p.AllowanceAmount);
             // checked makes an order total above int.MaxValue throw instead of wrapping.
             int amount = checked((int)request.Items.Sum(i => (long)i.Quantity * i.UnitPrice));
             int discount = StaffMealPolicy.Allowance(amount, allowance, used);

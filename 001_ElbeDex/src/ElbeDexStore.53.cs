@@ -362,7 +362,7 @@ public sealed partial class ElbeDexStore
                     state.member.MemberId)
                 .Where(
                     aaey ??= aafa)
-                .Sum(c => (long)c.Seconds);
+                .Sum(c => (long)c.RemainingMinutes);
             // Held time plus newly granted minutes must stay within the holding cap. Otherwise
             // nothing is changed.
             if (
@@ -376,8 +376,8 @@ public sealed partial class ElbeDexStore
             // A copy of the grants is taken before the exchange spends them. Afterwards the two
             // are compared element by element so that only changed grants are saved.
             MemberMileageGrantSnapshot[] before = grants.ToArray();
-            (MemberProfileSnapshot Member, JsonObject
-                CurrentPromotion) redeemed = aaex
+            (MemberProfileSnapshot Member, bool
+                Changed) redeemed = aaex
                 .ApplyRewardMileageExchange(
                     connection,
                     transaction,

@@ -592,7 +592,7 @@ public sealed partial class ElbeDexStore
         if (AreVanTransactionRowsBackfilled(connection))
         {
             // Empty filters, no date bounds and 0 as the limit argument, newest first.
-            return QueryVanTransactionRows(connection, key, Array.Empty<string>(), Array.Empty<string>(), null, null, 0, orderDescending: true);
+            return QueryVanTransactionRows(connection, key, Array.Empty<string>(), Array.Empty<string>(), null, null, 0, newestFirst: true);
         }
 
         return VanPaymentDefaults.NormalizeHistory(ReadVanTransactionHistorySnapshotFromMeta(connection, key));

@@ -307,7 +307,8 @@ public sealed partial class ElbeDexStore
             transaction,
             new ProductOrderHistorySnapshot([normalizedOrder]),
             currentKey,
-            preserveMissing: true);
+            forceRewrite: false,
+            rowRewriteOrderIds: null);
         InsertAuthoritativeCashVaultEntries(
             connection,
             transaction,
@@ -411,7 +412,8 @@ public sealed partial class ElbeDexStore
             transaction,
             new ProductOrderHistorySnapshot(normalizedOrdersList),
             currentKey,
-            preserveMissing: true);
+            forceRewrite: false,
+            rowRewriteOrderIds: null);
         InsertAuthoritativeCashVaultEntries(
             connection,
             transaction,
@@ -558,14 +560,15 @@ public sealed partial class ElbeDexStore
         RewriteProductCatalog(connection, transaction, normalizedCatalog, currentKey);
         foreach (var coupon in updatedCoupons)
         {
-            UpsertTimeCoupon(connection, transaction, coupon!, currentKey, expectPayloadVersion: false);
+            UpsertTimeCoupon(connection, transaction, coupon!, currentKey, allowCounterRefundRestore: false);
         }
         UpsertProductOrderRows(
             connection,
             transaction,
             new ProductOrderHistorySnapshot([savedOrder]),
             currentKey,
-            preserveMissing: true);
+            forceRewrite: false,
+            rowRewriteOrderIds: null);
         InsertAuthoritativeCashVaultEntries(
             connection,
             transaction,

@@ -18,7 +18,7 @@ public sealed partial class ElbeDexStore
         EnsureCreated();
         // 읽기 경로에서도 저장된 화폐별 명세를 기준으로 변경분을 보정해
         // 관리자 창을 열 때 예전 버전 기록이 다시 끌려오지 않도록 합니다.
-        RecoverAuthoritativeCashVaultEntriesIfNeeded(forceReplay: false);
+        RecoverAuthoritativeCashVaultEntriesIfNeeded(force: false);
         var normalizedShiftId = InputSecurity.NormalizeIdentifier(shiftId, MaxSeatShortTextLength);
         if (string.IsNullOrWhiteSpace(normalizedShiftId))
         {
@@ -130,7 +130,7 @@ public sealed partial class ElbeDexStore
         EnsureCreated();
         // Recalculation forces a full replay of the authoritative entries before reading, unlike
         // the read and upsert paths, so every shift is rebuilt from the same corrected ledger.
-        RecoverAuthoritativeCashVaultEntriesIfNeeded(forceReplay: true);
+        RecoverAuthoritativeCashVaultEntriesIfNeeded(force: true);
         var encryptionKey = GetCurrentEncryptionKey();
         var updatedShiftCount = 0;
         var skippedIntermediateShiftCount = 0;
@@ -172,7 +172,7 @@ public sealed partial class ElbeDexStore
     public CashVaultShiftSnapshot UpsertCashVaultShiftSnapshot(CashVaultShiftSnapshot shift)
     {
         EnsureCreated();
-        RecoverAuthoritativeCashVaultEntriesIfNeeded(forceReplay: false);
+        RecoverAuthoritativeCashVaultEntriesIfNeeded(force: false);
         var encryptionKey = GetCurrentEncryptionKey();
         var normalized = CashVaultDefaults.NormalizeShift(shift);
         using var connection = OpenConnection();

@@ -199,7 +199,7 @@ public sealed partial class ElbeDexStore
 
         // onlyTouchedOwners false: the given coupon list is written as the full coupon set, not
         // only for the owners involved.
-        RewriteTimeCoupons(connection, transaction, normalizedTimeCoupons, encryptionKey, onlyTouchedOwners: false);
+        RewriteTimeCoupons(connection, transaction, normalizedTimeCoupons, encryptionKey, forceRewrite: false);
         UpsertMeta(connection, transaction, LastTimeCouponsSavedKey, commitTimeUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
         UpsertSeatLayout(connection, transaction, storedSeat, encryptionKey, commitTimeUtc);
         UpsertMeta(connection, transaction, LastSeatLayoutsSavedKey, commitTimeUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture));
@@ -703,10 +703,7 @@ public sealed partial class ElbeDexStore
             connection,
             transaction,
             normalizedMembers,
-            encryptionKey,
-            allowFullPurge: true,
-            protectedIdentityCheckHistoryMemberIds: (resetIdentityCheckHistoryMemberIds ?? Array.Empty<string>())
-                .ToHashSet(StringComparer.OrdinalIgnoreCase));
+            encryptionKey);
         // Ids are normalized, empty ones dropped and case-insensitive duplicates removed before
         // the history rows are deleted.
         foreach (var memberId in (resetIdentityCheckHistoryMemberIds ?? Array.Empty<string>())

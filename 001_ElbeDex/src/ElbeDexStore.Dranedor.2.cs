@@ -50,7 +50,7 @@ public sealed partial class ElbeDexStore
         {
             var intent = candidate.Intent;
             // Only the release decision is used. The second element of the tuple is ignored here.
-            var (canAutoRelease, _) = DranedorNoChargeResolutionAvailability(
+            var (canAutoRelease, _, _, _) = DranedorNoChargeResolutionAvailability(
                 connection,
                 transaction,
                 intent,

@@ -236,7 +236,7 @@ public sealed partial class ElbeDexStore
         };
     }
 
-    private static MemberProfileSnapshot? DeserializeMemberProfile(string json, bool includeHistoryFields)
+    private static MemberProfileSnapshot? DeserializeMemberProfile(string json, bool includeHistoryFields = true)
     {
         if (includeHistoryFields)
         {

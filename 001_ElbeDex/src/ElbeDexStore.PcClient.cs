@@ -58,7 +58,7 @@ public sealed partial class ElbeDexStore
         // loads run outside the rewrite transaction, so writes made between here and the commit
         // are not part of the snapshots.
         var seats = LoadSeatLayouts();
-        var members = LoadMembers(includeCardPassword: true);
+        var members = LoadMembers(includeHistoryFields: true);
         var memberMileageGrants = LoadMemberMileageGrants();
         var ratePlans = LoadRatePlans();
         var timeCoupons = LoadTimeCoupons();
@@ -204,7 +204,7 @@ public sealed partial class ElbeDexStore
 
         // Time coupons are written with enforcementMode true and also receive the old key, unlike
         // the other snapshot-based rewrites.
-        RewriteTimeCoupons(connection, transaction, timeCoupons, trimmedKey, enforcementMode: true, currentKey);
+        RewriteTimeCoupons(connection, transaction, timeCoupons, trimmedKey, forceRewrite: true, currentKey);
         RewriteTimeBillingPolicy(connection, transaction, timeBillingPolicy, trimmedKey);
         RewriteClientOperationSettings(connection, transaction, clientOperationSettings, trimmedKey);
         RewriteCounterAnnouncementSettings(connection, transaction, counterAnnouncementSettings, trimmedKey);

@@ -39,7 +39,7 @@ public sealed partial class ElbeDexStore
         // still pass the 1 to 100 range.
         if (memberIds.Count is < 1 or > 100 || memberIds.Any(x => !MarketingParticipationPolicy.IsEligibleMemberId(x)))
             throw new ArgumentException("등록 회원을 1~100명 선택해 주세요.");
-        var reason = InputSecurity.NormalizePlainText(RewardMarketingRules.Text(request, "reason"), 300, multiline: false);
+        var reason = InputSecurity.NormalizePlainText(RewardMarketingRules.Text(request, "reason"), 300, allowLineBreaks: false);
         if (reason.Length == 0)
             throw new ArgumentException("지급 사유를 입력해 주세요.");
         var rewards = RewardMarketingRules.NormalizeRewards(request["rewards"] as JsonArray);

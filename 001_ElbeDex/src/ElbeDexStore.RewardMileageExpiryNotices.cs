@@ -62,7 +62,7 @@ public sealed partial class ElbeDexStore
             // Members not found by row key are retried through alias row keys. If no alias lookup
             // result comes back, the full member snapshot is loaded instead, and it is filtered
             // back down to active members.
-            var aliasKeys = TryFindMemberPayloadAliasRowKeys(connection, memberTransaction: null, encryptionKey, missing);
+            var aliasKeys = TryFindMemberPayloadAliasRowKeys(connection, null, encryptionKey, missing);
             var loaded = aliasKeys is null
                 ? LoadRewardMileageMemberSnapshot(connection, null, encryptionKey)
                 : LoadRewardMileageMembersByRowKeys(connection, encryptionKey, aliasKeys);
@@ -114,7 +114,7 @@ public sealed partial class ElbeDexStore
                 delete.ExecuteNonQuery();
             }
             return state;
-        }, false, "mileageExpiryNotices");
+        }, false, ["mileageExpiryNotices"]);
 
     public IReadOnlyList<PcMessageSnapshot> LoadRewardMileageClientExpiryMessages()
     {
@@ -180,8 +180,8 @@ public sealed partial class ElbeDexStore
         // This creates the notices array if it is absent or not an array, so notices.Add below
         // always succeeds.
         var notices = RewardMileageArray(state, "mileageExpiryNotices");
-        foreach (var group in grants.Where(g => g.Status == "active" && g.Amount > 0)
-            .GroupBy(g => g.Bucket, StringComparer.OrdinalIgnoreCase))
+        foreach (var group in grants.Where(g => IsRewardMileageNoticeLot(g, RewardMileageNoticeBucket(g), nowUtc))
+            .GroupBy(RewardMileageNoticeBucket, StringComparer.OrdinalIgnoreCase))
         {
             var existing = notices.OfType<JsonObject>().FirstOrDefault(n =>
                 SameRewardMileageOwner(RewardMarketingRules.Text(n, "memberId"), member.MemberId)
@@ -260,9 +260,7 @@ public sealed partial class ElbeDexStore
             // has no active positive grant whose Korean-date expiry matches the notice's bucket.
             // It is unsuppressed when all of these hold again.
             var shouldSuppress = !RewardMarketingRules.IsGrantEligible(member) || member.MileageBalance <= 0
-                || !grants.Any(grant => grant.Status == "active" && grant.Amount > 0
-                    && RewardMarketingRules.Text(notice, "bucket") == RewardMarketingRules.Korean(
-                        RewardMarketingRules.Utc(grant.ExpiresAtUtc)).ToString("yyyy-MM-dd"));
+                || !grants.Any(grant => IsRewardMileageNoticeLot(grant, RewardMarketingRules.Text(notice, "bucket"), nowUtc));
             if (RewardMarketingRules.Flag(notice, "suppressed", false) == shouldSuppress) continue;
             notice["suppressed"] = shouldSuppress;
             // A suppressed notice has its amount zeroed. If it is later unsuppressed, the amount
@@ -277,14 +275,14 @@ public sealed partial class ElbeDexStore
         string eventId, MemberProfileSnapshot member, IReadOnlyList<MemberMileageGrantSnapshot> grants)
     {
         if (grants.Count == 0) return null;
-        var raw = grants.Sum(g => g.Amount);
+        var raw = grants.Sum(g => g.RemainingAmount);
         // The amount is capped at the current balance, and a negative balance counts as 0. For
         // example, grants of 3,000 + 2,000 with a balance of 4,200 give 4,200.
         var amount = (int)Math.Min(Math.Max(0, member.MileageBalance), raw);
         if (amount <= 0) return null;
         // The earliest expiry among the grants is the date shown, so the notice never promises a
         // later date than the first lot that expires.
-        var expires = grants.Min(g => g.ExpiresAtUtc);
+        var expires = grants.Min(g => RewardMarketingRules.Utc(g.ExpiresAtUtc));
         return new RewardMileageExpiryNoticeSnapshot(
             eventId,
             member.MemberId,
@@ -301,6 +299,10 @@ public sealed partial class ElbeDexStore
 
     private static bool SameRewardMileageOwner(string left, string right) =>
         string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
+
+    // The Korean calendar date of the lot's expiry, the key notices are grouped by.
+    private static string RewardMileageNoticeBucket(MemberMileageGrantSnapshot grant) =>
+        RewardMarketingRules.Korean(RewardMarketingRules.Utc(grant.ExpiresAtUtc)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     private static bool IsRewardMileageNoticeLot(
         MemberMileageGrantSnapshot grant, string bucket, DateTime nowUtc)

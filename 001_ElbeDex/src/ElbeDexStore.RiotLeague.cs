@@ -433,7 +433,7 @@ LIMIT 1;
     {
         // Values are capped at 120 characters and compared case-insensitively. Empty values and
         // repeated column and value pairs are dropped, so the list can end up empty.
-        var normalized = InputSecurity.NormalizePlainText(value, 120, allowEmpty: false).Trim();
+        var normalized = InputSecurity.NormalizePlainText(value, 120).Trim();
         if (string.IsNullOrWhiteSpace(normalized)
             || identities.Any(item => string.Equals(item.Column, column, StringComparison.OrdinalIgnoreCase)
                                       && string.Equals(item.Value, normalized, StringComparison.OrdinalIgnoreCase)))

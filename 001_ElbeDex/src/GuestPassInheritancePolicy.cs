@@ -144,14 +144,14 @@ public static class GuestPassInheritancePolicy
                     PlanName: coupon.PlanName,
                     GrantedMinutes: remainingMinutes,
                     RemainingMinutes: remainingMinutes,
-                    GrantedMoneyBalance: 0,
+                    Price: 0,
                     PaymentMethod: TransferPaymentMethod,
                     PurchasedAtLocal: coupon.PurchasedAtLocal,
                     ExpiresAtLocal: coupon.ExpiresAtLocal,
                     Note: AppendNote(coupon.Note, targetNote),
-                    GrantedValueAmount: remainingValueAmount,
+                    ValueAmount: remainingValueAmount,
                     UsageScope: TimeCouponUsageScopes.Normalize(coupon.UsageScope),
-                    SeatPcNumber: (targetPcNumber ?? string.Empty).Trim(),
+                    SeatNumber: (targetPcNumber ?? string.Empty).Trim(),
                     SeatMovePassword: targetSeatMovePassword);
             })
             .ToList();

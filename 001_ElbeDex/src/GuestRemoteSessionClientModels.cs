@@ -27,7 +27,7 @@ public sealed record GuestRemoteSessionCreateResult(
     string SessionId,
     string WebUrl,
     string DownloadUrl,
-    string ExpiresAtUtc);
+    string ExpiresAtUtc = "");
 
 /// <summary>
 /// 観覧客側Appから配布用RustDesk導入物をアップロードする結果です。

@@ -71,7 +71,7 @@ public static class HardwareChangeRanges
     public static readonly IReadOnlyList<string> All = ["7d", "30d", "90d", "all"];
 }
 
-/// <summary>تغليف تقرير التغييرات للنقل داخل TemperatureReportEnvelope (Gzip + Base64) بحدود
+/// <summary>تغليف تقرير التغييرات للنقل داخل BatteryReportEnvelope (Gzip + Base64) بحدود
 /// 8 MiB للنص المرمَّز و32 MiB بعد فك الضغط. Decode يقبل أيضًا التقرير الخام غير المغلّف.
 /// </summary>
 public static class HardwareChangeReportWire
@@ -82,14 +82,14 @@ public static class HardwareChangeReportWire
     /// </summary>
     private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
 
-    public static TemperatureReportEnvelope Encode(HardwareChangeReport report)
+    public static BatteryReportEnvelope Encode(HardwareChangeReport report)
     {
         using var ms = new System.IO.MemoryStream();
         // The gzip stream must be disposed before ToArray so its trailer is flushed; leaveOpen
         // keeps the MemoryStream readable after that.
         using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionLevel.Fastest, leaveOpen: true))
             System.Text.Json.JsonSerializer.Serialize(gz, report, Json);
-        return new TemperatureReportEnvelope("gzip-base64", System.Convert.ToBase64String(ms.ToArray()));
+        return new BatteryReportEnvelope("gzip-base64", System.Convert.ToBase64String(ms.ToArray()));
     }
 
     public static HardwareChangeReport Decode(System.Text.Json.JsonElement payload)
@@ -99,7 +99,7 @@ public static class HardwareChangeReportWire
         if (payload.ValueKind == System.Text.Json.JsonValueKind.Object && payload.TryGetProperty("seats", out _))
             return System.Text.Json.JsonSerializer.Deserialize<HardwareChangeReport>(payload, Json) ?? throw new System.Text.Json.JsonException();
 
-        var envelope = System.Text.Json.JsonSerializer.Deserialize<TemperatureReportEnvelope>(payload, Json) ?? throw new System.Text.Json.JsonException();
+        var envelope = System.Text.Json.JsonSerializer.Deserialize<BatteryReportEnvelope>(payload, Json) ?? throw new System.Text.Json.JsonException();
         // Only the "gzip-base64" encoding is accepted, and the Base64 text is capped at 8 MiB
         // before decoding, so oversized input is rejected without allocating its bytes.
         if (envelope.Encoding != "gzip-base64" || envelope.Data.Length > 8 * 1024 * 1024) throw new System.Text.Json.JsonException();

@@ -98,7 +98,7 @@ public static class HvacWorkspaceIssues
             // one.
             var committedClimateAuthorityConflict = issue.Code == ClimateOutdoorOverlap
                 && issue.Severity == HvacIssueSeverity.Block;
-            result.Add(issue with { Origin = !committedClimateAuthorityConflict && (savedKeys.Contains(key) || crossedOut.Contains(key)) ? HvacIssueOrigin.Both : HvacIssueOrigin.Draft });
+            result.Add(issue with { Origin = !committedClimateAuthorityConflict && (savedKeys.Contains(key) || crossedOut.Contains(key)) ? HvacIssueOrigin.Both : HvacIssueOrigin.IntroducedByDraft });
         }
         // 원본에만 있고 초안에 없는 문제는 적용하면 해소된다.
         foreach (var issue in savedIssues)

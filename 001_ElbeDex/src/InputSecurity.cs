@@ -212,7 +212,7 @@ public static class InputSecurity
         return builder.ToString().Trim();
     }
 
-    public static string NormalizeIdentifier(string? value, int maxLength, string fallback = "")
+    public static string NormalizeIdentifier(string? value, int maxLength = 80, string fallback = "")
     {
         if (maxLength <= 0)
         {
@@ -242,7 +242,7 @@ public static class InputSecurity
         return string.IsNullOrWhiteSpace(normalized) ? fallback : normalized;
     }
 
-    public static string NormalizeMemberIdentifier(string? value, int maxLength, string fallback = "")
+    public static string NormalizeMemberIdentifier(string? value, int maxLength = 100, string fallback = "")
     {
         if (maxLength <= 0)
         {

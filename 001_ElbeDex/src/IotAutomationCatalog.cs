@@ -6,7 +6,7 @@ namespace ElbeDex;
 public static class IotAutomationStepKinds
 {
     public const string SmartThingsPower = "smartthings-power";
-    public const string SmartThingsAirConditioner = "smartthings-aircon";
+    public const string SmartThingsAircon = "smartthings-aircon";
     public const string RfTransmit = "rf-transmit";
     public const string Wait = "wait";
     public const string SuspendAutoControl = "suspend-auto-control";
@@ -18,7 +18,7 @@ public static class IotAutomationStepKinds
         return (kind ?? string.Empty).Trim().ToLowerInvariant() switch
         {
             SmartThingsPower => SmartThingsPower,
-            SmartThingsAirConditioner => SmartThingsAirConditioner,
+            SmartThingsAircon => SmartThingsAircon,
             RfTransmit => RfTransmit,
             Wait => Wait,
             SuspendAutoControl => SuspendAutoControl,
@@ -31,7 +31,7 @@ public static class IotAutomationStepKinds
         return Normalize(kind) switch
         {
             SmartThingsPower => "IoT 전원",
-            SmartThingsAirConditioner => "에어컨 제어",
+            SmartThingsAircon => "에어컨 제어",
             RfTransmit => "RF 버튼",
             Wait => "대기",
             SuspendAutoControl => "자동제어 중단",

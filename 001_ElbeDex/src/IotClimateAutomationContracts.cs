@@ -44,7 +44,7 @@ public static class HvacPreviewSeatResolver
         var seats = UniqueSeats(request.SeatContext);
         // The all-assigned pattern returns the deduplicated seats with their own occupancy flags
         // untouched.
-        if (request.Input.SeatPattern == HvacPreviewSeatPattern.AllAssigned)
+        if (request.Input.SeatPattern == HvacPreviewSeatPattern.CurrentSnapshot)
         {
             return seats;
         }

@@ -501,8 +501,8 @@ public static class IotClimateConditionRuleModel
             // Unsaved devices get a disabled default. It differs from CreateNew, which starts
             // enabled.
             var rule = saved ?? new IotClimateConditionControlDeviceSnapshot(
-                id, name, kind, IsEnabled: false, UseIndependentCondition: false,
-                PowerOnWhenConditionMatched: true, PowerOnWhenConditionNotMatched: true,
+                id, name, kind, IsEnabled: false, PowerOnWhenConditionNotMatched: true,
+                PowerOnWhenConditionMatched: true, UseIndependentCondition: false,
                 "none", null, null, 1, NoMaxSeats);
             cards.Add((new HvacAuxCandidate(
                 id,

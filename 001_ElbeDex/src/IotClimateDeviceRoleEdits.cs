@@ -89,8 +89,7 @@ public static class IotClimateDeviceRoleEdits
                 : calibration with { };
             // Role and enabled are set on the copy made by "with { }", so the caller's row is
             // never mutated.
-            result.Role = next;
-            result.IsEnabled = true;
+            result = result with { Role = next, IsEnabled = true };
         }
 
         // When the requested role matches the saved one, the saved role text and enabled flag win,

@@ -26,7 +26,7 @@ public static class IotClimateRuleShape
             .ToList();
         // Any overlap between indoor bands switches the layout to a table; bands stay sorted by
         // minimum seats either way.
-        return new HvacIndoorShape(overlaps.Count > 0 ? HvacIndoorShapeKind.Table : HvacIndoorShapeKind.Bands, bands,
+        return new HvacIndoorShape(overlaps.Count > 0 ? HvacIndoorShapeKind.Table : HvacIndoorShapeKind.Ladder, bands,
             IotClimateRuleCoverage.IndoorGaps(normalizedRules), overlaps);
     }
     public static HvacOutdoorShape Outdoor(IReadOnlyList<IotClimateOutdoorRuleSnapshot> normalizedRules)
@@ -88,7 +88,7 @@ public static class IotClimateRuleShape
                     var cell = new IotClimateRuleCoverage.OutdoorRect(-1, rows[row].MinTenths, rows[row].MaxTenths,
                         columns[column].MinSeats, columns[column].MaxSeats);
                     cells.Add(new HvacOutdoorCell(row, column,
-                        legacy.Any(other => other.Intersects(cell)) ? HvacOutdoorCellState.LegacyOnly : HvacOutdoorCellState.Gap));
+                        legacy.Any(other => other.Intersects(cell)) ? HvacOutdoorCellState.LegacyPartial : HvacOutdoorCellState.Blank, null));
                 }
             }
         }

@@ -142,7 +142,7 @@ new KioskBoardPostSnapshot(Guid.NewGuid().ToString("N"), inspect1.CategoryId, "ì
     }
     private static KioskEquipmentRentalSnapshot NormalizeEquipmentRental(KioskEquipmentRentalSnapshot equipment, int fallbackSortOrder)
     {
-        var contentType = InputSecurity.NormalizeImageContentType(equipment.ContentType, equipment.ImageFileName, allowSvg: false);
+        var contentType = InputSecurity.NormalizeImageContentType(equipment.ContentType, equipment.ImageFileName);
         var imagePath = NormalizePathText(equipment.ImagePath, 600);
         var imageFileName = NormalizeText(equipment.ImageFileName, 160);
         // The bundled image is chosen only when neither a path nor inline image data exists, so an

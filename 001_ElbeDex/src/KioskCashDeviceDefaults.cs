@@ -17,7 +17,7 @@ public static class KioskCashDeviceDefaults
     public const int MaxBillAmount = 1_000_000;
     public const int MaxCountMagnitude = 100_000;
     public const int MaxAdjustmentLineCount = 20;
-    public const int MaxUploadBatchCount = 500;
+    public const int MaxEventsPerSync = 500;
 
     /// <summary>
     /// Fills in a generated event ID when none is given, clamps amounts to their bounds and

@@ -197,7 +197,7 @@ public static class KpnWin4PosTransactions
             inputs,
             KpnWin4PosOutputKeys.PaymentOutputs,
             description,
-            isCancel: false);
+            IsCancel: false);
     }
 
     public static KpnWin4PosTransactionRequest CreateCreditCancel(
@@ -231,7 +231,7 @@ public static class KpnWin4PosTransactions
             inputs,
             KpnWin4PosOutputKeys.PaymentOutputs,
             description,
-            isCancel: true);
+            IsCancel: true);
     }
 
     public static KpnWin4PosTransactionRequest CreateCashReceiptApproval(
@@ -255,7 +255,7 @@ public static class KpnWin4PosTransactions
             inputs,
             KpnWin4PosOutputKeys.PaymentOutputs,
             description,
-            isCancel: false);
+            IsCancel: false);
     }
 
     public static KpnWin4PosTransactionRequest CreateCashReceiptCancel(
@@ -284,7 +284,7 @@ public static class KpnWin4PosTransactions
             inputs,
             KpnWin4PosOutputKeys.PaymentOutputs,
             description,
-            isCancel: true);
+            IsCancel: true);
     }
 
     public static KpnWin4PosTransactionRequest CreateReaderCheck()
@@ -297,7 +297,7 @@ public static class KpnWin4PosTransactions
             inputs,
             KpnWin4PosOutputKeys.DiagnosticOutputs,
             "READER_CHECK",
-            isCancel: false);
+            IsCancel: false);
     }
 
     public static (string BusinessNumber, string CatId) ResolveOriginalMerchant(

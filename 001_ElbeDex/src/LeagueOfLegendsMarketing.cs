@@ -276,21 +276,6 @@ public static class MarketingRewardTypes
 }
 
 /// <summary>
-/// DefaultTarget applies to number and boolean goals, and DefaultTargetText to text goals.
-/// LowerIsBetter is true only for numbers created with lowerIsBetter.
-/// </summary>
-public sealed record LeagueOfLegendsMarketingGoalMetricDefinition(
-    string Metric,
-    string DisplayName,
-    string SourcePath,
-    string ValueType,
-    string ComparisonDisplayName,
-    string UnitText,
-    double DefaultTarget,
-    bool LowerIsBetter,
-    string DefaultTargetText);
-
-/// <summary>
 /// Catalogue of match statistics a mission goal can target, each with its value type, comparison
 /// label, unit and default target.
 /// </summary>

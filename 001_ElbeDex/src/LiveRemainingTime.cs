@@ -29,11 +29,11 @@ public static class LiveRemainingTime
             couponList,
             ownerType,
             ownerId,
-            pendingMinutes: pendingMinutes,
-            usedMinutes: 0,
+            actualUsedMinutes: pendingMinutes,
+            minimumChargeMinutes: 0,
             settledMinutes: settled,
             pendingAmounts,
-            effectiveAt: now);
+            now: now);
         var couponRemainingSeconds = TimeBillingCalculator.GetRemainingSeconds(
             couponList,
             ownerType,

@@ -23,6 +23,9 @@ public static class GameMissionMetrics
         _ => [Games, Wins, KillsAssists, Kills],
     };
 
+    /// <summary>Tiers pay in the order of their targets, the easiest first.</summary>
+    public static double TierRank(GameMissionRewardTierSnapshot tier) => tier.TargetValue;
+
     /// <summary>
     /// Any unlisted metric, including Games itself, is shown as the games label, so an unknown key
     /// never throws.

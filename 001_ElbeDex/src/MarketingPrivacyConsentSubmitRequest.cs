@@ -1,5 +1,4 @@
 using Npgsql;
-using ElbeDex.Api;
 
 namespace ElbeDex;
 

@@ -84,7 +84,7 @@ public static class MarketingSettingsDefaults
         var content = InputSecurity.NormalizePlainText(
             settings.Content,
             MaxMarketingPrivacyConsentTextLength,
-            allowMultiLine: true);
+            allowLineBreaks: true);
         if (string.IsNullOrWhiteSpace(content))
         {
             content = DefaultMarketingPrivacyConsentContent;

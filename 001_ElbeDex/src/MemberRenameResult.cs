@@ -18,4 +18,10 @@ public sealed class MemberRenameTargetInUseException : InvalidOperationException
     /// Holds the existing member ID that was picked as the rename target.
     /// </summary>
     public string MemberId { get; }
+
+    public MemberRenameTargetInUseException(string memberId, string references)
+        : base($"변경할 회원 아이디에 남아 있는 기록이 있습니다 ({references}): {memberId}")
+    {
+        MemberId = memberId;
+    }
 }

@@ -369,15 +369,15 @@ public sealed class MobileOwnerConnectionSettingsStore
         return new MobileOwnerDeviceRecord
         {
             DeviceId = NormalizeDeviceId(record.DeviceId),
-            DeviceName = InputSecurity.NormalizePlainText(record.DeviceName, 120, allowNewLines: false),
+            DeviceName = InputSecurity.NormalizePlainText(record.DeviceName, 120, allowLineBreaks: false),
             Platform = InputSecurity.NormalizeIdentifier(record.Platform, 40, "unknown").ToLowerInvariant(),
             Status = status,
-            Token = InputSecurity.NormalizePlainText(record.Token, 256, allowNewLines: false),
+            Token = InputSecurity.NormalizePlainText(record.Token, 256, allowLineBreaks: false),
             RequestedAtUtc = NormalizeUtc(record.RequestedAtUtc),
             ApprovedAtUtc = NormalizeUtc(record.ApprovedAtUtc),
             LastSeenAtUtc = NormalizeUtc(record.LastSeenAtUtc),
             UpdatedAtUtc = string.IsNullOrWhiteSpace(record.UpdatedAtUtc) ? now : NormalizeUtc(record.UpdatedAtUtc),
-            Memo = InputSecurity.NormalizePlainText(record.Memo, 300, allowNewLines: false)
+            Memo = InputSecurity.NormalizePlainText(record.Memo, 300, allowLineBreaks: false)
         };
     }
 

@@ -4,6 +4,8 @@ using System.Text.RegularExpressions;
 
 namespace ElbeDex;
 
+using Timer = System.Threading.Timer;
+
 /// <summary>按一小时分桶的网络扫描历史存储。</summary>
 public sealed partial class NetworkScanHistory : IDisposable
 {

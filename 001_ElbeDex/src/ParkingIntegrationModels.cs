@@ -29,6 +29,13 @@ public sealed record ParkingAutoRegistrationSnapshot(
     string CreatedAtUtc = "",
     string UpdatedAtUtc = "")
 {
+    public const string QueuedState = ParkingAutoRegistrationStates.Queued;
+    public const string ProcessingState = ParkingAutoRegistrationStates.Processing;
+    public const string AwaitingPaymentState = ParkingAutoRegistrationStates.AwaitingPayment;
+    public const string DoneState = ParkingAutoRegistrationStates.Done;
+    public const string ManualState = ParkingAutoRegistrationStates.Manual;
+    public const string UnknownState = ParkingAutoRegistrationStates.Unknown;
+
     /// <summary>
     /// Builds the key as "member:{id}|{start}", trimming both parts and treating null as empty. For
     /// example, " m7 " and "2024T10" give "member:m7|2024T10". Null and empty inputs therefore

@@ -202,12 +202,12 @@ public static class PaymentTerminalIdentities
             {
                 DeviceKind = NormalizeKind(e.DeviceKind),
                 DeviceId = NormalizeDeviceId(e.DeviceId),
-                DeviceName = InputSecurity.NormalizePlainText(e.DeviceName, 80, multiline: false),
+                DeviceName = InputSecurity.NormalizePlainText(e.DeviceName, 80, allowLineBreaks: false),
                 Identity = Normalize(e.Identity),
                 PinnedIdentity = e.PinnedIdentity == null ? null : Normalize(e.PinnedIdentity),
                 Revision = InputSecurity.NormalizeIdentifier(e.Revision, 64),
-                PinnedBy = InputSecurity.NormalizePlainText(e.PinnedBy, 80, multiline: false),
-                LastAlertMessage = InputSecurity.NormalizePlainText(e.LastAlertMessage, 500, multiline: false)
+                PinnedBy = InputSecurity.NormalizePlainText(e.PinnedBy, 80, allowLineBreaks: false),
+                LastAlertMessage = InputSecurity.NormalizePlainText(e.LastAlertMessage, 500, allowLineBreaks: false)
             })
             .GroupBy(e => Key(e.DeviceKind, e.DeviceId), StringComparer.OrdinalIgnoreCase)
             .Select(g => g.OrderByDescending(e => e.LastSeenAtUtc, StringComparer.Ordinal).First())

@@ -1,6 +1,8 @@
 namespace ElbeDex;
 
-public sealed record PcCheckMetric(
+// Renamed from PcCheckMetric: PcCheckContracts.cs declares the PcCheckMetric(Label, Value, Unit)
+// that every caller uses; this keyed, text-valued shape has no caller yet.
+public sealed record PcCheckMetricRow(
     string Key,
     string Label,
     string Value,

@@ -1,4 +1,3 @@
-using PcCafeServer;
 
 namespace ElbeDex;
 

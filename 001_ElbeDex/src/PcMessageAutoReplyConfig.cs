@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using PcCafeServer;
 
 namespace ElbeDex;
 
@@ -17,7 +16,7 @@ public static class PcMessageAutoReplyRules
 
     public static bool Validate(PcMessageAutoReplySettings? settings)
         => settings is { Revision: >= 0 } && settings.CooldownMinutes is 10 or 30 or 60 && !string.IsNullOrEmpty(settings.Body)
-           && settings.Body.Length <= 300 && InputSecurity.NormalizePlainText(settings.Body, 300, allowNewlines: true) == settings.Body;
+           && settings.Body.Length <= 300 && InputSecurity.NormalizePlainText(settings.Body, 300, allowLineBreaks: true) == settings.Body;
 }
 
 public sealed record PcMessageMacro(string Id, string Group, string Name, string Body, int Key, string Action, bool Broadcast, int Order);

@@ -15,7 +15,7 @@ public sealed partial class ElbeDexStore
         string? month, string? kind, string? cursor)
     {
         var start = CustomerRewardProjection.MonthStart(month, nowUtc);
-        var orders = QueryProductOrderHistory(memberId: member.MemberId, allRows: true).Orders ?? [];
+        var orders = QueryProductOrderHistory(orderedByMemberId: member.MemberId).Orders ?? [];
         var mileageLogs = LoadOperationLogsForRange(
             DateTime.SpecifyKind(start.AddHours(-9), DateTimeKind.Utc),
             DateTime.SpecifyKind(start.AddMonths(1).AddHours(-9), DateTimeKind.Utc), "",
@@ -29,13 +29,13 @@ public sealed partial class ElbeDexStore
     public CustomerRewardCoupons ProjectCustomerRewardCoupons(
         string memberId, DateTime nowUtc, string? state = null, string? cursor = null) =>
         CustomerRewardProjection.Coupons(memberId, LoadCustomerEventCouponPayoutHistory(memberId),
-            QueryProductOrderHistory(memberId: memberId, allRows: true).Orders ?? [],
+            QueryProductOrderHistory(orderedByMemberId: memberId).Orders ?? [],
             LoadRewardDiscountCoupons(memberId, nowUtc, true),
             nowUtc, GetCurrentEncryptionKey(), state, cursor);
     public int CountCustomerRewardActiveCoupons(string memberId, DateTime nowUtc) =>
         ClientMarketingEventEvaluator.BuildProductCouponsFromPayoutHistory(
             memberId, LoadCustomerEventCouponPayoutHistory(memberId),
-            QueryProductOrderHistory(memberId: memberId, allRows: true).Orders ?? [], int.MaxValue)
+            QueryProductOrderHistory(orderedByMemberId: memberId).Orders ?? [], int.MaxValue)
                 .Count(c => c.IsUsable)
             + LoadRewardDiscountCoupons(memberId, nowUtc, false).Count;
     public CustomerRewardReferralProgress ProjectCustomerRewardReferrals(
@@ -157,203 +157,10 @@ public sealed partial class ElbeDexStore
         CustomerRewardExchangeRequest proof, DateTime nowUtc)
     {
         ValidateCustomerRewardWriteKey(proof.IdempotencyKey);
-        CustomerRewardExchangeResponse? response = null;
-        var result = MutateRewardMarketing((connection, transaction, key, current) =>
-        {
-            var exchanges = RewardMileageArray(current, "mileageExchanges");
-            var generic = exchanges.OfType<JsonObject>().FirstOrDefault(e =>
-                RewardMarketingRules.Text(e, "appIdempotencyKey") == proof.IdempotencyKey);
-            if (generic is not null)
-            {
-                if (!SecurityTokenComparer.FixedTimeEquals(
-                    RewardMarketingRules.Text(generic, "memberId"), proof.VerifiedMemberId))
-                    throw new RewardMarketingConflictException("같은 요청 번호로 다른 교환은 받을 수 없습니다.");
-                var exchangeConversion = checked((int)RewardMarketingRules.Number(generic, "exPoint", 10));
-                var minutesPerUnit = checked((int)RewardMarketingRules.Number(generic, "exMin", 60));
-                if (proof.Points is null ||
-                    !RewardMileagePolicy.TryReadExchange(
-                        proof.Points.Value, exchangeConversion, minutesPerUnit,
-                        out var requestedUnits, out _) ||
-                    RewardMarketingRules.Number(generic, "points") != (long)proof.Points * RewardMileagePolicy.GeneralPointsPerUnit ||
-                    RewardMarketingRules.Number(generic, "minutes") != checked((long)proof.Points * minutesPerUnit))
-                    throw new RewardMarketingConflictException("같은 요청 번호로 다른 교환은 받을 수 없습니다.");
-                response = new("generic", proof.VerifiedMemberId,
-                    checked((int)RewardMarketingRules.Number(generic, "points")),
-                    checked((int)RewardMarketingRules.Number(generic, "minutes")), 0,
-                    ParseGrants(RewardMarketingRules.Text(generic, "grants"),
-                        checked((int)RewardMarketingRules.Number(generic, "minutes"))).GrantLayers,
-                    "일반 마일리지가 보유 시간권으로 전환되었습니다.",
-                    checked((long)RewardMarketingRules.Number(generic, "revision")), true);
-                return current;
-            }
-            var existing = RewardMileageArray(current, "mileageRefunds").OfType<JsonObject>()
-                .FirstOrDefault(r => RewardMarketingRules.Text(r, "appKey") == proof.IdempotencyKey);
-            if (existing is not null)
-            {
-                if (!SecurityTokenComparer.FixedTimeEquals(
-                    RewardMarketingRules.Text(existing, "memberId"), proof.VerifiedMemberId) ||
-                    RewardMarketingRules.Text(existing, "appPayload") != RewardMarketingRules.Fingerprint(new JsonObject
-                    {
-                        ["sourceIds"] = new JsonArray(proof.SourceIds.Select(id => JsonValue.Create(id)).ToArray())
-                    }))
-                    throw new RewardMarketingConflictException("같은 요청 번호로 다른 복구를 받을 수 없습니다.");
-                response = new("refund", proof.VerifiedMemberId, 0, 0,
-                    checked((int)RewardMarketingRules.Number(existing, "points")), Array.Empty<string>(),
-                    "만료된 시간권이 일반 마일리지로 복구되었습니다.",
-                    RewardMarketingRules.Number(existing, "revision"), true);
-                return current;
-            }
-            if (!TryLoadMemberForMileageTransactionUpdate(connection, transaction, key,
-                proof.VerifiedMemberId, out var member, out _, out _, out _))
-                throw new RewardMarketingConflictException("매장 회원을 다시 연결해 주세요.");
-            ValidateCustomerRewardWriteProof(member, proof.CredentialRevision, nowUtc);
-            var catalog = LoadProductCatalog();
-            var grants = LoadPurchasedMileageGrants(proof.VerifiedMemberId).ToList();
-            if (proof.Mode == "refund")
-            {
-                if (proof.SourceIds is not ({ Count: > 0 and <= 10 } sourceIds) ||
-                    sourceIds.Distinct(StringComparer.Ordinal).Count() != sourceIds.Count ||
-                    sourceIds.Any(id => !Guid.TryParseExact(id, "D", out _)) ||
-                    !RewardMileagePolicy.ExpiredSourceIdsAreEligible(grants, catalog,
-                        sourceIds, nowUtc))
-                    throw new RewardMarketingConflictException(
-                        "복구할 수 있는 만료 시간권이 없습니다.");
-                var consumed = RewardMileageArray(current, "mileageRefunds").OfType<JsonObject>()
-                    .SelectMany(r => RewardMarketingRules.Array(r, "sourceIds"))
-                    .Select(i => RewardMarketingRules.Text((JsonNode?)i)).ToHashSet();
-                var at = nowUtc.ToString("O");
-                var refundId = "mr" + RewardMarketingRules.Id(proof.IdempotencyKey);
-                var couponIds = RewardMarketingRules.Array(current, "timeCoupons").OfType<JsonObject>()
-                    .Select(c => RewardMarketingRules.Text(c, "id")).ToHashSet(StringComparer.OrdinalIgnoreCase);
-                var selected = grants.Where(g => couponIds.Contains(g.CouponId) &&
-                    sourceIds.Contains(g.SourcePayoutId, StringComparer.Ordinal) &&
-                    !consumed.Contains(g.GrantId)).ToArray();
-                if (selected.Length == 0 ||
-                    !RewardMileagePolicy.TryRecoverableAmount(
-                        catalog, selected.Select(g => g.ProductId), out var refundPoints))
-                    throw new RewardMarketingConflictException(
-                        "복구할 수 있는 만료 시간권이 없습니다.");
-                if (refundPoints > int.MaxValue - member.MileageBalance)
-                    throw new RewardMarketingConflictException(
-                        "일반 마일리지 한도 안에서 전환해 주세요.");
-                var member2 = member with { MileageBalance = checked(member.MileageBalance + refundPoints) };
-                var logId = "mt" + refundId[2..];
-                var coupon = new TimeCouponSnapshot(logId, "MileageRefund", member2.MemberId,
-                    refundId, "Member", "만료 시간권 일반 마일리지 전환", 0, 0, 0,
-                     "마일리지 복구", $"{nowUtc.AddHours(9):O}", $"{nowUtc.AddHours(9):O}",
-                     $"{refundPoints:N0}P 추가지급", 0, 0, 0, 0, "", null, null, false, "", "time-only");
-                AcquireTimeCouponOwnerLocks(connection, transaction, [coupon]);
-                UpsertTimeCoupon(connection, transaction, coupon, key, false);
-                UpsertMeta(connection, transaction, LastTimeCouponsSavedKey, at);
-                var appliedRevision = RewardMarketingRules.Number(current, "revision") + 1;
-                RewardMarketingRules.SetNumber(current, "revision", appliedRevision);
-                RewardMileageArray(current, "mileageRefunds").Add(new JsonObject
-                {
-                    ["id"] = refundId, ["memberId"] = member2.MemberId,
-                    ["sourceIds"] = new JsonArray(selected.Select(g => (JsonNode?)g.GrantId).ToArray()),
-                    ["points"] = refundPoints, ["at"] = at, ["appKey"] = proof.IdempotencyKey,
-                    ["appPayload"] = RewardMarketingRules.Fingerprint(new JsonObject
-                    {
-                        ["sourceIds"] = new JsonArray(proof.SourceIds.Select(id => JsonValue.Create(id)).ToArray())
-                    }), ["revision"] = appliedRevision
-                });
-                InsertOperationLog(connection, transaction, key, new OperationLogSnapshot(logId, "mileage", "server", "-",
-                    member2.MemberId, member2.MemberName, "만료 시간권 전환",
-                    $"일반 마일리지 {refundPoints:N0}P 추가 / 잔액 {member2.MileageBalance:N0}P", refundPoints, at));
-                response = new("refund", member2.MemberId, 0, 0, refundPoints,
-                    Array.Empty<string>(), "만료된 시간권이 일반 마일리지로 복구되었습니다.",
-                    appliedRevision, false);
-                return current;
-            }
-            var setting = RewardMarketingRules.NestedObject(current, "rewardMileageExchangeSetting");
-            var points = checked((int)RewardMarketingRules.Number(setting, "points", 5000));
-            var minutes = checked((int)RewardMarketingRules.Number(setting, "minutes"));
-            var conversion = checked((int)RewardMarketingRules.Number(setting, "point", 10));
-            var exchangeMinutes = checked((int)RewardMarketingRules.Number(setting, "minute", 60));
-            if (proof.Points is not null || proof.Mode != "exchange" ||
-                !RewardMileagePolicy.TryReadExchange(points, conversion, exchangeMinutes,
-                out var fiveThousandUnits, out _) ||
-                !RewardMileagePolicy.TryReadExchange(minutes, conversion, exchangeMinutes,
-                    out var sixtyUnits, out _))
-                throw new RewardMigrationProofException("서버의 마일리지 교환 설정을 확인해 주세요.");
-            var userTitle = sixtyUnits == 60 ? proof.Mode == "exchange" ? "마일리지 60분 즉시 지급" : "기존 마일리지 교환권"
-                : $"{sixtyUnits}분 마일리지 시간권";
-            var legacyTitle = userTitle == "기존 마일리지 교환권" ? "" : userTitle;
-            var minuteCoupon = RewardMarketingRules.Array(current, "timeCoupons")
-                .OfType<JsonObject>().FirstOrDefault(c =>
-                    SameProductMileageMember(RewardMarketingRules.Text(c, "memberId"), member.MemberId) &&
-                    (RewardMarketingRules.Text(c, "appIdempotencyKey") == proof.IdempotencyKey ||
-                    (proof.Mode == "legacy" &&
-                    RewardMarketingRules.Text(c, "issueType") == "mileage" &&
-                    RewardMarketingRules.Text(c, "title", "기존 마일리지 교환권") == (string.IsNullOrWhiteSpace(legacyTitle) ? RewardMarketingRules.Text(c, "title", "기존 마일리지 교환권") : legacyTitle) &&
-                    RewardMarketingRules.Number(c, "deductPoints", 0) == points &&
-                    RewardMarketingRules.Number(c, "remainMin") == minutes &&
-                    RewardMarketingRules.Number(c, "exchangeUnit", 1) == 1)));
-            var deduction = RewardMileagePolicy.CreateDeductionPlan(grants, nowUtc, sixtyUnits);
-            if (proof.Mode == "legacy")
-            {
-                if (minuteCoupon is null || !SecurityTokenComparer.FixedTimeEquals(
-                    RewardMarketingRules.Text(minuteCoupon, "id"), proof.LegacyCouponId))
-                    throw new RewardMarketingConflictException("교환할 60분권을 다시 선택해 주세요.");
-                var couponId = RewardMarketingRules.Text(minuteCoupon, "id");
-                if (!grants.Any(g => g.CouponId == couponId &&
-                    (g.ExpiresAtUtc is null || g.ExpiresAtUtc > nowUtc)))
-                    throw new RewardMarketingConflictException("연결된 마일리지만 일반 마일리지로 전환할 수 있습니다.");
-                var product = catalog.FindMatchingProductByPricing(
-                    "마일리지", points, minutes, out var catalogQuery);
-                if (product is not null && catalogQuery is not null &&
-                    !string.Equals(product.Category, RewardMileagePolicy.GeneralProductCategory, StringComparison.OrdinalIgnoreCase))
-                    grants.RemoveAll(g => g.CouponId == couponId);
-                var couponRemaining = grants.Where(g => g.CouponId == couponId)
-                    .Sum(g => checked((int)g.RemainingAmount));
-                var refundId = "mr" + RewardMarketingRules.Id("legacy|" + proof.IdempotencyKey);
-                var refundExists = RewardMileageArray(current, "mileageRefunds").OfType<JsonObject>()
-                    .Any(r => RewardMarketingRules.Text(r, "id") == refundId || (
-                        SameProductMileageMember(RewardMarketingRules.Text(r, "memberId"), member.MemberId) &&
-                        RewardMarketingRules.Array(r, "sourceIds").Select(RewardMarketingRules.Text).Contains(couponId)));
-                if (catalogQuery is not null || couponRemaining != points || refundExists)
-                    throw new RewardMarketingConflictException("이 60분권은 전환할 수 없습니다.");
-                RewardMarketingRules.Array(current, "timeCoupons").Remove(minuteCoupon);
-                var at = nowUtc.ToString("O");
-                var member2 = member with { MileageBalance = checked(member.MileageBalance + points) };
-                AcquireTimeCouponOwnerLocks(connection, transaction,
-                    RewardMarketingRules.Array(current, "timeCoupons").OfType<JsonObject>()
-                        .Select(TimeCouponSnapshot.FromJson));
-                DeleteTimeCouponById(connection, transaction, key, couponId);
-                RewardMileageArray(current, "mileageRefunds").Add(new JsonObject
-                {
-                    ["id"] = refundId,
-                    ["memberId"] = member2.MemberId,
-                    ["sourceIds"] = new JsonArray((JsonNode?)couponId),
-                    ["points"] = points,
-                    ["at"] = at
-                });
-                InsertOperationLog(connection, transaction, key, new OperationLogSnapshot("mt" + refundId[2..],
-                    "mileage", "server", "-", member2.MemberId, member2.MemberName,
-                    "기존 60분권 마일리지 전환",
-                    $"일반 마일리지 {points:N0}P 추가 / 잔액 {member2.MileageBalance:N0}P", points, at));
-                RewardMarketingRules.SetNumber(current, "revision",
-                    RewardMarketingRules.Number(current, "revision") + 1);
-                response = new("legacy", member2.MemberId, 0, points, points,
-                    Array.Empty<string>(), "기존 60분권이 마일리지로 다시 적립되어 교환할 수 있게 되었습니다.",
-                    checked((long)RewardMarketingRules.Number(current, "revision")), false);
-                return current;
-            }
-            if (minuteCoupon is not null ||
-                !grants.Any(g => g.ExpiresAtUtc is null || g.ExpiresAtUtc > nowUtc) ||
-                RewardMileagePolicy.SumRemainingMinutes(grants) < deduction.Minutes)
-                throw new RewardMarketingConflictException("교환할 60분권을 다시 선택해 주세요.");
-            var exchangeId = "mx" + RewardMarketingRules.Id(proof.IdempotencyKey);
-            var applyResult = ApplyRewardMileageExchange(connection, transaction, key, current,
-                member, grants, 1, points, minutes, nowUtc, exchangeId, userTitle);
-            response = new("exchange", applyResult.Member.MemberId, points, minutes, 0,
-                Array.Empty<string>(), proof.Mode == "legacy" ? "기존 마일리지를 60분권으로 교환했습니다." :
-                "마일리지가 60분권으로 교환되었습니다.",
-                checked((long)RewardMarketingRules.Number(current, "revision")), false);
-            return applyResult.Changed ? current :
-                throw new RewardMarketingConflictException("교환할 60분권을 다시 선택해 주세요.");
-        });
-        return (result, response!);
+        // The exchange runs as one mutation (avb.aaez), which records its response in the closure.
+        var exchange = new avb { proof = proof, nowUtc = nowUtc, aaex = this };
+        var result = MutateRewardMarketing(exchange.aaez);
+        return (result, exchange.response);
     }
 
     private (MemberProfileSnapshot Member, bool Changed) ApplyRewardMileageExchange(

@@ -133,13 +133,7 @@ public static class ProductCatalogDefaults
         ProductUnmannedPaymentSettingsSnapshot? settings)
     {
         // When settings are missing, every sale and payment method defaults to enabled.
-        return settings ?? new ProductUnmannedPaymentSettingsSnapshot(
-            SaleMethodEnabled: true,
-            PurchaseBonusTimeEnabled: true,
-            PurchaseBonusMileageEnabled: true,
-            CashPaymentEnabled: true,
-            CardPaymentEnabled: true,
-            MileagePaymentEnabled: true);
+        return settings ?? new ProductUnmannedPaymentSettingsSnapshot();
     }
 
     public static ProductCatalogLayoutSettingsSnapshot NormalizeLayoutSettings(
@@ -251,14 +245,13 @@ public static class ProductCatalogDefaults
             StockPackageQuantity = Math.Max(0, product.StockPackageQuantity),
             WarehouseStockQuantity = Math.Max(0, product.WarehouseStockQuantity),
             DisplayStockQuantity = Math.Max(0, product.DisplayStockQuantity),
-            RecipeDocumentXaml = InputSecurity.NormalizeRichTextPayload(product.RecipeDocumentXaml, maxLength: 6_291_456),
+            RecipeDocumentXaml = InputSecurity.NormalizeRichTextPayload(product.RecipeDocumentXaml, maxCharacters: 6_291_456),
             RecipeImagePath = NormalizeLocalPathText(product.RecipeImagePath),
             RecipeImageFileName = InputSecurity.BuildSafeImageFileName(
-                product.RecipeImageFileName,
+                product.RecipeImageFileName?.Split('?')[0],
                 recipeContentType,
                 "recipe-image",
-                maxLength: 140,
-                stripQueryString: true),
+                maxLength: 140),
             RecipeImageBase64 = recipeImageBase64,
             FeatureTags = NormalizeTextList(product.FeatureTags, maxTextLength: 40, maxCount: 80),
             ProductKind = normalizedKind,
@@ -775,7 +768,7 @@ public static class ProductCatalogDefaults
             // Invalid base64 throws and yields empty. Images larger than 16 MiB, or that fail
             // raster validation, are also dropped.
             var bytes = Convert.FromBase64String(imageBase64);
-            return InputSecurity.TryValidateRasterImage(bytes, maxLength: 16_777_216, allowBmp, out detectedContentType, out _)
+            return InputSecurity.TryValidateRasterImage(bytes, maxBytes: 16_777_216, allowBmp, out detectedContentType, out _)
                 ? imageBase64
                 : string.Empty;
         }

@@ -32,10 +32,10 @@ public sealed record ProductDatabaseRestoreAllRequest(string BackupDatabasePath,
 /// display settings were also restored.
 /// </summary>
 public sealed record ProductDatabaseRestoreResult(
-    int BeforeProductCount,
+    int PreviousProductCount,
     int RestoredProductCount,
-    int FinalProductCount,
-    int RestoredImageFileCount,
+    int AvailableProductCount,
+    int RestoredImageCount,
     string SafetyBackupPath,
     ProductCatalogSnapshot Catalog,
     bool RestoredProductDisplaySettings);

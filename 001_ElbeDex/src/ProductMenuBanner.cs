@@ -186,7 +186,7 @@ public static class ProductMenuBannerDefaults
                 if (!InputSecurity.TryValidateRasterImage(
                         bytes,
                         16 * 1024 * 1024,
-                        allowGif: false,
+                        allowBmp: false,
                         out var signedType,
                         out _) ||
                     signedType is not ("image/png" or "image/jpeg" or "image/gif"))

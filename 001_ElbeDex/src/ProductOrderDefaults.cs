@@ -234,7 +234,7 @@ public static class ProductOrderDefaults
             EquipmentRentalReturnMemo = InputSecurity.NormalizePlainText(
                 order.EquipmentRentalReturnMemo,
                 MaxOptionSummaryLength,
-                preserveMultiline: true),
+                allowLineBreaks: true),
             EquipmentRentalDepositRefunded = order.EquipmentRentalDepositRefunded,
             EquipmentRentalDepositRefundedAtUtc = NormalizeOptionalTimestamp(order.EquipmentRentalDepositRefundedAtUtc),
             EquipmentRentalFeeRepaid = order.EquipmentRentalFeeRepaid,
@@ -300,7 +300,7 @@ public static class ProductOrderDefaults
             ProductName = InputSecurity.NormalizePlainText(line.ProductName, MaxNameLength),
             Quantity = Math.Clamp(line.Quantity, 0, 999),
             UnitPrice = Math.Max(0, line.UnitPrice),
-            OptionSummary = InputSecurity.NormalizePlainText(line.OptionSummary, MaxOptionSummaryLength, preserveMultiline: true),
+            OptionSummary = InputSecurity.NormalizePlainText(line.OptionSummary, MaxOptionSummaryLength, allowLineBreaks: true),
             PreparationDurationSeconds = Math.Clamp(line.PreparationDurationSeconds, 0, MaxPreparationDurationSeconds),
             InventoryComponents = NormalizeInventoryComponents(line.InventoryComponents)
         };

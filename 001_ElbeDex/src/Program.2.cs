@@ -10,10 +10,7 @@ using Npgsql;
 using NpgsqlTypes;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using PcCafeAnomaly;
-using PcCafeMessaging;
 using ElbeDex;
-using UpdateProtocol;
 
 namespace ElbeDex;
 
@@ -236,7 +233,7 @@ ORDER BY sort_order,record_id;
         if (request.CardChargeRequested)
         {
             // The overpayment card charge must already be authorized before the plan is recorded.
-            var snapshot = QueryVanTransactionHistory(new(StaffMealPolicy.CardOrderId(request.OrderId)), null, null, null, 0, true);
+            var snapshot = QueryVanTransactionHistory([StaffMealPolicy.CardOrderId(request.OrderId!)], null, null, null, 0, true);
             var approvals = snapshot.Transactions.Where(t => t.Success).ToList();
             var canceled = approvals.Where(t => t.Action == "cancel").Select(t => t.OriginalTransactionId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // An authorization counts only with the exact amount, a method that requires VAN
@@ -248,7 +245,7 @@ ORDER BY sort_order,record_id;
                 throw new InvalidOperationException("초과 식대의 카드 승인을 확인하지 못했습니다. 다시 결제하지 말고 승인 내역을 확인해 주세요.");
             }
         }
-        var plan = new StaffMealPlan(request.OrderId, request.StaffName, request.WorkDate, request.RequestedAtUtc, request.AllowanceAmount, request.TotalAmount, request.CardAmount, request.Items, false, false, "");
+        var plan = new StaffMealPlan(request.OrderId, request.StaffName, request.WorkDate, request.RequestedAtUtc, request.TotalAmount, request.AllowanceAmount, request.CardAmount, request.Items, false, false, "");
         plans.Add(plan);
         return plan;
     });
@@ -284,7 +281,7 @@ ORDER BY sort_order,record_id;
         if (plan.Completed) return plan;
         if (plan.CardAmount > 0)
         {
-            var snapshot = QueryVanTransactionHistory(new(StaffMealPolicy.CardOrderId(id)), null, null, null, 0, true);
+            var snapshot = QueryVanTransactionHistory([StaffMealPolicy.CardOrderId(id)], null, null, null, 0, true);
             var approvals = snapshot.Transactions.Where(t => t.Success).ToList();
             var canceled = approvals.Where(t => t.Action == "cancel").Select(t => t.OriginalTransactionId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             if (!approvals.Any(t => t.Action == "authorize" && t.Amount == plan.CardAmount && VanPaymentMethods.RequiresVanAuthorization(t.PaymentMethod) && !canceled.Contains(t.TransactionId)) || approvals.Any(t => t.Action == "cancel" && string.IsNullOrWhiteSpace(t.OriginalTransactionId)))

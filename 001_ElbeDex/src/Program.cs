@@ -1,4 +1,3 @@
-using PcCafeCommon.Models;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.NetworkInformation;
 using System.Net.Http;

@@ -229,7 +229,7 @@ public static class RemoteSupportProtocol
     {
         // The 800 cap only bounds work; the real limit is ReasonMaxLength, which is checked after
         // cleanup.
-        var prepared = InputSecurity.NormalizePlainText(raw, 800, allowNewlines: false);
+        var prepared = InputSecurity.NormalizePlainText(raw, 800, allowLineBreaks: false);
         var builder = new StringBuilder(prepared.Length);
         foreach (var ch in prepared)
         {
@@ -272,7 +272,7 @@ public static class RemoteSupportProtocol
 
     public static string NormalizeRequester(string? nickname)
     {
-        var normalized = InputSecurity.NormalizePlainText(nickname, RequesterMaxLength, allowNewlines: false);
+        var normalized = InputSecurity.NormalizePlainText(nickname, RequesterMaxLength, allowLineBreaks: false);
         // Trimming happens after the cap, so the result can be shorter than RequesterMaxLength.
         return new string(normalized.Where(character => character is not ('<' or '>')).ToArray()).Trim();
     }
@@ -381,7 +381,7 @@ public static class RemoteSupportWire
 
     public static string Text(JsonElement message, string name, int maxLength) =>
         message.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-            ? InputSecurity.NormalizePlainText(value.GetString(), maxLength, allowNewlines: false)
+            ? InputSecurity.NormalizePlainText(value.GetString(), maxLength, allowLineBreaks: false)
             : string.Empty;
 
     public static bool Flag(JsonElement message, string name) =>

@@ -119,20 +119,9 @@ public static class RestrictedHoursSeatReservationPolicy
         // Only the seat number and team-room group feed the selector; member fields are blank
         // because occupancy does not affect which seats a room resolves to.
         List<TeamRoomLiveSeat> live = seats.Select(seat => new TeamRoomLiveSeat(
-            PcNumber: TeamRoomAggregation.NormalizeSeatToken(seat.PcNumber),
-            CurrentMemberOccupied: false,
-            CurrentMemberId: "",
-            CurrentMemberName: "",
-            ElapsedMinutes: 0,
-            CurrentMemberGroup: seat.TeamRoomGroupName ?? string.Empty,
-            MemberMatched: false,
-            MatchedMemberId: "",
-            RemainingMinutes: 0,
-            DbUsedMinutes: 0,
-            CurrentMemberGrade: "",
-            CurrentMemberPracticeEnabled: "",
-            MatchedMemberGrade: "",
-            MatchedMemberPracticeEnabled: "")).ToList();
+            SeatToken: TeamRoomAggregation.NormalizeSeatToken(seat.PcNumber),
+            IsActive: false,
+            TeamRoomGroupName: seat.TeamRoomGroupName ?? string.Empty)).ToList();
 
         // This counter is shared across all rooms by ref, so synthetic numbers continue from room
         // to room instead of restarting at 101.

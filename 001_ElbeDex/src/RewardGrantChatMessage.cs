@@ -142,7 +142,7 @@ public static class RewardGrantChatMessage
         return InputSecurity.NormalizePlainText(
             builder.ToString().Trim(),
             BodyLength,
-            preserveLineBreaks: true);
+            allowLineBreaks: true);
     }
 
     private static string RewardLine(MarketingRewardPayoutSnapshot payout)

@@ -190,6 +190,18 @@ public static class RewardMarketingDelivery
     }
   }
 
+  /// <summary>
+  /// After a granted log is taken back, its pending notices are canceled and the log records when
+  /// it was retracted.
+  /// </summary>
+  public static void MarkRetracted(JsonObject state, string logId, DateTime nowUtc)
+  {
+    CancelForLog(state, logId, nowUtc);
+    if (RewardMarketingRules.Array(state, "logs").OfType<JsonObject>()
+      .FirstOrDefault(log => RewardMarketingRules.Text(log, "id") == logId) is { } retracted)
+      retracted["retractedAtUtc"] = nowUtc.ToString("O");
+  }
+
   public static DateTime RetryAt(DateTime utcNow, int attempts)
   {
     // Attempts 0–1 wait 1 minute, 2–4 wait 5 minutes and 5 or more wait 15 minutes. For example,

@@ -374,6 +374,45 @@ public static class RewardMarketingRules
     /// Done logs are dated by their effective time when present, falling back to their creation
     /// time.
     /// </summary>
+    /// <summary>
+    /// Changes one log by an operator's request: "reject" closes a waiting log and "retract" takes
+    /// back a granted one (the revoke transition). The result says whether the caller must recall
+    /// what the log credited; a repeated request changes nothing.
+    /// </summary>
+    public static JsonObject ChangeLog(JsonObject state, string operation, string id, DateTime nowUtc)
+    {
+        var log = Array(state, "logs").OfType<JsonObject>().FirstOrDefault(item => Text(item, "id") == id)
+            ?? throw new ArgumentException("지급 내역을 찾을 수 없습니다.");
+        var current = Text(log, "status");
+        var transition = operation == "retract" ? "revoke" : operation;
+        var next = NextLogStatus(current, transition);
+        if (transition is not ("reject" or "revoke"))
+            throw new RewardMarketingConflictException("현재 상태에서 요청한 처리를 할 수 없습니다.");
+        var changed = next != current;
+        if (changed)
+        {
+            log["status"] = next;
+            log["changedAtUtc"] = nowUtc.ToString("O");
+            if (transition == "reject") RewardMarketingDelivery.CancelForLog(state, id, nowUtc);
+            state["revision"] = checked(Number(state, "revision") + 1);
+        }
+        return new JsonObject { ["status"] = next, ["changed"] = changed, ["needsMileageRecall"] = changed && transition == "revoke" };
+    }
+
+    /// <summary>The change result as returned to the caller: the log id and operation with the outcome.</summary>
+    public static JsonObject NormalizeLogChangeResult(string operation, string id, JsonObject result) => new()
+    {
+        ["id"] = id,
+        ["operation"] = operation,
+        ["status"] = Text(result, "status"),
+        ["changed"] = Flag(result, "changed"),
+        ["needsMileageRecall"] = Flag(result, "needsMileageRecall")
+    };
+
+    /// <summary>A stable hash of a JSON payload, to tell a retried request from a different one.</summary>
+    public static string Fingerprint(JsonNode node) => Id(node.ToJsonString());
+    public static JsonObject NestedObject(JsonNode? node, string key) => node?[key] as JsonObject ?? new();
+    public static void SetNumber(JsonObject node, string key, long value) => node[key] = value;
     public static DateTime EffectiveLogAt(JsonNode log) => Utc(Text(log, "status") == "done" ? Text(log, "effectiveAtUtc", Text(log, "at")) : Text(log, "at"));
     public static bool IsRewardMarketingLogLinkedToSource(JsonNode log, string sourceId) => Text(log, "sourceId") == sourceId || Array(log, "contributingSourceIds").Any(id => id?.ToString() == sourceId);
     public static string RewardMarketingRecoverySource(JsonNode log) => Text(log, "recoverySourceId", Text(log, "sourceId"));

@@ -147,12 +147,12 @@ public static class RfFanTemperaturePlanner
         settings ??= new(false, "indoor", 26, 24, 24, 22, false, 60);
         // Works on a copy so the caller's settings are never changed.
         var normalized = settings with { };
-        normalized.TemperatureSource = (settings.TemperatureSource ?? string.Empty).Trim().ToLowerInvariant() switch
+        normalized = normalized with { TemperatureSource = (settings.TemperatureSource ?? string.Empty).Trim().ToLowerInvariant() switch
         {
             "outdoor" => "outdoor",
             "both" => "both",
             _ => "indoor"
-        };
+        } };
         return normalized;
     }
 

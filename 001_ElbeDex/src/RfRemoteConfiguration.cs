@@ -71,11 +71,7 @@ public static class RfRemoteDefaults
             CreatedAtUtc: now,
             UpdatedAtUtc: now,
             BoardId: "usb-local",
-            PlanId: "",
             CeilingFanIsRunning: default,
-            CeilingFanTemperatureText: "",
-            CeilingFanCurrentText: "",
-            CeilingFanColorBehaviorKey: "",
             FanTemperatureAutomation: null);
     }
 

@@ -2,6 +2,8 @@ using System.Text.Json;
 
 namespace ElbeDex;
 
+using Timer = System.Threading.Timer;
+
 /// <summary>
 /// Durable no-database store for hardware fingerprints and seat replacements. The monitor owns it;
 /// browsers can read and acknowledge the compact result but cannot erase detected history.

@@ -198,9 +198,7 @@ public static class SeatSessionExpirationEnforcer
             Math.Clamp(minimumChargeMinutes, 0, 525_600),
             Math.Max(0, seat.CouponSettledMinutes),
             pendingDeductionAmounts,
-            referenceTime: localNow,
-            keepCouponRowsOnZero: true,
-            successfulFinalizationExhaustsBalance: true);
+            now: localNow);
 
         updatedCoupons = projection.PendingDeduction.Coupons;
         updatedSeat = CreateExpiredSeatSnapshot(seat);
@@ -304,9 +302,7 @@ public static class SeatSessionExpirationEnforcer
                 Math.Clamp(minimumChargeMinutes, 0, 525_600),
                 reservedSettledMinutes,
                 reservedPendingDeductionAmounts,
-                referenceTime: reservedSettlementPoint,
-                keepCouponRowsOnZero: true,
-                successfulFinalizationExhaustsBalance: true);
+                now: reservedSettlementPoint);
 
             updatedCoupons = reservedProjection.PendingDeduction.Coupons;
             updatedSeat = CreateExpiredSeatSnapshot(seat);
@@ -457,9 +453,7 @@ public static class SeatSessionExpirationEnforcer
             Math.Clamp(minimumChargeMinutes, 0, 525_600),
             settledMinutes,
             pendingDeductionAmounts,
-            referenceTime: localNow,
-            keepCouponRowsOnZero: true,
-            successfulFinalizationExhaustsBalance: true);
+            now: localNow);
 
         updatedCoupons = projection.PendingDeduction.Coupons;
         // After the projection, a remaining balance of at most 1 is cleared, and the projection is
@@ -485,7 +479,7 @@ public static class SeatSessionExpirationEnforcer
         projection = projection with
         {
             ExpectedRemainingMinutes = clearedRemainingMinutes,
-            ExpectedRemainingValueAmount = clearedRemainingValueAmount,
+            ProjectedRemainingValueAmount = clearedRemainingValueAmount,
             DisplayRemainingMinutes = clearedRemainingMinutes
         };
         // The reason order matters: the offline deadline takes precedence over deduction
@@ -541,9 +535,7 @@ public static class SeatSessionExpirationEnforcer
             Math.Clamp(minimumChargeMinutes, 0, 525_600),
             settledMinutes,
             Array.Empty<int>(),
-            referenceTime: localNow,
-            keepCouponRowsOnZero: true,
-            successfulFinalizationExhaustsBalance: true);
+            now: localNow);
 
         updatedCoupons = TimeBillingCalculator.ClearTinyRemainingBalance(
             coupons,

@@ -336,6 +336,24 @@ public static partial class StaffRosterStore
     {
         return NormalizeProfilePath(path, StoragePaths.BaseDirectory);
     }
+
+    /// <summary>
+    /// A relative path is taken from baseDirectory; an absolute path that no longer exists (the
+    /// folder moved) is looked up by file name in baseDirectory's staff-profile-images folder.
+    /// Blank gives null.
+    /// </summary>
+    public static string? NormalizeProfilePath(string? path, string baseDirectory)
+    {
+        var value = (path ?? string.Empty).Trim();
+        if (value.Length == 0) return null;
+        if (Uri.TryCreate(value, UriKind.Absolute, out var uri) && uri.IsFile) value = uri.LocalPath;
+        value = value.Replace('\\', Path.DirectorySeparatorChar).Replace('/', Path.DirectorySeparatorChar);
+        if (!Path.IsPathRooted(value)) return Path.GetFullPath(Path.Combine(baseDirectory, value));
+        var fullPath = Path.GetFullPath(value);
+        if (File.Exists(fullPath)) return fullPath;
+        var moved = Path.Combine(baseDirectory, "staff-profile-images", Path.GetFileName(fullPath));
+        return File.Exists(moved) ? moved : fullPath;
+    }
     private static StaffRosterMemberSnapshot NormalizeStaff(StaffRosterMemberSnapshot staff)
     {
         return new StaffRosterMemberSnapshot

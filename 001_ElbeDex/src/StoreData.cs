@@ -48,10 +48,10 @@ public sealed record KioskRuntimeHeartbeatSnapshot(
     public static KioskRuntimeHeartbeatSnapshot FromRequest(KioskRuntimeHeartbeatRequest request) =>
         new(
             InputSecurity.NormalizeIdentifier(request.KioskId, 80, Environment.MachineName),
-            InputSecurity.NormalizePlainText(request.DeviceName, 120, allowTabs: false),
+            InputSecurity.NormalizePlainText(request.DeviceName, 120, allowLineBreaks: false),
             InputSecurity.NormalizeIdentifier(request.ActiveViewName, 80, "unknown"),
-            InputSecurity.NormalizePlainText(request.AppVersion, 40, allowTabs: false),
-            InputSecurity.NormalizePlainText(request.Detail, 300, allowTabs: false),
+            InputSecurity.NormalizePlainText(request.AppVersion, 40, allowLineBreaks: false),
+            InputSecurity.NormalizePlainText(request.Detail, 300, allowLineBreaks: false),
             DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture),
             StoreRemoteUpdates.NormalizeDeviceStatus(request.RemoteUpdate),
             null,

@@ -34,7 +34,7 @@ public static class TeamRoomAnnouncementPolicy
         if (!matches) return null;
         // Entry kinds can be resolved with no room in the snapshot, so a placeholder room built
         // from the entry's id and name feeds the formatter.
-        room ??= new TeamRoomSnapshot(entry!.RoomId, entry.RoomName, 4, 0, 0, seatCount: 0);
+        room ??= new TeamRoomSnapshot(entry!.RoomId, entry.RoomName, 4, 0, 0);
         return TeamRoomTtsSettings.Format(settings, room, kind, entry, forClient);
     }
 }

@@ -9,7 +9,7 @@ public static partial class TeamRoomCallDeadline
     /// </summary>
     public static TeamRoomQueueEntrySnapshot? CurrentCall(IEnumerable<TeamRoomQueueEntrySnapshot> queue, string roomId)
         => queue.Where(e => e.RoomId.Equals(roomId, StringComparison.OrdinalIgnoreCase)
-            && e.Status == TeamRoomQueueDefaults.Calling)
+            && e.Status == TeamRoomQueueStatuses.Called)
             .OrderByDescending(e => TeamRoomDefaults.ParseUtc(e.CalledAtUtc))
             .ThenByDescending(e => TeamRoomDefaults.ParseUtc(e.RegisteredAtUtc))
             .ThenBy(e => e.EntryId, StringComparer.Ordinal)

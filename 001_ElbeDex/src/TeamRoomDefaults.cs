@@ -124,7 +124,7 @@ public static class TeamRoomDefaults
             UnlockExpireMinutes: 0,
             TabletRoomPickEnabled: true,
             AutoCallOnVacant: false,
-            TtsRules: null);
+            TtsAnnouncements: null);
     }
 
     public static TeamRoomSettingsSnapshot NormalizeSettings(TeamRoomSettingsSnapshot? settings)
@@ -217,7 +217,7 @@ public static class TeamRoomDefaults
             UnlockExpireMinutes: Math.Clamp(settings.UnlockExpireMinutes, 0, MaxUnlockExpireMinutes),
             TabletRoomPickEnabled: settings.TabletRoomPickEnabled,
             AutoCallOnVacant: settings.AutoCallOnVacant,
-            TtsRules: TeamRoomTtsSettings.Normalize(settings));
+            TtsAnnouncements: TeamRoomTtsSettings.Normalize(settings));
     }
 
     public static TeamRoomSnapshot NormalizeRoom(TeamRoomSnapshot room)

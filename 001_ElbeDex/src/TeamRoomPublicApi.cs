@@ -5,9 +5,9 @@ namespace ElbeDex;
 /// <summary>서버가 거절한 대기열 요청의 기계 가독 오류 코드를 호출자로 전달합니다.</summary>
 public sealed class TeamRoomQueueRequestException(
     string message,
-    string code,
-    Exception inner
-) : HttpRequestException(message, inner)
+    HttpStatusCode statusCode,
+    string code
+) : HttpRequestException(message, null, statusCode)
 {
     public string Code { get; } = code;
 

@@ -151,8 +151,7 @@ public static class TeamRoomSmsPolicy
         TeamRoomQueueEntrySnapshot entry,DateTime now)
     {
         // Copies the entry so the caller's snapshot keeps its original notice list.
-        var result=entry with{};
-        result.SmsNotices=entry.SmsNotices?.Select(notice=>
+        var result=entry with{SmsNotices=entry.SmsNotices?.Select(notice=>
         {
             if(notice.Kind!=CallReturned||notice.State!="waiting-result")
                 return notice;
@@ -170,7 +169,7 @@ public static class TeamRoomSmsPolicy
                 FinishedAtUtc=delivered
                     ?""
                     :now.ToString("O",System.Globalization.CultureInfo.InvariantCulture)};
-        }).ToList();
+        }).ToList()};
         return result;
     }
 
@@ -230,9 +229,9 @@ public static class TeamRoomSmsPolicy
         string? storeName,TeamRoomSettingsSnapshot settings,
         TeamRoomQueueEntrySnapshot entry,string kind)
     {
-        var shop=InputSecurity.NormalizePlainText(storeName,40,required:true);
+        var shop=InputSecurity.NormalizePlainText(storeName,40,allowLineBreaks:true);
         if(shop.Length==0)shop="PC방";
-        var room=InputSecurity.NormalizePlainText(entry.RoomName,40,required:true);
+        var room=InputSecurity.NormalizePlainText(entry.RoomName,40,allowLineBreaks:true);
         var ticket=string.IsNullOrWhiteSpace(entry.TicketNo)
             ?""
             :"\n접수번호: "+entry.TicketNo;

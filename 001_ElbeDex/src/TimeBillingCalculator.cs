@@ -618,10 +618,10 @@ public static class TimeBillingCalculator
 
         return new TimeRemainingProjection(
             SettlementPreview: settlementPreview,
-            BaseCoupons: observedBaseCoupons,
-            AfterPendingDeduction: afterPendingDeduction,
+            BaseSettledCoupons: observedBaseCoupons,
+            PendingDeduction: afterPendingDeduction,
             PendingDeductionTotal: pendingDeductionTotal,
-            ProjectedRemainingMinutes: projectedRemainingMinutes,
+            ExpectedRemainingMinutes: projectedRemainingMinutes,
             ProjectedRemainingValueAmount: Math.Max(0, GetRemainingValueAmount(afterPendingDeduction.Coupons, ownerType, ownerId, localNow)),
             DisplayRemainingMinutes: Math.Max(0, resolvedDisplayRemainingMinutes),
             ResolvedRemainingMinutes: Math.Max(0, GetRemainingMinutes(couponList, ownerType, ownerId, localNow)));

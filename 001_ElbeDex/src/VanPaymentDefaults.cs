@@ -14,12 +14,12 @@ public static class VanPaymentDefaults
     {
         return new VanPaymentSettingsSnapshot(
             IsEnabled: false,
-            AllowStoreFallback: true,
+            TestMode: false,
             SelectedProviderId: "mock",
             ProviderOptions: VanProviderIds.CreateDefaultOptions(),
             MerchantId: string.Empty,
             TerminalId: string.Empty,
-            KpnProductSerialNumber: string.Empty,
+            StoreName: "",
             ConnectionMode: "tcp",
             IpAddress: "127.0.0.1",
             Port: 0,
@@ -28,13 +28,9 @@ public static class VanPaymentDefaults
             HttpEndpoint: string.Empty,
             DllPath: string.Empty,
             TimeoutSeconds: 30,
-            LinkImmediateSale: true,
-            LinkImmediateSaleFallbackToPopup: false,
-            StoreName: "",
-            PaymentMethodLabel: "",
-            BusinessNumber: "",
-            OwnerName: "",
-            StoreAddress: "");
+            AutoApproveMock: false,
+            PrintReceipt: false,
+            KpnProductSerialNumber: string.Empty);
     }
 
     /// <summary>

@@ -1024,5 +1024,3 @@ internal static class VncRfbProtocol
         }
     }
 }
-
-internal sealed record RfbRectHeader(ushort X, ushort Y, ushort Width, ushort Height, int Encoding);

@@ -16,6 +16,7 @@ public sealed record VtopGameInfo(
     string Source = "vtop",
     double? ProgressPercent = null,
     string StatusText = "",
+    bool Bound = false,
     bool CanInstall = false,
     bool CanDelete = false,
     string Operation = "",

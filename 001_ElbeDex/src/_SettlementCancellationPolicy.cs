@@ -3,21 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace ElbeDex;
 
-public enum SettlementCancellationEligibilityReason
-{
-    Eligible,
-    AlreadyCanceled,
-    MissingSettlement,
-    AutomaticTimeDepletion,
-    InvalidRemainingTime,
-    NoRemainingTime,
-    InvalidSettlementTime,
-    SettlementTimeIsInFuture,
-    CancellationWindowExpired,
-    StaffSettlement,
-    DifferentResumeSeat
-}
-
 public readonly record struct SettlementCancellationRestoration(
     int ActualUsedMinutes,
     int BaseChargeMinutes,

@@ -192,7 +192,7 @@ sealed class CheckForm : Form
             // released before the stop is requested so that input comes back even while the run is
             // still winding down.
             try { _input = new CheckInputLock(() => BeginInvoke(() => { ReleaseInputLock(); RequestStop(CheckStopReason.Emergency); })); }
-            catch (Win32Exception error) { PcCheckRuntime.Log(_request.RunId, "input lock unavailable: " + error.Message); notes.Add("키보드·마우스 차단을 켜지 못해 차단 없이 점검했습니다"); }
+            catch (Exception error) when (error is Win32Exception or EntryPointNotFoundException) { PcCheckRuntime.Log(_request.RunId, "input lock unavailable: " + error.Message); notes.Add("키보드·마우스 차단을 켜지 못해 차단 없이 점검했습니다"); }
             _timer.Start();
             _current = 0;
             while (_current < _report.Steps.Length)
@@ -499,7 +499,7 @@ sealed class CheckForm : Form
         var step3 = $"{active + 1:00}  /  {steps.Length:00}    ·    {PcCheckPolicy.Label(step.Item)}"; TextAt(g, step3, 772, 188, 15, accent, bold: true);
         // The pill is placed 18 units after the measured width of the header text, so it follows
         // the text whatever its length.
-        if (step.Metrics?.Any(m => m.Label is "연산 오류" or "오류" or "픽셀·API 오류" && double.IsFinite(m.Value)) == true) { var measured = PcCheckPolicy.HasMeasuredErrors(step); Pill(g, measured ? "오류 발견" : "오류 없음", 772 + g.MeasureString(step3, _visuals.TextFont(15, true), PointF.Empty, StringFormat.GenericTypographic).Width + 18, 183, 104, measured ? Amber : Green); }
+        if (step.Metrics?.Any(m => m.Label is "연산 오류" or "오류" or "픽셀·API 오류" && double.IsFinite(m.Value)) == true) { var measured = PcCheckPolicy.HasMeasuredErrors(step); Pill(g, measured ? "오류 발견" : "오류 없음", 772 + g.MeasureString(step3, _visuals.TextFont(15, true, false), PointF.Empty, StringFormat.GenericTypographic).Width + 18, 183, 104, measured ? Amber : Green); }
         var title = step.Item switch { "cpu" => "프로세서 부하 테스트", "memory" => "메모리 오류 검사", "gpu" => "GPU 렌더 테스트", "internal-network" => "내부 네트워크 속도 측정", _ => "외부 인터넷 속도 측정" };
         TextAt(g, title, 772, 217, 34, Ink, bold: true, width: 640); TextAt(g, DeviceDescription(step), 772, 266, 18, Muted, width: 640);
         var duration = step.Item is "cpu" or "memory" or "gpu"; TextAt(g, duration ? "남은 시간" : "측정 단계", 1418, 184, 14, Dim, width: 250, right: true);

@@ -23,9 +23,9 @@ internal static class CheckPower
 
     internal static void KeepAwake(bool on)
     {
-        SetThreadExecutionState(on ? Continuous | SystemRequired | DisplayRequired : Continuous);
         try
         {
+            SetThreadExecutionState(on ? Continuous | SystemRequired | DisplayRequired : Continuous);
             // 화면보호기가 켜져 있을 때만 끄고, 해제할 때 되돌린다.
             if (on && !_screenSaverOff && SystemParametersInfo(GetScreenSaveActive, 0, out bool active, 0) && active)
                 _screenSaverOff = SystemParametersInfo(SetScreenSaveActive, 0, 0, 0);
@@ -36,16 +36,21 @@ internal static class CheckPower
                 _screenSaverOff = false;
             }
         }
-        catch (EntryPointNotFoundException) { }
+        // Outside Windows (Mono) the power calls are missing: the entry point or, for advapi32, the library.
+        catch (Exception error) when (error is EntryPointNotFoundException or DllNotFoundException) { }
     }
 
     internal static bool CancelPendingShutdown()
     {
-        // The privilege is requested until one attempt succeeds. After a failure, the abort is
-        // still attempted.
-        if (!_shutdownPrivilege) _shutdownPrivilege = EnableShutdownPrivilege();
-        // A null machine name means the local computer.
-        return AbortSystemShutdown(null);
+        try
+        {
+            // The privilege is requested until one attempt succeeds. After a failure, the abort is
+            // still attempted.
+            if (!_shutdownPrivilege) _shutdownPrivilege = EnableShutdownPrivilege();
+            // A null machine name means the local computer.
+            return AbortSystemShutdown(null);
+        }
+        catch (Exception error) when (error is EntryPointNotFoundException or DllNotFoundException) { return false; }
     }
 
     internal static void ExplainShutdownBlock(nint window, bool on)

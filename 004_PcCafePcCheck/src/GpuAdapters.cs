@@ -19,6 +19,62 @@ internal static class GpuAdapters
     [DllImport("dxgi.dll", EntryPoint = "CreateDXGIFactory1")]
     private static extern unsafe int CreateDXGIFactory1(Guid* riid, nint* factory);
 
+    /// <summary>
+    /// Hardware adapters, high-performance first (IDXGIFactory6), or in EnumAdapters1 order where
+    /// Factory6 is missing. An empty list when DXGI cannot be read.
+    /// </summary>
+    internal static unsafe IReadOnlyList<GpuAdapterInfo> HighPerformanceFirst()
+    {
+        var adapters = new List<GpuAdapterInfo>();
+        nint factory = 0, factory6 = 0;
+        try
+        {
+            var factoryId = Factory1;
+            if (CreateDXGIFactory1(&factoryId, &factory) < 0) return adapters;
+            var factory6Id = Factory6;
+            var adapterId = Adapter1;
+            if (((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)Slot(factory, 0))(factory, &factory6Id, &factory6) < 0)
+                factory6 = 0;
+            for (uint index = 0; ; index++)
+            {
+                nint adapter;
+                // DXGI_GPU_PREFERENCE_HIGH_PERFORMANCE is 2; DXGI_ERROR_NOT_FOUND (negative) ends the list.
+                var found = factory6 != 0
+                    ? ((delegate* unmanaged[Stdcall]<nint, uint, int, Guid*, nint*, int>)Slot(factory6, 29))(factory6, index, 2, &adapterId, &adapter)
+                    : ((delegate* unmanaged[Stdcall]<nint, uint, nint*, int>)Slot(factory, 12))(factory, index, &adapter);
+                if (found < 0) break;
+                AdapterDesc1 desc;
+                var read = ((delegate* unmanaged[Stdcall]<nint, AdapterDesc1*, int>)Slot(adapter, 10))(adapter, &desc);
+                Release(adapter);
+                // DXGI_ADAPTER_FLAG_SOFTWARE (2): the Basic Render Driver is not a GPU to check.
+                if (read >= 0 && (desc.Flags & 2) == 0)
+                    adapters.Add(new GpuAdapterInfo(new string(desc.Description), desc.VendorId, desc.DedicatedVideoMemory));
+            }
+        }
+        catch (Exception error) when (error is DllNotFoundException or EntryPointNotFoundException) { }
+        finally
+        {
+            if (factory6 != 0) Release(factory6);
+            if (factory != 0) Release(factory);
+        }
+        return adapters;
+    }
+
+    private static unsafe void Release(nint instance) =>
+        ((delegate* unmanaged[Stdcall]<nint, uint>)Slot(instance, 2))(instance);
+
+    /// <summary>DXGI_ADAPTER_DESC1.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private unsafe struct AdapterDesc1
+    {
+        public fixed char Description[128];
+        public uint VendorId, DeviceId, SubSysId, Revision;
+        public nuint DedicatedVideoMemory, DedicatedSystemMemory, SharedSystemMemory;
+        public uint AdapterLuidLow;
+        public int AdapterLuidHigh;
+        public uint Flags;
+    }
+
     /// <summary>목록 첫 장치가 아닌 다른 장치로 읽혔으면 첫 장치를 돌려줘요. 수리에는 쓰지 않아요.</summary>
     /// <remarks>
     /// 고성능을 판단하지 않아요. 읽힌 장치보다 다른 장치가 앞서 나올 때뿐이에요.

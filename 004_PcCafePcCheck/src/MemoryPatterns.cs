@@ -2,6 +2,17 @@ using System.Runtime.CompilerServices;
 
 namespace PcCafePcCheck;
 
+/// <summary>The patterns in the order of MemoryPatterns.Names.</summary>
+internal enum MemoryPattern
+{
+    Address,
+    MovingInversion,
+    Checkerboard,
+    Random,
+    WalkingBits,
+    Move
+}
+
 internal static class MemoryPatterns
 {
     internal static readonly string[] Names =
@@ -124,6 +135,19 @@ internal static class MemoryPatterns
             // Runs even on cancellation, so bytes checked before stopping are still counted.
             errors.VerifiedBytes += checkedWords * 4L;
         }
+    }
+
+    /// <summary>
+    /// Overlapping block move: the words slide down by shift and the first shift words wrap to the
+    /// end, so afterwards word i holds what word (i + shift) % Length held, as VerifyMoved expects.
+    /// </summary>
+    internal static void Move(Span<uint> memory, int shift, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        shift %= memory.Length;
+        var head = memory.Slice(0, shift).ToArray();
+        memory.Slice(shift).CopyTo(memory);
+        head.CopyTo(memory.Slice(memory.Length - shift));
     }
 
     internal static void VerifyMoved(

@@ -5,13 +5,7 @@ using ElbeDex;
 
 namespace PcCafePcCheck;
 
-interface INetworkTransport : IDisposable
-{
-    Task<IPAddress[]> ResolveAsync(string host, CancellationToken ct);
-    Task<long?> PingAsync(IPAddress address, CancellationToken ct);
-    Task<double> DownloadAsync(Uri uri, CancellationToken ct);
-    Task<double> UploadAsync(Uri uri, CancellationToken ct);
-}
+// INetworkTransport is declared once, in NetworkTransport.cs beside its implementation.
 
 interface ISpeedtestRunner
 {

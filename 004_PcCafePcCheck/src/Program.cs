@@ -62,7 +62,7 @@ static class Program
         var id = args[0];
         // The lease is taken before the mutex, so a run during an update is reported as
         // update-in-progress, not as already checking.
-        using var activity = PcCheckActivityLease.TryAcquire(PcCheckRuntime.Root);
+        using var activity = PcCheckActivityLease.TryAcquire(PcCheckRuntime.Root, false);
         if (activity is null)
         {
             PcCheckRuntime.Write(new PcCheckReport(id, "failed",

@@ -310,6 +310,13 @@ internal sealed class CheckVisualAssets : IDisposable
             _fonts.AddMemoryFont(memory, bytes.Length);
         }
         Sans = _fonts.Families.FirstOrDefault() ?? new FontFamily("Malgun Gothic");
+        // Mono's GDI+ (libgdiplus 6.1 with Pango) draws the fonts of a private collection as empty
+        // boxes; there the installed copy of the same family (Debian's fonts-nanum) is drawn instead.
+        if (Type.GetType("Mono.Runtime") is not null)
+        {
+            try { Sans = new FontFamily(Sans.Name); }
+            catch (ArgumentException) { }
+        }
         Mono = new FontFamily("Consolas");
     }
 

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Threading;
 using ElbeDex;
-using PcCafeShared;
 
 namespace PcCafeMonitorAgent;
 
@@ -158,11 +157,11 @@ public partial class App : Application
             int result = 0;
             try
             {
-                var profile = AgentProfile.Load();
-                using var cert = AgentCertificate.LoadOrCreate(profile);
+                var loaded = AgentProfile.Load();
+                using var cert = AgentCertificate.LoadOrCreate(loaded);
                 // The argument after --build-client, if present, is passed as the build target. If
                 // the flag is last, null is passed.
-                string built = ClientPackageBuilder.Build(profile, buildArg + 1 < e.Args.Length ? e.Args[buildArg + 1] : null);
+                string built = ClientPackageBuilder.Build(loaded, buildArg + 1 < e.Args.Length ? e.Args[buildArg + 1] : null);
                 // The outcome goes to last-build.txt because this mode shows no UI. Failures are
                 // written as "ERROR " plus the message.
                 File.WriteAllText(Path.Combine(AgentProfile.Directory, "last-build.txt"), built);
@@ -183,9 +182,9 @@ public partial class App : Application
             int result = 1;
             try
             {
-                var profile = AgentProfile.Load();
-                FirewallRules.Apply(profile);
-                result = FirewallRules.Check(profile) ? 0 : 1;
+                var loaded = AgentProfile.Load();
+                FirewallRules.Apply(loaded);
+                result = FirewallRules.Check(loaded) ? 0 : 1;
             }
             catch { }
             Shutdown(result);
@@ -246,7 +245,7 @@ public partial class App : Application
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
         AgentProfile profile;
-        AgentCertificate certificate;
+        System.Security.Cryptography.X509Certificates.X509Certificate2 certificate;
         try
         {
             profile = _profile = AgentProfile.Load();

@@ -55,7 +55,7 @@ internal sealed class UtilSyncTargets
 internal sealed record VtopCatalogGame(int Id, int UniversalId, string Name, long Version, long Size, double LastUpdate, long Clicks, string RelativePath, string InstallPath, bool HasInstallMetadata = true);
 internal sealed record VtopDownloadTask(string Name, int UniversalId, string Path, int Status, double? Percent);
 
-internal static class VtopCatalog
+internal static partial class VtopCatalog
 {
     internal static bool NoPatchInProgress(VtopDownloadTask[] tasks, long downloadSpeed) =>
         downloadSpeed == 0 && tasks.All(t => t.Status is 1 or 4 or 6 or 8 or 9 or 10 or 11 or 12 or 14 or 15 or 16 or 17 or 19);

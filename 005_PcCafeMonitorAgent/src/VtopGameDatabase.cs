@@ -78,7 +78,7 @@ internal sealed class VtopGameDatabase
         if (!paths.All(VtopDeletePaths.IsAbsent)) throw new IOException("Game files still exist");
         await using var connection = Connection(_charset);
         await connection.OpenAsync(ct);
-        await using var transaction = await connection.BeginTransactionAsync(new() { TransactionBehavior = FbTransactionBehavior.Write | FbTransactionBehavior.NoWait | FbTransactionBehavior.ReadCommitted | FbTransactionBehavior.RecVersion }, ct);
+        await using var transaction = await connection.BeginTransactionAsync(new FbTransactionOptions { TransactionBehavior = FbTransactionBehavior.Write | FbTransactionBehavior.NoWait | FbTransactionBehavior.ReadCommitted | FbTransactionBehavior.RecVersion }, ct);
         await using (var command = new FbCommand("DELETE FROM GAMES WHERE ID = @id AND APP_NAME = @name AND APP_PATH = @path AND APP_STATUS = 3 AND (APP_SYNC = 0 OR APP_SYNC IS NULL) AND COALESCE(LDKDISK, '') = @sync", connection, transaction) { CommandTimeout = 5 })
         {
             command.Parameters.AddWithValue("@id", expected.Id);

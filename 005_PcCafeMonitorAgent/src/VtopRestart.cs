@@ -122,6 +122,26 @@ internal static class VtopRestart
             });
     }
 
+    /// <summary>
+    /// Finishes the restart an interrupted WithStoppedAsync left noted for this root: unless the
+    /// process that wrote the note is still running, the services and programs it stopped are
+    /// started again and the note is removed.
+    /// </summary>
+    internal static async Task RecoverInterruptedAsync(string? root, CancellationToken ct)
+    {
+        if (string.IsNullOrEmpty(root) || !File.Exists(RecoveryPath(root))) return;
+        var plan = JsonSerializer.Deserialize<Recovery>(File.ReadAllText(RecoveryPath(root))) ?? throw new InvalidDataException("Recovery note");
+        try
+        {
+            using var owner = Process.GetProcessById(plan.Owner);
+            if (plan.Owner != 0 && owner.StartTime.ToUniversalTime() == plan.OwnerStartedUtc) return;
+        }
+        catch (ArgumentException) { }
+        foreach (var service in plan.Services) await ServiceAsync(service, true, ct);
+        foreach (var program in plan.Programs) StartProgramIfMissing(plan.Root, program);
+        File.Delete(RecoveryPath(root));
+    }
+
     private static bool ServiceRunning(string name)
     {
         var manager = OpenSCManager(null, null, 1);

@@ -360,7 +360,7 @@ internal sealed class ClientGamePerformance : IDisposable
                 // record that `with` copies from is never mutated in place.
                 var hours = (double[])(before.HourlyActiveSeconds ?? new double[24]).Clone();
                 var buckets = (double[])(before.FpsBucketSeconds ?? new double[4]).Clone();
-                var missingReasons = new Dictionary<string, double>(before.FpsMissingReasonSeconds ?? new Dictionary<string, double>());
+                var missingReasons = (before.FpsMissingReasonSeconds ?? new Dictionary<string, double>()).ToDictionary(p => p.Key, p => p.Value);
                 hours[chunk.Hour] += chunk.Seconds;
                 var bucket = sliceFps ? FpsBucketIndex(fps_, monitorRefreshHz) : -1;
                 if (sliceFps && bucket >= 0) buckets[bucket] += chunk.Seconds;
@@ -447,7 +447,7 @@ internal sealed class ClientGamePerformance : IDisposable
         // The id is derived from pid and start time, so the same process run always maps to the
         // same id. If the start time is unreadable, a random id is used instead.
         var runtimeId = started is null ? Guid.NewGuid().ToString("N")
-            : new Guid(SHA256.HashData(Encoding.UTF8.GetBytes($"{f.ProcessId}|{started.Value:O}"))[..16]).ToString("N");
+            : new Guid(SHA256.HashData(Encoding.UTF8.GetBytes($"{f.ProcessId}|{started.Value:O}")).AsSpan(0, 16).ToArray()).ToString("N");
         var computed = (f.ProcessName, runtimeId, started);
         // The runtime cache is capped at 64 entries by evicting an arbitrary first key.
         if (_runtimes.Count >= 64) _runtimes.Remove(_runtimes.Keys.First());

@@ -84,6 +84,8 @@ internal static class NoticeHost
 
         var recorder = new NoticeShownRecorder(options.MarkerPath, loaded.Manifest.Version,
             null, ClientLog.Write);
+        // "Shows it once": a notice already seen in this logon exits without a window.
+        if (recorder.WasShown) return 0;
         using var presenter = new NoticeImagePresenter();
         using var form = new ImageNoticeForm(controller, presenter, workingArea.Value);
         form.FirstRevealed += () => recorder.Record("창이 손님 눈에 보임");

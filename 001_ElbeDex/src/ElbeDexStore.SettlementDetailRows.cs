@@ -1,0 +1,156 @@
+using Npgsql;
+
+namespace ElbeDex;
+
+public sealed partial class ElbeDexStore
+{
+    private static SeatSettlementDetailSnapshot? ReadSeatSettlementDetailPayload(string encryptedPayload, string encryptionKey)
+    {
+        var detail = JsonSerializer.Deserialize<SeatSettlementDetailSnapshot>(
+            EncryptionServices.Decrypt(encryptedPayload, encryptionKey),
+            SerializerOptions);
+        return detail is null ? null : SeatSettlementDetailDefaults.Normalize(detail);
+    }
+
+    private static void UpsertSeatSettlementDetail(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
+        SeatSettlementDetailSnapshot detail,
+        string encryptionKey)
+    {
+        var normalized = SeatSettlementDetailDefaults.Normalize(detail);
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = """
+            INSERT INTO seat_settlement_details (row_key, pc_number, member_id, payload, settled_at_utc)
+            VALUES (@rowKey, @pcNumber, @memberId, @payload, @settledAtUtc)
+            ON CONFLICT (row_key) DO UPDATE SET
+                pc_number = EXCLUDED.pc_number,
+                member_id = EXCLUDED.member_id,
+                payload = EXCLUDED.payload,
+                settled_at_utc = EXCLUDED.settled_at_utc;
+            """;
+        command.Parameters.AddWithValue("rowKey", normalized.SettlementId);
+        command.Parameters.AddWithValue("pcNumber", normalized.SeatNumber);
+        command.Parameters.AddWithValue("memberId", normalized.MemberId);
+        command.Parameters.AddWithValue("payload", EncryptionServices.Encrypt(JsonSerializer.Serialize(normalized, SerializerOptions), encryptionKey));
+        command.Parameters.AddWithValue("settledAtUtc", ParseTimestampUtc(normalized.SettledAtUtc));
+        command.ExecuteNonQuery();
+    }
+
+    private static bool TryLoadSeatSettlementDetailById(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
+        string encryptionKey,
+        string settlementId,
+        [NotNullWhen(true)] out SeatSettlementDetailSnapshot? detail)
+    {
+        detail = LoadSeatSettlementDetailRows(
+                connection,
+                transaction,
+                encryptionKey,
+                "SELECT payload FROM seat_settlement_details WHERE row_key = @value;",
+                (settlementId ?? string.Empty).Trim())
+            .FirstOrDefault();
+        return detail is not null;
+    }
+
+    /// <summary>
+    /// Finds the member's settlement of the session whose ticks end the settlement id. A
+    /// non-canceled one is preferred over a canceled one.
+    /// </summary>
+    private static bool TryLoadSeatSettlementDetailBySession(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
+        string encryptionKey,
+        string memberId,
+        long sessionTicks,
+        [NotNullWhen(true)] out SeatSettlementDetailSnapshot? detail)
+    {
+        detail = LoadSeatSettlementDetailRows(
+                connection,
+                transaction,
+                encryptionKey,
+                "SELECT payload FROM seat_settlement_details WHERE lower(member_id) = lower(@value) ORDER BY settled_at_utc DESC, row_key DESC;",
+                (memberId ?? string.Empty).Trim())
+            .Where(item => TryParseFinalSettlementSessionTicks(item.SettlementId, out var ticks) && ticks == sessionTicks)
+            .OrderBy(item => SettlementCancellationPolicy.IsCanceled(item))
+            .FirstOrDefault();
+        return detail is not null;
+    }
+
+    /// <summary>
+    /// A stored settlement of the same member within 10 seconds that the duplicate rules match
+    /// (the same window DeduplicateSeatSettlementDetails uses).
+    /// </summary>
+    private static bool TryFindDuplicateSeatSettlementDetail(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
+        string encryptionKey,
+        SeatSettlementDetailSnapshot incoming,
+        [NotNullWhen(true)] out SeatSettlementDetailSnapshot? duplicate)
+    {
+        var settledAtUtc = ParseTimestampUtc(incoming.SettledAtUtc);
+        duplicate = LoadSeatSettlementDetailRows(
+                connection,
+                transaction,
+                encryptionKey,
+                "SELECT payload FROM seat_settlement_details WHERE lower(member_id) = lower(@value) ORDER BY settled_at_utc DESC, row_key DESC;",
+                (incoming.MemberId ?? string.Empty).Trim())
+            .Where(existing =>
+                Math.Abs((ParseTimestampUtc(existing.SettledAtUtc) - settledAtUtc).TotalSeconds) <= 10d &&
+                IsDuplicateSeatSettlementDetail(existing, incoming))
+            .OrderBy(existing => SettlementCancellationPolicy.IsCanceled(existing))
+            .FirstOrDefault();
+        return duplicate is not null;
+    }
+
+    private static List<SeatSettlementDetailSnapshot> LoadSeatSettlementDetailRows(
+        NpgsqlConnection connection,
+        NpgsqlTransaction? transaction,
+        string encryptionKey,
+        string sql,
+        string value)
+    {
+        var details = new List<SeatSettlementDetailSnapshot>();
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = sql;
+        command.Parameters.AddWithValue("value", value);
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            var detail = ReadSeatSettlementDetailPayload(reader.GetString(0), encryptionKey);
+            if (detail is not null)
+            {
+                details.Add(detail);
+            }
+        }
+
+        return details;
+    }
+
+    /// <summary>
+    /// Every stored settlement, newest first.
+    /// </summary>
+    public IReadOnlyList<SeatSettlementDetailSnapshot> LoadSeatSettlementDetails()
+    {
+        EnsureCreated();
+        var encryptionKey = GetCurrentEncryptionKey();
+        using var connection = OpenConnection();
+        var details = new List<SeatSettlementDetailSnapshot>();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT payload FROM seat_settlement_details ORDER BY settled_at_utc DESC, row_key DESC;";
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            var detail = ReadSeatSettlementDetailPayload(reader.GetString(0), encryptionKey);
+            if (detail is not null)
+            {
+                details.Add(detail);
+            }
+        }
+
+        return details;
+    }
+}

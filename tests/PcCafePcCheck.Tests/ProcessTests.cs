@@ -1,0 +1,119 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using ElbeDex;
+using PcCafePcCheck;
+using Xunit;
+
+namespace PcCafePcCheck.Tests;
+
+public class NetworkProbeTests
+{
+    /// <summary>
+    /// The test's own HTTPS server on 127.0.0.1 (005's PcCheckNetworkEndpoint does not build yet):
+    /// GET answers the 8 MiB body, POST reads the upload; each answer closes the connection.
+    /// </summary>
+    static async Task Serve(TcpListener listener, X509Certificate2 certificate, List<string> tickets)
+    {
+        while (true)
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            using var tls = new SslStream(client.GetStream());
+            await tls.AuthenticateAsServerAsync(certificate);
+            var head = new StringBuilder();
+            var one = new byte[1];
+            while (!head.ToString().EndsWith("\r\n\r\n") && await tls.ReadAsync(one) == 1) head.Append((char)one[0]);
+            var lines = head.ToString().Split("\r\n");
+            lock (tickets) tickets.Add(lines.FirstOrDefault(l => l.StartsWith("X-PcCheck-Ticket:"), ""));
+            var length = lines.Select(l => l.Split(':', 2)).Where(p => p[0].Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
+                .Select(p => int.Parse(p[1])).FirstOrDefault();
+            await tls.ReadExactlyAsync(new byte[length]);
+            var body = lines[0].StartsWith("GET") ? NetworkTransport.Bytes : 0;
+            await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body}\r\nConnection: close\r\n\r\n"));
+            await tls.WriteAsync(new byte[body]);
+        }
+    }
+
+    [Fact]
+    public async Task MeasuresPingDownloadAndUploadAgainstLoopbackServer()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var tickets = new List<string>();
+        _ = Serve(listener, certificate, tickets);
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var target = new PcCheckNetworkTarget($"https://127.0.0.1:{port}/pc-check", "ticket-1", certificate.Thumbprint, "테스트 서버");
+            var progress = new List<PcCheckStep>();
+            var step = await NetworkProbe.RunAsync("internal-network", target, progress.Add, CancellationToken.None);
+            Assert.True(step.Status is "passed" or "warning", step.Message);
+            Assert.True(step.Metrics!.Single(m => m.Label == "다운로드").Value > 0);
+            Assert.True(step.Metrics!.Single(m => m.Label == "업로드").Value > 0);
+            Assert.Equal(8, step.Metrics!.Single(m => m.Label == "응답").Value + step.Metrics!.Single(m => m.Label == "무응답").Value);
+            Assert.All(tickets, t => Assert.Equal("X-PcCheck-Ticket: ticket-1", t));
+
+            // A server whose certificate is not the pinned one fails through the probe's error path.
+            var pinned = target with { CertificateThumbprint = new string('0', 40) };
+            var refused = await NetworkProbe.RunAsync("internal-network", pinned, _ => { }, CancellationToken.None);
+            Assert.Equal("failed", refused.Status);
+            Assert.Contains("네트워크 통신 실패", refused.Message);
+        }
+        finally { listener.Stop(); }
+    }
+}
+
+public class RenderPreviewTests
+{
+    /// <summary>
+    /// The net48 exe the solution build made: bin/Debug/net48 beside the project, or, built with
+    /// --artifacts-path, bin/PcCafePcCheck/debug_net48 beside this test's own folder.
+    /// </summary>
+    static string Executable()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (root is not null && !File.Exists(Path.Combine(root.FullName, "PcCafe.sln"))) root = root.Parent;
+        string[] candidates =
+        [
+            Path.Combine(AppContext.BaseDirectory, "..", "..", "PcCafePcCheck", "debug_net48", "PcCafePcCheck.exe"),
+            .. root is null ? [] : new[] { Path.Combine(root.FullName, "004_PcCafePcCheck", "bin", "Debug", "net48", "PcCafePcCheck.exe") },
+        ];
+        return candidates.Select(Path.GetFullPath).FirstOrDefault(File.Exists)
+            ?? throw new FileNotFoundException("Build the net48 target first: " + string.Join(", ", candidates));
+    }
+
+    [Fact]
+    public void RendersThePreviewUnderMono()
+    {
+        var output = Path.Combine(Path.GetTempPath(), "pccheck-preview-" + Guid.NewGuid().ToString("N") + ".png");
+        int Run(params string[] args)
+        {
+            // CI's test command starts Xvfb and exports DISPLAY; without one, xvfb-run makes its own.
+            var display = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
+            var start = new ProcessStartInfo(display ? "mono" : "xvfb-run") { UseShellExecute = false };
+            foreach (var arg in (display ? [] : new[] { "-a", "mono" }).Concat([Executable()]).Concat(args)) start.ArgumentList.Add(arg);
+            using var process = Process.Start(start)!;
+            Assert.True(process.WaitForExit(120_000));
+            return process.ExitCode;
+        }
+        try
+        {
+            Assert.Equal(0, Run("--render-preview", output, "memory", "1280x720"));
+            var png = File.ReadAllBytes(output);
+            Assert.Equal("\x89PNG", Encoding.Latin1.GetString(png, 0, 4));
+            // IHDR: width and height, big-endian, at bytes 16 and 20.
+            Assert.Equal(1280, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)));
+            Assert.Equal(720, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20)));
+            Assert.True(png.Length > 20_000, "a drawn form, not a blank image");
+            Assert.Equal(2, Run("--render-preview", output, "cpu", "800x300"));
+        }
+        finally { File.Delete(output); }
+    }
+}
