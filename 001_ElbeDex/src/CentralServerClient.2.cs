@@ -108,8 +108,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync($"api/stores/{encodedStoreId}/ledger").GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         // Non-success statuses throw HttpRequestException here. A JSON null body becomes an empty
         // list rather than null.
         response.EnsureSuccessStatusCode();
@@ -141,8 +141,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync(path).GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralPaidGameRecommendationCatalogSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralPaidGameRecommendationCatalogSnapshot(Array.Empty<CentralPaidGameCompanySnapshot>(), Array.Empty<CentralPaidGameRecommendationSnapshot>(), string.Empty, DateTime.UtcNow.ToString("O"));
@@ -161,8 +161,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync($"api/stores/{encodedStoreId}/weather/locations").GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<CentralWeatherLocationSnapshot>>(SerializerOptions).GetAwaiter().GetResult() ?? new();
     }
@@ -186,8 +186,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync(path).GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<CentralWeatherLocationSnapshot>>(SerializerOptions).GetAwaiter().GetResult() ?? new();
     }
@@ -205,8 +205,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.PostAsJsonAsync($"api/stores/{encodedStoreId}/weather/locations", request, SerializerOptions).GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralWeatherLocationSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("The central server did not return a weather location.");
@@ -254,8 +254,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync(path).GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralOutdoorWeatherSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralOutdoorWeatherSnapshot(false, "The central server did not return weather data.", normalizedLocationName, nx, ny, null, "--.-°C", string.Empty, string.Empty, string.Empty, DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture), false, "EMPTY_RESPONSE", normalizedLocationId, normalizedSido, normalizedSigungu, normalizedEupmyeon);
@@ -300,8 +300,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync(path).GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CounterWeatherForecastSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? CreateWeatherForecastFailure("The central server did not return a weather forecast.", normalizedLocationName, nx, ny);
@@ -354,8 +354,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync($"api/stores/{encodedStoreId}/tts/status").GetAwaiter().GetResult(),
             TtsGenerationTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralTtsStatusSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralTtsStatusSnapshot(false, "The central server did not return TTS status.", string.Empty, string.Empty, string.Empty, Array.Empty<string>(), false, DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
@@ -374,8 +374,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync($"api/stores/{encodedStoreId}/tts/voices").GetAwaiter().GetResult(),
             TtsGenerationTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<CentralTtsVoiceSnapshot>>(SerializerOptions).GetAwaiter().GetResult() ?? new();
     }
@@ -393,8 +393,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.PostAsJsonAsync($"api/stores/{encodedStoreId}/tts/generate", request, SerializerOptions).GetAwaiter().GetResult(),
             TtsGenerationTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         // Unlike the catalog and weather calls, TTS failures do not throw. The server's error body
         // is folded into a failed result, so HTTP errors reach the caller as data. Network errors
         // raised by Send still propagate.
@@ -424,8 +424,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync($"api/stores/{encodedStoreId}/tts/audio/{encodedAudioId}").GetAwaiter().GetResult(),
             TtsDownloadTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         if (!response.IsSuccessStatusCode)
         {
             string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -476,8 +476,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync($"api/stores/{encodedStoreId}/paid-game-companies/{encodedCompanyId}/icon").GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         byte[] bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
         // The icon bytes are returned unchanged. When no header is present, the type is assumed to
@@ -509,8 +509,8 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync($"api/stores/{encodedStoreId}/paid-game-recommendations/{encodedRecommendationId}/thumbnail").GetAwaiter().GetResult(),
             StandardTimeout,
-            requiresAuthentication: true,
-            authenticationToken: localApiToken);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: localApiToken);
         response.EnsureSuccessStatusCode();
         byte[] bytes = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
         string contentType = response.Content.Headers.ContentType?.MediaType ?? "image/png";

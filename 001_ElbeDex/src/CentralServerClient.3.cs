@@ -34,7 +34,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             $"api/stores/{encodedStoreId}/paid-game-registration-requests",
             normalizedRequest,
-            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         // A null JSON body turns into a failure result, but a non-success status has already
         // thrown at EnsureSuccessStatusCode.
@@ -65,7 +65,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             $"api/stores/{encodedStoreId}/riot/league/sessions",
             request,
-            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralRiotLeagueGameSessionSyncResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralRiotLeagueGameSessionSyncResult(false, "The central server did not return a Riot session result.", session.SessionId, string.Empty, "failed", null);
@@ -100,7 +100,7 @@ public sealed partial class CentralServerClient
             path += $"?sessionId={Uri.EscapeDataString(sessionId)}";
         }
 
-        using var response = Send(client => client.GetAsync(path).GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+        using var response = Send(client => client.GetAsync(path).GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralRiotLeagueGameSessionSyncResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralRiotLeagueGameSessionSyncResult(false, "The central server did not return a Riot match lookup result.", sessionId, riotMatchId, "failed", null);
@@ -130,7 +130,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             $"api/stores/{encodedStoreId}/riot/league/game-data/synced",
             request,
-            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<RiotLeagueGameDataSyncResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new RiotLeagueGameDataSyncResult(false, "The central server did not return a Riot game data sync acknowledgement result.", snapshot.DataId, snapshot.SessionId);
@@ -192,7 +192,7 @@ public sealed partial class CentralServerClient
                 $"api/stores/{encodedStoreId}/cloud-backups/{encodedKind}",
                 content,
                 cancellationToken).GetAwaiter().GetResult();
-        }, TimeSpan.FromMinutes(180), allowRetry: true, storeToken: token);
+        }, TimeSpan.FromMinutes(180), retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
 
         // The body is read before the status is checked because the server may answer a failed
         // upload with a JSON result carrying its own message, which is preferred over a generic
@@ -301,7 +301,7 @@ public sealed partial class CentralServerClient
         }
 
         var encodedStoreId = Uri.EscapeDataString(_profile.StoreId);
-        using var response = Send(client => client.GetAsync($"api/stores/{encodedStoreId}/update-request").GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+        using var response = Send(client => client.GetAsync($"api/stores/{encodedStoreId}/update-request").GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
             supported = false;
@@ -331,25 +331,25 @@ public sealed partial class CentralServerClient
         // normalises to empty, the report counts as accepted without contacting the server.
         if (!IsEnabled || string.IsNullOrWhiteSpace(_profile.StoreId) || string.IsNullOrWhiteSpace(token) || normalizedRequestId.Length == 0)
         {
-            return new StoreRemoteUpdateReportResult(Accepted: true);
+            return new StoreRemoteUpdateReportResult(Active: true);
         }
 
         var encodedStoreId = Uri.EscapeDataString(_profile.StoreId);
         using var response = Send(
             client => client.PostAsJsonAsync($"api/stores/{encodedStoreId}/update-request/{normalizedRequestId}/report", report, SerializerOptions).GetAwaiter().GetResult(),
             StandardTimeout,
-            allowRetry: true,
-            storeToken: token);
+            retryWithLatestTokenOnUnauthorized: true,
+            authenticationTokenOverride: token);
         // Conflict and Gone mean the server refuses this report for the request, and the result
         // says so without throwing.
         if (response.StatusCode is HttpStatusCode.Conflict or HttpStatusCode.Gone)
         {
-            return new StoreRemoteUpdateReportResult(Accepted: false);
+            return new StoreRemoteUpdateReportResult(Active: false);
         }
 
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<StoreRemoteUpdateReportResult>(SerializerOptions).GetAwaiter().GetResult()
-            ?? new StoreRemoteUpdateReportResult(Accepted: true);
+            ?? new StoreRemoteUpdateReportResult(Active: true);
     }
 
     public CloudBackupStoreStatusSnapshot LoadCloudBackupStatus(LocalServerConnectionProfile localServerProfile)
@@ -358,7 +358,7 @@ public sealed partial class CentralServerClient
         // A missing StoreId produces an empty path segment here rather than an early return,
         // leaving the server to reject the request.
         var encodedStoreId = Uri.EscapeDataString(_profile.StoreId ?? string.Empty);
-        using var response = Send(client => client.GetAsync($"api/stores/{encodedStoreId}/cloud-backups").GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+        using var response = Send(client => client.GetAsync($"api/stores/{encodedStoreId}/cloud-backups").GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CloudBackupStoreStatusSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? throw new InvalidOperationException("중앙서버가 클라우드 백업 현황을 돌려주지 않았습니다.");
@@ -377,7 +377,7 @@ public sealed partial class CentralServerClient
         // to disk instead of being buffered in memory.
         using var response = Send(client => client.GetAsync(
             $"api/stores/{encodedStoreId}/cloud-backups/{encodedEntryId}/download",
-            HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult(), TimeSpan.FromMinutes(90), allowRetry: true, storeToken: token);
+            HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult(), TimeSpan.FromMinutes(90), retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         // The path is made absolute before its file name is checked, so the .zip/.backup rule
         // applies to the final name and not to a relative fragment.
@@ -529,7 +529,7 @@ public sealed partial class CentralServerClient
 
         using var response = Send(client => client.PostAsync(
             $"api/stores/{encodedStoreId}/riot/league/sessions/{encodedSessionId}/replay",
-            content).GetAwaiter().GetResult(), TimeSpan.FromMinutes(2), allowRetry: true, storeToken: token);
+            content).GetAwaiter().GetResult(), TimeSpan.FromMinutes(2), retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<RiotLeagueReplayUploadResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new RiotLeagueReplayUploadResult(false, "The central server did not return a Riot replay upload result.", session.SessionId, replayFileName, string.Empty, 0, string.Empty, null);
@@ -558,7 +558,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             $"api/stores/{encodedStoreId}/riot/valorant/sessions",
             request,
-            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralRiotValorantGameSessionSyncResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralRiotValorantGameSessionSyncResult(false, "The central server did not return a Riot Valorant session result.", session.SessionId, string.Empty, "failed", null);
@@ -587,7 +587,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client.PostAsJsonAsync(
             $"api/stores/{encodedStoreId}/pubg/sessions",
             request,
-            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, allowRetry: true, storeToken: token);
+            SerializerOptions).GetAwaiter().GetResult(), StandardTimeout, retryWithLatestTokenOnUnauthorized: true, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralPubgGameSessionSyncResult>(SerializerOptions).GetAwaiter().GetResult()
             ?? new CentralPubgGameSessionSyncResult(false, "The central server did not return a PUBG session result.", session.SessionId, string.Empty, "failed", null);

@@ -37,7 +37,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client
             .PostAsJsonAsync($"api/stores/{encodedStoreId}/critical-errors", normalizedRequest, SerializerOptions)
             .GetAwaiter()
-            .GetResult(), CriticalErrorReportTimeout, storeAuthenticationToken: storeAuthenticationToken);
+            .GetResult(), CriticalErrorReportTimeout, authenticationTokenOverride: storeAuthenticationToken);
         response.EnsureSuccessStatusCode();
         // A JSON null body becomes a not-accepted result rather than null. A non-success status
         // has already thrown above.
@@ -74,7 +74,7 @@ public sealed partial class CentralServerClient
         var requestTimeout = allowWaitEndpoint
             ? TimeSpan.FromSeconds(waitTimeoutSeconds + 5)
             : StandardTimeout;
-        using var response = Send(client => client.GetAsync(path).GetAwaiter().GetResult(), requestTimeout, storeAuthenticationToken: storeAuthenticationToken);
+        using var response = Send(client => client.GetAsync(path).GetAwaiter().GetResult(), requestTimeout, authenticationTokenOverride: storeAuthenticationToken);
         // A 404 from the wait endpoint is taken to mean the server has no long-poll support.
         // Record a retry-after time so later calls skip it for
         // MobileOwnerPairingWaitEndpointRetryDelay, and answer this call with the plain list
@@ -85,7 +85,7 @@ public sealed partial class CentralServerClient
             using var fallbackResponse = Send(
                 client => client.GetAsync($"api/stores/{encodedStoreId}/mobile-owner/pairing-requests").GetAwaiter().GetResult(),
                 StandardTimeout,
-                storeAuthenticationToken: storeAuthenticationToken);
+                authenticationTokenOverride: storeAuthenticationToken);
             // Only the wait endpoint's 404 is tolerated. A 404 from the plain list throws here.
             fallbackResponse.EnsureSuccessStatusCode();
             return fallbackResponse.Content
@@ -136,7 +136,7 @@ public sealed partial class CentralServerClient
         using var response = await SendAsync(
             client => client.GetAsync(path, cancellationToken),
             requestTimeout,
-            storeAuthenticationToken: storeAuthenticationToken,
+            authenticationTokenOverride: storeAuthenticationToken,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         // Same wait-endpoint fallback as the synchronous version. The backoff timestamp is shared,
@@ -147,7 +147,7 @@ public sealed partial class CentralServerClient
             using var fallbackResponse = await SendAsync(
                 client => client.GetAsync($"api/stores/{encodedStoreId}/mobile-owner/pairing-requests", cancellationToken),
                 StandardTimeout,
-                storeAuthenticationToken: storeAuthenticationToken,
+                authenticationTokenOverride: storeAuthenticationToken,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
             fallbackResponse.EnsureSuccessStatusCode();
@@ -195,7 +195,7 @@ public sealed partial class CentralServerClient
                 .GetAwaiter()
                 .GetResult(),
             StandardTimeout,
-            storeAuthenticationToken: storeAuthenticationToken);
+            authenticationTokenOverride: storeAuthenticationToken);
         response.EnsureSuccessStatusCode();
         // If the server returns JSON null, the status that was sent is returned as the current
         // state.
@@ -245,7 +245,7 @@ public sealed partial class CentralServerClient
             client => client.PostAsJsonAsync($"api/stores/{encodedStoreId}/mobile-owner/dashboard", normalizedRequest, SerializerOptions)
                 .GetAwaiter()
                 .GetResult(),
-            storeAuthenticationToken: storeAuthenticationToken);
+            authenticationTokenOverride: storeAuthenticationToken);
         response.EnsureSuccessStatusCode();
         // A JSON null body becomes a not-accepted result that carries the SyncedAtUtc value
         // actually sent.
@@ -294,7 +294,7 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.GetAsync(path).GetAwaiter().GetResult(),
             requestTimeout,
-            storeAuthenticationToken: storeAuthenticationToken);
+            authenticationTokenOverride: storeAuthenticationToken);
         // A 404 on the alarm wait endpoint starts a separate backoff,
         // BankTransferAlarmWaitEndpointRetryDelay. The fallback keeps the same maxCount, so the
         // caller receives the same page size either way.
@@ -304,7 +304,7 @@ public sealed partial class CentralServerClient
             using var fallbackResponse = Send(
                 client => client.GetAsync($"api/stores/{encodedStoreId}/bank-transfer-alarm/notifications?maxCount={normalizedMaxCount}").GetAwaiter().GetResult(),
                 StandardTimeout,
-                storeAuthenticationToken: storeAuthenticationToken);
+                authenticationTokenOverride: storeAuthenticationToken);
             fallbackResponse.EnsureSuccessStatusCode();
             return fallbackResponse.Content
                 .ReadFromJsonAsync<CentralBankTransferAlarmNotificationListResult>(SerializerOptions)
@@ -365,7 +365,7 @@ public sealed partial class CentralServerClient
         using var response = await SendAsync(
             client => client.GetAsync(path, cancellationToken),
             requestTimeout,
-            storeAuthenticationToken: storeAuthenticationToken,
+            authenticationTokenOverride: storeAuthenticationToken,
             cancellationToken: cancellationToken).ConfigureAwait(false);
 
         // Same 404 fallback as the synchronous loader, and it shares the same backoff field.
@@ -375,7 +375,7 @@ public sealed partial class CentralServerClient
             using var fallbackResponse = await SendAsync(
                 client => client.GetAsync($"api/stores/{encodedStoreId}/bank-transfer-alarm/notifications?maxCount={normalizedMaxCount}", cancellationToken),
                 StandardTimeout,
-                storeAuthenticationToken: storeAuthenticationToken,
+                authenticationTokenOverride: storeAuthenticationToken,
                 cancellationToken: cancellationToken).ConfigureAwait(false);
 
             fallbackResponse.EnsureSuccessStatusCode();
@@ -431,7 +431,7 @@ public sealed partial class CentralServerClient
                 .GetAwaiter()
                 .GetResult(),
             StandardTimeout,
-            storeAuthenticationToken: storeAuthenticationToken);
+            authenticationTokenOverride: storeAuthenticationToken);
         response.EnsureSuccessStatusCode();
         return response.Content
             .ReadFromJsonAsync<CentralBankTransferAlarmNotificationAcknowledgeResult>(SerializerOptions)
@@ -453,7 +453,7 @@ public sealed partial class CentralServerClient
                 .GetAwaiter()
                 .GetResult(),
             StandardTimeout,
-            storeAuthenticationToken: storeAuthenticationToken);
+            authenticationTokenOverride: storeAuthenticationToken);
         // A server without the owner-app alert route answers 404 or 405. This is reported as
         // accepted with 0 devices, so callers do not treat it as a failure.
         if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.MethodNotAllowed)
@@ -522,7 +522,7 @@ public sealed partial class CentralServerClient
                 .GetAwaiter()
                 .GetResult(),
             TimeSpan.FromMinutes(30),
-            storeAuthenticationToken: storeAuthenticationToken);
+            authenticationTokenOverride: storeAuthenticationToken);
         // The raw response text is read and put into the exception, so the caller can see the
         // server's own error message.
         if (!response.IsSuccessStatusCode)

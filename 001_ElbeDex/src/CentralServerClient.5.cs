@@ -265,7 +265,7 @@ public sealed partial class CentralServerClient
         using var response = Send(
             client => client.PostAsJsonAsync($"api/stores/{Uri.EscapeDataString(centralRequest.StoreId)}/staff-upload-requests",
                 centralRequest, SerializerOptions).GetAwaiter().GetResult(),
-            authenticationToken: authenticationToken);
+            authenticationTokenOverride: authenticationToken);
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -288,7 +288,7 @@ public sealed partial class CentralServerClient
         var query = string.IsNullOrWhiteSpace(staffName) ? string.Empty : "?staffName=" + Uri.EscapeDataString(staffName.Trim());
         using var response = Send(client => client.GetAsync($"api/stores/{Uri.EscapeDataString(_profile.StoreId)}/staff-upload-requests{query}")
             .GetAwaiter().GetResult(),
-            authenticationToken: authenticationToken);
+            authenticationTokenOverride: authenticationToken);
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -311,7 +311,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client.DeleteAsync(
                 $"api/stores/{Uri.EscapeDataString(_profile.StoreId)}/staff-upload-requests/{Uri.EscapeDataString(requestId)}")
             .GetAwaiter().GetResult(),
-            authenticationToken: authenticationToken);
+            authenticationTokenOverride: authenticationToken);
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -335,7 +335,7 @@ public sealed partial class CentralServerClient
         using var response = Send(client => client.GetAsync(
                 $"api/stores/{Uri.EscapeDataString(_profile.StoreId)}/staff-upload-requests/{Uri.EscapeDataString(requestId)}/files/{Uri.EscapeDataString(documentKind)}")
             .GetAwaiter().GetResult(),
-            authenticationToken: authenticationToken);
+            authenticationTokenOverride: authenticationToken);
         if (!response.IsSuccessStatusCode)
         {
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();

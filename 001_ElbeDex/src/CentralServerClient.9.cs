@@ -6,7 +6,7 @@ namespace ElbeDex;
 public sealed partial class CentralServerClient
 {
     /// <summary>
-    /// Error carries the failure text for this job. Conflict, Revision, NotFound and Permanent
+    /// Error carries the failure text for this job. Conflict, Revision, RecipeVanished and Permanent
     /// default to empty, zero and false, so a plain failure only needs Job and Error.
     /// </summary>
     public sealed record MyRecipeImportOutcome(
@@ -14,7 +14,7 @@ public sealed partial class CentralServerClient
         string Error,
         string Conflict = "",
         int Revision = 0,
-        bool NotFound = false,
+        bool RecipeVanished = false,
         bool Permanent = false);
     /// <summary>
     /// Private payload shape for a conflict reply. Permanent defaults to false when the reply

@@ -51,8 +51,8 @@ public sealed partial class CentralServerClient
                 "api/stores/" + Uri.EscapeDataString(store) + "/customer-push/automatic",
                 request, SerializerOptions).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(145),
-            requireSuccess: false,
-            storeApiTokenOverride: local.ApiToken);
+            retryWithLatestTokenOnUnauthorized: false,
+            authenticationTokenOverride: local.ApiToken);
         if (!response.IsSuccessStatusCode)
         {
             // Any failure whose body is missing, larger than 16384 characters, not JSON, or not a
@@ -110,8 +110,8 @@ public sealed partial class CentralServerClient
             return client.Send(request);
                 },
                 TimeSpan.FromSeconds(2.5),
-                requireSuccess: true,
-                storeApiTokenOverride: ResolveStoreAuthenticationToken(localProfile));
+                retryWithLatestTokenOnUnauthorized: true,
+                authenticationTokenOverride: ResolveStoreAuthenticationToken(localProfile));
             if (!response.IsSuccessStatusCode)
             {
                 return null;
@@ -151,7 +151,7 @@ public sealed partial class CentralServerClient
                 request.Headers.TryAddWithoutValidation("X-PcCafe-Counter-Staff", staff);
             }
             return client.Send(request);
-        }, TimeSpan.FromSeconds(35), storeApiTokenOverride: ResolveStoreAuthenticationToken(profile));
+        }, TimeSpan.FromSeconds(35), authenticationTokenOverride: ResolveStoreAuthenticationToken(profile));
         if (!response.IsSuccessStatusCode)
             throw new CounterMonitoringException((int)response.StatusCode, "central-games-unavailable", "패치서버 연결과 중앙서버 버전을 확인해 주세요.");
         return response.Content.ReadFromJsonAsync<JsonObject>(SerializerOptions).GetAwaiter().GetResult()
@@ -181,7 +181,7 @@ public sealed partial class CentralServerClient
             client => body is null
                 ? client.GetAsync(path).GetAwaiter().GetResult()
                 : client.PostAsJsonAsync(path, body, SerializerOptions).GetAwaiter().GetResult(),
-            TimeSpan.FromSeconds(15), storeApiTokenOverride: token);
+            TimeSpan.FromSeconds(15), authenticationTokenOverride: token);
         // A 404 is read as a central server too old to have this endpoint, and gets its own update
         // message.
         if (!response.IsSuccessStatusCode)
@@ -364,7 +364,7 @@ public sealed partial class CentralServerClient
             client.DefaultRequestHeaders.Remove("X-PcCafe-Store-Id");
             client.DefaultRequestHeaders.Add("X-PcCafe-Store-Id", request.StoreId);
             return client.PostAsJsonAsync("api/stores/register", request, SerializerOptions).GetAwaiter().GetResult();
-        }, StandardTimeout, storeApiTokenOverride: token);
+        }, StandardTimeout, authenticationTokenOverride: token);
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralStoreSnapshot>(SerializerOptions).GetAwaiter().GetResult()
                ?? throw new InvalidOperationException("The central server did not return a store registration result.");
@@ -393,7 +393,7 @@ public sealed partial class CentralServerClient
                 client.DefaultRequestHeaders.Remove("X-PcCafe-Store-Id");
                 client.DefaultRequestHeaders.Add("X-PcCafe-Store-Id", storeId);
                 return client.GetAsync("api/stores/" + Uri.EscapeDataString(storeId) + "/member-link").GetAwaiter().GetResult();
-            }, StandardTimeout, storeApiTokenOverride: token);
+            }, StandardTimeout, authenticationTokenOverride: token);
             // A 404 means no member link exists; it is returned as a normal result with no link
             // and no error.
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -485,7 +485,7 @@ public sealed partial class CentralServerClient
             client => client.GetAsync(
                 $"api/notices?maxCount={normalizedMaxCount}").GetAwaiter().GetResult(),
             StandardTimeout,
-            requireSuccess: false);
+            retryWithLatestTokenOnUnauthorized: false);
         response.EnsureSuccessStatusCode();
         // An empty body yields an empty list stamped with the current UTC time in round-trip
         // format.
@@ -511,7 +511,7 @@ public sealed partial class CentralServerClient
                 new CentralNoticeViewRequest(),
                 SerializerOptions).GetAwaiter().GetResult(),
             DefaultTimeout,
-            requireSuccess: false);
+            retryWithLatestTokenOnUnauthorized: false);
         // A 404 means the notice no longer exists and returns null; other failures throw.
         if (response.StatusCode == HttpStatusCode.NotFound)
         {
@@ -542,7 +542,7 @@ public sealed partial class CentralServerClient
             }
 
             return client.PostAsJsonAsync("api/member/login", request, SerializerOptions).GetAwaiter().GetResult();
-        }, StandardTimeout, requireSuccess: false, storeTokenOverride);
+        }, StandardTimeout, retryWithLatestTokenOnUnauthorized: false, storeTokenOverride);
 
         if (!response.IsSuccessStatusCode)
         {
@@ -697,7 +697,7 @@ public sealed partial class CentralServerClient
                 "api/member/stores/register",
                 request,
                 SerializerOptions).GetAwaiter().GetResult();
-        }, StandardTimeout, requireSuccess: false, storeApiTokenOverride: request.ApiToken);
+        }, StandardTimeout, retryWithLatestTokenOnUnauthorized: false, authenticationTokenOverride: request.ApiToken);
 
         // The body is read as text before parsing so that a non-JSON error page can still be
         // carried into the error message.

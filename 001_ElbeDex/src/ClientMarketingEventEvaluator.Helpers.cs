@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace ElbeDex;
 
@@ -8,9 +9,11 @@ public static partial class ClientMarketingEventEvaluator
     private sealed partial record ClientMarketingMatchMetrics
     {
         /// <summary>The member the record belongs to: the venue user name of the session.</summary>
+        [JsonIgnore]
         public string MemberId => UserName ?? string.Empty;
 
         /// <summary>A game counts for the period in which it started.</summary>
+        [JsonIgnore]
         public DateTime PlayedAt => StartedAtUtc;
 
         /// <summary>Until when a member's consent is still being processed; MinValue when not.</summary>

@@ -49,8 +49,8 @@ public sealed partial class ElbeDexStore
                 connection,
                 transaction,
                 encryptionKey,
-                "SELECT payload FROM seat_settlement_details WHERE row_key = @value;",
-                (settlementId ?? string.Empty).Trim())
+                "SELECT payload FROM seat_settlement_details WHERE row_key = @id;",
+                ("id", (settlementId ?? string.Empty).Trim()))
             .FirstOrDefault();
         return detail is not null;
     }
@@ -71,8 +71,9 @@ public sealed partial class ElbeDexStore
                 connection,
                 transaction,
                 encryptionKey,
-                "SELECT payload FROM seat_settlement_details WHERE lower(member_id) = lower(@value) ORDER BY settled_at_utc DESC, row_key DESC;",
-                (memberId ?? string.Empty).Trim())
+                "SELECT payload FROM seat_settlement_details WHERE lower(member_id) = lower(@memberId) AND row_key LIKE @suffix ORDER BY settled_at_utc DESC, row_key DESC;",
+                ("memberId", (memberId ?? string.Empty).Trim()),
+                ("suffix", "%:" + sessionTicks.ToString(CultureInfo.InvariantCulture)))
             .Where(item => TryParseFinalSettlementSessionTicks(item.SettlementId, out var ticks) && ticks == sessionTicks)
             .OrderBy(item => SettlementCancellationPolicy.IsCanceled(item))
             .FirstOrDefault();
@@ -95,8 +96,10 @@ public sealed partial class ElbeDexStore
                 connection,
                 transaction,
                 encryptionKey,
-                "SELECT payload FROM seat_settlement_details WHERE lower(member_id) = lower(@value) ORDER BY settled_at_utc DESC, row_key DESC;",
-                (incoming.MemberId ?? string.Empty).Trim())
+                "SELECT payload FROM seat_settlement_details WHERE lower(member_id) = lower(@memberId) AND settled_at_utc BETWEEN @from AND @to ORDER BY settled_at_utc DESC, row_key DESC;",
+                ("memberId", (incoming.MemberId ?? string.Empty).Trim()),
+                ("from", settledAtUtc > DateTime.MinValue.AddSeconds(10) ? settledAtUtc.AddSeconds(-10) : settledAtUtc),
+                ("to", settledAtUtc < DateTime.MaxValue.AddSeconds(-10) ? settledAtUtc.AddSeconds(10) : settledAtUtc))
             .Where(existing =>
                 Math.Abs((ParseTimestampUtc(existing.SettledAtUtc) - settledAtUtc).TotalSeconds) <= 10d &&
                 IsDuplicateSeatSettlementDetail(existing, incoming))
@@ -110,13 +113,17 @@ public sealed partial class ElbeDexStore
         NpgsqlTransaction? transaction,
         string encryptionKey,
         string sql,
-        string value)
+        params (string Name, object Value)[] values)
     {
         var details = new List<SeatSettlementDetailSnapshot>();
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = sql;
-        command.Parameters.AddWithValue("value", value);
+        foreach (var (name, value) in values)
+        {
+            command.Parameters.AddWithValue(name, value);
+        }
+
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
@@ -138,19 +145,10 @@ public sealed partial class ElbeDexStore
         EnsureCreated();
         var encryptionKey = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
-        var details = new List<SeatSettlementDetailSnapshot>();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT payload FROM seat_settlement_details ORDER BY settled_at_utc DESC, row_key DESC;";
-        using var reader = command.ExecuteReader();
-        while (reader.Read())
-        {
-            var detail = ReadSeatSettlementDetailPayload(reader.GetString(0), encryptionKey);
-            if (detail is not null)
-            {
-                details.Add(detail);
-            }
-        }
-
-        return details;
+        return LoadSeatSettlementDetailRows(
+            connection,
+            null,
+            encryptionKey,
+            "SELECT payload FROM seat_settlement_details ORDER BY settled_at_utc DESC, row_key DESC;");
     }
 }

@@ -409,10 +409,6 @@ public static class RewardMarketingRules
         ["needsMileageRecall"] = Flag(result, "needsMileageRecall")
     };
 
-    /// <summary>A stable hash of a JSON payload, to tell a retried request from a different one.</summary>
-    public static string Fingerprint(JsonNode node) => Id(node.ToJsonString());
-    public static JsonObject NestedObject(JsonNode? node, string key) => node?[key] as JsonObject ?? new();
-    public static void SetNumber(JsonObject node, string key, long value) => node[key] = value;
     public static DateTime EffectiveLogAt(JsonNode log) => Utc(Text(log, "status") == "done" ? Text(log, "effectiveAtUtc", Text(log, "at")) : Text(log, "at"));
     public static bool IsRewardMarketingLogLinkedToSource(JsonNode log, string sourceId) => Text(log, "sourceId") == sourceId || Array(log, "contributingSourceIds").Any(id => id?.ToString() == sourceId);
     public static string RewardMarketingRecoverySource(JsonNode log) => Text(log, "recoverySourceId", Text(log, "sourceId"));

@@ -127,7 +127,7 @@ public class NoticeTests
     }
 
     [Fact]
-    public void Retry_policy_clamps_and_the_launcher_gives_up_after_four_failed_starts()
+    public async Task Retry_policy_clamps_and_the_launcher_gives_up_after_four_failed_starts()
     {
         var policy = new NoticeRetryPolicy();
         Assert.Equal(TimeSpan.FromSeconds(15), policy.DelayAfter(0));
@@ -154,7 +154,7 @@ public class NoticeTests
             Delay = (delay, _) => { waits.Add(delay); now += delay; return Task.CompletedTask; },
         });
 
-        Assert.False(launcher.RunAsync(CancellationToken.None).GetAwaiter().GetResult());
+        Assert.False(await launcher.RunAsync(CancellationToken.None));
         Assert.Equal(4, starts);
         Assert.Equal(new[] { TimeSpan.FromSeconds(15), TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(5) }, waits);
         Assert.Equal(4, NoticeAttempts.Read(attemptsPath, "v1", boot).Failures);

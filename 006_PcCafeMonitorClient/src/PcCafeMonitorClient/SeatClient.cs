@@ -303,12 +303,21 @@ internal sealed class SeatClient
             if (DateTime.UtcNow >= nextTelemetry)
             {
                 nextTelemetry = DateTime.UtcNow + TelemetryInterval;
-                var seat = new JsonObject
+                JsonObject? seat = null;
+                try
                 {
-                    ["battery"] = JsonSerializer.SerializeToNode(ClientBatterySnapshotProvider.Capture(), Json),
-                    ["gamePerformance"] = JsonSerializer.SerializeToNode(ClientGamePerformance.Report(), Json)
-                };
-                await SendAsync(new { type = "telemetry", seat }).ConfigureAwait(false);
+                    seat = new JsonObject
+                    {
+                        ["battery"] = JsonSerializer.SerializeToNode(ClientBatterySnapshotProvider.Capture(), Json),
+                        ["gamePerformance"] = JsonSerializer.SerializeToNode(ClientGamePerformance.Report(), Json)
+                    };
+                }
+                catch (Exception ex)
+                {
+                    // A collector that cannot run costs its telemetry, not the heartbeats.
+                    ClientLog.Write("상태 보고를 만들지 못했습니다: " + ex.GetType().Name + " " + ex.Message);
+                }
+                await SendAsync(seat is null ? new { type = "heartbeat" } : new { type = "telemetry", seat }).ConfigureAwait(false);
             }
             else
             {
