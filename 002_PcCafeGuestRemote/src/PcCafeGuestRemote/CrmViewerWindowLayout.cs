@@ -97,7 +97,7 @@ internal static class CrmViewerWindowLayout
         return (int)owner == processId;
     }
 
-    private static IntPtr FindViewerWindow(int processId)
+    internal static IntPtr FindViewerWindow(int processId)
     {
         const uint GwOwner = 4;
         const string DialogClass = "#32770";
