@@ -195,7 +195,7 @@ public sealed partial class ElbeDexStore
         }
 
         RewriteSeats(connection, transaction, seats, trimmedKey, currentKey);
-        RewriteMembers(connection, transaction, members, trimmedKey);
+        RewriteMembers(connection, transaction, members, trimmedKey, preserveProductMileage: false);
         // The sanitized-payload version marker is written right after the members are rewritten,
         // in the same transaction, so the marker and the member rows always change together.
         UpsertMeta(connection, transaction, MemberPayloadSanitizedVersionMetaKey, CurrentMemberPayloadSanitizedVersion);
