@@ -121,6 +121,7 @@ public static class RfRemoteDefaults
         // of the lookup once it is copied.
         foreach (var extra in existing.Where(button => existingById.ContainsKey(button.ButtonId.Trim())).OrderBy(button => button.Order))
         {
+            if (!existingById.ContainsKey(extra.ButtonId.Trim())) continue;
             var order = result.Count;
             result.Add(extra with
             {

@@ -1,4 +1,7 @@
+extern alias client;
 using System.Net;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -8,6 +11,7 @@ using System.Text.Json;
 using ElbeDex;
 using PcCafeDiagnostics;
 using Xunit;
+using Seat = client::PcCafeMonitorClient;
 
 namespace PcCafeMonitorAgent.Tests;
 
@@ -78,19 +82,26 @@ public sealed class AgentCoreTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task SeatConnectsIsWelcomedAndRegistered()
+    public async Task SeatClientConnectsIsWelcomedAndRegistered()
     {
         await StartAsync();
-        var (socket, welcome) = await SeatAsync("PC-012");
-        using (socket)
-        {
-            Assert.Equal("welcome", welcome!.RootElement.GetProperty("type").GetString());
-            Assert.Equal("012", welcome.RootElement.GetProperty("pcNumber").GetString());
-            Assert.NotEmpty(welcome.RootElement.GetProperty("secret").GetString()!);
-            Assert.True(_registry.FindByPcNumber("012")!.Connected);
-            Assert.Equal(AgentProfile.Hash(welcome.RootElement.GetProperty("secret").GetString()!),
-                _profile.FindClient(welcome.RootElement.GetProperty("clientId").GetString()!)!.SecretHash);
-        }
+        // 006's own SeatClient (its connection loop through AgentEndpointSelector, hello and welcome),
+        // built without its constructor, which makes the WinForms message window.
+        var settings = Seat.ClientSettings.Load(Path.Combine(_dir, "client.json"));
+        (settings.AgentPort, settings.Key) = (_profile.LanPort, "seat-key");
+        var seat = RuntimeHelpers.GetUninitializedObject(typeof(Seat.SeatClient));
+        foreach (var (name, value) in new (string, object)[] { ("_settings", settings), ("_selector", new Seat.AgentEndpointSelector()),
+            ("_gate", new SemaphoreSlim(1, 1)), ("_preferred", ""), ("_pcNumber", ""), ("_previousDisconnect", "") })
+            typeof(Seat.SeatClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(seat, value);
+        using var stop = new CancellationTokenSource();
+        var run = (Task)typeof(Seat.SeatClient).GetMethod("RunAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(seat, [stop.Token])!;
+        for (var i = 0; i < 100 && settings.Secret.Length == 0; i++) await Task.Delay(100);
+        // Answering the hub's next frame loads WinForms, which ends the connection here; the enrolment stays.
+        var session = Assert.Single(_registry.Sessions.Values);
+        Assert.Equal((session.ClientId, "001"), (settings.ClientId, session.PcNumber));
+        Assert.Equal(AgentProfile.Hash(settings.Secret), _profile.FindClient(settings.ClientId)!.SecretHash);
+        stop.Cancel();
+        try { await run; } catch (OperationCanceledException) { }
     }
 
     [Fact]

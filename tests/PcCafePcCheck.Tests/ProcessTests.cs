@@ -1,6 +1,6 @@
+extern alias agent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -13,60 +13,37 @@ namespace PcCafePcCheck.Tests;
 
 public class NetworkProbeTests
 {
-    /// <summary>
-    /// The test's own HTTPS server on 127.0.0.1 (005's PcCheckNetworkEndpoint does not build yet):
-    /// GET answers the 8 MiB body, POST reads the upload; each answer closes the connection.
-    /// </summary>
-    static async Task Serve(TcpListener listener, X509Certificate2 certificate, List<string> tickets)
-    {
-        while (true)
-        {
-            using var client = await listener.AcceptTcpClientAsync();
-            using var tls = new SslStream(client.GetStream());
-            await tls.AuthenticateAsServerAsync(certificate);
-            var head = new StringBuilder();
-            var one = new byte[1];
-            while (!head.ToString().EndsWith("\r\n\r\n") && await tls.ReadAsync(one) == 1) head.Append((char)one[0]);
-            var lines = head.ToString().Split("\r\n");
-            lock (tickets) tickets.Add(lines.FirstOrDefault(l => l.StartsWith("X-PcCheck-Ticket:"), ""));
-            var length = lines.Select(l => l.Split(':', 2)).Where(p => p[0].Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
-                .Select(p => int.Parse(p[1])).FirstOrDefault();
-            await tls.ReadExactlyAsync(new byte[length]);
-            var body = lines[0].StartsWith("GET") ? NetworkTransport.Bytes : 0;
-            await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body}\r\nConnection: close\r\n\r\n"));
-            await tls.WriteAsync(new byte[body]);
-        }
-    }
-
     [Fact]
-    public async Task MeasuresPingDownloadAndUploadAgainstLoopbackServer()
+    public async Task MeasuresPingDownloadAndUploadAgainstTheAgentsEndpoint()
     {
+        // The agent's (005) seat hub, created as its App creates it, on 127.0.0.1 and a free port.
+        var dir = Directory.CreateTempSubdirectory("p004-net-").FullName;
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var self = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var certificate = X509CertificateLoader.LoadPkcs12(self.Export(X509ContentType.Pfx), null);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var tickets = new List<string>();
-        _ = Serve(listener, certificate, tickets);
-        try
-        {
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var target = new PcCheckNetworkTarget($"https://127.0.0.1:{port}/pc-check", "ticket-1", certificate.Thumbprint, "테스트 서버");
-            var progress = new List<PcCheckStep>();
-            var step = await NetworkProbe.RunAsync("internal-network", target, progress.Add, CancellationToken.None);
-            Assert.True(step.Status is "passed" or "warning", step.Message);
-            Assert.True(step.Metrics!.Single(m => m.Label == "다운로드").Value > 0);
-            Assert.True(step.Metrics!.Single(m => m.Label == "업로드").Value > 0);
-            Assert.Equal(8, step.Metrics!.Single(m => m.Label == "응답").Value + step.Metrics!.Single(m => m.Label == "무응답").Value);
-            Assert.All(tickets, t => Assert.Equal("X-PcCheck-Ticket: ticket-1", t));
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var profile = new agent::PcCafeMonitorAgent.AgentProfile(Path.Combine(dir, "agent-profile.json")) { LanPort = port };
+        await using var hub = new agent::PcCafeMonitorAgent.ClientHub(profile, new agent::PcCafeMonitorAgent.SeatRegistry(profile), certificate,
+            new agent::PcCafeMonitorAgent.AgentLog(action => action(), dir)) { BindAddress = IPAddress.Loopback };
+        await hub.StartAsync(CancellationToken.None, false);
+        // The ticket as ClientHub.RunPcCheckAsync issues it; the seat carries it to 004 as its own record.
+        var issued = agent::PcCafeDiagnostics.PcCheckNetworkEndpoint.Issue($"https://127.0.0.1:{port}", certificate.Thumbprint, serverLabel: "테스트 서버");
+        var target = new PcCheckNetworkTarget(issued.BaseUrl, issued.Ticket, issued.CertificateThumbprint, issued.ServerLabel);
 
-            // A server whose certificate is not the pinned one fails through the probe's error path.
-            var pinned = target with { CertificateThumbprint = new string('0', 40) };
-            var refused = await NetworkProbe.RunAsync("internal-network", pinned, _ => { }, CancellationToken.None);
-            Assert.Equal("failed", refused.Status);
-            Assert.Contains("네트워크 통신 실패", refused.Message);
-        }
-        finally { listener.Stop(); }
+        var step = await NetworkProbe.RunAsync("internal-network", target, _ => { }, CancellationToken.None);
+        Assert.True(step.Status is "passed" or "warning", step.Message);
+        Assert.True(step.Metrics!.Single(m => m.Label == "다운로드").Value > 0);
+        Assert.True(step.Metrics!.Single(m => m.Label == "업로드").Value > 0);
+        Assert.Equal(8, step.Metrics!.Single(m => m.Label == "응답").Value + step.Metrics!.Single(m => m.Label == "무응답").Value);
+
+        // A server whose certificate is not the pinned one fails through the probe's error path.
+        var refused = await NetworkProbe.RunAsync("internal-network", target with { CertificateThumbprint = new string('0', 40) }, _ => { }, CancellationToken.None);
+        Assert.Equal("failed", refused.Status);
+        Assert.Contains("네트워크 통신 실패", refused.Message);
     }
 }
 

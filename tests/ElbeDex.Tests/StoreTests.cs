@@ -1,0 +1,114 @@
+using System.Runtime.CompilerServices;
+using ElbeDex;
+using Npgsql;
+using Xunit;
+
+// Store jobs against the throwaway PostgreSQL that .ci/test starts (PCCAFE_TEST_PG); each test gets its own database.
+public class StoreTests
+{
+    private static ElbeDexStore NewStore([CallerMemberName] string test = "")
+    {
+        var cs = Environment.GetEnvironmentVariable("PCCAFE_TEST_PG");
+        Assert.False(string.IsNullOrWhiteSpace(cs), "PCCAFE_TEST_PG is not set: run `bash .ci/test`, which starts a throwaway PostgreSQL and sets it.");
+        var server = new NpgsqlConnectionStringBuilder(cs);
+        var database = "store_" + test.ToLowerInvariant();
+        using (var connection = new NpgsqlConnection(cs))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = $"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE); CREATE DATABASE \"{database}\";";
+            command.ExecuteNonQuery();
+        }
+
+        var folder = Directory.CreateTempSubdirectory("elbedex-store-").FullName;
+        var profiles = new PostgreSqlConnectionProfileStore(Path.Combine(folder, "postgres-profile.dat"));
+        profiles.Save(new PostgreSqlConnectionProfile
+        {
+            Host = server.Host!, Port = server.Port, DatabaseName = database,
+            AdminUsername = server.Username!, AppUsername = server.Username!
+        });
+        return new ElbeDexStore(profiles, Path.Combine(folder, "key.dat"));
+    }
+
+    private static string PathOf(ElbeDexStore store) => Path.Combine(Path.GetDirectoryName(store.EncryptionKeyPath)!, "postgres-profile.dat");
+
+    private static SeatLayoutSnapshot Seat(string pc, string status = "사용중") => new(
+        pc, "01:00", "", status, 120, 80, 10, 20, "127.0.0.1", "", "", "홍길동", "m1", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", null!);
+
+    private static SeatSettlementDetailSnapshot Settlement(string id, DateTime settledAtUtc) => new(
+        id, settledAtUtc.ToString("O"), "7", "홍길동", "m1", "회원", "60분", "60분", "", "", "", "1000", "0", "00:30", "",
+        60, 60, 0, 0, 0, 1000, 0, false, false, [], [], [], BaseDeductedMinutes: 60, BaseSettledMinutes: 60, RemainingBeforeMinutes: 90);
+
+    [Fact]
+    public void EnsureCreated_twice_leaves_a_working_schema()
+    {
+        var store = NewStore();
+        store.EnsureCreated();
+        store.EnsureCreated();
+        // A second store instance on the same database runs the whole script again.
+        var again = new ElbeDexStore(new PostgreSqlConnectionProfileStore(PathOf(store)), store.EncryptionKeyPath);
+        again.EnsureCreated();
+        Assert.Empty(again.LoadSeatLayouts());
+    }
+
+    [Fact]
+    public void Saved_seat_layout_loads_back()
+    {
+        var store = NewStore();
+        store.SaveSeatLayout(Seat(" 7 "));
+        var loaded = Assert.Single(store.LoadSeatLayouts());
+        Assert.Equal("7", loaded.PcNumber);
+        Assert.Equal("홍길동", store.LoadSeatLayout("7")!.CurrentUserName);
+    }
+
+    [Fact]
+    public void Final_settlement_commits_once()
+    {
+        var store = NewStore();
+        var settlement = Settlement("s1:" + DateTime.UtcNow.Ticks, DateTime.UtcNow);
+        store.CommitFinalSettlement([], Seat("7", "빈자리"), settlement, out var first);
+        var (seat, detail) = store.CommitFinalSettlement([], Seat("7", "다른값"), settlement with { UsedAmount = 5000 }, out var second);
+        Assert.False(first);
+        Assert.True(second);
+        Assert.Equal(1000, detail.UsedAmount);
+        Assert.Equal("빈자리", seat.Status);
+        Assert.Single(store.LoadSeatSettlementDetails());
+    }
+
+    [Fact]
+    public void Cancellation_after_the_window_is_refused()
+    {
+        var store = NewStore();
+        var settlement = Settlement("s2:1", DateTime.UtcNow.AddHours(-1));
+        var (seat, _) = store.CommitFinalSettlement([], Seat("7", "빈자리"), settlement);
+        var error = Assert.Throws<InvalidOperationException>(() => store.CommitSettlementCancellationForLogin(
+            [], "Member", "m1", seat, seat, seat, seat, settlement, out _));
+        Assert.Contains("not allowed", error.Message);
+    }
+
+    [Fact]
+    public void Shift_close_with_a_cash_difference_needs_a_reason()
+    {
+        var store = NewStore();
+        var open = new CashVaultShiftSnapshot("shift1", "직원", DateTime.UtcNow.AddHours(-2).ToString("O"), 10000, 10000, 0, [], "", 0, 0, 0, []);
+        store.UpsertCashVaultShiftSnapshot(open);
+        var close = open with { EndedAtUtc = DateTime.UtcNow.ToString("O"), EndCountedAmount = 12000 };
+        Assert.Throws<InvalidOperationException>(() => store.UpsertCashVaultShiftSnapshot(close));
+        var closed = store.UpsertCashVaultShiftSnapshot(close with { EndNote = "거스름돈 보충" });
+        Assert.Equal(2000, closed.CashReconciliationDifferenceAmount);
+        Assert.Equal("거스름돈 보충", Assert.Single(store.LoadCashVaultShiftSnapshots()).EndNote);
+    }
+
+    [Fact]
+    public void Key_rotation_keeps_data_readable()
+    {
+        var store = NewStore();
+        store.SaveSeatLayout(Seat("7"));
+        var oldKey = store.GetCurrentEncryptionKey();
+        store.UpdateEncryptionKey("rotated-key-0123456789");
+        Assert.NotEqual(oldKey, store.GetCurrentEncryptionKey());
+        var reopened = new ElbeDexStore(new PostgreSqlConnectionProfileStore(PathOf(store)), store.EncryptionKeyPath);
+        Assert.Equal("rotated-key-0123456789", reopened.GetCurrentEncryptionKey());
+        Assert.Equal("홍길동", Assert.Single(reopened.LoadSeatLayouts()).CurrentUserName);
+    }
+}
