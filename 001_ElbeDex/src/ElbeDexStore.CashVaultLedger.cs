@@ -280,11 +280,7 @@ public sealed partial class ElbeDexStore
         NpgsqlTransaction? transaction,
         DateTime nowUtc)
     {
-        using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = "SELECT meta_value FROM meta WHERE meta_key = @key;";
-        command.Parameters.AddWithValue("key", CashVaultAuthoritativeTrackingStartedMetaKey);
-        return command.ExecuteScalar() is string value
+        return ReadRewardHistoryMeta(connection, transaction, CashVaultAuthoritativeTrackingStartedMetaKey) is string value
                && DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed)
             ? NormalizeTimestampUtc(parsed)
             : NormalizeTimestampUtc(nowUtc).Subtract(CashVaultAuthoritativeTrackingStartGrace);

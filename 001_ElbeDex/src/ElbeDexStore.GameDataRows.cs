@@ -101,7 +101,8 @@ public sealed partial class ElbeDexStore
         }
 
         using var transaction = connection.BeginTransaction();
-        var rows = ReadGameDataPayloadRows(connection, transaction, tableName);
+        // Collected first: the connection cannot run the updates while this reader is open.
+        var rows = LockRowsForRename(connection, transaction, $"SELECT row_key, payload FROM {tableName} FOR UPDATE;");
         using var update = connection.CreateCommand();
         update.Transaction = transaction;
         // tableName is one of the fixed names above, never caller input.
@@ -145,7 +146,7 @@ public sealed partial class ElbeDexStore
         }
 
         using var transaction = connection.BeginTransaction();
-        var rows = ReadGameDataPayloadRows(connection, transaction, "riot_valorant_game_data");
+        var rows = LockRowsForRename(connection, transaction, "SELECT row_key, payload FROM riot_valorant_game_data FOR UPDATE;");
         using var update = connection.CreateCommand();
         update.Transaction = transaction;
         update.CommandText = "UPDATE riot_valorant_game_data SET session_id = @sessionId WHERE row_key = @rowKey;";
@@ -164,24 +165,5 @@ public sealed partial class ElbeDexStore
 
         UpsertMeta(connection, transaction, RiotValorantGameDataSessionIdBackfillMetaKey, CurrentRiotValorantGameDataSessionIdBackfillVersion);
         transaction.Commit();
-    }
-
-    private static List<(string RowKey, string Payload)> ReadGameDataPayloadRows(
-        NpgsqlConnection connection,
-        NpgsqlTransaction transaction,
-        string tableName)
-    {
-        // Collected first: the connection cannot run the updates while this reader is open.
-        var rows = new List<(string RowKey, string Payload)>();
-        using var select = connection.CreateCommand();
-        select.Transaction = transaction;
-        select.CommandText = $"SELECT row_key, payload FROM {tableName} FOR UPDATE;";
-        using var reader = select.ExecuteReader();
-        while (reader.Read())
-        {
-            rows.Add((reader.GetString(0), reader.GetString(1)));
-        }
-
-        return rows;
     }
 }

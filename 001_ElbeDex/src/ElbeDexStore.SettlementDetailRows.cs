@@ -18,24 +18,7 @@ public sealed partial class ElbeDexStore
         SeatSettlementDetailSnapshot detail,
         string encryptionKey)
     {
-        var normalized = SeatSettlementDetailDefaults.Normalize(detail);
-        using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = """
-            INSERT INTO seat_settlement_details (row_key, pc_number, member_id, payload, settled_at_utc)
-            VALUES (@rowKey, @pcNumber, @memberId, @payload, @settledAtUtc)
-            ON CONFLICT (row_key) DO UPDATE SET
-                pc_number = EXCLUDED.pc_number,
-                member_id = EXCLUDED.member_id,
-                payload = EXCLUDED.payload,
-                settled_at_utc = EXCLUDED.settled_at_utc;
-            """;
-        command.Parameters.AddWithValue("rowKey", normalized.SettlementId);
-        command.Parameters.AddWithValue("pcNumber", normalized.SeatNumber);
-        command.Parameters.AddWithValue("memberId", normalized.MemberId);
-        command.Parameters.AddWithValue("payload", EncryptionServices.Encrypt(JsonSerializer.Serialize(normalized, SerializerOptions), encryptionKey));
-        command.Parameters.AddWithValue("settledAtUtc", ParseTimestampUtc(normalized.SettledAtUtc));
-        command.ExecuteNonQuery();
+        RewriteSeatSettlementDetails(connection, transaction, [detail], encryptionKey);
     }
 
     private static bool TryLoadSeatSettlementDetailById(
@@ -116,14 +99,7 @@ public sealed partial class ElbeDexStore
         params (string Name, object Value)[] values)
     {
         var details = new List<SeatSettlementDetailSnapshot>();
-        using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = sql;
-        foreach (var (name, value) in values)
-        {
-            command.Parameters.AddWithValue(name, value);
-        }
-
+        using var command = DranedorCommand(connection, transaction, sql, values);
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
