@@ -383,8 +383,8 @@ public sealed partial class ElbeDexStore
             normalizedKioskId,
             dispenserInventories,
             acceptorInventories,
-            (int)Math.Clamp(dispenserInventories.Sum(item => (long)item.CountDelta), int.MinValue, int.MaxValue),
-            (int)Math.Clamp(acceptorInventories.Sum(item => (long)item.CountDelta), int.MinValue, int.MaxValue),
+            (int)Math.Clamp(dispenserInventories.Sum(item => (long)item.Amount), int.MinValue, int.MaxValue),
+            (int)Math.Clamp(acceptorInventories.Sum(item => (long)item.Amount), int.MinValue, int.MaxValue),
             lastSyncUtc,
             DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
     }

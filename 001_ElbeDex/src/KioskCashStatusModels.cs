@@ -2,7 +2,7 @@ namespace ElbeDex;
 
 public sealed record KioskCashDenominationStatusSnapshot(
     int BillAmount,
-    int CountDelta,
+    int Count,
     int Amount);
 
 /// <summary>

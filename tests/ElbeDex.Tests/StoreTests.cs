@@ -97,6 +97,12 @@ public class StoreTests
         var closed = store.UpsertCashVaultShiftSnapshot(close with { EndNote = "거스름돈 보충" });
         Assert.Equal(2000, closed.CashReconciliationDifferenceAmount);
         Assert.Equal("거스름돈 보충", Assert.Single(store.LoadCashVaultShiftSnapshots()).EndNote);
+
+        // The kiosk's cash status totals are money, not note counts.
+        KioskCashEventSnapshot Note(string id, string device, int bill, int count) => new(id, "k1", device, "refill", bill, count, DateTime.UtcNow.ToString("O"));
+        store.AppendKioskCashEvents([Note("e1", "dispenser", 10000, 5), Note("e2", "dispenser", 1000, 16), Note("e3", "acceptor", 5000, 3), Note("e4", "acceptor", 1000, 2)]);
+        var kiosk = store.LoadKioskCashDeviceStatus("k1");
+        Assert.Equal((66000, 17000), (kiosk.DispenserTotalAmount, kiosk.AcceptorTotalAmount));
     }
 
     [Fact]
