@@ -25,6 +25,7 @@ internal sealed class CentralLink : IAsyncDisposable
     private readonly ClientHub _clients;
     private readonly AgentLog _log;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private readonly PatchGameReader _games = new();
     private bool _failing;
 
     public CentralLink(AgentProfile profile, SeatRegistry registry, ClientHub clients, AgentLog log)
@@ -73,6 +74,7 @@ internal sealed class CentralLink : IAsyncDisposable
     /// <summary>Heartbeats until cancelled; an unregistered agent waits until it is registered.</summary>
     public async Task RunAsync(CancellationToken ct)
     {
+        _ = _games.RunAsync(ct);
         while (!ct.IsCancellationRequested)
         {
             try
@@ -106,7 +108,7 @@ internal sealed class CentralLink : IAsyncDisposable
             ["agentId"] = _profile.AgentId, ["name"] = _profile.Name, ["version"] = Version,
             ["clientVersion"] = ClientVersionProvider(), ["utilVersion"] = UtilVersionProvider(),
             ["companyId"] = CurrentCompanyId(), ["host"] = HostMetrics.Build(_registry.OnlineCount, _registry.Sessions.Count),
-            ["seats"] = seats, ["diagnostics"] = SeatDiagnosticsProvider(),
+            ["seats"] = seats, ["diagnostics"] = SeatDiagnosticsProvider(), ["machineKey"] = MachineIdentity.MachineKey(),
         }, ct).ConfigureAwait(false);
         if (answer?["status"] is JsonObject status) StatusReceived?.Invoke(status);
         if (answer?["commands"] is not JsonArray commands) return;
@@ -166,6 +168,12 @@ internal sealed class CentralLink : IAsyncDisposable
                 return (self.Ok, self.Message, null);
             case "messages":
                 return (true, string.Empty, _registry.ListMessages(Text("pcNumber")));
+            case "game-list":
+                return (true, string.Empty, await _games.ReadAsync(Text("user"), Text("password"), ct).ConfigureAwait(false));
+            case "game-control":
+                var game = await _games.ControlAsync(Text("source"), Text("gameId"), Text("action"), Text("expectedPath"),
+                    () => !ct.IsCancellationRequested, ct, Text("user"), Text("password")).ConfigureAwait(false);
+                return (game.Success, game.Message, game);
             default:
                 return (false, "지원하지 않는 명령입니다: " + type, null);
         }

@@ -59,7 +59,6 @@ internal sealed class ClientHub : IAsyncDisposable
     /// <summary>The address both ports listen on; every interface unless set.</summary>
     internal IPAddress BindAddress { get; init; } = IPAddress.Any;
     internal SeatEnrollmentLimiter Limiter { get; init; } = new();
-    public event Action<SeatMessage>? MessageReceived;
 
     public async Task StartAsync(CancellationToken cancellationToken, bool serveDownloads)
     {
@@ -229,7 +228,6 @@ internal sealed class ClientHub : IAsyncDisposable
                 break;
             case "message":
                 var message = _registry.AddMessage(session.PcNumber, "seat", session.ComputerName, Text(frame, "body"));
-                MessageReceived?.Invoke(message);
                 _registry.NotifyChanged();
                 break;
         }

@@ -100,7 +100,7 @@ internal static class HostMetrics
     /// </summary>
     private static double SampleCpu()
     {
-        if (!GetSystemTimes(out var idle, out var kernel, out var user))
+        if (!OperatingSystem.IsWindows() || !GetSystemTimes(out var idle, out var kernel, out var user))
         {
             return _lastCpuPercent;
         }
@@ -131,7 +131,7 @@ internal static class HostMetrics
         // GlobalMemoryStatusEx requires dwLength to hold the struct size. On failure the reported
         // load is 0.
         var status = new MEMORYSTATUSEX { dwLength = (uint)Marshal.SizeOf<MEMORYSTATUSEX>() };
-        return GlobalMemoryStatusEx(ref status) ? status.dwMemoryLoad : 0;
+        return OperatingSystem.IsWindows() && GlobalMemoryStatusEx(ref status) ? status.dwMemoryLoad : 0;
     }
 
     /// <summary>

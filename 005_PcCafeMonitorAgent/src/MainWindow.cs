@@ -1,18 +1,22 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 
 namespace PcCafeMonitorAgent;
 
 /// <summary>
-/// The agent's window: seat count, firewall state and the log. Closing it only hides it (the
-/// agent keeps running in the background); the exit button ends the agent.
+/// The agent's window: seat count and list, patch, client-source and image-notice state, firewall state (with
+/// its retry button) and the log. Closing it only hides it (the agent keeps running in the background); the
+/// exit button ends the agent.
 /// </summary>
 internal sealed class MainWindow : Window
 {
     private readonly AgentProfile _profile;
     private readonly TextBlock _seats = new() { Margin = new Thickness(8) };
     private readonly TextBlock _firewall = new() { Margin = new Thickness(8) };
+    private readonly TextBlock _patch = new() { Margin = new Thickness(8) };
+    private readonly DataGrid _seatRows = new() { IsReadOnly = true };
     private bool _exiting;
 
     public MainWindow(AgentProfile profile, SeatRegistry registry, ClientHub clients, CentralLink central,
@@ -24,18 +28,32 @@ internal sealed class MainWindow : Window
         Height = 480;
         var exitButton = new Button { Content = "종료", Margin = new Thickness(8), Padding = new Thickness(12, 2, 12, 2) };
         exitButton.Click += (_, _) => exit();
+        var firewallButton = new Button { Content = "방화벽 규칙 추가", Margin = new Thickness(8), Padding = new Thickness(12, 2, 12, 2) };
+        firewallButton.Click += (_, _) => Task.Run(() =>
+        {
+            var (ok, _, message) = FirewallRules.Ensure(profile, true);
+            Dispatcher.BeginInvoke(() => SetFirewallState(ok, message));
+        });
         var top = new DockPanel();
         DockPanel.SetDock(exitButton, Dock.Right);
         top.Children.Add(exitButton);
-        top.Children.Add(new StackPanel { Children = { _seats, _firewall } });
+        DockPanel.SetDock(firewallButton, Dock.Right);
+        top.Children.Add(firewallButton);
+        top.Children.Add(new StackPanel { Children = { _seats, _patch, _firewall } });
         var root = new DockPanel();
         DockPanel.SetDock(top, Dock.Top);
         root.Children.Add(top);
-        root.Children.Add(new ListBox { ItemsSource = log.Lines });
+        root.Children.Add(new UniformGrid { Rows = 2, Children = { _seatRows, new ListBox { ItemsSource = log.Lines } } });
         Content = root;
         registry.Changed += () => Dispatcher.BeginInvoke(() =>
-            _seats.Text = "좌석 " + registry.OnlineCount + " / " + registry.Sessions.Count + " 온라인 · 포트 " + profile.LanPort);
+        {
+            _seats.Text = "좌석 " + registry.OnlineCount + " / " + registry.Sessions.Count + " 온라인 · 포트 " + profile.LanPort;
+            _seatRows.ItemsSource = registry.Sessions.Values.OrderBy(session => session.PcNumber, StringComparer.Ordinal).Select(SeatRow.From).ToList();
+        });
         registry.NotifyChanged();
+        patchServer.StateChanged += () => Dispatcher.BeginInvoke(() => _patch.Text = "패치 서버: " + patchServer.State +
+            " · 클라이언트 원본: " + patchServer.ClientSource?.State + " · 이미지 공지: " + patchServer.ImageNoticeState?.Invoke()?.Message);
+        patchServer.NotifyStateChanged();
     }
 
     /// <summary>Asks for the agent id and token the central server issued, once the window is up.</summary>

@@ -16,8 +16,10 @@ namespace PcCafeGuestRemote.Tests;
 
 public class GuestRemoteTests
 {
-    // A relay on 127.0.0.1 that answers each binary frame with the same bytes plus one, then closes.
-    private static async Task<(WebApplication App, int Port)> Relay(X509Certificate2? certificate = null, string? refusal = null, int status = 409)
+    // A relay on 127.0.0.1 that answers each binary frame with the same bytes plus one, then closes;
+    // a close frame that comes first is handed to closed.
+    private static async Task<(WebApplication App, int Port)> Relay(X509Certificate2? certificate = null, string? refusal = null, int status = 409,
+        TaskCompletionSource<WebSocketCloseStatus?>? closed = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
@@ -35,6 +37,7 @@ public class GuestRemoteTests
             using WebSocket socket = await context.WebSockets.AcceptWebSocketAsync();
             byte[] buffer = new byte[64];
             var received = await socket.ReceiveAsync(buffer, default);
+            if (received.MessageType == WebSocketMessageType.Close) { closed?.SetResult(received.CloseStatus); return; }
             await socket.SendAsync(buffer.Take(received.Count).Select(b => (byte)(b + 1)).ToArray(), WebSocketMessageType.Binary, true, default);
             await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", default);
         });
@@ -101,7 +104,8 @@ public class GuestRemoteTests
         trusted.Add(certificate);
         try
         {
-            var (app, port) = await Relay(certificate);
+            var closed = new TaskCompletionSource<WebSocketCloseStatus?>();
+            var (app, port) = await Relay(certificate, closed: closed);
             using CentralVncTunnel tunnel = CentralVncTunnel.Connect(new Uri($"wss://127.0.0.1:{port}/vnc"), "ticket");
             using TcpClient viewer = new();
             await viewer.ConnectAsync(IPAddress.Loopback, tunnel.LocalPort);
@@ -110,6 +114,10 @@ public class GuestRemoteTests
             await viewer.GetStream().ReadExactlyAsync(answer);
             Assert.Equal(new byte[] { 8, 9 }, answer);
             await tunnel.Completion.WaitAsync(TimeSpan.FromSeconds(10));
+            // The viewer closes first: the relay gets the tunnel's close frame, not a dropped connection.
+            using CentralVncTunnel second = CentralVncTunnel.Connect(new Uri($"wss://127.0.0.1:{port}/vnc"), "ticket");
+            using (TcpClient closing = new()) await closing.ConnectAsync(IPAddress.Loopback, second.LocalPort);
+            Assert.Equal(WebSocketCloseStatus.NormalClosure, await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             await app.DisposeAsync();
         }
         finally { trusted.Remove(certificate); }

@@ -37,14 +37,17 @@ internal static class Launcher
             : JsonSerializer.Deserialize<CrmRemotePreferences>(query["preferences"]!, JsonSerializerOptions.Web)!.Validate();
         if (kind != GuestRemoteLaunchKind.Crm)
         {
-            using CentralVncTunnel tunnel = CentralVncTunnel.Connect(
-                new Uri(query["relay"] ?? throw new ArgumentException("원격 연결 링크를 확인해 주세요.")), query["token"] ?? "");
+            Uri relayUri = new(query["relay"] ?? throw new ArgumentException("원격 연결 링크를 확인해 주세요."));
+            // Guest sessions run long, so they go through the relay that resumes a dropped connection.
+            using ResumableVncRelay? relay = kind == GuestRemoteLaunchKind.Guest ? ResumableVncRelay.Connect(relayUri,
+                query["token"] ?? "", query["password"] ?? "", new ResumableVncRelayOptions { Lifetime = GuestRemoteDefaults.SessionLifetime }) : null;
+            using CentralVncTunnel? tunnel = relay is not null ? null : CentralVncTunnel.Connect(relayUri, query["token"] ?? "");
             VncViewerStartResult viewer = VncViewerController.TryStartRemoteSession(
-                IPAddress.Loopback.ToString(), tunnel.LocalPort, query["password"]);
+                IPAddress.Loopback.ToString(), relay?.LocalPort ?? tunnel!.LocalPort, relay?.ViewerPassword ?? query["password"]);
             if (!viewer.Success) throw new InvalidOperationException(viewer.Message);
             CrmViewerWindowLayout.ApplyWhenConnected(viewer.ProcessId, settings);
             // The tunnel lives in this process: it stays until the viewer or the relay ends.
-            tunnel.Completion.GetAwaiter().GetResult();
+            (relay?.Completion ?? tunnel!.Completion).GetAwaiter().GetResult();
             return;
         }
         settings ??= new CrmRemotePreferences();

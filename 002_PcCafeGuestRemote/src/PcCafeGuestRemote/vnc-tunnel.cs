@@ -286,7 +286,11 @@ internal sealed class CentralVncTunnel : IDisposable
             Task toViewer = CopyWebSocketToTcpAsync(_socket, viewerStream, _cancellationSource.Token);
             // Whichever direction ends first ends the session; cancelling then stops the other
             // copy loop.
-            await Task.WhenAny(toServer, toViewer).ConfigureAwait(false);
+            // When the viewer ended first, the close frame goes out before cancelling, which would
+            // abort the socket and leave the relay with a dropped connection instead.
+            if (await Task.WhenAny(toServer, toViewer).ConfigureAwait(false) == toServer)
+                await IgnoreAsync(_socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "VNC viewer closed.",
+                    new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token)).ConfigureAwait(false);
             _cancellationSource.Cancel();
             await IgnoreAsync(toServer).ConfigureAwait(false);
             await IgnoreAsync(toViewer).ConfigureAwait(false);
