@@ -134,6 +134,25 @@ public sealed class AgentCoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task SeatRowCarriesTheTelemetryTheSeatSent()
+    {
+        await StartAsync();
+        var (socket, _) = await SeatAsync("PC-012");
+        using (socket)
+        {
+            await socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { type = "telemetry", seat = new
+            {
+                hardware = new { cpu = new { usagePercent = 37.5 }, gpu = new { usagePercent = 80 }, ram = new { usagePercent = 61 } },
+                temperature = new { cpuC = 55 }, processSummary = new { foregroundProcessName = "LeagueClient" },
+            } }), WebSocketMessageType.Text, true, CancellationToken.None);
+            for (var i = 0; i < 100 && _registry.Sessions.Values.All(session => session.TelemetryFrames == 0); i++) await Task.Delay(100);
+            var row = SeatRow.From(Assert.Single(_registry.Sessions.Values));
+            Assert.Equal(("012", "PC-012", "127.0.0.1", "온라인"), (row.PcNumber, row.Name, row.Ip, row.State));
+            Assert.Equal(("37.5%", "80%", "61%", "55°C", "LeagueClient"), (row.Cpu, row.Gpu, row.Ram, row.Temp, row.Foreground));
+        }
+    }
+
+    [Fact]
     public async Task PcCheckEndpointIssuesATicketAndServesTheTransfer()
     {
         await StartAsync();

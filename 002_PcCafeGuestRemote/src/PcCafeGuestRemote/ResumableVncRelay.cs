@@ -93,9 +93,9 @@ internal sealed class ResumableVncRelay : IDisposable
                 _connectedAt = DateTime.UtcNow;
                 // A resumed host starts from its defaults: it gets the viewer's pixel format and
                 // encodings again and a request for the whole screen.
-                byte[] again = [.. VncRfbProtocol.BuildSetPixelFormat(_pixelFormat), .. _encodings ?? [],
-                    .. VncRfbProtocol.BuildFramebufferUpdateRequest(false, 0, 0, _init.Width, _init.Height)];
-                if (resume) await upstream.Stream.WriteAsync(again, cancellationToken).ConfigureAwait(false);
+                if (resume)
+                    await upstream.Stream.WriteAsync((byte[])[.. VncRfbProtocol.BuildSetPixelFormat(_pixelFormat), .. _encodings ?? [],
+                        .. VncRfbProtocol.BuildFramebufferUpdateRequest(false, 0, 0, _init.Width, _init.Height)], cancellationToken).ConfigureAwait(false);
             }
             finally { _upstreamWrite.Release(); }
             return input;
@@ -133,8 +133,8 @@ internal sealed class ResumableVncRelay : IDisposable
             await Task.WhenAny(toHost, toViewer).ConfigureAwait(false);
             await _upstream!.DisposeAsync().ConfigureAwait(false);
             _cancellationSource.Cancel();
-            await IgnoreAsync(toHost).ConfigureAwait(false);
-            await IgnoreAsync(toViewer).ConfigureAwait(false);
+            await CentralVncTunnel.IgnoreAsync(toHost).ConfigureAwait(false);
+            await CentralVncTunnel.IgnoreAsync(toViewer).ConfigureAwait(false);
         }
         catch (Exception) { }
         finally { Dispose(); }
@@ -234,11 +234,6 @@ internal sealed class ResumableVncRelay : IDisposable
         await _viewerWrite.WaitAsync(cancellationToken).ConfigureAwait(false);
         try { await viewer.WriteAsync(bytes, cancellationToken).ConfigureAwait(false); }
         finally { _viewerWrite.Release(); }
-    }
-
-    private static async Task IgnoreAsync(Task task)
-    {
-        try { await task.ConfigureAwait(false); } catch { }
     }
 
     /// <summary>

@@ -331,7 +331,7 @@ internal sealed class CentralVncTunnel : IDisposable
         }
     }
 
-    private static async Task IgnoreAsync(Task task)
+    internal static async Task IgnoreAsync(Task task)
     {
         try { await task.ConfigureAwait(false); } catch { }
     }
