@@ -22,6 +22,7 @@ public sealed class ResumableVncRelayTests : IDisposable
     private static readonly ResumableVncRelayOptions Quick = new() { RetryDelays = [TimeSpan.FromMilliseconds(20)] };
     private readonly X509Certificate2 _certificate;
     private readonly ConcurrentQueue<int[]> _encodings = new();
+    private readonly TaskCompletionSource<WebSocketCloseStatus?> _closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly CancellationToken _timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
     private int _sessions;
 
@@ -50,6 +51,7 @@ public sealed class ResumableVncRelayTests : IDisposable
     // A wss relay on 127.0.0.1 whose every connection is an RFB host (password "hostpass") that answers each
     // update request with one Raw 1x1 rectangle holding the connection's number; with drop, the first
     // connection drops at its second update request; a resume gets resumeRefusal when one is given.
+    // The first connection to end gives _closed the close status the relay sent, if any.
     private async Task<WebApplication> Host(bool drop, string? resumeRefusal = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
@@ -74,16 +76,20 @@ public sealed class ResumableVncRelayTests : IDisposable
             await VncRfbProtocol.ServerHandshakeAsync(input, stream, "hostpass", default, offerTight: true);
             await VncRfbProtocol.WriteServerInitAsync(stream, new RfbServerInit(2, 1, PixelFormat32, "seat"u8.ToArray(), new([], [],
                 [RfbCapability.Create(VncRfbProtocol.EncodingTight, "TGHT", "TIGHT___"), RfbCapability.Create(16, "TRDV", "ZRLE____")])), default);
-            while (true)
+            try
             {
-                var message = await VncRfbProtocol.ReadClientMessageAsync(input, 1024, default);
-                if (message.Type == VncRfbProtocol.ClientSetEncodings) _encodings.Enqueue(VncRfbProtocol.ParseEncodings(message.Bytes));
-                if (message.Type != VncRfbProtocol.ClientFramebufferUpdateRequest) continue;
-                if (drop && session == 1 && ++requests == 2) { context.Abort(); return; }
-                byte[] update = [.. VncRfbProtocol.BuildFramebufferUpdateHeader(1),
-                    .. VncRfbProtocol.BuildRectHeader(0, 0, 1, 1, VncRfbProtocol.EncodingRaw), (byte)session, 0, 0, 0];
-                await stream.WriteAsync(update);
+                while (true)
+                {
+                    var message = await VncRfbProtocol.ReadClientMessageAsync(input, 1024, default);
+                    if (message.Type == VncRfbProtocol.ClientSetEncodings) _encodings.Enqueue(VncRfbProtocol.ParseEncodings(message.Bytes));
+                    if (message.Type != VncRfbProtocol.ClientFramebufferUpdateRequest) continue;
+                    if (drop && session == 1 && ++requests == 2) { context.Abort(); return; }
+                    byte[] update = [.. VncRfbProtocol.BuildFramebufferUpdateHeader(1),
+                        .. VncRfbProtocol.BuildRectHeader(0, 0, 1, 1, VncRfbProtocol.EncodingRaw), (byte)session, 0, 0, 0];
+                    await stream.WriteAsync(update);
+                }
             }
+            finally { _closed.TrySetResult(socket.CloseStatus); }
         });
         await app.StartAsync();
         return app;
@@ -110,8 +116,8 @@ public sealed class ResumableVncRelayTests : IDisposable
         return sink.ToArray()[12];
     }
 
-    private static ResumableVncRelay Connect(WebApplication app) =>
-        ResumableVncRelay.Connect(new Uri(app.Urls.First().Replace("https", "wss")), "ticket", "hostpass", Quick);
+    private static ResumableVncRelay Connect(WebApplication app, ResumableVncRelayOptions? options = null) =>
+        ResumableVncRelay.Connect(new Uri(app.Urls.First().Replace("https", "wss")), "ticket", "hostpass", options ?? Quick);
 
     [Fact]
     public async Task ViewerGetsTheHostsServerInitAndARectangle()
@@ -152,6 +158,19 @@ public sealed class ResumableVncRelayTests : IDisposable
         viewer.GetStream().Write(VncRfbProtocol.BuildFramebufferUpdateRequest(true, 0, 0, 2, 1));
         await relay.Completion.WaitAsync(_timeout);
         await Assert.ThrowsAnyAsync<IOException>(() => input.ReadByteAsync(_timeout).AsTask());
+        viewer.Dispose();
+    }
+
+    [Fact]
+    public async Task LifetimeEndsALiveSessionWithTheRelaysNormalClose()
+    {
+        await using var app = await Host(drop: false);
+        using var relay = Connect(app, Quick with { Lifetime = TimeSpan.FromSeconds(2) });
+        var (viewer, input, _) = await View(relay);
+        Assert.Equal(1, await Update(input));
+        await relay.Completion.WaitAsync(_timeout);
+        await Assert.ThrowsAnyAsync<IOException>(() => input.ReadByteAsync(_timeout).AsTask());
+        Assert.Equal(WebSocketCloseStatus.NormalClosure, await _closed.Task.WaitAsync(_timeout));
         viewer.Dispose();
     }
 }

@@ -21,6 +21,7 @@ internal sealed class ResumableVncRelay : IDisposable
     private readonly string _token;
     private readonly string _password;
     private readonly ResumableVncRelayOptions _options;
+    private readonly System.Threading.Timer? _lifetime;
     private CentralVncConnection? _upstream;
     private RfbServerInit _init = null!;
     // The viewer's pixel format and encodings, given again to every resumed host.
@@ -38,7 +39,8 @@ internal sealed class ResumableVncRelay : IDisposable
         _token = token;
         _password = password;
         _options = options;
-        if (options.Lifetime is TimeSpan lifetime) _cancellationSource.CancelAfter(lifetime);
+        // The lifetime ends the session through Dispose, so the upstream is closed before anything is cancelled.
+        if (options.Lifetime is TimeSpan lifetime) _lifetime = new System.Threading.Timer(_ => Dispose(), null, lifetime, Timeout.InfiniteTimeSpan);
     }
 
     public int LocalPort { get; private set; }
@@ -243,9 +245,10 @@ internal sealed class ResumableVncRelay : IDisposable
     public void Dispose()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
+        _lifetime?.Dispose();
+        _upstream?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _cancellationSource.Cancel();
         _listener.Stop();
-        _upstream?.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _cancellationSource.Dispose();
     }
 }
