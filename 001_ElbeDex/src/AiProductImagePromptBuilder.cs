@@ -108,7 +108,7 @@ public static class AiProductImagePromptBuilder
             "No people, no hands, no brand logos, no watermark, no UI controls.",
             isMenuBackground
                 ? "Output a polished background plate suitable behind product cards in a PC cafe ordering menu."
-                : isSetMenu
+                : isSetMenu && !isBestCard
                     ? "Output a polished commercial set-menu hero slide suitable for a PC cafe ordering menu."
                     : isTransparentCutout
                         ? "Output a PNG-style transparent product cutout suitable for overlaying on dark and light kiosk card backgrounds."
