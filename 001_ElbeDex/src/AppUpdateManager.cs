@@ -628,8 +628,16 @@ public static class AppUpdateManager
 
             ReportProgress(options, "업데이트 설치 준비 중", 90, true, remoteManifest);
             PrepareInstallDirectoryForUpdate(displayName, installDirectory, options, normalizedAppId);
-            var scriptPath = WriteUpdaterScript(normalizedAppId);
-            StartUpdaterScript(scriptPath, installDirectory, packagePath, executablePath, targetProcessName, remoteManifest, options, updateLease);
+            try
+            {
+                var scriptPath = WriteUpdaterScript(normalizedAppId);
+                StartUpdaterScript(scriptPath, installDirectory, packagePath, executablePath, targetProcessName, remoteManifest, options, updateLease);
+            }
+            catch (Exception exception) when (!RestoreInstallDirectoryAfterFailedInstallerStart(displayName, installDirectory, options))
+            {
+                throw new InvalidOperationException(exception.Message + " (설치 폴더 권한을 되돌리지 못했습니다. 관리자 권한으로 다시 실행해 주세요.)", exception);
+            }
+
             statusMessage = displayName + " central update started: " + remoteManifest.Version;
             AppendUpdateLog(statusMessage);
             ReportProgress(options, "프로그램을 다시 시작해 업데이트를 적용합니다.", 98, true, remoteManifest);
