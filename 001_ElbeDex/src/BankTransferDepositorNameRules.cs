@@ -60,7 +60,7 @@ public static class BankTransferDepositorNameRules
         out string normalized,
         out string message)
     {
-        normalized = Normalize(depositorName, MaxCustomerEditableNameLength);
+        normalized = Normalize(depositorName);
         // Runs of whitespace become one space; the length checks below count that space.
         normalized = Regex.Replace(normalized, @"\s+", " ").Trim();
         if (normalized.Length == 0)
