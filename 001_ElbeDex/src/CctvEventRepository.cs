@@ -370,10 +370,10 @@ internal sealed class CctvEventRepository
                 .Take(MaxCatalogEvents)
                 .ToList());
         }
-        catch
+        catch (JsonException)
         {
-            // An unreadable or corrupt file yields an empty catalog, and that empty result is not
-            // cached, so each later load tries the file again. A save made while in this state
+            // A corrupt file yields an empty catalog, and that empty result is not cached, so each
+            // later load tries the file again; read errors propagate. A save made while in this state
             // replaces the file with only the events passed to it.
             return new CctvAlarmEventCatalogSnapshot(Array.Empty<CctvAlarmEventSnapshot>());
         }
