@@ -319,7 +319,8 @@ public sealed partial class CentralServerClient
                 $"서류 업로드 요청 삭제가 HTTP {(int)response.StatusCode}로 실패했습니다.", body));
         }
         // An empty deletion response body is treated as a successful delete with an empty message.
-        return response.Content.ReadFromJsonAsync<CentralStaffUploadRequestDeleteResult>(SerializerOptions).GetAwaiter().GetResult()
+        var responseBody = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+        return (string.IsNullOrWhiteSpace(responseBody) ? null : JsonSerializer.Deserialize<CentralStaffUploadRequestDeleteResult>(responseBody, SerializerOptions))
                ?? new CentralStaffUploadRequestDeleteResult(true, string.Empty);
     }
 
