@@ -29,9 +29,9 @@ public static partial class ClientMarketingEventEvaluator
         var scoredMetricGroups = allMetrics.Where(metric =>
             IsOfficialGameMissionRecord(metric) &&
             !string.IsNullOrWhiteSpace(metric.MemberId) &&
-            starts <= (metric.PlayedAt < starts ? starts : metric.PlayedAt) &&
-            (metric.PlayedAt < starts ? starts : metric.PlayedAt) < ends &&
-            (!consentLookup.Enabled || consentLookup.Allows(metric.MemberId, metric.PlayedAt < starts ? starts : metric.PlayedAt)))
+            starts <= metric.PlayedAt &&
+            metric.PlayedAt < ends &&
+            (!consentLookup.Enabled || consentLookup.Allows(metric.MemberId, metric.PlayedAt)))
             .GroupBy(item => item.MemberId.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToList();
         // Each member counts only once, by their earliest qualifying record. Ties on PlayedAt are
@@ -68,9 +68,7 @@ public static partial class ClientMarketingEventEvaluator
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         var anyQualifiedContribution = contributorIds.Count > 0;
-        // These filters run again on the unclamped PlayedAt, so a record clamped up to the start
-        // in the first pass is dropped here. For example, with starts at 00:00 KST, a 23:50 record
-        // from the day before still shapes the groups and contributor IDs, but it is never scored.
+        // These filters repeat the period and consent checks of the first pass on PlayedAt.
         var periodMetrics = scoredMetrics
             .Where(item => item.PlayedAt >= starts)
             .Where(item => item.PlayedAt < ends)
@@ -79,6 +77,7 @@ public static partial class ClientMarketingEventEvaluator
 
         var scoreMetric = GameMissionDefaults.NormalizeMetric(definition.Structure == "rank" ? definition.Ranking.ScoreMetric : definition.ProgressMetric);
         var minimumGames = definition.Ranking?.MinimumGames ?? 1;
+        var gameCounts = scoredMetricGroups.ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
         var members = periodMetrics
             .GroupBy(item => item.MemberId.Trim(), StringComparer.OrdinalIgnoreCase)
             .Select(group =>
@@ -96,12 +95,12 @@ public static partial class ClientMarketingEventEvaluator
                         .ToArray();
                 // A member is qualified only under "rank". The threshold depends on the metric:
                 // MinimumDamage for "damage", MinimumKillsAssists for "kills-assists", and
-                // MinimumGames for every other metric, which is compared against the score itself.
-                var qualified = definition.Structure == "rank" && score >= scoreMetric switch
+                // MinimumGames for every other metric, which is compared against the member's game count.
+                var qualified = definition.Structure == "rank" && scoreMetric switch
                 {
-                    "damage" => definition.Ranking.MinimumDamage,
-                    "kills-assists" => definition.Ranking.MinimumKillsAssists,
-                    _ => minimumGames
+                    "damage" => score >= definition.Ranking.MinimumDamage,
+                    "kills-assists" => score >= definition.Ranking.MinimumKillsAssists,
+                    _ => gameCounts[group.Key] >= minimumGames
                 };
                 return new GameMissionMemberProgressSnapshot(
                     completion.MemberId,
@@ -118,7 +117,7 @@ public static partial class ClientMarketingEventEvaluator
                     completion.Win == true ? 1 : 0) with { IsRankEligible = qualified };
             })
             .OrderByDescending(item => item.ProgressValue)
-            .ThenBy(item => item.Wins)
+            .ThenByDescending(item => item.Wins)
             .ThenBy(item => item.MemberId, StringComparer.Ordinal)
             .ToList();
 
