@@ -329,18 +329,11 @@ public static class ClientRuntimeProtection
 
     private static IEnumerable<string> SafeEnumerateDirectories(string root)
     {
-        try
-        {
-            // The listing is materialised inside the try so enumeration errors are caught here;
-            // any error yields an empty list and the pass is skipped.
-            return Directory.EnumerateDirectories(root, "*", SearchOption.AllDirectories)
-                .Where(path => !IsReparsePoint(path))
-                .ToArray();
-        }
-        catch
-        {
-            return Array.Empty<string>();
-        }
+        // The listing is materialised before any subfolder changes; an enumeration error is
+        // passed on, so the caller reports a failure.
+        return Directory.EnumerateDirectories(root, "*", SearchOption.AllDirectories)
+            .Where(path => !IsReparsePoint(path))
+            .ToArray();
     }
 
     private static IEnumerable<string> SafeEnumerateFiles(string root)
