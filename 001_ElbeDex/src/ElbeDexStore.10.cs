@@ -549,6 +549,10 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
                 // Otherwise a network/database interruption between the two
                 // writes can leave an uncollected charge that is invisible on
                 // every kiosk.
+                // Waiting-ticket rewrites from this path run one at a time; the list is read only
+                // after the transaction-scoped lock is held, so it includes tickets committed by an
+                // earlier holder.
+                AcquireKioskGuestWaitingTicketsLock(connection, transaction);
                 var waitingTickets = LoadKioskGuestWaitingTickets().ToList();
                 // Any ticket already holding this coupon id is replaced, so one coupon never has
                 // two tickets.
