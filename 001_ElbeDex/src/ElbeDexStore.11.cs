@@ -326,6 +326,16 @@ public sealed partial class ElbeDexStore
     {
         EnsureCreated();
         var normalizedRequest = VanPaymentDefaults.NormalizeCancelRequest(requestSnapshot);
+        // Held until this method returns, so concurrent submissions load, merge and save one at a time.
+        using var lockConnection = OpenConnection();
+        using var lockTransaction = lockConnection.BeginTransaction();
+        using (var lockCommand = lockConnection.CreateCommand())
+        {
+            lockCommand.Transaction = lockTransaction;
+            lockCommand.CommandText = "SELECT pg_advisory_xact_lock(hashtext(@key));";
+            lockCommand.Parameters.AddWithValue("key", AppPaymentCancelRequestsMetaKey);
+            lockCommand.ExecuteNonQuery();
+        }
         var current = LoadAppPaymentCancelRequestHistory();
         var requests = current.Requests.ToList();
         // Ranks active requests for the same order: same target device first, then "pending"
