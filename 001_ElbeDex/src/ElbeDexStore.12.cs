@@ -188,14 +188,15 @@ public sealed partial class ElbeDexStore
         var normalizedTicket = NormalizeKioskGuestWaitingTicket(ticket);
         // A new ticket replaces any ticket with the same ticket id or the same coupon id, compared
         // case-insensitively. At most one ticket per coupon survives.
+        using var connection = OpenConnection();
+        using var transaction = connection.BeginTransaction();
+        AcquireKioskGuestWaitingTicketsLock(connection, transaction);
         var tickets = LoadKioskGuestWaitingTickets()
             .Where(item => !string.Equals(item.TicketId, normalizedTicket.TicketId, StringComparison.OrdinalIgnoreCase))
             .Where(item => !string.Equals(item.CouponId, normalizedTicket.CouponId, StringComparison.OrdinalIgnoreCase))
             .ToList();
         // The new ticket is always appended last, behind the tickets that were kept.
         tickets.Add(normalizedTicket);
-        using var connection = OpenConnection();
-        using var transaction = connection.BeginTransaction();
         RewriteKioskGuestWaitingTickets(connection, transaction, tickets, encryptionKey);
         transaction.Commit();
         return normalizedTicket;
@@ -211,6 +212,9 @@ public sealed partial class ElbeDexStore
         }
 
         var encryptionKey = GetCurrentEncryptionKey();
+        using var connection = OpenConnection();
+        using var transaction = connection.BeginTransaction();
+        AcquireKioskGuestWaitingTicketsLock(connection, transaction);
         var tickets = LoadKioskGuestWaitingTickets().ToList();
         // Nothing is written when no ticket matched, and the method returns false.
         if (tickets.RemoveAll(ticket => string.Equals(ticket.TicketId, normalizedTicketId, StringComparison.OrdinalIgnoreCase)) <= 0)
@@ -218,11 +222,18 @@ public sealed partial class ElbeDexStore
             return false;
         }
 
-        using var connection = OpenConnection();
-        using var transaction = connection.BeginTransaction();
         RewriteKioskGuestWaitingTickets(connection, transaction, tickets, encryptionKey);
         transaction.Commit();
         return true;
+    }
+
+    private static void AcquireKioskGuestWaitingTicketsLock(NpgsqlConnection connection, NpgsqlTransaction transaction)
+    {
+        using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT pg_advisory_xact_lock(hashtext(@key));";
+        command.Parameters.AddWithValue("key", KioskGuestWaitingTicketsMetaKey);
+        command.ExecuteNonQuery();
     }
 
     public IReadOnlyList<PcMessageSnapshot> LoadPcMessages(string? pcNumber = null)
