@@ -255,7 +255,7 @@ public sealed partial class ElbeDexStore
                 {
                     localDate = TimeZoneInfo.ConvertTimeFromUtc(
                         DateTimeConverter.ToUnspecifiedKindUtc(usedUtc),
-                        GetDatabaseZone());
+                        GetDatabaseZone()).Date;
                     databaseLocalDateCache[usedUtc] = localDate;
                 }
 
