@@ -459,6 +459,9 @@ VALUES (@rowKey, @sortOrder, @payload, @updatedAtUtc);";
 
         var existing = LoadTimeCouponStorageRows(connection, transaction, key);
         EnsureTimeCouponRewriteSnapshotIsCurrent(existing, timeCoupons);
+        var existingIgnoringCase = existing.Values
+            .GroupBy(row => row.RowKey, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
         var desiredRowKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var index = 0; index < timeCoupons.Count; index++)
         {
@@ -473,18 +476,24 @@ VALUES (@rowKey, @sortOrder, @payload, @updatedAtUtc);";
                 throw new InvalidOperationException($"Duplicate time coupon id: {current.CouponId}");
             }
 
-            // A refunded coupon may only change in ways the protection check allows; otherwise
-            // that check is expected to throw before any write happens.
-            if (existing.TryGetValue(current.CouponId, out var storedForGuard)
-                && CounterRefundCouponMarker(storedForGuard.Coupon.Note).Length > 0)
+            // An exact row key wins; otherwise a stored key that differs only in case is the same
+            // coupon, and it keeps its stored key so no second row is added beside it.
+            if (existing.TryGetValue(current.CouponId, out var stored)
+                || existingIgnoringCase.TryGetValue(current.CouponId, out stored))
             {
-                EnsureCounterRefundCouponProtection(storedForGuard.Coupon, current);
+                current = current with { CouponId = stored.RowKey };
             }
 
-            // Writes only when the row is missing, its key differs in case, its position moved, or
-            // its content differs. This keeps unchanged rows and their updated_at_utc untouched.
-            if (!existing.TryGetValue(current.CouponId, out var stored)
-                || !string.Equals(stored.RowKey, current.CouponId, StringComparison.Ordinal)
+            // A refunded coupon may only change in ways the protection check allows; otherwise
+            // that check is expected to throw before any write happens.
+            if (stored is not null && CounterRefundCouponMarker(stored.Coupon.Note).Length > 0)
+            {
+                EnsureCounterRefundCouponProtection(stored.Coupon, current);
+            }
+
+            // Writes only when the row is missing, its position moved, or its content differs.
+            // This keeps unchanged rows and their updated_at_utc untouched.
+            if (stored is null
                 || stored.SortOrder != index
                 || !stored.Coupon.Equals(current))
             {
