@@ -95,7 +95,10 @@ public sealed partial class ElbeDexStore
             || (requested.SourceKind is "order" or "session" or "seat_inactive_gap"
                 && item.SourceKind == requested.SourceKind
                 && requested.SourceId.Length > 0
-                && string.Equals(requested.SourceId, item.SourceId, StringComparison.OrdinalIgnoreCase))))
+                && string.Equals(requested.SourceId, item.SourceId, StringComparison.OrdinalIgnoreCase))
+            || (item.SourceKind == "deposit"
+                && (requestedOrders.Overlaps(CounterRefundOrderIds(item))
+                    || requestedDepositTokens.Overlaps(CounterRefundDepositTokens(item))))))
         {
             // Recomputed per entry because the filter above also admits entries with a matching
             // OrderId but a different SourceKind, and the SourceKind must match for the SourceId
