@@ -55,11 +55,11 @@ public sealed partial class ElbeDexStore
                 throw new InvalidDataException("리워드 이력 기준 문서와 행 저장 시점이 일치하지 않습니다.");
             var result = SelectRewardHistorySections(retainedLegacy, sections, selected);
             // In this format the member and pending filters run in memory. A pending item is one
-            // whose "sent" is not true. When both are given, only pendingOnly applies, and
+            // whose "sent" is not true. When both are given, both apply, and
             // expiresAfter is ignored here.
             if (memberId is not null || pendingOnly)
                 foreach (var section in sections.Where(candidate => result[candidate] is JsonArray))
-                    result[section] = new JsonArray((result[section] as JsonArray)!.OfType<JsonObject>().Where(item => pendingOnly ? item["sent"]?.GetValue<bool>() != true : string.Equals(item["memberId"]?.GetValue<string>(), memberId, StringComparison.OrdinalIgnoreCase)).Select(item => item.DeepClone()).ToArray());
+                    result[section] = new JsonArray((result[section] as JsonArray)!.OfType<JsonObject>().Where(item => (!pendingOnly || item["sent"]?.GetValue<bool>() != true) && (memberId is null || string.Equals(item["memberId"]?.GetValue<string>(), memberId, StringComparison.OrdinalIgnoreCase))).Select(item => item.DeepClone()).ToArray());
             return result;
         }
         var retainedEnvelope = root as JsonArray;
