@@ -220,11 +220,11 @@ public sealed partial class ElbeDexStore
             throw new RewardMarketingConflictException("회원별 캠페인 지급 주기 한도에 도달했습니다.");
         if (!RewardMarketingRules.Flag(campaign["budget"], "on", false)) return;
         var unit = RewardMarketingRules.Text(campaign["budget"], "unit", "");
-        // With an empty budget unit, "used" counts every earlier reward, while "add" counts only
-        // new rewards that have no unit. For example, existing rewards of 3 h and 500 P give used
+        // With an empty budget unit, "used" counts every earlier reward, and "add" counts every
+        // new reward. For example, existing rewards of 3 h and 500 P give used
         // = 503.
         double used = logs.Sum(log => RewardMarketingRules.Array(log, "rw").Sum(r => unit.Length == 0 || RewardMarketingRules.Text(r, "unit", "") == unit
-            ? RewardMarketingRules.Number(r, "amount", 0) : 0)), add = rewards.OfType<JsonObject>().Sum(r => r["unit"]?.GetValue<string>() == unit
+            ? RewardMarketingRules.Number(r, "amount", 0) : 0)), add = rewards.OfType<JsonObject>().Sum(r => unit.Length == 0 || RewardMarketingRules.Text(r, "unit", "") == unit
             ? RewardMarketingRules.Number(r, "amount", 0) : 0);
         if (used + add > RewardMarketingRules.Number(campaign["budget"], "amount", 0))
             throw new RewardMarketingConflictException("캠페인 총 예산을 초과합니다. 승인 대기 보상도 예약 예산에 포함됩니다.");
