@@ -577,6 +577,21 @@ ON pubg_game_data (pubg_match_id);
 ALTER TABLE pubg_game_data
 ADD COLUMN IF NOT EXISTS user_name TEXT NOT NULL DEFAULT '';
 
+ALTER TABLE pubg_game_data
+ADD COLUMN IF NOT EXISTS processing_status TEXT NOT NULL DEFAULT 'pending';
+
+ALTER TABLE pubg_game_data
+ADD COLUMN IF NOT EXISTS has_match_data BOOLEAN NOT NULL DEFAULT FALSE;
+
+ALTER TABLE pubg_game_data
+ADD COLUMN IF NOT EXISTS completed_normally BOOLEAN NOT NULL DEFAULT FALSE;
+
+ALTER TABLE pubg_game_data
+ADD COLUMN IF NOT EXISTS has_local_game_data BOOLEAN NOT NULL DEFAULT FALSE;
+
+ALTER TABLE pubg_game_data
+ADD COLUMN IF NOT EXISTS participant_id TEXT NOT NULL DEFAULT '';
+
 CREATE INDEX IF NOT EXISTS idx_pubg_game_data_account
 ON pubg_game_data (account_id);
 
@@ -682,8 +697,8 @@ ON kiosk_cash_events (kiosk_id, created_at_utc DESC, row_key DESC);";
                 // before session_id existed hold '' until this step fills them, and lookups
                 // through the session index miss them until then.
                 BackfillRiotValorantGameDataSessionIds(connection, key);
-                // pubg_game_data is created with all of its visibility columns and gets no
-                // separate ALTER for them. Rows from before those columns existed still carry the
+                // pubg_game_data gets its visibility columns from ADD COLUMN when the table
+                // predates them. Rows from before those columns existed still carry the
                 // defaults until this step runs.
                 BackfillPubgGameDataVisibilityColumns(connection, key);
                 // The payment and date columns of product_order_history_rows were added with
