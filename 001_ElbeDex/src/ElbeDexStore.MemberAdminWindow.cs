@@ -475,12 +475,14 @@ ORDER BY sort_order ASC, row_key ASC;";
                 using var reader = command.ExecuteReader(System.Data.CommandBehavior.SequentialAccess);
                 while (reader.Read())
                 {
+                    var candidateRowKey = reader.GetString(0);
+                    var candidateSortOrder = reader.GetInt32(1);
                     var json = EncryptionServices.Decrypt(reader.GetString(2), key);
                     var member = DeserializeMemberProfileSummary(json);
                     if (string.Equals(InputSecurity.NormalizeMemberIdentifier(member?.MemberId, 100), normalizedMemberId, StringComparison.OrdinalIgnoreCase))
                     {
-                        rowKey = reader.GetString(0);
-                        sortOrder = reader.GetInt32(1);
+                        rowKey = candidateRowKey;
+                        sortOrder = candidateSortOrder;
                         return true;
                     }
                 }
