@@ -334,9 +334,10 @@ WHERE row_key <> @rowKey
 
         // The start is pulled back 10 minutes so placeholder rows that began shortly before the
         // match are still treated as overlapping. A missing timestamp parses to MinValue, and
-        // MinValue.AddMinutes(-10) would throw, so this relies on the parsed start never being
-        // MinValue here.
-        var startedAtUtc = ParseTimestampUtc(snapshot.StartedAtUtc).AddMinutes(-10);
+        // MinValue.AddMinutes(-10) would throw, so MinValue is kept as is and caught by the
+        // check below.
+        var parsedStartedAtUtc = ParseTimestampUtc(snapshot.StartedAtUtc);
+        var startedAtUtc = parsedStartedAtUtc == DateTime.MinValue ? DateTime.MinValue : parsedStartedAtUtc.AddMinutes(-10);
         var endedAtUtc = ParseTimestampUtc(snapshot.EndedAtUtc);
         if (startedAtUtc == DateTime.MinValue || endedAtUtc == DateTime.MinValue || endedAtUtc < startedAtUtc)
         {
