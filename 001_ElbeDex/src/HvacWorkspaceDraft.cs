@@ -19,6 +19,7 @@ public sealed class HvacWorkspaceDraft
     /// hardware file has no explicit seat mapping field (<see cref="HvacRfWidgetInfo.SeatMappingConfigured"/>).</summary>
     private readonly Dictionary<string, bool> _rfWidgetSeatMappingConfigured;
     private readonly Dictionary<string, RfRemoteProfileSnapshot> _rfProfiles;
+    private readonly HashSet<string> _editedRfProfileIds = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _outdoorPieceOrigins = new(StringComparer.OrdinalIgnoreCase);
 
     public HvacWorkspaceDraft(HvacBaseline baseline)
@@ -34,10 +35,11 @@ public sealed class HvacWorkspaceDraft
         _acSeatMappings = new Dictionary<string, IReadOnlyList<string>>(BaselineAcSeatMappings, StringComparer.OrdinalIgnoreCase);
         _rfWidgetSeats = new Dictionary<string, IReadOnlyList<string>>(BaselineRfWidgetSeats, StringComparer.OrdinalIgnoreCase);
         _rfWidgetSeatMappingConfigured = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-        foreach (var widget in baseline.SeatContext.RfWidgets)
+        foreach (var widget in baseline.SeatContext?.RfWidgets ?? [])
         {
             // TryAdd keeps the first row for a repeated widget id, matching BuildRfWidgetSeats
-            // below. Unlike that method, this loop does not skip null widgets or blank ids.
+            // below. Like that method, this loop skips null widgets and blank ids.
+            if (widget is null || string.IsNullOrWhiteSpace(widget.WidgetId)) { continue; }
             _rfWidgetSeatMappingConfigured.TryAdd(widget.WidgetId.Trim(), widget.SeatMappingConfigured);
         }
         _rfProfiles = new Dictionary<string, RfRemoteProfileSnapshot>(StringComparer.OrdinalIgnoreCase);
@@ -158,7 +160,7 @@ public sealed class HvacWorkspaceDraft
             // The weather request and outdoor piece origins travel with the climate edit, so they
             // are kept or lost together with it. A draft whose climate was saved starts the
             // rebased draft with no recorded origins.
-            rebased.Climate = Climate;
+            if (!ReferenceEquals(Climate, Baseline.Climate)) { rebased.Climate = Climate; }
             rebased.PendingWeatherLocation = PendingWeatherLocation;
             foreach (var entry in _outdoorPieceOrigins)
             {
@@ -167,18 +169,20 @@ public sealed class HvacWorkspaceDraft
         }
         foreach (var entry in _acSeatMappings)
         {
-            // Entries that were never edited equal the old baseline and are copied too. This
-            // replaces the new baseline's values for those ids with the older ones, unless they
-            // were written successfully.
+            // Entries that were never edited still hold the old baseline's list and are skipped,
+            // so the new baseline's values stand for those ids. Edited entries are copied unless
+            // they were written successfully.
+            if (BaselineAcSeatMappings.TryGetValue(entry.Key, out var oldSeats) && ReferenceEquals(oldSeats, entry.Value)) { continue; }
             if (!discardSeatMappings && !Ok(HvacStore.AcSeatMapping, entry.Key)) { rebased._acSeatMappings[entry.Key] = entry.Value; }
         }
         foreach (var entry in _rfWidgetSeats)
         {
+            if (BaselineRfWidgetSeats.TryGetValue(entry.Key, out var oldWidgetSeats) && ReferenceEquals(oldWidgetSeats, entry.Value)) { continue; }
             if (!discardSeatMappings && !Ok(HvacStore.RfWidgetSeats, entry.Key))
             {
                 rebased._rfWidgetSeats[entry.Key] = entry.Value;
-                // This carries the flag from the old draft, so an unedited row keeps its
-                // old-baseline flag. An id missing from the old flags map becomes false.
+                // This carries the flag from the old draft. An id missing from the old flags map
+                // becomes false.
                 rebased._rfWidgetSeatMappingConfigured[entry.Key] = _rfWidgetSeatMappingConfigured.GetValueOrDefault(entry.Key);
             }
         }
@@ -186,11 +190,13 @@ public sealed class HvacWorkspaceDraft
         {
             // Profile ids match case-insensitively, both against applied targets and against
             // discardRfProfileIds. A null discard list discards nothing.
-            if (!Ok(HvacStore.RfProfile, entry.Key) && !(discardRfProfileIds ?? Array.Empty<string>()).Contains(entry.Key, StringComparer.OrdinalIgnoreCase))
+            if (_editedRfProfileIds.Contains(entry.Key) && (rebased._rfProfiles.ContainsKey(entry.Key) || !rebased.HasRfProfiles)
+                && !Ok(HvacStore.RfProfile, entry.Key) && !(discardRfProfileIds ?? Array.Empty<string>()).Contains(entry.Key, StringComparer.OrdinalIgnoreCase))
             {
-                // This may add a profile that the new baseline no longer lists, and SetRfProfile
-                // then accepts edits for it.
+                // Only edited profiles that the new baseline still lists are carried over, or all
+                // edited ones when the new baseline could not list profiles.
                 rebased._rfProfiles[entry.Key] = entry.Value;
+                rebased._editedRfProfileIds.Add(entry.Key);
             }
         }
         return rebased;
@@ -208,6 +214,7 @@ public sealed class HvacWorkspaceDraft
         // refused.
         if (!_rfProfiles.ContainsKey(id)) { throw new ArgumentException("저장본에 없는 RF 리모콘입니다.", nameof(edited)); }
         _rfProfiles[id] = edited;
+        _editedRfProfileIds.Add(id);
     }
 
     // Each device's own explicit mapping only: no mapping field means unmapped.
