@@ -267,7 +267,7 @@ public static class HvacWorkspaceIssues
                 && !string.IsNullOrWhiteSpace(button.SignalId)
                 && !string.IsNullOrWhiteSpace(button.OccupancyCondition)
                 && RfSeatOccupancyConditions.Normalize(button.OccupancyCondition) != "manual");
-            if (declaresSeat || (enabled && widgets.Count == 0))
+            if ((declaresSeat || enabled) && widgets.Count == 0)
             {
                 result.Add(Semantic(RfNoWidget, HvacIssueSeverity.Warn, "rf", profileId, displayName));
             }
