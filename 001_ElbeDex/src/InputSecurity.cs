@@ -914,7 +914,7 @@ public static class InputSecurity
 
         return LooksLikeXmlMarkup(raw)
             ? string.Empty // Unsafe or invalid XAML is discarded.
-            : NormalizePlainText(raw, MaxPlainTextLength);
+            : NormalizePlainText(raw, maxCharacters);
     }
 
     public static bool IsSafeRichTextPayload(string? value)
