@@ -690,6 +690,9 @@ public static class IotDeviceCommandBuilder
             case "high":
                 values.AddRange(["high", "strong", "max", "turbo", "speed3", "level3", "3", 3]);
                 break;
+            case "auto":
+                values.Add("auto");
+                break;
             default:
                 // An unrecognised mode is passed through unchanged; an empty mode falls back to
                 // "medium".
