@@ -483,7 +483,8 @@ public static class IotIntegrationDefaults
     private static string NormalizeScheduleTime(string value)
     {
         var normalized = (value ?? string.Empty).Trim();
-        if (DateTime.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var dateTimeValue))
+        if (!TimeSpan.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, out _)
+            && DateTime.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var dateTimeValue))
         {
             return dateTimeValue.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         }
