@@ -251,13 +251,15 @@ public static class MarketingRewardTypes
 	public static string FromDisplayName(string? displayName)
 	{
 		var value = (displayName ?? string.Empty).Trim();
-		// Only these exact strings map back to a type, and any other text yields Product. That
-		// includes "할인 쿠폰" and "상품마일리지", which ToDisplayName produces. English aliases are not
+		// Only these exact strings map back to a type, and any other text yields Product. Every
+		// label that ToDisplayName produces maps back to its type. English aliases are not
 		// accepted here, only in Normalize.
 		return value switch
 		{
 			"시간권" => ServiceTime,
 			"마일리지" => Mileage,
+			"상품마일리지" => ProductMileage,
+			"할인 쿠폰" => DiscountCoupon,
 			"서비스시간" or "시간" => ServiceTime,
 			_ => Product
 		};
