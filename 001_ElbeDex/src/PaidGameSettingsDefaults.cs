@@ -146,13 +146,13 @@ public static class PaidGameSettingsDefaults
 
     public static List<string> NormalizeProcessNameList(string value, int processNameLimit)
     {
-        _ = NormalizeProcessNameLimit(processNameLimit);
+        var limit = NormalizeProcessNameLimit(processNameLimit);
         return (value ?? string.Empty)
             .Split(ProcessNameSeparators, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(NormalizeProcessNameText)
             .Where(item => !string.IsNullOrWhiteSpace(item))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Take(DefaultProcessNameLimit)
+            .Take(limit)
             .ToList();
     }
 
