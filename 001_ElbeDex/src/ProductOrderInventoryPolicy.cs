@@ -579,7 +579,8 @@ public static class ProductOrderInventoryPolicy
                     continue;
                 }
 
-                var selected = validatedQuantities.ContainsKey(optionProduct.ProductId);
+                var selected = !string.IsNullOrWhiteSpace(optionProduct.ProductId)
+                    && validatedQuantities.ContainsKey(optionProduct.ProductId.Trim());
                 if (selected)
                 {
                     selectedTypeCount++;
