@@ -168,14 +168,11 @@ public static class RestrictedHoursSeatReservationPolicy
             if (!hadRuntimeReservation && !hasRelease && !hasReleaseRequest) return seat;
             var cleared = seat with
             {
-                // A genuinely-occupied seat keeps its authoritative IsReserved
-                // so the web/PC-room hold display never silently evaporates
-                // while someone is seated; only an actually-disabled
-                // (or maintenance/hidden) window may unconditionally clear it.
+                // A seat keeps its authoritative IsReserved so the web/PC-room
+                // hold display never silently evaporates, also while someone is
+                // seated; only our own auto-hold is cleared with its marker.
                 GameUsageInfo = RemoveLines(info, IsOwnedMarkerLine),
-                IsReserved = isOccupied
-                    ? (hadRuntimeReservation || seat.IsReserved)
-                    : (!hadRuntimeReservation && seat.IsReserved)
+                IsReserved = !hadRuntimeReservation && seat.IsReserved
             };
             return cleared;
         }
