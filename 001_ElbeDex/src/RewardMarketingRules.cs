@@ -284,7 +284,7 @@ public static class RewardMarketingRules
     private static string RewardMarketingAccrualSignature(JsonNode? policy)
     {
         var accrual = policy is JsonObject source ? (JsonObject)source.DeepClone() : new JsonObject();
-        foreach (var key in new[] { "exchange", "exPoint", "exMin", "notifyExpire" }) accrual.Remove(key);
+        foreach (var key in new[] { "exchange", "appExchange", "exPoint", "exMin", "notifyExpire" }) accrual.Remove(key);
         return CanonicalConditionNode(accrual)!.ToJsonString();
     }
     /// <summary>
