@@ -50,7 +50,7 @@ public static class SeatSessionExpirationEnforcer
         // With neither clock supplied the reference stays DateTime.MinValue and the guard below
         // throws, so callers must always pass server time; a UTC value given without a local one
         // is reused as the local reference with its kind cleared.
-        DateTime referenceUtc = NormalizeUtc(utcNow ?? now ?? DateTime.MinValue);
+        DateTime referenceUtc = NormalizeUtc(utcNow ?? now?.ToUniversalTime() ?? DateTime.MinValue);
         DateTime referenceTime = now ?? DateTime.SpecifyKind(referenceUtc, DateTimeKind.Unspecified);
         if (referenceUtc == DateTime.MinValue || referenceTime == DateTime.MinValue)
         {
