@@ -208,12 +208,12 @@ public static class StaffChecklistStore
                 }
             }
         }
-        catch
+        catch (JsonException)
         {
             // 직원 체크리스트 파일이 깨져 있으면 기본 체크리스트로 복구한다.
         }
 
-        // A missing, empty or unreadable file yields the default checklist. The file itself is
+        // A missing, empty or corrupt file yields the default checklist. The file itself is
         // left as it is until the next save.
         return NormalizeDocument(new StaffChecklistDocument());
     }
@@ -223,7 +223,9 @@ public static class StaffChecklistStore
         // The base directory may not exist yet on first save, so it is created before writing.
         Directory.CreateDirectory(StoragePaths.BaseDirectory);
         var json = JsonSerializer.Serialize(document, JsonOptions);
-        File.WriteAllText(ChecklistPath, json);
+        var tempPath = ChecklistPath + ".tmp";
+        File.WriteAllText(tempPath, json);
+        File.Move(tempPath, ChecklistPath, true);
     }
 
     private static StaffChecklistDocument NormalizeDocument(StaffChecklistDocument document, bool seedDefaults = true)
@@ -431,6 +433,12 @@ public static class StaffChecklistStore
             return string.Empty;
         }
 
+        // A bare hour number is read as hours rather than days.
+        if (int.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out var hour) && hour < 24)
+        {
+            return $"{hour:00}:00";
+        }
+
         // The current culture is tried first, then the invariant culture. Text that parses in
         // neither is kept as it is and sorts after all parsed times.
         if (!TimeSpan.TryParse(text, CultureInfo.CurrentCulture, out var parsed)
@@ -439,9 +447,9 @@ public static class StaffChecklistStore
             return text;
         }
 
-        // TotalHours keeps values of 24 hours or more from wrapping around. For example, "9:5"
-        // becomes "09:05", and "1.02:00" (a day plus two hours) becomes "26:00".
-        return $"{(int)parsed.TotalHours:00}:{parsed.Minutes:00}";
+        // Values of 24 hours or more keep their original text so they still parse. For example,
+        // "9:5" becomes "09:05", and "1.02:00" (a day plus two hours) stays "1.02:00".
+        return parsed.TotalHours >= 24 ? text : $"{parsed.Hours:00}:{parsed.Minutes:00}";
     }
 
     private static string NormalizeMemo(string value)
