@@ -8,8 +8,8 @@ public static class StaffProductSaleRestrictionPolicy
 {
     /// <summary>
     /// Builds the combined restriction for every open shift. The result is restricted only when
-    /// every on-shift worker has at least one exclusion; the union of all exclusions is then
-    /// hidden, so adding a worker can only narrow or lift the restriction.
+    /// every on-shift worker has at least one exclusion; only the exclusions shared by every
+    /// worker are then hidden, so adding a worker can only narrow or lift the restriction.
     /// </summary>
     public static StaffProductSaleRestrictionContext Resolve(
         IReadOnlyDictionary<string, StaffRosterMemberSnapshot> profilesByName,
@@ -35,6 +35,7 @@ public static class StaffProductSaleRestrictionPolicy
         var profiles = profilesByName ?? new Dictionary<string, StaffRosterMemberSnapshot>(StringComparer.OrdinalIgnoreCase);
         var categories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var productIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var isFirstStaff = true;
         foreach (var staffName in orderedStaffNames)
         {
             // A worker with no matching profile has empty exclusion lists and therefore lifts the
@@ -57,8 +58,17 @@ public static class StaffProductSaleRestrictionPolicy
 
             // The sets are case-insensitive, so "Drink" from one worker and "drink" from another
             // count as one exclusion.
-            categories.UnionWith(profileCategories);
-            productIds.UnionWith(profileProductIds);
+            if (isFirstStaff)
+            {
+                categories.UnionWith(profileCategories);
+                productIds.UnionWith(profileProductIds);
+                isFirstStaff = false;
+            }
+            else
+            {
+                categories.IntersectWith(profileCategories);
+                productIds.IntersectWith(profileProductIds);
+            }
         }
 
         // Both lists are sorted case-insensitively, so the same set of workers always produces the
