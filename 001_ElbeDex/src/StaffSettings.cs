@@ -129,7 +129,10 @@ public static class StaffSettingsProtocol
             else if (staffMembers.Count == currentRows.Count && index < currentRows.Count &&
                      currentRows[index].Password.Length > 0 && !currentNames.Contains(currentRows[index].Name))
                 staff["password"] = currentRows[index].Password;
-            else if (string.Equals(name, "사장님", StringComparison.Ordinal)) staff["password"] = "1234";
+            // 근무자가 아직 없는 첫 초기화에서만 사장님 기본 비밀번호를 넣는다.
+            else if (string.Equals(name, "사장님", StringComparison.Ordinal) && !HasMembers(current)) staff["password"] = "1234";
+            else if (string.Equals(name, "사장님", StringComparison.Ordinal))
+                throw new ArgumentException("근무자 '" + name + "'의 기존 비밀번호를 확인할 수 없습니다. 비밀번호를 다시 설정해 주세요.");
             else throw new ArgumentException("근무자 '" + name + "'의 기존 비밀번호를 확인할 수 없습니다. 이름을 변경할 때는 비밀번호를 다시 설정해 주세요.");
         }
     }
