@@ -78,7 +78,9 @@ public sealed class WirelessReceiptPrintStore
                 Save(state);
                 return existing;
             }
-            // Expired jobs are never removed, so this count includes finished and failed jobs too.
+            // At the limit the oldest job that is no longer queued or printing is dropped first.
+            var stale = state.Jobs.FindIndex(j => j.Status is not ("queued" or "printing"));
+            if (state.Jobs.Count >= 5000 && stale >= 0) state.Jobs.RemoveAt(stale);
             if (state.Jobs.Count >= 5000)
                 throw new InvalidOperationException("영수증 작업 보관 한도에 도달했습니다. 관리자에게 문의해 주세요.");
             var now = _clock().ToString("O");
