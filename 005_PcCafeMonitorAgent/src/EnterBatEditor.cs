@@ -38,6 +38,9 @@ internal static class EnterBatEditor
         "CBGameRadar.exe", "ShaderCacheClient.exe", "PcCafeMonitorClient.exe",
     ];
     private static readonly Regex DrivePattern = new(@"([A-Z]):\\", RegexOptions.CultureInvariant);
+    private static readonly Regex MonitorLinePattern = new(
+        @"^if exist ""([A-Z]:\\Util\\" + MonitorClientFolder + @")"" start /d ""\1"" /min cmd /c ""모니터링클라이언트-시작\.bat""$",
+        RegexOptions.CultureInvariant);
 
     /// <summary>관리자가 고르는 선택. 어떤 시작 줄을 넣을지 정한다.</summary>
     public sealed record Options(
@@ -335,12 +338,13 @@ internal static class EnterBatEditor
         }
     }
 
-    /// <summary>관리 대상 실행 파일이나 Gcube 표식, 예전 xcopy 실행 줄이면 관리 줄로 본다.</summary>
+    /// <summary>관리 대상 실행 파일이나 Gcube 표식, 모니터 시작 줄, 예전 xcopy 실행 줄이면 관리 줄로 본다.</summary>
     private static bool IsManagedLine(string line)
     {
         foreach (var exe in ManagedExecutables)
             if (line.Contains(exe, StringComparison.OrdinalIgnoreCase)) return true;
         if (line.Trim().Equals(":: Gcube", StringComparison.OrdinalIgnoreCase)) return true;
+        if (MonitorLinePattern.IsMatch(line.Trim())) return true;
         return line.Contains("xcopy /y /e /i", StringComparison.OrdinalIgnoreCase)
                && line.Contains("start /d", StringComparison.OrdinalIgnoreCase)
                && line.Contains("/normal", StringComparison.OrdinalIgnoreCase);
