@@ -82,7 +82,7 @@ internal sealed class ClientGamePerformance : IDisposable
                     // Payloads shorter than the fields read below are skipped rather than
                     // throwing.
                     if (data.Length < (dxgiPresent ? 16 : 12)) return;
-                    if (dxgiPresent && (BitConverter.ToUInt32(data, 12) & 1) != 0) return;
+                    if (dxgiPresent && (BitConverter.ToUInt32(data, 8) & 1) != 0) return;
                     var thread = BitConverter.ToInt64(data, 0);
                     lock (_sync)
                     {
