@@ -117,4 +117,39 @@ public class StoreTests
         Assert.Equal("rotated-key-0123456789", reopened.GetCurrentEncryptionKey());
         Assert.Equal("홍길동", Assert.Single(reopened.LoadSeatLayouts()).CurrentUserName);
     }
+
+    private static void Sql(string test, string sql)
+    {
+        var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PCCAFE_TEST_PG")) { Database = "store_" + test.ToLowerInvariant() };
+        using var connection = new NpgsqlConnection(cs.ConnectionString);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+    }
+
+    [Fact]
+    public void Old_pubg_table_gets_its_new_columns()
+    {
+        var store = NewStore();
+        Sql(nameof(Old_pubg_table_gets_its_new_columns), """
+            CREATE TABLE pubg_game_data (row_key TEXT PRIMARY KEY, store_id TEXT NOT NULL, pc_number TEXT NOT NULL,
+                account_id TEXT NOT NULL, player_name TEXT NOT NULL, shard TEXT NOT NULL, pubg_match_id TEXT NOT NULL,
+                payload TEXT NOT NULL, started_at_utc TIMESTAMPTZ NOT NULL, ended_at_utc TIMESTAMPTZ NOT NULL, updated_at_utc TIMESTAMPTZ NOT NULL);
+            """);
+        store.EnsureCreated();
+        Assert.Empty(store.LoadSeatLayouts());
+    }
+
+    [Fact]
+    public void Member_save_replaces_its_alias_row()
+    {
+        var store = NewStore();
+        var member = new MemberProfileSnapshot("m1", "남", "홍길동", "", "일반", "성인", "", "", false, "", "", "", "", "", "", "", "", "", "", "", "", "", "", "");
+        store.SaveMember(member);
+        Sql(nameof(Member_save_replaces_its_alias_row), "UPDATE members SET row_key = 'old-m1' WHERE row_key = 'm1';");
+        ElbeDexStore.InvalidateMemberPayloadAliasIndexes();
+        store.SaveMember(member with { MemberName = "김철수" });
+        Assert.Equal("김철수", Assert.Single(store.LoadMembers()).MemberName);
+    }
 }
