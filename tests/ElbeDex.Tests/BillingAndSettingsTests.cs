@@ -151,4 +151,17 @@ public class BillingAndSettingsTests
         Assert.Equal("'=cmd", InputSecurity.NormalizeExternalText("\u202E=cmd", 10));
         Assert.Equal("a b", InputSecurity.NormalizePlainText("a\u0001\u0002b\n", 10, allowLineBreaks: false));
     }
+
+    [Fact]
+    public void CustomerDepositorNameLongerThanTenCharactersIsRejected()
+    {
+        Assert.False(BankTransferDepositorNameRules.TryNormalizeCustomerEditableName("가나다라마바사아자차카", out _, out var message));
+        Assert.Equal("10자까지 입력할 수 있습니다.", message);
+    }
+
+    [Fact]
+    public void PaidGameProcessNameListKeepsNamesUpToTheRuleLimit()
+    {
+        Assert.Equal(["a.exe", "b.exe", "c.exe"], PaidGameSettingsDefaults.NormalizeProcessNameList("a.exe, b.exe; c.exe\nd.exe", 3));
+    }
 }
