@@ -185,6 +185,15 @@ public sealed class AgentFilesTests
     }
 
     [Fact]
+    public void EnterBatRewriteRemovesTheMonitorLineWhenTheOptionIsTurnedOff()
+    {
+        var on = new EnterBatEditor.Options(Dor: false, Gcube: false, FunnyTv: false, Monitor: true, Shader: false);
+        var (text, _) = EnterBatEditor.Rewrite("@echo off\r\n", on, "D");
+        Assert.Contains("PcCafeMonitorClient", text);
+        Assert.DoesNotContain("PcCafeMonitorClient", EnterBatEditor.Rewrite(text, on with { Monitor = false }, "D").Text);
+    }
+
+    [Fact]
     public void VtopCatalogueParsesTasksAndGames()
     {
         using var tasks = JsonDocument.Parse(JsonSerializer.Serialize(new
