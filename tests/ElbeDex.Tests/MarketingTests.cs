@@ -92,6 +92,37 @@ public class MarketingTests
     }
 
     [Fact]
+    public void DailyMissionCountsAMemberWhoPlayedOnAnEarlierDay()
+    {
+        var mission = KillEvent with
+        {
+            Goals = null,
+            Rewards = null,
+            GameMission = new("ladder", "day", "kills", [new("tier-1", 5, [new(1, "mileage", "m", 100, MileageAmount: 100)])])
+        };
+        var periods = ClientMarketingEventEvaluator.PrepareGameMissionRecords("league-of-legends",
+                [League("1", "member1", Start, 6), League("2", "member1", Start.AddDays(1), 6)])
+            .EvaluatePeriods(mission, Start.AddDays(2));
+        Assert.Equal("2", Assert.Single(periods[2].GrantCandidates).SourceDataId);
+    }
+
+    [Fact]
+    public void RankMissionCountsGamesTowardTheMinimum()
+    {
+        var mission = KillEvent with
+        {
+            Goals = null,
+            Rewards = null,
+            GameMission = new("rank", "event", Ranking: new("games", MinimumGames: 2, Prizes: [new(1, [new(1, "mileage", "m", 100, MileageAmount: 100)])]))
+        };
+        var period = Assert.Single(ClientMarketingEventEvaluator.PrepareGameMissionRecords("league-of-legends",
+                [League("1", "member1", Start, 6), League("2", "member1", Start.AddDays(1), 3), League("3", "member2", Start, 9)])
+            .EvaluatePeriods(mission, Start.AddDays(2)));
+        Assert.Equal(["member1"], period.Members.Where(m => m.Rank == 1).Select(m => m.MemberId));
+        Assert.False(period.Members.Single(m => m.MemberId == "member2").IsRankEligible);
+    }
+
+    [Fact]
     public void TeamfightTacticsIsNotLeague()
     {
         Assert.False(RiotLeagueGameClassifier.IsAllowedLeagueGameData(League("1", "member1", Start, 1, "TFT")));
