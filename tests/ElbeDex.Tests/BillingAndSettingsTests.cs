@@ -164,4 +164,21 @@ public class BillingAndSettingsTests
     {
         Assert.Equal(["a.exe", "b.exe", "c.exe"], PaidGameSettingsDefaults.NormalizeProcessNameList("a.exe, b.exe; c.exe\nd.exe", 3));
     }
+
+    [Fact]
+    public void ReceiptStoreKeepsTakingJobsAfterFiveThousandFinishedOnes()
+    {
+        var path = Path.Combine(TempDir(), "receipts.json");
+        var now = new DateTime(2026, 11, 2, 3, 0, 0, DateTimeKind.Utc);
+        var at = now.ToString("O");
+        var jobs = Enumerable.Range(0, 5000).Select(i =>
+            new WirelessReceiptPrintJob($"j{i}", $"r{i}", "tablet", "c1", $"o{i}", 1, 1000, "t", "f", "accepted", at, at, "k", 1));
+        File.WriteAllText(path, JsonSerializer.Serialize(new { jobs, workerHashes = new Dictionary<string, string>() }, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        var store = new WirelessReceiptPrintStore(path, () => now);
+
+        var job = store.Enqueue(new WirelessReceiptPrintRequest("r5000", "tablet", "c1", "o5000", 1, 1000), "f", "t");
+
+        Assert.Equal("queued", job.Status);
+        Assert.Null(store.FindByRequest("r0", "tablet"));
+    }
 }

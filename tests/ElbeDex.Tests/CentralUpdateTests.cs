@@ -104,4 +104,17 @@ public class CentralUpdateTests
         using var next = AppUpdateRunLease.TryAcquire(lockPath, "client", "/opt/client");
         Assert.NotNull(next);
     }
+
+    [Fact]
+    public void CctvUpsertWhileTheCatalogIsLockedKeepsStoredEvents()
+    {
+        var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        CctvAlarmEventSnapshot Event(string id) => new(id, "", "", "", "", 1, "", "", 0, "", "", "", "", "", 10, "");
+        new CctvEventRepository(root).Upsert(Event("e1"));
+
+        using (new FileStream(Path.Combine(root, "events.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => new CctvEventRepository(root).Upsert(Event("e2")));
+
+        Assert.True(new CctvEventRepository(root).TryFind("e1", out _));
+    }
 }
