@@ -64,8 +64,8 @@ public static class HvacChangeSet
         // missing from the baseline context is treated as an unconfigured widget with no seats.
         foreach (var pair in draft.RfWidgetSeats.OrderBy(p => p.Key, StringComparer.OrdinalIgnoreCase))
         {
-            var widget = draft.Baseline.SeatContext.RfWidgets
-                .FirstOrDefault(w => string.Equals(w.WidgetId, pair.Key, StringComparison.OrdinalIgnoreCase));
+            var widget = (draft.Baseline.SeatContext?.RfWidgets ?? [])
+                .FirstOrDefault(w => w is not null && string.Equals(w.WidgetId, pair.Key, StringComparison.OrdinalIgnoreCase));
             var baselineConfigured = draft.RfWidgetSeatMappingConfigured.GetValueOrDefault(pair.Key);
             var seatsUnchanged = HvacSeatMappingPatch.SameRfSeats(widget?.SeatNumbers, pair.Value);
             // Skip the widget only when both its seats and its configured flag match the saved
