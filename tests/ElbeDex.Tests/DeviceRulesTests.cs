@@ -133,6 +133,30 @@ public class DeviceRulesTests
         Assert.Equal(("sC", 8, "manual", 9), (merged[8].SignalId, merged[8].Order, merged[8].OccupancyCondition, merged[8].BatchControlNumber));
     }
 
+    private static HvacBaseline Hvac(IotClimateAutomationSettingsSnapshot climate, string w1Seat, params RfRemoteProfileSnapshot[] profiles) =>
+        new(climate, new IotIntegrationSettingsSnapshot(), profiles, "",
+            HvacSeatContext.Empty with { RfWidgets = [new("w1", "p1", [w1Seat], true), new("w2", "p1", ["5"], true)] }, DateTime.UtcNow);
+
+    [Fact]
+    public void HvacRebaseKeepsOnlyEditsAndTakesNewValuesForTheRest()
+    {
+        var draft = new HvacWorkspaceDraft(Hvac(new IotClimateAutomationSettingsSnapshot(), "1", Fan(null)));
+        draft.SetRfWidgetSeats("w2", ["6"]);
+        var newClimate = new IotClimateAutomationSettingsSnapshot(IsEnabled: true);
+        var rebased = draft.RebaseOnto(Hvac(newClimate, "2"), []);
+        Assert.Equal(["2"], rebased.RfWidgetSeats["w1"]);
+        Assert.Equal(["6"], rebased.RfWidgetSeats["w2"]);
+        Assert.Same(newClimate, rebased.Climate);
+        Assert.Empty(rebased.RfProfiles);
+    }
+
+    [Fact]
+    public void FanModeAutomaticIsSentAsAuto()
+    {
+        var commands = IotDeviceCommandBuilder.BuildFanModeCommandCandidates(null, null, "Automatic");
+        Assert.All(commands, command => Assert.Equal(["auto"], command.Arguments!));
+    }
+
     [Fact]
     public void KioskPurchaseEventsGetStableIdsAndPaymentShape()
     {
