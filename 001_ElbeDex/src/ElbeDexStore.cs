@@ -458,8 +458,9 @@ public sealed partial class ElbeDexStore
         // The ticket uses local time rather than nowUtc.
         if (createGuestWaitingTicket && GuestTimeChargeWaitingTicket.Create(coupon, System.DateTime.Now) is { } ticket)
         {
-            // Existing tickets are read outside this transaction; any ticket for the same coupon
-            // is replaced so each coupon keeps at most one ticket.
+            // Existing tickets are read outside this transaction, but only once the ticket lock is
+            // held; any ticket for the same coupon is replaced so each coupon keeps at most one ticket.
+            AcquireKioskGuestWaitingTicketsLock(connection, transaction);
             var tickets = LoadKioskGuestWaitingTickets().ToList();
             tickets.RemoveAll(item => string.Equals(item.CouponId, coupon.CouponId, StringComparison.OrdinalIgnoreCase));
             tickets.Add(ticket);
