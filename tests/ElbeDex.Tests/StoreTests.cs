@@ -152,4 +152,32 @@ public class StoreTests
         store.SaveMember(member with { MemberName = "김철수" });
         Assert.Equal("김철수", Assert.Single(store.LoadMembers()).MemberName);
     }
+
+    private static TimeCouponSnapshot Coupon(string id, string ownerType = "Member", string ownerId = "m1") => new(
+        id, ownerType, ownerId, "p1", "time", "1시간", 60, 60, 1000, "cash", "2025-01-01 10:00:00", "", "");
+
+    [Fact]
+    public void Coupon_saved_with_its_id_in_other_case_keeps_one_row()
+    {
+        var store = NewStore();
+        store.SaveTimeCoupons([Coupon("ABC")]);
+        store.SaveTimeCoupons([Coupon("abc") with { RemainingMinutes = 30 }]);
+        var coupon = Assert.Single(store.LoadTimeCoupons());
+        Assert.Equal(("ABC", 30), (coupon.CouponId, coupon.RemainingMinutes));
+    }
+
+    [Fact]
+    public void Waiting_tickets_added_at_once_are_all_kept()
+    {
+        var store = NewStore();
+        store.EnsureCreated();
+        // Even guests buy time (a ticket comes with the new coupon), odd ones get a ticket directly.
+        Enumerable.Range(0, 16).AsParallel().WithDegreeOfParallelism(16).ForAll(i =>
+        {
+            var guest = (10001 + i).ToString();
+            if (i % 2 == 0) store.UpsertTimeCoupon(Coupon("c" + i, "Guest", guest), createGuestWaitingTicket: true);
+            else store.AddKioskGuestWaitingTicket(new("t" + i, "c" + i, guest, "1시간", 60, 1000, "cash", "", ""));
+        });
+        Assert.Equal(16, store.LoadKioskGuestWaitingTickets().Count);
+    }
 }
