@@ -522,18 +522,18 @@ public sealed partial class ElbeDexStore
             var committedPolicy = "";
             var nextDue = DateTime.MaxValue;
             var watchTimeCouponChanges = false;
-            // One pass of the policy runs inside the mutation (arb.zxk); it records the version,
+            // One pass of the policy runs inside the mutation (RewardMileagePolicyPass.Apply); it records the version,
             // policy, next due time and coupon watch it committed in the closure's fields.
-            var pass = new arb
+            var pass = new RewardMileagePolicyPass
             {
                 committedVersion = committedVersion,
                 committedPolicy = committedPolicy,
                 nextDue = nextDue,
-                zxj = new CouponScope { zxg = this, nowUtc = nowUtc }
+                couponScope = new CouponScope { store = this, nowUtc = nowUtc }
             };
-            pass.zxj.zxi = pass.zxj.IsActiveCoupon;
+            pass.couponScope.activeCouponFilter = pass.couponScope.IsActiveCoupon;
             var processedState = MutateRewardMarketing(
-                pass.zxk,
+                pass.Apply,
                 sections: ["deliveryOutbox", "mileageExchanges", "mileageExpiryNotices"]);
             committedVersion = pass.committedVersion;
             committedPolicy = pass.committedPolicy;

@@ -157,9 +157,9 @@ public sealed partial class ElbeDexStore
         CustomerRewardExchangeRequest proof, DateTime nowUtc)
     {
         ValidateCustomerRewardWriteKey(proof.IdempotencyKey);
-        // The exchange runs as one mutation (avb.aaez), which records its response in the closure.
-        var exchange = new avb { proof = proof, nowUtc = nowUtc, aaex = this };
-        var result = MutateRewardMarketing(exchange.aaez);
+        // The exchange runs as one mutation (CustomerRewardExchangeMutation.Apply), which records its response in the closure.
+        var exchange = new CustomerRewardExchangeMutation { proof = proof, nowUtc = nowUtc, store = this };
+        var result = MutateRewardMarketing(exchange.Apply);
         return (result, exchange.response);
     }
 

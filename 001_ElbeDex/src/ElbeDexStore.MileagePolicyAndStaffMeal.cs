@@ -17,7 +17,7 @@ namespace ElbeDex;
 
 public sealed partial class ElbeDexStore
 {
-    private sealed partial class arb
+    private sealed partial class RewardMileagePolicyPass
     {
         /// <summary>
         /// Runs one pass of the loyalty-point policy inside the caller's transaction and returns
@@ -25,10 +25,10 @@ public sealed partial class ElbeDexStore
         /// notices are both off, or when no member needs work. Its "revision" goes up only if
         /// something was written.
         /// </summary>
-        internal JsonObject zxk(NpgsqlConnection connection, NpgsqlTransaction transaction, string key, JsonObject state)
+        internal JsonObject Apply(NpgsqlConnection connection, NpgsqlTransaction transaction, string key, JsonObject state)
         {
-            arc a = new arc();
-            a.zxl = this;
+            RewardMileagePolicyScope a = new RewardMileagePolicyScope();
+            a.pass = this;
             a.state = state;
             JsonNode? policy = a.state["policy"];
             a.exchange = RewardMarketingRules.Flag(policy, "exchange");
@@ -43,38 +43,38 @@ public sealed partial class ElbeDexStore
             // caller's transaction.
             if (a.exchange && (a.points <= 0 || minutes < 1 || minutes > 43200))
                 throw new ArgumentException("자동 교환 마일리지는 1P 이상, 이용시간은 1~43,200분이어야 합니다.");
-            committedVersion = zxj.zxg.ReadRewardMileagePolicyInputVersion(connection, transaction, a.state);
+            committedVersion = couponScope.store.ReadRewardMileagePolicyInputVersion(connection, transaction, a.state);
             committedPolicy = policy?.ToJsonString() ?? "";
             // A policy text that differs from the last applied one makes every near-due grant and
             // pending notice a candidate again.
-            a.policyChanged = zxj.zxg._rewardMileagePolicyConfiguration != committedPolicy;
-            zxj.zxg._rewardMileageChangedOwners.Clear();
-            IReadOnlyList<MemberProfileSnapshot> members = zxj.zxg.LoadRewardMileagePolicyMembers(connection, transaction, key);
-            IReadOnlyList<MemberMileageGrantSnapshot> grants = zxj.zxg.LoadRewardMileagePolicyGrants(connection, transaction, key)
-                .Where(a.zxn)
+            a.policyChanged = couponScope.store._rewardMileagePolicyConfiguration != committedPolicy;
+            couponScope.store._rewardMileageChangedOwners.Clear();
+            IReadOnlyList<MemberProfileSnapshot> members = couponScope.store.LoadRewardMileagePolicyMembers(connection, transaction, key);
+            IReadOnlyList<MemberMileageGrantSnapshot> grants = couponScope.store.LoadRewardMileagePolicyGrants(connection, transaction, key)
+                .Where(a.IsCurrentMemberGrant)
                 .ToList();
-            zxj.zxg._rewardMileagePolicyEvaluations++;
+            couponScope.store._rewardMileagePolicyEvaluations++;
             foreach (MemberMileageGrantSnapshot grant in grants.Where(i => i.RemainingAmount > 0))
             {
                 DateTime due = RewardMarketingRules.Utc(grant.ExpiresAtUtc);
-                if (due > zxj.nowUtc && due < nextDue) nextDue = due;
+                if (due > couponScope.nowUtc && due < nextDue) nextDue = due;
                 // A notice falls due 30 days before expiry. DateTime.MinValue marks a grant with
                 // no expiry, which never schedules a notice.
                 DateTime notice = due == DateTime.MinValue ? DateTime.MinValue : due.AddDays(-30);
-                if (a.notify && notice > zxj.nowUtc && notice < nextDue) nextDue = notice;
+                if (a.notify && notice > couponScope.nowUtc && notice < nextDue) nextDue = notice;
             }
-            HashSet<string> exchangeOwners = members.Where(a.zxo).Select(m => m.MemberId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> exchangeOwners = members.Where(a.CanExchange).Select(m => m.MemberId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Candidates are members with a grant already expired or due for a notice, plus every
             // member who can afford an exchange.
-            IEnumerable<string> candidates = grants.Where(a.zxp).Select(i => i.MemberId).Concat(exchangeOwners);
+            IEnumerable<string> candidates = grants.Where(a.IsCandidateGrant).Select(i => i.MemberId).Concat(exchangeOwners);
             if (a.notify)
-                candidates = candidates.Concat(RewardMarketingRules.Array(a.state, "mileageExpiryNotices").Where(a.zxq).Select(n => RewardMarketingRules.Text(n, "memberId")));
+                candidates = candidates.Concat(RewardMarketingRules.Array(a.state, "mileageExpiryNotices").Where(a.ShouldReopenNotice).Select(n => RewardMarketingRules.Text(n, "memberId")));
             HashSet<string> targets = candidates.ToHashSet(StringComparer.OrdinalIgnoreCase);
             // When no member needs work, the state goes back unchanged and no locks are taken.
             if (targets.Count == 0) return a.state;
             // Exchange owners are locked in a fixed ordinal, case-insensitive order, so concurrent
             // runs take these locks in the same sequence.
-            AcquireFinalSettlementCommitLocks(connection, transaction, exchangeOwners.OrderBy(i => i, StringComparer.OrdinalIgnoreCase).Select(apb.yqe.zpx));
+            AcquireFinalSettlementCommitLocks(connection, transaction, exchangeOwners.OrderBy(i => i, StringComparer.OrdinalIgnoreCase).Select(SharedLambdas.Instance.ExchangeOwnerLockKey));
             Dictionary<string, (MemberProfileSnapshot Member, string StoredId, int Position, string PreviousRowKey)> loadedMembers = new(StringComparer.OrdinalIgnoreCase);
             // Members load in the same sorted order as the locks. An owner whose row cannot be
             // loaded is skipped for the rest of the pass.
@@ -85,9 +85,9 @@ public sealed partial class ElbeDexStore
             // This copy keeps the grants as read, so the save step can compare them with the
             // edited list and write only rows that changed.
             IReadOnlyList<MemberMileageGrantSnapshot> committedGrants = allGrants.ToArray();
-            zxj.zxg._rewardMileagePolicyGrantRowsRead += allGrants.Count;
+            couponScope.store._rewardMileagePolicyGrantRowsRead += allGrants.Count;
             bool stateChanged = false, grantChanged = false;
-            string nowText = zxj.nowUtc.ToString("O", CultureInfo.InvariantCulture);
+            string nowText = couponScope.nowUtc.ToString("O", CultureInfo.InvariantCulture);
             foreach ((string ownerKey, (MemberProfileSnapshot Member, string StoredId, int Position, string PreviousRowKey) cachedMember) in loadedMembers.OrderBy(i => i.Key, StringComparer.OrdinalIgnoreCase))
             {
                 string memberId = ownerKey;
@@ -96,7 +96,7 @@ public sealed partial class ElbeDexStore
                 long expiredTotal = 0;
                 // The positions are collected with ToArray before any entry is replaced, so the
                 // loop writes into allGrants while walking a fixed list.
-                foreach (int index in allGrants.Select((g, n) => (Grant: g, Position: n)).Where(new ard { memberId = memberId, zxs = a }.zxu).Select(p => p.Position).ToArray())
+                foreach (int index in allGrants.Select((g, n) => (Grant: g, Position: n)).Where(new ExpiredGrantScope { memberId = memberId, policyScope = a }.IsExpiredGrant).Select(p => p.Position).ToArray())
                 {
                     expiredTotal += allGrants[index].RemainingAmount;
                     // The entry is replaced with a zeroed copy. The exchange below and the notice
@@ -119,11 +119,11 @@ public sealed partial class ElbeDexStore
                 if (exchangeOwners.Contains(memberId) && RewardMarketingRules.IsGrantEligible(member) && member.MileageBalance >= a.points)
                 {
                     IReadOnlyList<TimeCouponSnapshot> coupons = LoadTimeCouponsForOwnerForSettlementCommit(connection, transaction, key, "Member", memberId);
-                    long activeMinutes = coupons.Where(zxj.zxi).Sum(i => (long)i.RemainingMinutes);
+                    long activeMinutes = coupons.Where(couponScope.activeCouponFilter).Sum(i => (long)i.RemainingMinutes);
                     foreach (TimeCouponSnapshot coupon in coupons.Where(i => i.ExpiresAtLocal != null))
                     {
                         DateTime couponDue = ElbeDexStore.RewardMileageLocalExpiry(coupon.ExpiresAtLocal);
-                        if (couponDue > zxj.nowUtc && couponDue < nextDue) nextDue = couponDue;
+                        if (couponDue > couponScope.nowUtc && couponDue < nextDue) nextDue = couponDue;
                     }
                     // Coupons are capped both by points and by the room left under 35,791,393
                     // active minutes. For example, a 2,500P balance at 1,000P gives 2 by points.
@@ -135,7 +135,7 @@ public sealed partial class ElbeDexStore
                     if (couponCount == 0) watchTimeCouponChanges = true;
                     if (couponCount > 0)
                     {
-                        (member, bool exchangeGrantChanged) = zxj.zxg.ApplyRewardMileageExchange(connection, transaction, key, a.state, member, allGrants, couponCount, a.points, minutes, zxj.nowUtc, $"mx{Guid.NewGuid():N}", "마일리지 자동 시간교환");
+                        (member, bool exchangeGrantChanged) = couponScope.store.ApplyRewardMileageExchange(connection, transaction, key, a.state, member, allGrants, couponCount, a.points, minutes, couponScope.nowUtc, $"mx{Guid.NewGuid():N}", "마일리지 자동 시간교환");
                         grantChanged |= exchangeGrantChanged;
                         memberChanged = true;
                         stateChanged = true;
@@ -155,7 +155,7 @@ public sealed partial class ElbeDexStore
                     }
                     // The member is written back under the id it was stored with, not under the
                     // lookup key used in this pass.
-                    ElbeDexStore.UpsertMember(connection, transaction, ElbeDexStore.NormalizeMemberForStorage(member with { MemberId = cachedMember.StoredId }), key, cachedMember.StoredId, cachedMember.Position, zxj.nowUtc);
+                    ElbeDexStore.UpsertMember(connection, transaction, ElbeDexStore.NormalizeMemberForStorage(member with { MemberId = cachedMember.StoredId }), key, cachedMember.StoredId, cachedMember.Position, couponScope.nowUtc);
                     ElbeDexStore.UpsertMeta(connection, transaction, ElbeDexStore.LastMembersSavedKey, nowText);
                     stateChanged = true;
                 }
@@ -163,12 +163,12 @@ public sealed partial class ElbeDexStore
                 {
                     // Notice checks use the grants after expiry and exchange, so a lot already
                     // spent does not get a notice.
-                    IReadOnlyList<MemberMileageGrantSnapshot> currentGrants = allGrants.Where(a.zxr).ToList();
-                    stateChanged |= ElbeDexStore.ReconcileRewardMileageNoticeSuppression(a.state, member, currentGrants, zxj.nowUtc);
+                    IReadOnlyList<MemberMileageGrantSnapshot> currentGrants = allGrants.Where(a.IsCurrentGrantForNotice).ToList();
+                    stateChanged |= ElbeDexStore.ReconcileRewardMileageNoticeSuppression(a.state, member, currentGrants, couponScope.nowUtc);
                     // Notices are queued only for eligible members who still hold points.
                     // Suppression is reconciled for every member first.
                     if (RewardMarketingRules.IsGrantEligible(member) && member.MileageBalance > 0)
-                        stateChanged |= ElbeDexStore.EnqueueRewardMileageExpiryNotices(a.state, member, currentGrants, zxj.nowUtc);
+                        stateChanged |= ElbeDexStore.EnqueueRewardMileageExpiryNotices(a.state, member, currentGrants, couponScope.nowUtc);
                 }
             }
             if (grantChanged)
@@ -184,69 +184,69 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class arc
+    private sealed class RewardMileagePolicyScope
     {
         public JsonObject state = null!;
         public bool exchange;
         public int points;
         public bool notify;
         public bool policyChanged;
-        public arb zxl = null!;
+        public RewardMileagePolicyPass pass = null!;
 
-        internal bool zxn(MemberMileageGrantSnapshot g)
+        internal bool IsCurrentMemberGrant(MemberMileageGrantSnapshot g)
         {
             return ElbeDexStore.RewardMileageGrantBelongsToCurrentMember(state, g);
         }
 
-        internal bool zxo(MemberProfileSnapshot m)
+        internal bool CanExchange(MemberProfileSnapshot m)
         {
             return exchange && RewardMarketingRules.IsGrantEligible(m) && m.MileageBalance >= points;
         }
 
-        internal bool zxp(MemberMileageGrantSnapshot g)
+        internal bool IsCandidateGrant(MemberMileageGrantSnapshot g)
         {
             if (g.RemainingAmount <= 0) return false;
             DateTime due = RewardMarketingRules.Utc(g.ExpiresAtUtc);
             // A grant qualifies once it has expired. With notices on, it also qualifies inside its
             // 30-day window, but only when the policy changed, the owner changed, this is the
             // first run, or the notice time is later than the last run.
-            return due != DateTime.MinValue && (due <= zxl.zxj.nowUtc || notify && due <= zxl.zxj.nowUtc.AddDays(30) && (policyChanged || zxl.zxj.zxg._rewardMileageChangedOwners.Contains(g.MemberId) || zxl.zxj.zxg._rewardMileagePolicyLastRunUtc == DateTime.MinValue || due.AddDays(-30) > zxl.zxj.zxg._rewardMileagePolicyLastRunUtc));
+            return due != DateTime.MinValue && (due <= pass.couponScope.nowUtc || notify && due <= pass.couponScope.nowUtc.AddDays(30) && (policyChanged || pass.couponScope.store._rewardMileageChangedOwners.Contains(g.MemberId) || pass.couponScope.store._rewardMileagePolicyLastRunUtc == DateTime.MinValue || due.AddDays(-30) > pass.couponScope.store._rewardMileagePolicyLastRunUtc));
         }
 
-        internal bool zxq(JsonNode n)
+        internal bool ShouldReopenNotice(JsonNode n)
         {
             // Pending notices are reopened only for members that still exist and have not been
             // told yet, and only when the policy or that owner changed.
-            return !RewardMarketingRules.Flag(n, "memberDeleted") && RewardMarketingRules.Text(n, "clientNotifiedAtUtc").Length == 0 && (policyChanged || zxl.zxj.zxg._rewardMileageChangedOwners.Contains(RewardMarketingRules.Text(n, "memberId")));
+            return !RewardMarketingRules.Flag(n, "memberDeleted") && RewardMarketingRules.Text(n, "clientNotifiedAtUtc").Length == 0 && (policyChanged || pass.couponScope.store._rewardMileageChangedOwners.Contains(RewardMarketingRules.Text(n, "memberId")));
         }
 
-        internal bool zxr(MemberMileageGrantSnapshot g)
+        internal bool IsCurrentGrantForNotice(MemberMileageGrantSnapshot g)
         {
             return ElbeDexStore.RewardMileageGrantBelongsToCurrentMember(state, g);
         }
     }
 
-    private sealed class ard
+    private sealed class ExpiredGrantScope
     {
         public string memberId = null!;
-        public arc zxs = null!;
+        public RewardMileagePolicyScope policyScope = null!;
 
-        internal bool zxu((MemberMileageGrantSnapshot Grant, int Position) p)
+        internal bool IsExpiredGrant((MemberMileageGrantSnapshot Grant, int Position) p)
         {
             // A grant counts only if it belongs to a current member, has the same owner and still
             // has points left. A grant with no expiry never counts.
-            if (!ElbeDexStore.RewardMileageGrantBelongsToCurrentMember(zxs.state, p.Grant) || !ElbeDexStore.SameRewardMileageOwner(p.Grant.MemberId, memberId) || p.Grant.RemainingAmount <= 0) return false;
+            if (!ElbeDexStore.RewardMileageGrantBelongsToCurrentMember(policyScope.state, p.Grant) || !ElbeDexStore.SameRewardMileageOwner(p.Grant.MemberId, memberId) || p.Grant.RemainingAmount <= 0) return false;
             DateTime due = RewardMarketingRules.Utc(p.Grant.ExpiresAtUtc);
-            return due != DateTime.MinValue && due <= zxs.zxl.zxj.nowUtc;
+            return due != DateTime.MinValue && due <= policyScope.pass.couponScope.nowUtc;
         }
     }
 
-    private sealed class ari
+    private sealed class NoticeWindowScope
     {
         public MemberProfileSnapshot member = null!;
         public DateTime nowUtc;
 
-        internal bool zyi(MemberMileageGrantSnapshot g)
+        internal bool IsInNoticeWindow(MemberMileageGrantSnapshot g)
         {
             DateTime due = RewardMarketingRules.Utc(g.ExpiresAtUtc);
             // This is the 30-day window before expiry. Grants already expired are excluded.
@@ -254,61 +254,61 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class arj
+    private sealed class NoticeBucketScope
     {
         public IGrouping<string, MemberMileageGrantSnapshot> group = null!;
-        public ari zyj = null!;
+        public NoticeWindowScope window = null!;
 
-        internal bool zyk(JsonObject n)
+        internal bool IsBucketNotice(JsonObject n)
         {
-            return ElbeDexStore.SameRewardMileageOwner(RewardMarketingRules.Text(n, "memberId"), zyj.member.MemberId) && RewardMarketingRules.Text(n, "bucket") == group.Key && !RewardMarketingRules.Flag(n, "memberDeleted");
+            return ElbeDexStore.SameRewardMileageOwner(RewardMarketingRules.Text(n, "memberId"), window.member.MemberId) && RewardMarketingRules.Text(n, "bucket") == group.Key && !RewardMarketingRules.Flag(n, "memberDeleted");
         }
     }
 
-    private sealed class ark
+    private sealed class ExistingEventScope
     {
         public JsonObject existing = null!;
 
-        internal bool zyl(JsonNode row)
+        internal bool IsRowForEvent(JsonNode row)
         {
             return RewardMarketingRules.Text(row, "eventId") == RewardMarketingRules.Text(existing, "id");
         }
     }
 
-    private sealed class arl
+    private sealed class PendingNoticeScope
     {
         public MemberProfileSnapshot member = null!;
         public DateTime nowUtc;
 
-        internal bool zyn(JsonObject n)
+        internal bool IsUnnotifiedNotice(JsonObject n)
         {
             return !RewardMarketingRules.Flag(n, "memberDeleted") && ElbeDexStore.SameRewardMileageOwner(RewardMarketingRules.Text(n, "memberId"), member.MemberId) && RewardMarketingRules.Text(n, "clientNotifiedAtUtc").Length == 0;
         }
     }
 
-    private sealed class arm
+    private sealed class NoticeLotScope
     {
         public JsonObject notice = null!;
-        public arl zyo = null!;
+        public PendingNoticeScope pending = null!;
 
-        internal bool zyp(MemberMileageGrantSnapshot g)
+        internal bool IsNoticeLot(MemberMileageGrantSnapshot g)
         {
-            return ElbeDexStore.SameRewardMileageOwner(g.MemberId, zyo.member.MemberId) && ElbeDexStore.IsRewardMileageNoticeLot(g, RewardMarketingRules.Text(notice, "bucket"), zyo.nowUtc);
+            return ElbeDexStore.SameRewardMileageOwner(g.MemberId, pending.member.MemberId) && ElbeDexStore.IsRewardMileageNoticeLot(g, RewardMarketingRules.Text(notice, "bucket"), pending.nowUtc);
         }
     }
 
-    private sealed class arv
+    private sealed class StaffMealRegistration
     {
         public StaffMealRequest request = null!;
-        public ElbeDexStore zzh = null!;
+        public ElbeDexStore store = null!;
 
         /// <summary>
         /// Registers a staff meal order, or returns the plan already stored for it. The plans list
         /// is changed in place.
         /// </summary>
-        internal StaffMealPlan zzk(List<StaffMealPlan> plans)
+        internal StaffMealPlan Register(List<StaffMealPlan> plans)
         {
-            arw a = new arw();
+            StaffMealScope a = new StaffMealScope();
             // Total quantity across the lines is limited to 500, and the order id to 90
             // characters.
             if (string.IsNullOrWhiteSpace(request.OrderId) || request.OrderId.Length > 90 || string.IsNullOrWhiteSpace(request.StaffName) || request.Items is null || request.Items.Count == 0 || request.Items.Any(i => i.Quantity == 0) || request.Items.Sum(i => (long)i.Quantity) > 500)
@@ -326,21 +326,21 @@ public sealed partial class ElbeDexStore
                     throw new InvalidOperationException("기존 결제 결과 확인이 필요한 신청입니다. 처음 신청한 상품으로 다시 확인해 주세요.");
                 return existing;
             }
-            a.shifts = zzh.LoadCashVaultShiftSnapshots();
+            a.shifts = store.LoadCashVaultShiftSnapshots();
             a.name = request.StaffName.Trim();
-            if (!a.shifts.Any(a.zzn))
+            if (!a.shifts.Any(a.IsOpenShift))
                 throw new InvalidOperationException("출근 중인 근무자만 직원식사를 등록할 수 있습니다.");
             // A staff member with no dailyMealAllowance gives null. Null passes the negative check
             // below, and the allowance is then applied by the meal policy.
-            int? allowance = (((JsonArray)StaffSettingsProtocol.Parse(zzh.LoadStaffSettingsJson(), false)["staffMembers"]!).OfType<JsonObject>().FirstOrDefault(a.zzo) ?? throw new InvalidOperationException("근무자 정보를 찾을 수 없습니다."))["dailyMealAllowance"]?.GetValue<int?>();
+            int? allowance = (((JsonArray)StaffSettingsProtocol.Parse(store.LoadStaffSettingsJson(), false)["staffMembers"]!).OfType<JsonObject>().FirstOrDefault(a.IsStaffRow) ?? throw new InvalidOperationException("근무자 정보를 찾을 수 없습니다."))["dailyMealAllowance"]?.GetValue<int?>();
             if (allowance < 0) throw new InvalidOperationException("식대 한도를 확인해 주세요.");
             DateTime now = DateTime.UtcNow;
             a.day = StaffMealPolicy.WorkDate(now, a.shifts, a.name);
             a.knownIds = plans.Select(p => p.OrderId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // "used" adds up today's spending already recorded in order history plus meal plans
             // not yet recorded, so the allowance cannot be counted twice.
-            long used = zzh.QueryProductOrderHistory(null, null, null, null, null, null, 0, false, null, false).Orders.Where(a.zzp).Where(a.zzq).Sum(o => Math.Max(0L, o.TotalAmount));
-            used += plans.Where(a.zzr).Sum(p => (long)p.AllowanceAmount);
+            long used = store.QueryProductOrderHistory(null, null, null, null, null, null, 0, false, null, false).Orders.Where(a.IsUncountedMealOrder).Where(a.IsOnWorkDay).Sum(o => Math.Max(0L, o.TotalAmount));
+            used += plans.Where(a.IsPlanOnWorkDay).Sum(p => (long)p.AllowanceAmount);
             // checked makes an order total above int.MaxValue throw instead of wrapping.
             int amount = checked((int)request.Items.Sum(i => (long)i.Quantity * i.UnitPrice));
             int discount = StaffMealPolicy.Allowance(amount, allowance, used);
@@ -352,19 +352,19 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed partial class arw
+    private sealed partial class StaffMealScope
     {
         public string name = null!;
         public HashSet<string> knownIds = null!;
         public IReadOnlyList<CashVaultShiftSnapshot> shifts = null!;
         public string day = null!;
 
-        internal bool zzn(CashVaultShiftSnapshot s)
+        internal bool IsOpenShift(CashVaultShiftSnapshot s)
         {
             return CashVaultDefaults.IsStaffShiftOpen(s) && string.Equals(s.StaffName, name, StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool zzo(JsonObject s)
+        internal bool IsStaffRow(JsonObject s)
         {
             return string.Equals(s["staffName"]!.GetValue<string>(), name, StringComparison.OrdinalIgnoreCase);
         }

@@ -16,7 +16,7 @@ namespace ElbeDex;
 
 public sealed partial class ElbeDexStore
 {
-    private sealed partial class apb
+    private sealed partial class SharedLambdas
     {
         internal IEnumerable<LeagueOfLegendsMarketingRewardSnapshot> TierRewards(GameMissionRewardTierSnapshot tier)
         {
@@ -83,7 +83,7 @@ public sealed partial class ElbeDexStore
         {
             return tier with
             {
-                Rewards = (tier.Rewards ?? Array.Empty<LeagueOfLegendsMarketingRewardSnapshot>()).Select(ElbeDexStore.njg).ToList()
+                Rewards = (tier.Rewards ?? Array.Empty<LeagueOfLegendsMarketingRewardSnapshot>()).Select(ElbeDexStore.NormalizeMarketingReward).ToList()
             };
         }
 
@@ -91,7 +91,7 @@ public sealed partial class ElbeDexStore
         {
             return prize with
             {
-                Rewards = (prize.Rewards ?? Array.Empty<LeagueOfLegendsMarketingRewardSnapshot>()).Select(ElbeDexStore.njg).ToList()
+                Rewards = (prize.Rewards ?? Array.Empty<LeagueOfLegendsMarketingRewardSnapshot>()).Select(ElbeDexStore.NormalizeMarketingReward).ToList()
             };
         }
 
@@ -107,7 +107,7 @@ public sealed partial class ElbeDexStore
 
         internal string SourceDataKey(MarketingRewardPayoutSnapshot p)
         {
-            return ElbeDexStore.njh(p.MemberId, p.SourceDataId);
+            return ElbeDexStore.PayoutSourceKey(p.MemberId, p.SourceDataId);
         }
 
         internal bool HasSourceMatchId(MarketingRewardPayoutSnapshot p)
@@ -117,7 +117,7 @@ public sealed partial class ElbeDexStore
 
         internal string SourceMatchKey(MarketingRewardPayoutSnapshot p)
         {
-            return ElbeDexStore.njh(p.MemberId, p.SourceMatchId);
+            return ElbeDexStore.PayoutSourceKey(p.MemberId, p.SourceMatchId);
         }
 
         internal int PayoutRank(MarketingRewardPayoutSnapshot payout)
@@ -154,7 +154,7 @@ public sealed partial class ElbeDexStore
             // and the amount. Every deduction must be positive and the deductions must add up to
             // exactly the amount. Example: 1000 paid as deductions of 600 and 400. Null deductions
             // make it invalid.
-            if (p.Amount > 0 && p.RefundedAmount >= 0 && p.RefundedAmount <= p.Amount && p.Deductions != null && !p.Deductions.Any(yyg ?? (yyg = IsNonPositiveDeduction)) && p.Deductions.Sum(yyh ?? (yyh = DeductionAmount)) == p.Amount)
+            if (p.Amount > 0 && p.RefundedAmount >= 0 && p.RefundedAmount <= p.Amount && p.Deductions != null && !p.Deductions.Any(nonPositiveDeductionFilter ?? (nonPositiveDeductionFilter = IsNonPositiveDeduction)) && p.Deductions.Sum(deductionAmountSelector ?? (deductionAmountSelector = DeductionAmount)) == p.Amount)
             {
                 return false;
             }
@@ -475,7 +475,7 @@ public sealed partial class ElbeDexStore
                 memberScope.memberId = RewardMarketingRules.Text(logScope.log, "memberId");
                 // The member commit lock is taken only when the log carries a time reward.
                 // Mileage-only logs go straight to the member load below.
-                if (RewardMarketingRules.Array(logScope.log, "rw").Any(apb.zaj ?? (apb.zaj = apb.yqe.IsTimeReward)))
+                if (RewardMarketingRules.Array(logScope.log, "rw").Any(SharedLambdas.isTimeRewardFilter ?? (SharedLambdas.isTimeRewardFilter = SharedLambdas.Instance.IsTimeReward)))
                 {
                     ElbeDexStore.AcquireFinalSettlementCommitLocks(connection, transaction, [CreateFinalSettlementOwnerLockKey("Member", memberScope.memberId)]);
                 }
@@ -807,11 +807,11 @@ public sealed partial class ElbeDexStore
 
     private sealed class CouponScope
     {
-        public ElbeDexStore zxg;
+        public ElbeDexStore store;
 
         public DateTime nowUtc;
 
-        public Func<TimeCouponSnapshot, bool> zxi;
+        public Func<TimeCouponSnapshot, bool> activeCouponFilter;
 
         internal bool IsActiveCoupon(TimeCouponSnapshot c)
         {
@@ -829,7 +829,7 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed partial class arb
+    private sealed partial class RewardMileagePolicyPass
     {
         public string committedVersion;
 
@@ -839,6 +839,6 @@ public sealed partial class ElbeDexStore
 
         public bool watchTimeCouponChanges;
 
-        public CouponScope zxj;
+        public CouponScope couponScope;
     }
 }

@@ -12,53 +12,53 @@ namespace ElbeDex;
 
 public sealed partial class ElbeDexStore
 {
-    private static class apa
+    private static class UnusedLambdaCache
     {
-        public static Predicate<string>? you;
-        public static Func<char, bool>? yov;
-        public static Func<MemberProfileSnapshot, MemberProfileSnapshot>? yow;
-        public static Func<char, bool>? yox;
-        public static Func<VanPaymentTransactionSnapshot, DateTime>? yoy;
-        public static Func<string, string?>? yoz;
-        public static Func<ProductOrderRecordSnapshot, ProductOrderRecordSnapshot>? ypa;
-        public static Func<SeatLayoutSnapshot, SeatLayoutSnapshot>? ypb;
-        public static Func<MemberMileageGrantSnapshot, MemberMileageGrantSnapshot>? ypc;
-        public static Func<SeatSettlementDetailSnapshot, SeatSettlementDetailSnapshot>? ypd;
-        public static Func<CashVaultEntrySnapshot, bool>? ype;
-        public static Func<CashVaultShiftSnapshot, CashVaultShiftSnapshot>? ypf;
-        public static Func<CashVaultEntrySnapshot, int>? ypg;
-        public static Func<KioskCashEventSnapshot, KioskCashEventSnapshot>? yph;
-        public static Func<KioskCashEventSnapshot, bool>? ypi;
-        public static Func<CashVaultShiftSnapshot, bool>? ypj;
-        public static Func<string, string>? ypk;
-        public static Func<ProductOrderRecordSnapshot, DateTime>? ypl;
-        public static Func<ProductOrderRecordSnapshot, DateTime>? ypm;
-        public static Func<string, string>? ypn;
-        public static Func<RiotLeagueGameDataSnapshot, RiotLeagueGameDataSnapshot>? ypo;
-        public static Func<RiotValorantGameDataSnapshot, RiotValorantGameDataSnapshot>? ypp;
-        public static Func<RiotLeagueGamePhaseSnapshot, RiotLeagueGamePhaseSnapshot>? ypq;
-        public static Func<KioskGuestWaitingTicketSnapshot, KioskGuestWaitingTicketSnapshot>? ypr;
-        public static Func<char, bool>? yps;
-        public static Func<MarketingRewardPayoutSnapshot, MarketingRewardPayoutSnapshot>? ypt;
-        public static Func<JsonNode, string>? ypu;
-        public static Func<string, string>? ypv;
-        public static Func<SeatSettlementDetailSnapshot, bool>? ypw;
-        public static Func<SeatSettlementDetailSnapshot, string>? ypx;
-        public static Func<JsonObject, RewardDiscountCouponSnapshot>? ypy;
-        public static Func<MemberProfileSnapshot, bool>? ypz;
-        public static Func<char, bool>? yqa;
-        public static Func<char, bool>? yqb;
-        public static Func<char, bool>? yqc;
-        public static Func<SeatLayoutSnapshot, (string PcCode, string? SeatCode)?>? yqd;
+        public static Predicate<string>? stringPredicate;
+        public static Func<char, bool>? charPredicate1;
+        public static Func<MemberProfileSnapshot, MemberProfileSnapshot>? memberProfileMap;
+        public static Func<char, bool>? charPredicate2;
+        public static Func<VanPaymentTransactionSnapshot, DateTime>? vanTransactionTime;
+        public static Func<string, string?>? optionalStringMap;
+        public static Func<ProductOrderRecordSnapshot, ProductOrderRecordSnapshot>? productOrderMap;
+        public static Func<SeatLayoutSnapshot, SeatLayoutSnapshot>? seatLayoutMap;
+        public static Func<MemberMileageGrantSnapshot, MemberMileageGrantSnapshot>? mileageGrantMap;
+        public static Func<SeatSettlementDetailSnapshot, SeatSettlementDetailSnapshot>? settlementDetailMap;
+        public static Func<CashVaultEntrySnapshot, bool>? cashVaultEntryPredicate;
+        public static Func<CashVaultShiftSnapshot, CashVaultShiftSnapshot>? cashVaultShiftMap;
+        public static Func<CashVaultEntrySnapshot, int>? cashVaultEntryNumber;
+        public static Func<KioskCashEventSnapshot, KioskCashEventSnapshot>? kioskCashEventMap;
+        public static Func<KioskCashEventSnapshot, bool>? kioskCashEventPredicate;
+        public static Func<CashVaultShiftSnapshot, bool>? cashVaultShiftPredicate;
+        public static Func<string, string>? stringMap1;
+        public static Func<ProductOrderRecordSnapshot, DateTime>? productOrderTime1;
+        public static Func<ProductOrderRecordSnapshot, DateTime>? productOrderTime2;
+        public static Func<string, string>? stringMap2;
+        public static Func<RiotLeagueGameDataSnapshot, RiotLeagueGameDataSnapshot>? leagueGameDataMap;
+        public static Func<RiotValorantGameDataSnapshot, RiotValorantGameDataSnapshot>? valorantGameDataMap;
+        public static Func<RiotLeagueGamePhaseSnapshot, RiotLeagueGamePhaseSnapshot>? leagueGamePhaseMap;
+        public static Func<KioskGuestWaitingTicketSnapshot, KioskGuestWaitingTicketSnapshot>? waitingTicketMap;
+        public static Func<char, bool>? charPredicate3;
+        public static Func<MarketingRewardPayoutSnapshot, MarketingRewardPayoutSnapshot>? rewardPayoutMap;
+        public static Func<JsonNode, string>? jsonNodeText;
+        public static Func<string, string>? stringMap3;
+        public static Func<SeatSettlementDetailSnapshot, bool>? settlementDetailPredicate;
+        public static Func<SeatSettlementDetailSnapshot, string>? settlementDetailText;
+        public static Func<JsonObject, RewardDiscountCouponSnapshot>? discountCouponFromJson;
+        public static Func<MemberProfileSnapshot, bool>? memberProfilePredicate;
+        public static Func<char, bool>? charPredicate4;
+        public static Func<char, bool>? charPredicate5;
+        public static Func<char, bool>? charPredicate6;
+        public static Func<SeatLayoutSnapshot, (string PcCode, string? SeatCode)?>? seatLayoutPcSeatCodes;
     }
 
-    private sealed partial class arw
+    private sealed partial class StaffMealScope
     {
         /// <summary>
         /// A staff meal order counts only if it is not canceled, was ordered by this staff name
         /// (ignoring case), and is not already among the known ids, so no order is counted twice.
         /// </summary>
-        internal bool zzp(ProductOrderRecordSnapshot o)
+        internal bool IsUncountedMealOrder(ProductOrderRecordSnapshot o)
         {
             ProductOrderPaymentFacts facts
                 = ProductOrderPaymentPolicy.CreateFacts(o);
@@ -75,7 +75,7 @@ public sealed partial class ElbeDexStore
         /// Orders are grouped by the staff work date from the shifts, not the calendar date, so a
         /// shift that crosses midnight stays on one day.
         /// </summary>
-        internal bool zzq(ProductOrderRecordSnapshot o)
+        internal bool IsOnWorkDay(ProductOrderRecordSnapshot o)
         {
             return StaffMealPolicy.WorkDate(
                        DateTime.Parse(o.OrderedAtUtc).ToUniversalTime(),
@@ -84,7 +84,7 @@ public sealed partial class ElbeDexStore
                    == day;
         }
 
-        internal bool zzr(StaffMealPlan p)
+        internal bool IsPlanOnWorkDay(StaffMealPlan p)
         {
             return string.Equals(
                        p.StaffName,
@@ -94,35 +94,35 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class atm
+    private sealed class RefundRequestScope
     {
         public BankTransferRefundRequestSnapshot? requested;
         public HashSet<string>? requestedOrders;
-        public Func<BankTransferRefundRequestSnapshot, bool>? aach;
-        public Func<KeyValuePair<string, int>, bool>? aaci;
+        public Func<BankTransferRefundRequestSnapshot, bool>? earlierRefundFilter;
+        public Func<KeyValuePair<string, int>, bool>? requestedOrderFilter;
 
         /// <summary>
         /// The request being processed is left out, and only completed refunds with a positive
         /// amount count as earlier refunds.
         /// </summary>
-        internal bool aacj(BankTransferRefundRequestSnapshot item)
+        internal bool IsEarlierCompletedRefund(BankTransferRefundRequestSnapshot item)
         {
             return item.RequestId != requested.RequestId
                    && item.Status == "completed"
                    && item.CompletedAmount > 0;
         }
 
-        internal bool aack(KeyValuePair<string, int> pair)
+        internal bool IsRequestedOrder(KeyValuePair<string, int> pair)
         {
             return requestedOrders.Contains(pair.Key);
         }
     }
 
-    private sealed class atq
+    private sealed class SavedCouponScope
     {
         public TimeCouponSnapshot? savedCoupon;
 
-        internal bool aaco(KioskGuestWaitingTicketSnapshot ticket)
+        internal bool IsTicketForSavedCoupon(KioskGuestWaitingTicketSnapshot ticket)
         {
             return string.Equals(
                 ticket.CouponId,
@@ -131,17 +131,17 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class aty
+    private sealed class SettlementDetailScope
     {
         public string memberId;
         public Dictionary<DateTime, DateTime>? databaseLocalDateCache;
-        public ElbeDexStore? aada;
+        public ElbeDexStore? store;
 
         /// <summary>
         /// The stored member id is normalized (at most 100 characters) before a case-insensitive
         /// comparison, so differently formatted ids of the same member match.
         /// </summary>
-        internal bool aadb(SeatSettlementDetailSnapshot item)
+        internal bool IsMemberDetail(SeatSettlementDetailSnapshot item)
         {
             return string.Equals(
                 InputSecurity.NormalizeMemberIdentifier(
@@ -156,12 +156,12 @@ public sealed partial class ElbeDexStore
         /// Each distinct UTC timestamp is converted to a database-local date only once. Later rows
         /// with the same timestamp reuse the cached date.
         /// </summary>
-        internal DateTime aadc(SeatSettlementDetailSnapshot item)
+        internal DateTime DatabaseLocalDate(SeatSettlementDetailSnapshot item)
         {
             DateTime a = ParseTimestampUtc(item.SettledAtUtc);
             if (!databaseLocalDateCache.TryGetValue(a, out DateTime b))
             {
-                b = aada.ConvertUtcToDatabaseLocal(a).Date;
+                b = store.ConvertUtcToDatabaseLocal(a).Date;
                 databaseLocalDateCache[a] = b;
             }
 
@@ -169,11 +169,11 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class aud
+    private sealed class KioskCashEventSearchScope
     {
         public string[] searchTerms;
 
-        internal bool aadk(KioskCashEventSnapshot item)
+        internal bool Matches(KioskCashEventSnapshot item)
         {
             return ElbeDexStore.MatchesKioskCashEventSearch(
                 item,
@@ -181,22 +181,22 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class avb
+    private sealed class CustomerRewardExchangeMutation
     {
         public CustomerRewardExchangeRequest proof;
         public DateTime nowUtc;
         public CustomerRewardExchangeResponse response;
-        public ElbeDexStore aaex;
-        public Func<TimeCouponSnapshot, bool>? aaey;
+        public ElbeDexStore store;
+        public Func<TimeCouponSnapshot, bool>? heldCouponFilter;
 
-        internal JsonObject aaez(
+        internal JsonObject Apply(
             NpgsqlConnection connection,
             NpgsqlTransaction transaction,
             string key,
             JsonObject current)
         {
-            var state = new avc();
-            state.aafb = this;
+            var state = new CustomerRewardExchangeScope();
+            state.mutation = this;
             state.current = current;
             // The member owner lock is taken before the member row is read, so two exchanges for
             // the same member run one after the other. Each one then sees the other's balance,
@@ -235,7 +235,7 @@ public sealed partial class ElbeDexStore
             JsonNode? existingExchange = RewardMarketingRules.Array(
                               state.current,
                               "mileageExchanges")
-                          .FirstOrDefault(state.aafc);
+                          .FirstOrDefault(state.IsSameRequest);
             if (existingExchange is not null)
             {
                 // Reusing a key with a different unit count is rejected rather than replayed.
@@ -320,7 +320,7 @@ public sealed partial class ElbeDexStore
             // spendable balance. For example, a balance of 5000 with 1200 expired leaves 3800. The
             // floor of zero keeps a balance smaller than its expired part from going negative.
             long expiredMileage = grants.Where(
-                    state.aafd)
+                    state.IsExpiredGrant)
                 .Sum(x => x.RemainingAmount);
             if (
                 mileageCost > Math.Max(0L, state.member.MileageBalance - expiredMileage))
@@ -361,7 +361,7 @@ public sealed partial class ElbeDexStore
                     "Member",
                     state.member.MemberId)
                 .Where(
-                    aaey ??= aafa)
+                    heldCouponFilter ??= IsHeldCoupon)
                 .Sum(c => (long)c.RemainingMinutes);
             // Held time plus newly granted minutes must stay within the holding cap. Otherwise
             // nothing is changed.
@@ -377,7 +377,7 @@ public sealed partial class ElbeDexStore
             // are compared element by element so that only changed grants are saved.
             MemberMileageGrantSnapshot[] before = grants.ToArray();
             (MemberProfileSnapshot Member, bool
-                Changed) redeemed = aaex
+                Changed) redeemed = store
                 .ApplyRewardMileageExchange(
                     connection,
                     transaction,
@@ -483,7 +483,7 @@ public sealed partial class ElbeDexStore
         /// <summary>
         /// A coupon with a blank expiry never expires. A payment-canceled coupon never counts.
         /// </summary>
-        internal bool aafa(TimeCouponSnapshot coupon)
+        internal bool IsHeldCoupon(TimeCouponSnapshot coupon)
         {
             return !coupon.IsPaymentCanceled
                    && (string.IsNullOrWhiteSpace(
@@ -493,17 +493,17 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class avc
+    private sealed class CustomerRewardExchangeScope
     {
         public MemberProfileSnapshot? member;
         public JsonObject? current;
-        public ElbeDexStore.avb? aafb;
+        public ElbeDexStore.CustomerRewardExchangeMutation? mutation;
 
         /// <summary>
         /// Member ids are compared by the product-mileage member rule. The idempotency key must
         /// match exactly, including case.
         /// </summary>
-        internal bool aafc(JsonNode e)
+        internal bool IsSameRequest(JsonNode e)
         {
             return SameProductMileageMember(
                        RewardMarketingRules.Text(e, "memberId", ""),
@@ -512,7 +512,7 @@ public sealed partial class ElbeDexStore
                           e,
                           "appIdempotencyKey",
                           "")
-                   == aafb.proof.IdempotencyKey;
+                   == mutation.proof.IdempotencyKey;
         }
 
         /// <summary>
@@ -520,7 +520,7 @@ public sealed partial class ElbeDexStore
         /// remainder, and has a real expiry at or before now. An unparsable or absent expiry
         /// (MinValue) never counts as expired.
         /// </summary>
-        internal bool aafd(MemberMileageGrantSnapshot g)
+        internal bool IsExpiredGrant(MemberMileageGrantSnapshot g)
         {
             if (RewardMileageGrantBelongsToCurrentMember(
                     current,
@@ -530,14 +530,14 @@ public sealed partial class ElbeDexStore
                     is var expiresAtUtc
                     && expiresAtUtc != DateTime.MinValue))
             {
-                return expiresAtUtc <= aafb.nowUtc;
+                return expiresAtUtc <= mutation.nowUtc;
             }
 
             return false;
         }
     }
 
-    private sealed class avh
+    private sealed class GameMissionGrantScope
     {
         public string gameKind;
         public LeagueOfLegendsMarketingEventSnapshot eventItem;
@@ -546,9 +546,9 @@ public sealed partial class ElbeDexStore
         public JsonObject grants;
         public Func<
             KeyValuePair<string, JsonNode>,
-            bool>? aafj;
+            bool>? eventGrantFilter;
 
-        internal bool aafk(
+        internal bool IsSameEvent(
             (string GameKind,
             LeagueOfLegendsMarketingEventSnapshot Event) pair)
         {
@@ -560,7 +560,7 @@ public sealed partial class ElbeDexStore
         /// Without ranking, candidates sort by the target value of their tier. A tier that cannot
         /// be found sorts last through MaxValue. With ranking, candidates sort by prize rank.
         /// </summary>
-        internal double aafl(GameMissionGrantCandidateSnapshot candidate)
+        internal double CandidateOrder(GameMissionGrantCandidateSnapshot candidate)
         {
             if (!ranking)
             {
@@ -578,7 +578,7 @@ public sealed partial class ElbeDexStore
         /// A candidate is still open only when no grant exists yet for its slot, which is built
         /// from game, event, period, member, tier and rank.
         /// </summary>
-        internal bool aafm(GameMissionGrantCandidateSnapshot candidate)
+        internal bool IsOpenCandidate(GameMissionGrantCandidateSnapshot candidate)
         {
             return grants[
                        GameMissionGrantSlotId(
@@ -591,7 +591,7 @@ public sealed partial class ElbeDexStore
                    is null;
         }
 
-        internal bool aafn(KeyValuePair<string, JsonNode> pair)
+        internal bool IsEventGrant(KeyValuePair<string, JsonNode> pair)
         {
             return RewardMarketingRules.Text(
                        pair.Value,
@@ -606,11 +606,11 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class avj
+    private sealed class RequestedCandidateScope
     {
         public GameMissionGrantCandidateSnapshot requestedCandidate;
 
-        internal bool aafp(GameMissionMemberProgressSnapshot member)
+        internal bool IsRequestedMember(GameMissionMemberProgressSnapshot member)
         {
             return string.Equals(
                 member.MemberId,
@@ -619,14 +619,14 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class avk
+    private sealed class VerifiedCandidateScope
     {
         public GameMissionMemberProgressSnapshot? verifiedMember;
         public GameMissionGrantCandidateSnapshot? candidate;
-        public ElbeDexStore.avj? aafq;
-        public Predicate<GameMissionRewardTierSnapshot>? aafr;
+        public ElbeDexStore.RequestedCandidateScope? requested;
+        public Predicate<GameMissionRewardTierSnapshot>? tierFilter;
 
-        internal bool aafs(GameMissionRankPrizeSnapshot prize)
+        internal bool IsVerifiedRankPrize(GameMissionRankPrizeSnapshot prize)
         {
             return prize.Rank == verifiedMember.Rank;
         }
@@ -635,47 +635,47 @@ public sealed partial class ElbeDexStore
         /// A tier applies only when it is the requested tier and the verified progress has reached
         /// its target.
         /// </summary>
-        internal bool aaft(GameMissionRewardTierSnapshot tier)
+        internal bool IsReachedRequestedTier(GameMissionRewardTierSnapshot tier)
         {
-            return tier.TierId == aafq.requestedCandidate.TierId
+            return tier.TierId == requested.requestedCandidate.TierId
                    && verifiedMember.ProgressValue >= tier.TargetValue;
         }
 
-        internal bool aafu(GameMissionRewardTierSnapshot tier)
+        internal bool IsCandidateTier(GameMissionRewardTierSnapshot tier)
         {
             return tier.TierId == candidate.TierId;
         }
 
-        internal bool aafv(GameMissionRewardTierSnapshot tier)
+        internal bool MatchesCandidateTier(GameMissionRewardTierSnapshot tier)
         {
             return tier.TierId == candidate.TierId;
         }
     }
 
-    private sealed class avl
+    private sealed class RewardPayoutLookup
     {
         public string? resourceId;
         public LeagueOfLegendsMarketingRewardSnapshot? reward;
 
-        internal bool aafw(MarketingRewardPayoutSnapshot payout)
+        internal bool IsResourcePayout(MarketingRewardPayoutSnapshot payout)
         {
             return payout.PayoutId == resourceId;
         }
 
-        internal bool aafx(ProductCatalogItemSnapshot item)
+        internal bool IsRewardProduct(ProductCatalogItemSnapshot item)
         {
             return item.ProductId == reward.ProductId;
         }
     }
 
-    private sealed class avn
+    private sealed class EventPayoutScope
     {
         public string? gameKind;
         public LeagueOfLegendsMarketingEventSnapshot? eventItem;
         public bool repeat;
         public LeagueOfLegendsMarketingEventSnapshot? current;
 
-        internal bool aafz(
+        internal bool IsSameEvent(
             (string GameKind,
             LeagueOfLegendsMarketingEventSnapshot Event) pair)
         {
@@ -690,7 +690,7 @@ public sealed partial class ElbeDexStore
         /// In a non-repeating event every payout is occurrence 1. In a repeating one, occurrences
         /// below 1 are raised to 1.
         /// </summary>
-        internal int aaga(int value)
+        internal int Occurrence(int value)
         {
             if (!repeat)
             {
@@ -704,7 +704,7 @@ public sealed partial class ElbeDexStore
         /// The key is the normalized, upper-cased member id plus the occurrence. Payouts that
         /// differ only in case or in occurrences at or below 1 therefore collapse to one key.
         /// </summary>
-        internal string aagb(
+        internal string PayoutKey(
             string memberId,
             int occurrence)
         {
@@ -714,14 +714,14 @@ public sealed partial class ElbeDexStore
                        "")
                        .ToUpperInvariant()
                    + "|"
-                   + aaga(occurrence);
+                   + Occurrence(occurrence);
         }
 
         /// <summary>
         /// Game kind and event id are normalized before a case-insensitive match, so stored
         /// variants of the same event are grouped together.
         /// </summary>
-        internal bool aagc(MarketingRewardPayoutSnapshot payout)
+        internal bool IsEventPayout(MarketingRewardPayoutSnapshot payout)
         {
             return string.Equals(
                        MarketingGameKinds.Normalize(payout.GameKind),
@@ -736,41 +736,41 @@ public sealed partial class ElbeDexStore
                           StringComparison.OrdinalIgnoreCase);
         }
 
-        internal string aagd(MarketingRewardPayoutSnapshot payout)
+        internal string PayoutKeyOf(MarketingRewardPayoutSnapshot payout)
         {
-            return aagb(
+            return PayoutKey(
                 payout.MemberId,
                 payout.RewardOccurrenceIndex);
         }
     }
 
-    private sealed class avo
+    private sealed class LegacyCandidateScope
     {
         public LegacyGameMissionRewardCandidateSnapshot candidate;
 
-        internal bool aage(LeagueOfLegendsMarketingRewardSnapshot reward)
+        internal bool IsCandidateRankReward(LeagueOfLegendsMarketingRewardSnapshot reward)
         {
             return reward.Rank == candidate.RewardRank;
         }
     }
 
-    private sealed class avp
+    private sealed class RewardProductLookup
     {
         public LeagueOfLegendsMarketingRewardSnapshot? reward;
         public string? resourceId;
 
-        internal bool aagf(ProductCatalogItemSnapshot item)
+        internal bool IsRewardProduct(ProductCatalogItemSnapshot item)
         {
             return item.ProductId == reward.ProductId;
         }
 
-        internal bool aagg(MarketingRewardPayoutSnapshot payout)
+        internal bool IsResourcePayout(MarketingRewardPayoutSnapshot payout)
         {
             return payout.PayoutId == resourceId;
         }
     }
 
-    private sealed class avr
+    private sealed class MemberReferenceScope
     {
         public NpgsqlConnection connection;
         public NpgsqlTransaction transaction;
@@ -781,7 +781,7 @@ public sealed partial class ElbeDexStore
         /// Any positive count from the query marks the label as occupied for this member. A
         /// non-long result is ignored.
         /// </summary>
-        internal void aagi(
+        internal void AddIfOccupied(
             string label,
             string sql,
             string parameterValue)
@@ -802,7 +802,7 @@ public sealed partial class ElbeDexStore
         /// <summary>
         /// A link involves the member whether the member is the referred side or the referrer.
         /// </summary>
-        internal bool aagj(JsonNode link)
+        internal bool InvolvesMember(JsonNode link)
         {
             return string.Equals(
                        RewardMarketingRules.Text(
@@ -823,7 +823,7 @@ public sealed partial class ElbeDexStore
         /// <summary>
         /// Only log entries still in wait status for this member are matched.
         /// </summary>
-        internal bool aagk(JsonNode log)
+        internal bool IsWaitingMemberLog(JsonNode log)
         {
             return RewardMarketingRules.Text(
                        log,
@@ -840,32 +840,32 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class awa
+    private sealed class ProductMileageMemberScope
     {
         public string memberId;
 
-        internal bool aags(ProductMileageGrantSnapshot g)
+        internal bool IsOtherMemberGrant(ProductMileageGrantSnapshot g)
         {
             return !ElbeDexStore.SameProductMileageMember(
                 g.MemberId,
                 memberId);
         }
 
-        internal bool aagt(ProductMileagePaymentSnapshot p)
+        internal bool IsOtherMemberPayment(ProductMileagePaymentSnapshot p)
         {
             return !ElbeDexStore.SameProductMileageMember(
                 p.MemberId,
                 memberId);
         }
 
-        internal bool aagu(ProductMileageGrantSnapshot g)
+        internal bool IsMemberGrant(ProductMileageGrantSnapshot g)
         {
             return ElbeDexStore.SameProductMileageMember(
                 g.MemberId,
                 memberId);
         }
 
-        internal bool aagv(ProductMileagePaymentSnapshot p)
+        internal bool IsMemberPayment(ProductMileagePaymentSnapshot p)
         {
             return ElbeDexStore.SameProductMileageMember(
                 p.MemberId,
@@ -873,14 +873,14 @@ public sealed partial class ElbeDexStore
         }
     }
 
-    private sealed class awb
+    private sealed class ActiveProductMileageGrantScope
     {
         public string memberId;
 
         /// <summary>
         /// Deleted-member and revoked grants are left out, even when they carry the same member id.
         /// </summary>
-        internal bool aagw(ProductMileageGrantSnapshot g)
+        internal bool IsActiveMemberGrant(ProductMileageGrantSnapshot g)
         {
             return !g.IsMemberDeleted
                    && !g.IsRevoked
@@ -891,7 +891,7 @@ public sealed partial class ElbeDexStore
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct avs
+    private struct MemberIdScope
     {
         public string memberId;
     }
