@@ -430,8 +430,6 @@ sealed class CheckForm : Form
     double? Metric(PcCheckStep step, string name) => step.Metrics?.FirstOrDefault(m => m.Label == name)?.Value
         ?? (_series.TryGetValue(name, out var values) && values.Count > 0 ? values[^1] : null);
 
-    static readonly string[] MemoryPatternLabels = MemoryPatterns.Names;
-
     /// <summary>
     /// Values from 10000 up are shown whole with thousands separators, for example 28,672. Smaller
     /// values show one optional decimal, for example 99.7 or 4.
@@ -496,10 +494,10 @@ sealed class CheckForm : Form
         Card(g, 736, 154, 1112, 882, Color.FromArgb(23, 26, 33), Line, 26);
         using (var top = new LinearGradientBrush(new RectangleF(765, 155, 1050, 1), Color.FromArgb(4, accent), Color.FromArgb(4, accent), 0f) { InterpolationColors = new ColorBlend { Colors = [Color.Transparent, Color.FromArgb(150, accent), Color.Transparent], Positions = [0, .5f, 1] } })
             g.FillRectangle(top, 765, 155, 1050, 1);
-        var step3 = $"{active + 1:00}  /  {steps.Length:00}    ·    {PcCheckPolicy.Label(step.Item)}"; TextAt(g, step3, 772, 188, 15, accent, bold: true);
+        var heading = $"{active + 1:00}  /  {steps.Length:00}    ·    {PcCheckPolicy.Label(step.Item)}"; TextAt(g, heading, 772, 188, 15, accent, bold: true);
         // The pill is placed 18 units after the measured width of the header text, so it follows
         // the text whatever its length.
-        if (step.Metrics?.Any(m => m.Label is "연산 오류" or "오류" or "픽셀·API 오류" && double.IsFinite(m.Value)) == true) { var measured = PcCheckPolicy.HasMeasuredErrors(step); Pill(g, measured ? "오류 발견" : "오류 없음", 772 + g.MeasureString(step3, _visuals.TextFont(15, true, false), PointF.Empty, StringFormat.GenericTypographic).Width + 18, 183, 104, measured ? Amber : Green); }
+        if (step.Metrics?.Any(m => m.Label is "연산 오류" or "오류" or "픽셀·API 오류" && double.IsFinite(m.Value)) == true) { var measured = PcCheckPolicy.HasMeasuredErrors(step); Pill(g, measured ? "오류 발견" : "오류 없음", 772 + g.MeasureString(heading, _visuals.TextFont(15, true, false), PointF.Empty, StringFormat.GenericTypographic).Width + 18, 183, 104, measured ? Amber : Green); }
         var title = step.Item switch { "cpu" => "프로세서 부하 테스트", "memory" => "메모리 오류 검사", "gpu" => "GPU 렌더 테스트", "internal-network" => "내부 네트워크 속도 측정", _ => "외부 인터넷 속도 측정" };
         TextAt(g, title, 772, 217, 34, Ink, bold: true, width: 640); TextAt(g, DeviceDescription(step), 772, 266, 18, Muted, width: 640);
         var duration = step.Item is "cpu" or "memory" or "gpu"; TextAt(g, duration ? "남은 시간" : "측정 단계", 1418, 184, 14, Dim, width: 250, right: true);
@@ -616,8 +614,8 @@ sealed class CheckForm : Form
         if (step.Item != "gpu" || string.IsNullOrWhiteSpace(step.Message)) return null;
         var parts = step.Message.Split(" · ");
         if (parts.Length < 2 || !parts[1].StartsWith("셰이더 ", StringComparison.Ordinal)) return null;
-        var sdkLength = parts[0].Length;
-        if (sdkLength <= 0 || sdkLength >= 80 || parts[0].StartsWith("GPU", StringComparison.Ordinal)) return null;
+        var nameLength = parts[0].Length;
+        if (nameLength <= 0 || nameLength >= 80 || parts[0].StartsWith("GPU", StringComparison.Ordinal)) return null;
         return parts[0].Split('/')[0].Trim();
     }
 
@@ -707,10 +705,10 @@ sealed class CheckForm : Form
         // new cycle.
         var completed = (int)(Metric(step, "완료 패턴") ?? 0) % 6;
         // The current pattern is 1-based in the metric and is clamped to 0..5 so it always indexes
-        // MemoryPatternLabels.
+        // MemoryPatterns.Names.
         var current = Math.Clamp((int)(Metric(step, "현재 패턴") ?? 1) - 1, 0, 5);
         Card(g, 772, 461, 644, 103, Color.FromArgb(19, 22, 28), Line, 16);
-        TextAt(g, $"패턴 {current + 1}   {MemoryPatternLabels[current]}", 792, 482, 17, Muted, bold: true);
+        TextAt(g, $"패턴 {current + 1}   {MemoryPatterns.Names[current]}", 792, 482, 17, Muted, bold: true);
         TextAt(g, Number(Metric(step, "완료 사이클")) + "회차 완료", 1220, 482, 16, Dim, width: 174, right: true);
         Bar(g, 792, 529, 602, 7, step.Progress, Red, true);
         Chart(g, new(772, 581, 644, 287), "검증 데이터", "메모리 검증량 · 시간 경과", "MiB", Blue);
@@ -720,7 +718,7 @@ sealed class CheckForm : Form
         {
             var y = 532 + pattern * 54; var state = pattern < completed ? "passed" : pattern == current ? "running" : "waiting"; var color = pattern < completed ? Green : pattern == current ? Red : Dim;
             StatusCircle(g, 1453, y + 13, 23, color, state, "");
-            TextAt(g, MemoryPatternLabels[pattern], 1490, y + 12, 16, pattern <= current ? Ink : Dim, bold: true, width: 208);
+            TextAt(g, MemoryPatterns.Names[pattern], 1490, y + 12, 16, pattern <= current ? Ink : Dim, bold: true, width: 208);
             TextAt(g, pattern < completed ? "완료" : pattern == current ? "검사 중" : "대기", 1710, y + 13, 13, color, width: 80, right: true);
             if (pattern < 5) Rule(g, 1453, y + 50, 1790, y + 50);
         }

@@ -48,15 +48,13 @@ internal sealed class CheckHistory
         if (cpuClockMhz is { } mhz && mhz is > 0 and < 20_000 && double.IsFinite(mhz)) metrics.Add(new PcCheckMetric("CPU 클럭", mhz, "MHz"));
         if (cpuPowerW is { } w && w is > 0 and < 2000 && double.IsFinite(w)) metrics.Add(new PcCheckMetric("CPU 소비전력", w, "W"));
 
-        int progress = step.Progress;
-        double? actualCpu = cpu, actualGpu = gpu;
         // Metric searches the rebuilt list, so it sees the labels added above.
         double? value = step.Item == "cpu" ? Metric("CPU 사용률") ?? Metric("점검 프로그램 CPU 점유")
             : Metric(step.Item == "memory" ? "검증 데이터" : step.Item == "gpu" ? "렌더 FPS" : "다운로드");
         double? errors = Metric(step.Item == "cpu" ? "연산 오류" : step.Item == "memory" ? "오류" : step.Item == "gpu" ? "픽셀·API 오류" : "ICMP 무응답");
         double? download = Metric("다운로드"), upload = Metric("업로드");
-        var current = new PcCheckSample(Math.Round(Math.Max(0, seconds), 2), progress,
-            actualCpu, actualGpu, value, errors, download, upload, _cpuGap, _gpuGap);
+        var current = new PcCheckSample(Math.Round(Math.Max(0, seconds), 2), step.Progress,
+            cpu, gpu, value, errors, download, upload, _cpuGap, _gpuGap);
 
         // 온도가 변하지 않는 표본은 5초 간격으로만 남긴다. 최고 온도 갱신, 네트워크 진행 변화,
         // 종료 상태는 항상 남긴다.

@@ -173,11 +173,11 @@ internal struct JobLimits
 /// Puts a child process (the Speedtest CLI or the GPU worker) into a job object that kills it,
 /// with everything it started, when the job is disposed or this process ends.
 /// </summary>
-internal sealed class SpeedtestProcessJob : IDisposable
+internal sealed class ChildProcessJob : IDisposable
 {
     private readonly IntPtr _job;
 
-    internal SpeedtestProcessJob(Process process, string name)
+    internal ChildProcessJob(Process process, string name)
     {
         try
         {

@@ -70,38 +70,37 @@ internal static class CpuStress
             // SetCount exposes 14 default slots, which the span below fills in place. Every slot
             // must be assigned before returning.
             CollectionsMarshal.SetCount(metrics, common);
-            Span<PcCheckMetric> a = CollectionsMarshal.AsSpan(metrics);
+            Span<PcCheckMetric> slots = CollectionsMarshal.AsSpan(metrics);
             int i = 0;
-            a[i++] = new("검증 횟수", totals.Sum(), "회");
-            a[i++] = new("연산 오류", Interlocked.Read(ref errors), "건");
-            a[i++] = new("실행 시간", watch.Elapsed.TotalSeconds, "초");
-            a[i++] = new("설정 시간", duration.TotalSeconds, "초");
-            a[i++] = new("검증 스레드", workers, "개");
-            a[i++] = new("전체 방식 완료 스레드", coverage.CompletedWorkers, "개");
-            a[i++] = new("정수 검증", totals[0], "회");
-            a[i++] = new("SIMD 검증", totals[1], "회");
-            a[i++] = new("행렬 검증", totals[2], "회");
-            a[i++] = new("해시 검증", totals[3], "회");
-            a[i++] = new("FFT 검증", totals[4], "회");
-            a[i++] = new("논리 프로세서", processors.Count, "개");
-            a[i++] = new("코어 고정 스레드", PinnedWorkers(), "개");
-            a[i] = new("점검 프로그램 CPU 점유", SteadyProcessShare() ?? ProcessShare(), "%");
-            List<PcCheckMetric> b = metrics;
-            if (load.Current is { } whole) b.Add(new("CPU 사용률", whole, "%"));
+            slots[i++] = new("검증 횟수", totals.Sum(), "회");
+            slots[i++] = new("연산 오류", Interlocked.Read(ref errors), "건");
+            slots[i++] = new("실행 시간", watch.Elapsed.TotalSeconds, "초");
+            slots[i++] = new("설정 시간", duration.TotalSeconds, "초");
+            slots[i++] = new("검증 스레드", workers, "개");
+            slots[i++] = new("전체 방식 완료 스레드", coverage.CompletedWorkers, "개");
+            slots[i++] = new("정수 검증", totals[0], "회");
+            slots[i++] = new("SIMD 검증", totals[1], "회");
+            slots[i++] = new("행렬 검증", totals[2], "회");
+            slots[i++] = new("해시 검증", totals[3], "회");
+            slots[i++] = new("FFT 검증", totals[4], "회");
+            slots[i++] = new("논리 프로세서", processors.Count, "개");
+            slots[i++] = new("코어 고정 스레드", PinnedWorkers(), "개");
+            slots[i] = new("점검 프로그램 CPU 점유", SteadyProcessShare() ?? ProcessShare(), "%");
+            if (load.Current is { } whole) metrics.Add(new("CPU 사용률", whole, "%"));
             if (load.SteadyAverage is { } steadyWhole)
-                b.Add(new("평균 CPU 사용률", steadyWhole, "%"));
+                metrics.Add(new("평균 CPU 사용률", steadyWhole, "%"));
             if (load.SteadyMinimum is { } steadyMinimum)
-                b.Add(new("최저 코어 사용률", steadyMinimum, "%"));
+                metrics.Add(new("최저 코어 사용률", steadyMinimum, "%"));
             if (scheduling.EfficientProcessors > 0)
             {
-                b.Add(new("성능 코어 스레드", scheduling.PerformanceProcessors, "개"));
-                b.Add(new("효율 코어 스레드", scheduling.EfficientProcessors, "개"));
+                metrics.Add(new("성능 코어 스레드", scheduling.PerformanceProcessors, "개"));
+                metrics.Add(new("효율 코어 스레드", scheduling.EfficientProcessors, "개"));
             }
             if (scheduling.InheritedLogical != processors.Count)
-                b.Add(new("시작 시 허용 프로세서", scheduling.InheritedLogical, "개"));
+                metrics.Add(new("시작 시 허용 프로세서", scheduling.InheritedLogical, "개"));
             if (scheduling.JobCpuCapPercent is { } cap)
-                b.Add(new("상위 프로그램 CPU 제한", cap, "%"));
-            return b.ToArray();
+                metrics.Add(new("상위 프로그램 CPU 제한", cap, "%"));
+            return metrics.ToArray();
         }
 
         void RunWorker(int index)
@@ -224,25 +223,25 @@ internal static class CpuStress
         var verdict = Judge(duration, pin, load.SteadyAverage, load.SteadyMinimum,
             load.SteadySeconds, SteadyProcessShare(), ProcessShare(),
             (double)workers / processors.Count);
-        var metric = $"{coverage.CompletedWorkers}/{workers}개 스레드 5종 검증 완료";
+        var message = $"{coverage.CompletedWorkers}/{workers}개 스레드 5종 검증 완료";
         if (load.SteadyAverage is { } whole)
-            metric += $" · 평균 CPU 사용률 {whole:0}% (최저 코어 {load.SteadyMinimum:0}%)";
+            message += $" · 평균 CPU 사용률 {whole:0}% (최저 코어 {load.SteadyMinimum:0}%)";
         else if (pin)
-            metric += " · 시스템 CPU 사용률 측정 불가";
+            message += " · 시스템 CPU 사용률 측정 불가";
         if (pin && PinnedWorkers() < workers)
-            metric += $" · 코어 고정 실패 {workers - PinnedWorkers()}개";
-        if (firstError is not null) metric += " · " + firstError;
+            message += $" · 코어 고정 실패 {workers - PinnedWorkers()}개";
+        if (firstError is not null) message += " · " + firstError;
         if (verdict.Shortfall is { } shortfall)
         {
             var limits = string.Join(", ", scheduling.Limits());
-            metric += $" · CPU 부하가 기준에 못 미쳤습니다({shortfall})" +
+            message += $" · CPU 부하가 기준에 못 미쳤습니다({shortfall})" +
                 (limits.Length > 0 ? " · 원인 후보: " + limits : "") +
                 ". 다른 프로그램·전원 설정을 확인해 재검사해 주세요.";
         }
         return new PcCheckStep(
             "cpu",
             errors > 0 ? "failed" : complete && !verdict.LowLoad ? "passed" : "warning",
-            metric,
+            message,
             100,
             metrics);
     }

@@ -143,11 +143,11 @@ namespace PcCafePcCheck
 
             internal bool Renderer(string s) => renderer.Contains(s, StringComparison.OrdinalIgnoreCase);
 
-            internal void Draw(int buffer, int seed, ref Prepared a)
+            internal void Draw(int buffer, int seed, ref Prepared prepared)
             {
-                a.api.AttachTexture(0x8D40, 0x8CE0, 0x0DE1, a.textures[buffer], 0);
-                a.api.Uniform1i(seedLocation, seed);
-                a.api.Uniform1i(layerLocation, buffer);
+                prepared.api.AttachTexture(0x8D40, 0x8CE0, 0x0DE1, prepared.textures[buffer], 0);
+                prepared.api.Uniform1i(seedLocation, seed);
+                prepared.api.Uniform1i(layerLocation, buffer);
                 glBegin(7);
                 glVertex2f(-1, -1);
                 glVertex2f(1, -1);
@@ -159,10 +159,10 @@ namespace PcCafePcCheck
             /// Counts shader loop iterations per second across all draws, in billions. The elapsed
             /// time is floored at 1 ms to avoid dividing by zero.
             /// </summary>
-            internal double Teraoperations() => draws * 1920.0 * 1080 * iterations
+            internal double Gigaoperations() => draws * (double)Width * Height * iterations
                 / Math.Max(0.001, watch.Elapsed.TotalSeconds) / 1_000_000_000.0;
 
-            internal PcCheckMetric[] Metrics(ref Prepared a)
+            internal PcCheckMetric[] Metrics(ref Prepared prepared)
             {
                 var metrics = new List<PcCheckMetric>
                 {
@@ -171,26 +171,26 @@ namespace PcCafePcCheck
                     new("검증 프레임", draws, "개"),
                     new("대조 픽셀", comparison.Pixels, "개"),
                     new("실행 시간", watch.Elapsed.TotalSeconds, "초"),
-                    new("설정 시간", a.duration.TotalSeconds, "초"),
+                    new("설정 시간", prepared.duration.TotalSeconds, "초"),
                     new("셰이더 배수", iterations / (double)BaseIterations, "배"),
                     new("픽셀당 반복", iterations, "회"),
-                    new("셰이더 처리량", Teraoperations(), "G회/초"),
-                    new("준비 시간", a.prepare.Elapsed.TotalSeconds - watch.Elapsed.TotalSeconds, "초"),
+                    new("셰이더 처리량", Gigaoperations(), "G회/초"),
+                    new("준비 시간", prepared.prepare.Elapsed.TotalSeconds - watch.Elapsed.TotalSeconds, "초"),
                     new("전체 픽셀 검사", fullScans, "회"),
                     new("보존 검증 버퍼", retained.Count(v => v), "/ 16"),
                     new("GPU 검사 버퍼", 126.5625, "MiB"),
                 };
-                if (a.adapters.Count > 0) metrics.Add(new("그래픽 장치", a.adapters.Count, "개"));
+                if (prepared.adapters.Count > 0) metrics.Add(new("그래픽 장치", prepared.adapters.Count, "개"));
                 return metrics.ToArray();
             }
 
             internal string Load() => $"셰이더 {iterations / BaseIterations}배";
 
-            internal void ReportStart(ref Prepared a) => a.progress(new PcCheckStep("gpu", "running",
+            internal void ReportProgress(ref Prepared prepared) => prepared.progress(new PcCheckStep("gpu", "running",
                                 renderer + " · " + Load() + " · 전체 픽셀·버퍼 보존 검증"
                                 + (comparison.First == null ? "" : " · 첫 오류: " + comparison.First),
                                 Math.Min(99,
-                                    (int)(watch.Elapsed / measure * 100)), Metrics(ref a), null));
+                                    (int)(watch.Elapsed / measure * 100)), Metrics(ref prepared), null));
         }
 
         private struct PixelFormat
@@ -287,18 +287,18 @@ namespace PcCafePcCheck
                 if (context.seedLocation < 0 || context.layerLocation < 0 || iterationLocation < 0)
                     throw new InvalidOperationException("GPU 검사 셰이더 입력을 찾지 못했습니다.");
 
-                var a = new Prepared(progress, duration, prepare, api, textures, adapters);
+                var prepared = new Prepared(progress, duration, prepare, api, textures, adapters);
                 Starting("부하 보정 · " + context.renderer);
                 context.iterations = Iterations;
                 api.Uniform1i(iterationLocation, context.iterations);
                 // Exclude first-run shader and driver upload cost from the timing.
-                context.Draw(0, 0, ref a);
+                context.Draw(0, 0, ref prepared);
                 glFinish();
                 var first = System.Diagnostics.Stopwatch.StartNew();
                 // This second draw uses a different buffer and seed from the warm-up and is the
                 // one timed. A single draw over one second aborts before heavier calibration work
                 // is queued.
-                context.Draw(1, 1, ref a);
+                context.Draw(1, 1, ref prepared);
                 glFinish();
                 double worst = first.Elapsed.TotalMilliseconds;
                 if (worst > SlowestDrawMilliseconds)
@@ -311,7 +311,7 @@ namespace PcCafePcCheck
                     ct.ThrowIfCancellationRequested();
                     api.Uniform1i(iterationLocation, context.iterations);
                     var timed = System.Diagnostics.Stopwatch.StartNew();
-                    for (int b = 0; b < BufferCount; b++) context.Draw(b, b, ref a);
+                    for (int b = 0; b < BufferCount; b++) context.Draw(b, b, ref prepared);
                     glFinish();
                     worst = timed.Elapsed.TotalMilliseconds / BufferCount;
                     int next = NextIterations(context.iterations, worst);
@@ -335,11 +335,11 @@ namespace PcCafePcCheck
                 // remains after preparation. Under one second left, the run fails rather than
                 // producing a tiny sample.
                 context.measure = budget == null ? duration
-                    : budget.Value - a.prepare.Elapsed < duration
-                        ? budget.Value - a.prepare.Elapsed : duration;
+                    : budget.Value - prepared.prepare.Elapsed < duration
+                        ? budget.Value - prepared.prepare.Elapsed : duration;
                 if (context.measure < TimeSpan.FromSeconds(1))
                     return new("gpu", "failed", context.renderer
-                        + $" · GPU 준비에 {a.prepare.Elapsed.TotalSeconds:0}초가 걸려 측정 시간을 확보하지 못했습니다. 그래픽 드라이버 상태를 확인해 주세요.", 100);
+                        + $" · GPU 준비에 {prepared.prepare.Elapsed.TotalSeconds:0}초가 걸려 측정 시간을 확보하지 못했습니다. 그래픽 드라이버 상태를 확인해 주세요.", 100);
                 context.comparison = new GpuReadbackErrors();
                 context.draws = 0;
                 long rounds = 0;
@@ -392,7 +392,7 @@ namespace PcCafePcCheck
                             // the sequence each round, so a buffer does not keep receiving the
                             // same seed.
                             int seed = (int)((context.draws * 73 + context.draws / BufferCount) & 0xFF);
-                            context.Draw(buffer, seed, ref a);
+                            context.Draw(buffer, seed, ref prepared);
                             localSeeds[buffer] = seed;
                             context.draws++;
                         }
@@ -417,22 +417,22 @@ namespace PcCafePcCheck
                         if (context.watch.Elapsed.TotalSeconds - reported >= 0.5)
                         {
                             reported = context.watch.Elapsed.TotalSeconds;
-                            context.ReportStart(ref a);
+                            context.ReportProgress(ref prepared);
                         }
                         // The error is returned only after the progress report, so the last
                         // metrics still reach the caller.
                         if (frameError != 0)
                             return new("gpu", "failed", $"GPU API 오류 0x{frameError:X} · 렌더링을 중단했습니다.",
-                                       100, context.Metrics(ref a));
+                                       100, context.Metrics(ref prepared));
                     }
                 }
-                finally { context.ReportStart(ref a); }
+                finally { context.ReportProgress(ref prepared); }
                 ct.ThrowIfCancellationRequested();
                 bool complete = context.retained.All(v => v);
                 // Any pixel mismatch or API error fails the check. Passing also requires every
                 // buffer to have completed a retention scan and no adapter doubt. Anything else is
                 // reported as a warning.
-                bool proven = context.comparison.Count + context.apiErrors > 0;
+                bool errorsFound = context.comparison.Count + context.apiErrors > 0;
                 string result = context.renderer + " · " + context.Load()
                     + "(픽셀당 " + context.iterations.ToString("N0") + "회) · 전체 픽셀/보존 검증 "
                     + (complete ? "16개 버퍼 완료" : "미완료 · 시간을 늘려 재검사해 주세요.")
@@ -440,8 +440,8 @@ namespace PcCafePcCheck
                 if (context.measure < duration)
                     result += $" · 드라이버 준비 지연으로 {context.measure.TotalSeconds:0}초만 측정";
                 if (doubt != null) result += " · " + doubt;
-                return new("gpu", proven ? "failed" : complete && doubt == null ? "passed" : "warning", result,
-                           100, context.Metrics(ref a));
+                return new("gpu", errorsFound ? "failed" : complete && doubt == null ? "passed" : "warning", result,
+                           100, context.Metrics(ref prepared));
             }
             finally
             {

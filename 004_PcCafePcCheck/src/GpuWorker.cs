@@ -183,7 +183,7 @@ internal static class GpuWorker
             }
         }
 
-        using var job = new SpeedtestProcessJob(process, "GPU 검사");
+        using var job = new ChildProcessJob(process, "GPU 검사");
         // The child waits for this line before starting, so it must be sent after the job object
         // is attached.
         process.StandardInput.WriteLine(StartSignal);

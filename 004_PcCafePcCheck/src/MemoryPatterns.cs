@@ -29,7 +29,7 @@ internal static class MemoryPatterns
     /// Pattern 4 rotates a single bit through 32 positions, one per sweep; all others need one
     /// sweep.
     /// </summary>
-    internal static int Sweeps(int pattern) => pattern == 4 ? 32 : 1;
+    internal static int Sweeps(int pattern) => pattern == (int)MemoryPattern.WalkingBits ? 32 : 1;
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static uint Expected(int pattern, ulong word, uint cycle)
@@ -170,7 +170,7 @@ internal static class MemoryPatterns
 
                 // Expects pattern 5 rotated by shift words, wrapping at the span end; with length
                 // 8 and shift 3, index 6 expects word 1.
-                var expected = Expected(5, firstWord + (uint)((index + shift) % memory.Length), cycle);
+                var expected = Expected((int)MemoryPattern.Move, firstWord + (uint)((index + shift) % memory.Length), cycle);
                 var actual = memory[index];
                 checkedWords++;
                 if (actual != expected)

@@ -52,7 +52,7 @@ internal static class MemoryStress
                 lastReport = watch.Elapsed.TotalSeconds;
                 progress(new PcCheckStep("memory", "running",
                     $"{cycles + 1}회차 · {MemoryPatterns.Names[Math.Min(pattern, MemoryPatterns.Names.Length - 1)]} · {phase}" +
-                    (pattern == 4 ? $" · 비트 {sweep + 1}/32" : "") + (errors.Count > 0 ? $" · 첫 오류 +0x{errors.FirstByte:X}: {errors.Expected:X8} → {errors.Actual:X8}" : ""),
+                    (pattern == (int)MemoryPattern.WalkingBits ? $" · 비트 {sweep + 1}/32" : "") + (errors.Count > 0 ? $" · 첫 오류 +0x{errors.FirstByte:X}: {errors.Expected:X8} → {errors.Actual:X8}" : ""),
                     Math.Min(99, (int)(watch.Elapsed / duration * 100)),
                     Metrics()));
             }
@@ -67,7 +67,7 @@ internal static class MemoryStress
                     var slot = reverse ? regions.Count * 64 - 1 - n : n;
                     var value = MemoryMarshal.Cast<byte, uint>(new Span<byte>((void*)(regions[slot / 64] + slot % 64 * 1048576), 1048576));
                     var offset = (ulong)slot * 262144;
-                    var periodArgument = (uint)(pattern == 4 ? sweep : cycles);
+                    var periodArgument = (uint)(pattern == (int)MemoryPattern.WalkingBits ? sweep : cycles);
                     if (fill)
                     {
                         MemoryPatterns.Fill(value, offset, pattern, periodArgument, deadline.Token);

@@ -65,7 +65,7 @@ sealed class SpeedtestRunner : ISpeedtestRunner
         Task? errorTask = null;
         try
         {
-        using var job = new SpeedtestProcessJob(process, "Speedtest");
+        using var job = new ChildProcessJob(process, "Speedtest");
         // Closing stdin right away means the CLI sees end of input instead of blocking on a
         // prompt.
         process.StandardInput.Close();
