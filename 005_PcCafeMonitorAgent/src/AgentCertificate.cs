@@ -25,18 +25,18 @@ static class AgentCertificate
         if (profile.CertificatePfxProtected.Length > 0 ||
             profile.CertificateThumbprint.Length > 0)
         {
-            var created = LoadExisting(profile);
+            var existing = LoadExisting(profile);
             // If saving the thumbprint fails, the certificate is disposed before the error is
             // passed on so its key handle does not leak.
             try
             {
-                profile.CertificateThumbprint = created.Thumbprint;
+                profile.CertificateThumbprint = existing.Thumbprint;
                 profile.PreserveIdentity();
-                return created;
+                return existing;
             }
             catch
             {
-                created.Dispose();
+                existing.Dispose();
                 throw;
             }
         }
@@ -93,15 +93,15 @@ static class AgentCertificate
 
     internal static X509Certificate2 LoadExisting(AgentProfile profile)
     {
-        var protectedPfx = profile.CertificatePfx;
+        var pfx = profile.CertificatePfx;
         // An empty stored PFX means the protected data could not be recovered under this account.
-        if (protectedPfx.Length == 0)
+        if (pfx.Length == 0)
             throw new CryptographicException("저장된 모니터링 인증서를 복호화하지 못했습니다. 기존 실행 계정과 프로필을 확인하세요. 인증서 지문은 변경하지 않았습니다.");
         X509Certificate2 loaded;
         try
         {
             loaded = X509CertificateLoader.LoadPkcs12(
-                protectedPfx,
+                pfx,
                 password: null,
                 keyStorageFlags: X509KeyStorageFlags.Exportable | X509KeyStorageFlags.UserKeySet);
         }

@@ -17,7 +17,7 @@ public partial class App : Application
     internal const string BackgroundArgument = "--background";
 
     private static JsonObject? _seatDiagnosticsCache;
-    private static DateTime SeatDiagnosticsCacheAtUtc = DateTime.MinValue;
+    private static DateTime _seatDiagnosticsCacheAtUtc = DateTime.MinValue;
     private static bool _seatDiagnosticsCrmLinked;
 
     // Maps a MAC address to a seat PC number: live sessions first, then the
@@ -45,7 +45,7 @@ public partial class App : Application
         // in place.
         if (_seatDiagnosticsCache is not null &&
             _seatDiagnosticsCrmLinked == crmLinked &&
-            now - SeatDiagnosticsCacheAtUtc < TimeSpan.FromMinutes(5))
+            now - _seatDiagnosticsCacheAtUtc < TimeSpan.FromMinutes(5))
         {
             // The cached object itself is mutated and returned, so every caller holds the same
             // instance.
@@ -77,7 +77,7 @@ public partial class App : Application
             };
             // The timestamp and link flag are stored only after a successful build. A failure
             // returns null and leaves the previous cache as it was.
-            SeatDiagnosticsCacheAtUtc = now;
+            _seatDiagnosticsCacheAtUtc = now;
             _seatDiagnosticsCrmLinked = crmLinked;
             return _seatDiagnosticsCache;
         }

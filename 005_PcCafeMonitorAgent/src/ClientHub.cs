@@ -227,7 +227,7 @@ internal sealed class ClientHub : IAsyncDisposable
                 if (JsonNode.Parse(frame.GetProperty("seat").GetRawText()) is JsonObject seat) _registry.UpdateTelemetry(session, seat);
                 break;
             case "message":
-                var message = _registry.AddMessage(session.PcNumber, "seat", session.ComputerName, Text(frame, "body"));
+                _registry.AddMessage(session.PcNumber, "seat", session.ComputerName, Text(frame, "body"));
                 _registry.NotifyChanged();
                 break;
         }

@@ -407,12 +407,12 @@ internal static class EnterBatEditor
         var folderPath = match.Groups[1].Value;
         // The regex already requires ":\Util\" in group 1, so IndexOf can't return -1 here. The
         // rest of the path is split into the folder and any subfolders of the file.
-        var driveSegments = folderPath[(folderPath.IndexOf(":\\Util\\", StringComparison.Ordinal)
+        var folderSegments = folderPath[(folderPath.IndexOf(":\\Util\\", StringComparison.Ordinal)
                                         + ":\\Util\\".Length)..]
             .Split('\\');
-        if (driveSegments.Length == 0 || !StartFolderPattern.IsMatch(driveSegments[0])
-            || !IsSafeSegment(driveSegments[0])
-            || driveSegments.Skip(1).Any(
+        if (folderSegments.Length == 0 || !StartFolderPattern.IsMatch(folderSegments[0])
+            || !IsSafeSegment(folderSegments[0])
+            || folderSegments.Skip(1).Any(
                 segment => !IsSafeSegment(segment) || !StartFileSegmentPattern.IsMatch(segment)))
             return false;
         var leaf = match.Groups[2].Value;
@@ -420,8 +420,8 @@ internal static class EnterBatEditor
         // new commands. A line removed as ours is therefore one that RewriteWithCommands could
         // have written.
         return IsValidStartCommand(new StartCommand(
-            driveSegments[0],
-            string.Join("/", driveSegments.Skip(1).Append(leaf)),
+            folderSegments[0],
+            string.Join("/", folderSegments.Skip(1).Append(leaf)),
             match.Groups[3].Value));
     }
 

@@ -5,15 +5,15 @@ using System.Text.RegularExpressions;
 
 namespace PcCafeMonitorAgent;
 
-// 모니터링 서버의 Windows 방화벽 규칙 — (O)-3단계.
+// 모니터링 서버의 Windows 방화벽 규칙.
 //
-// 운영 시나리오(옵션 D): 서버 + 에이전트가 **같은 PC** 에서 돌아, 다른 좌석 PC 가 이 서버의
+// 운영 시나리오: 서버 + 에이전트가 **같은 PC** 에서 돌아, 다른 좌석 PC 가 이 서버의
 // 포트로 접속한다(ws://192.168.0.3:18790/, UDP 18791 발견). 서버 PC 의 방화벽은 들어오는
 // (inbound) 접속을 자동으로 막으므로, 프로그램을 실행해도 좌석 옆에 "방화벽 규칙이 없어
 // 좌석이 연결할 수 없습니다" 경고가 뜬다 — 이 규칙을 한 번 만들어 막는다.
 //
 // 규칙은 TCP(받기·다운로드 서버) 1개 + UDP(발견) 1개 — 서버의 3개 port(management 는
-// localhost 전용이라 제외, 설계서 18.7) 중 org/PC 가 정하는 받기·다운로드 port 가 바뀌므로
+// localhost 전용이라 제외) 중 org/PC 가 정하는 받기·다운로드 port 가 바뀌므로
 // 프로필의 port 로 만든다.
 
 internal static class FirewallRules
@@ -116,7 +116,7 @@ internal static class FirewallRules
             {
                 return (false, false, "관리자 권한 실행을 시작하지 못했습니다.");
             }
-            // netsh(최대 15초 + 여유) — 무한정 기다리지 않는다(설계서 7.4: 응답 없는 호출).
+            // netsh(최대 15초 + 여유) — 무한정 기다리지 않는다.
             if (!process.WaitForExit((int)TimeSpan.FromMinutes(2).TotalMilliseconds))
             {
                 return (false, false, "방화벽 규칙 추가가 끝나지 않았습니다(관리자 권한 확인 대기).");

@@ -295,7 +295,7 @@ internal sealed class ImageNoticeVerifier
     {
         try
         {
-            if (!ElbeDex.ImageNoticeFileNames.IsValid(item.File) || item.Size <= 0 || item.Size > 10_485_760)
+            if (!ElbeDex.ImageNoticeFileNames.IsValid(item.File) || item.Size <= 0 || item.Size > ElbeDex.ImageNoticeLimits.MaxFileBytes)
             {
                 return false;
             }

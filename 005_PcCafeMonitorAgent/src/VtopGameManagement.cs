@@ -325,10 +325,9 @@ internal sealed class VtopGameManagement
             await RemoveMetadata();
             await VerifyDeleted();
         }
-        Task finish()
+        Task RestartAndDelete()
         {
-            string restore = context.Rpc.Root;
-            return VtopRestart.WithStoppedAsync(restore, () => StopPatches(true), authorize, async () =>
+            return VtopRestart.WithStoppedAsync(context.Rpc.Root, () => StopPatches(true), authorize, async () =>
             {
                 DeleteFiles(); await RemoveMetadata();
             }, ct, async () =>
@@ -346,7 +345,7 @@ internal sealed class VtopGameManagement
         }
         // RunOperationAsync receives a normal delete and a fallback that stops and restarts the
         // patch client; restarted reports which path completed.
-        var restarted = await VtopDeleteRecovery.RunOperationAsync(all => StopPatches(all), StopAndDelete, finish,
+        var restarted = await VtopDeleteRecovery.RunOperationAsync(all => StopPatches(all), StopAndDelete, RestartAndDelete,
             phase => Set(game.UniversalId, "delete", phase, phase == "restarting" ? "패치 완료 확인 후 HxD를 종료하고 삭제를 재시도한 뒤 재실행합니다." : "진행 중인 패치가 끝나기를 기다립니다. 연결·작업 대기 목록은 재실행 후에도 유지합니다."),
             static token => Task.Delay(10000, token), ct);
         if (restarted)

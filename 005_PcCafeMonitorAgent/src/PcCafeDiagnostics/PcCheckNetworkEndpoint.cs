@@ -37,9 +37,9 @@ internal static class PcCheckNetworkEndpoint
     {
         // Expired tickets are swept only when a new one is issued, which keeps the table small
         // without a timer.
-        foreach (var first in Tickets)
-            if (first.Value.Expired)
-                Tickets.TryRemove(first.Key, out _);
+        foreach (var entry in Tickets)
+            if (entry.Value.Expired)
+                Tickets.TryRemove(entry.Key, out _);
         // Caps live tickets at 1,000 after the sweep; issuing fails rather than evicting a valid
         // ticket.
         if (Tickets.Count >= 1_000)
@@ -49,8 +49,8 @@ internal static class PcCheckNetworkEndpoint
         // Lifetime defaults to nine minutes and must be positive and no longer than the allowed
         // check run time.
         if (time <= TimeSpan.Zero || time > PcCheckPolicy.MaximumRunTime) throw new ArgumentOutOfRangeException(nameof(lifetime));
-        var owner = clock ?? TimeProvider.System;
-        Tickets[secret] = new Ticket { End = owner.GetUtcNow() + time, Clock = owner };
+        var ticketClock = clock ?? TimeProvider.System;
+        Tickets[secret] = new Ticket { End = ticketClock.GetUtcNow() + time, Clock = ticketClock };
         return new PcCheckNetworkTarget(
             baseUrl.TrimEnd('/') + Path,
             secret,
