@@ -150,10 +150,9 @@ internal static class ClientBatterySnapshotProvider
                 canceled = true;
                 try { process.Kill(entireProcessTree: true); } catch { }
             }
-            Task all = Task.WhenAll(stdoutTask, stderrTask);
             // Readers get two more seconds after exit or kill; if they don't finish, WaitAsync
             // throws and the catch reports "unavailable" unless output was already parsed.
-            await all.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
+            await Task.WhenAll(stdoutTask, stderrTask).WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
             if (canceled)
             {
                 // A kill after valid output keeps that output marked "partial"; with no output it

@@ -322,7 +322,7 @@ internal sealed class ClientGamePerformance : IDisposable
         // FPS is trusted only while the trace status is still the running value. Permission or
         // collector errors and lost events turn every slice into a missing-reason entry. Rates
         // above 4000 are rejected as implausible.
-        var fps = status == "no-present-events" && frames > 0 && frameSeconds > 0 && frameSeconds <= 10 && frames / frameSeconds <= 4000;
+        var fpsTrusted = status == "no-present-events" && frames > 0 && frameSeconds > 0 && frameSeconds <= 10 && frames / frameSeconds <= 4000;
         long fpsSplitFrames = 0;
         double fpsMeasuredSeconds = 0;
         lock (_sync)
@@ -348,21 +348,21 @@ internal sealed class ClientGamePerformance : IDisposable
                 var splitFpsFrames = splitFrames - fpsSplitFrames;
                 fpsSplitFrames = splitFrames;
                 var slice = frameSeconds * chunk.Seconds / seconds;
-                var sliceFps = fps && splitFpsFrames > 0 && slice > 0 && splitFpsFrames / slice <= 4000;
-                var totalSeconds = hardwareCurrent ? chunk.Seconds : 0.0;
+                var sliceFps = fpsTrusted && splitFpsFrames > 0 && slice > 0 && splitFpsFrames / slice <= 4000;
+                var sensorSeconds = hardwareCurrent ? chunk.Seconds : 0.0;
                 if (!_counters.TryGetValue(key, out var before))
                     before = new(Guid.NewGuid().ToString("N"), day, process, caption, cpu, gpu, ramGb, displayModels, 0, 0, 0, null, null, 0, 0, 0, 0, 0, endAtUtc.ToString("O"), status, runtime.RuntimeId, runtime.StartedAtUtc?.ToString("O") ?? "", 0, chunk.StartAtUtc.ToString("O"), null, null, null, null, null, null, null, null, 0, 0, new double[24], new double[4], 0, 0, 0, 0, null, null, monitorRefreshHz, new Dictionary<string, double>());
                 // FPS seconds may never exceed the active seconds of the counter. A slice that
                 // would overrun them is counted as missing rather than measured.
                 if (slice > before.ActiveSeconds + chunk.Seconds - before.FpsSeconds) sliceFps = false;
-                var fps_ = frameSeconds > 0 ? frames / frameSeconds : 0;
+                var intervalFps = frameSeconds > 0 ? frames / frameSeconds : 0;
                 // The arrays and the dictionary are copied before being changed, so the previous
                 // record that `with` copies from is never mutated in place.
                 var hours = (double[])(before.HourlyActiveSeconds ?? new double[24]).Clone();
                 var buckets = (double[])(before.FpsBucketSeconds ?? new double[4]).Clone();
                 var missingReasons = (before.FpsMissingReasonSeconds ?? new Dictionary<string, double>()).ToDictionary(p => p.Key, p => p.Value);
                 hours[chunk.Hour] += chunk.Seconds;
-                var bucket = sliceFps ? FpsBucketIndex(fps_, monitorRefreshHz) : -1;
+                var bucket = sliceFps ? FpsBucketIndex(intervalFps, monitorRefreshHz) : -1;
                 if (sliceFps && bucket >= 0) buckets[bucket] += chunk.Seconds;
                 if (!sliceFps)
                 {
@@ -376,10 +376,10 @@ internal sealed class ClientGamePerformance : IDisposable
                     ActiveSeconds = before.ActiveSeconds + chunk.Seconds,
                     FpsSeconds = before.FpsSeconds + (sliceFps ? slice : 0),
                     Frames = before.Frames + (sliceFps ? splitFpsFrames : 0),
-                    MinFps = sliceFps ? Math.Min(before.MinFps ?? fps_, fps_) : before.MinFps,
-                    MaxFps = sliceFps ? Math.Max(before.MaxFps ?? fps_, fps_) : before.MaxFps,
-                    CpuPercentSeconds = before.CpuPercentSeconds + Metric(h.CpuUsagePercent, 100) * totalSeconds,
-                    GpuPercentSeconds = before.GpuPercentSeconds + Metric(h.GpuUsagePercent, 100) * totalSeconds,
+                    MinFps = sliceFps ? Math.Min(before.MinFps ?? intervalFps, intervalFps) : before.MinFps,
+                    MaxFps = sliceFps ? Math.Max(before.MaxFps ?? intervalFps, intervalFps) : before.MaxFps,
+                    CpuPercentSeconds = before.CpuPercentSeconds + Metric(h.CpuUsagePercent, 100) * sensorSeconds,
+                    GpuPercentSeconds = before.GpuPercentSeconds + Metric(h.GpuUsagePercent, 100) * sensorSeconds,
                     CpuTemperatureSeconds = before.CpuTemperatureSeconds + (cpuValid ? h.CpuTemperatureC * chunk.Seconds : 0),
                     GpuTemperatureSeconds = before.GpuTemperatureSeconds + (gpuValid ? h.GpuCoreTemperatureC * chunk.Seconds : 0),
                     CpuTemperatureMeasuredSeconds = before.CpuTemperatureMeasuredSeconds + (cpuValid ? chunk.Seconds : 0),
@@ -393,7 +393,7 @@ internal sealed class ClientGamePerformance : IDisposable
                     CpuMaxTemperatureC = MaxMetric(before.CpuMaxTemperatureC, h.CpuTemperatureC, cpuValid),
                     GpuMinTemperatureC = MinMetric(before.GpuMinTemperatureC, h.GpuCoreTemperatureC, gpuValid),
                     GpuMaxTemperatureC = MaxMetric(before.GpuMaxTemperatureC, h.GpuCoreTemperatureC, gpuValid),
-                    SensorSeconds = before.SensorSeconds + totalSeconds,
+                    SensorSeconds = before.SensorSeconds + sensorSeconds,
                     UpdatedAtUtc = endAtUtc.ToString("O"),
                     FpsStatus = sliceFps ? "measured" : status is "permission-required" or "collector-unavailable" or "events-lost" ? status : "no-present-events",
                     HourlyActiveSeconds = hours,

@@ -152,10 +152,10 @@ internal sealed class AgentEndpointSelector
         var target = remote.GetAddressBytes();
         foreach (var (local, mask) in networks)
         {
-            var send = local.GetAddressBytes();
+            var localBytes = local.GetAddressBytes();
             var subnet = mask.GetAddressBytes();
-            if (send.Length == 4 && subnet.Length == 4
-                && Enumerable.Range(0, 4).All(i => (send[i] & subnet[i]) == (target[i] & subnet[i])))
+            if (localBytes.Length == 4 && subnet.Length == 4
+                && Enumerable.Range(0, 4).All(i => (localBytes[i] & subnet[i]) == (target[i] & subnet[i])))
                 return 1;
         }
         return 2;

@@ -107,7 +107,7 @@ internal static class ImageNoticeLoader
                 return "파일이 없음";
             // The size must match the manifest and stay within 10 MiB before the whole file is
             // read into memory.
-            if (info.Length != entry.Size || info.Length > 10 * 1024 * 1024)
+            if (info.Length != entry.Size || info.Length > ImageNoticeLimits.MaxFileBytes)
                 return "크기가 매니페스트와 다름";
 
             var bytes = File.ReadAllBytes(path);

@@ -66,7 +66,7 @@ internal sealed class NoticeImagePresenter : IDisposable
                 var built = GetOrBuild(image, box, honorGeneration: true, out bool cached);
                 // An uncached result has no owner, so it must be disposed here or its GDI memory
                 // leaks.
-                if (!cached) ((Image)built).Dispose();     // 닫히는 중 만들어진 완성본은 버린다
+                if (!cached) built.Dispose();     // 닫히는 중 만들어진 완성본은 버린다
             }
             catch (Exception ex) when (ex is ObjectDisposedException
                                            or ExternalException
@@ -139,7 +139,7 @@ internal sealed class NoticeImagePresenter : IDisposable
             int existing = _cache.FindIndex(entry => entry.Key == key);
             if (existing >= 0)
             {
-                ((Image)built).Dispose();
+                built.Dispose();
                 cached = true;
                 return _cache[existing].Bitmap;
             }
@@ -150,7 +150,7 @@ internal sealed class NoticeImagePresenter : IDisposable
             // With MaxCached 3, adding a fourth entry disposes the first one.
             while (_cache.Count > MaxCached)
             {
-                ((Image)_cache[0].Bitmap).Dispose();   // 가장 오래된 것부터 비운다
+                _cache[0].Bitmap.Dispose();   // 가장 오래된 것부터 비운다
                 _cache.RemoveAt(0);
             }
 
@@ -164,7 +164,7 @@ internal sealed class NoticeImagePresenter : IDisposable
 
     private void DisposeAllLocked()
     {
-        foreach (var (_, bitmap) in _cache) ((Image)bitmap).Dispose();
+        foreach (var (_, bitmap) in _cache) bitmap.Dispose();
         _cache.Clear();
     }
 

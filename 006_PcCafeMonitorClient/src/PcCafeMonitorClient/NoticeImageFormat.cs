@@ -75,9 +75,9 @@ internal static class NoticeImageFormat
     public static bool IsWithinViewerLimits(int width, int height) =>
         width >= 1
         && height >= 1
-        && width <= 8192
-        && height <= 8192
-        && (long)width * height <= 40_000_000L;
+        && width <= ImageNoticeLimits.MaxViewerDimension
+        && height <= ImageNoticeLimits.MaxViewerDimension
+        && (long)width * height <= ImageNoticeLimits.MaxViewerPixels;
 
     /// <summary>
     /// Reads the same size fields the codec would. A width or height past a signed
