@@ -93,7 +93,7 @@ public sealed class ClientEntryRestrictionAutoShutdownScheduler
             session.AgeCategory,
             session.LocalNow,
             out var activeCategory,
-            out var activeEnd,
+            out var activeStart,
             session.IsIdentityChecked,
             session.IsParentAccompanied))
         {
@@ -103,9 +103,9 @@ public sealed class ClientEntryRestrictionAutoShutdownScheduler
         // Reached when the restricted window is already active without its notice having been
         // shown, such as a login inside the window; the customer gets a late notice and one lead
         // period before settlement.
-        if (_noticedWindowStart != activeEnd)
+        if (_noticedWindowStart != activeStart)
         {
-            _noticedWindowStart = activeEnd;
+            _noticedWindowStart = activeStart;
             _settleNotBefore = monotonicNow + ClientEntryRestrictionAutoShutdownPolicy.AdvanceNoticeLead;
 
             return new ClientEntryRestrictionAutoShutdownDecision(
