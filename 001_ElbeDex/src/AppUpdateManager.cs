@@ -3628,8 +3628,7 @@ Clear-UpdateLock
             }
         }
 
-        var failure = lastFailure!;
-        AppendUpdateLog("Update package pre-extraction failed; the updater script will extract it instead (PowerShell 5+ only): " + failure.Message);
+        AppendUpdateLog("Update package pre-extraction failed; the updater script will extract it instead (PowerShell 5+ only): " + lastFailure!.Message);
         try
         {
             Directory.Delete(destination, recursive: true);

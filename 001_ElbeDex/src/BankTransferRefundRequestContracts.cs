@@ -63,8 +63,7 @@ public static class BankTransferRefundRequestStatuses
     /// </summary>
     public static bool IsActive(string? status)
     {
-        var normalized = Normalize(status);
-        return normalized is Requested or Approved;
+        return Normalize(status) is Requested or Approved;
     }
 
     /// <summary>

@@ -32,11 +32,11 @@ public static class BatteryValidation {
         // Reject Unspecified timestamps, because ToUniversalTime would treat them as local time
         // and shift them by the host offset.
         if (input is null || input.CapturedAtUtc.Kind == DateTimeKind.Unspecified) return null;
-        var t = input.CapturedAtUtc.ToUniversalTime();
+        var capturedAtUtc = input.CapturedAtUtc.ToUniversalTime();
         var reference = now ?? DateTime.UtcNow;
         // Accept timestamps from at most one minute ahead of the reference (allowing clock skew)
         // back to 30 days before it.
-        if (t > reference.AddMinutes(1) || t < reference.AddDays(-30)) return null;
+        if (capturedAtUtc > reference.AddMinutes(1) || capturedAtUtc < reference.AddDays(-30)) return null;
         // The 32-device cap applies to the raw list before filtering, so at most 32 entries are
         // ever inspected. Duplicate IDs collapse to one entry, and an entry with a Percent wins
         // over one without.
@@ -53,7 +53,7 @@ public static class BatteryValidation {
             }).GroupBy(d => d.DeviceId).Select(g => g.OrderByDescending(d => d.Percent.HasValue).First()).ToArray();
         // An unknown status becomes "unavailable". The collection epoch is capped at 32
         // characters.
-        return new ClientBatterySnapshot(t, devices,
+        return new ClientBatterySnapshot(capturedAtUtc, devices,
             input.Status is "ok" or "partial" or "timeout" or "unavailable" ? input.Status : "unavailable",
             Text(input.CollectionEpoch, 32));
     }

@@ -48,7 +48,7 @@ public sealed partial class BatteryHistory : IDisposable
             var cutoff = DateTime.UtcNow.AddDays(-30);
             // The interval is forced to 15 minutes whatever the file says; a file with a malformed
             // epoch, or enabled without a start time, is ignored and collection stays off.
-            var controlPath = Path.Combine(this.directory, "collection.json"); if (File.Exists(controlPath) && new FileInfo(controlPath).Length < 4096) { var c = JsonSerializer.Deserialize<BatteryCollectionControl>(File.ReadAllText(controlPath), Json); if (c != null && Guid.TryParseExact(c.Epoch, "N", out _) && (!c.Enabled || c.EnabledAtUtc != null)) control = c with { IntervalMinutes = 15 }; }
+            var controlPath = Path.Combine(this.directory, "collection.json"); if (File.Exists(controlPath) && new FileInfo(controlPath).Length < 4096) { var loaded = JsonSerializer.Deserialize<BatteryCollectionControl>(File.ReadAllText(controlPath), Json); if (loaded != null && Guid.TryParseExact(loaded.Epoch, "N", out _) && (!loaded.Enabled || loaded.EnabledAtUtc != null)) control = loaded with { IntervalMinutes = 15 }; }
             foreach (var file in Directory.EnumerateFiles(this.directory, "????-??-??.jsonl").Order())
             {
                 if (!Day(file, out var day) || day < cutoff.Date) continue;
@@ -58,15 +58,15 @@ public sealed partial class BatteryHistory : IDisposable
                     if (line.Length > 4096) { ReadFailed(file + ": archive row exceeds 4096 characters"); continue; }
                     try
                     {
-                        var e = JsonSerializer.Deserialize<Entry>(line, Json);
+                        var entry = JsonSerializer.Deserialize<Entry>(line, Json);
                         // Rows for seats that do not normalise unchanged, older than 30 days or
                         // more than a minute in the future are skipped without marking the history
                         // unreadable.
-                        if (e is null || TemperatureHistory.Seat(e.PcNumber) != e.PcNumber || e.AtUtc < cutoff || e.AtUtc > DateTime.UtcNow.AddMinutes(1)) continue;
-                        var snapshot = BatteryValidation.Normalize(new ClientBatterySnapshot(e.AtUtc, new[] { e.Device }, "ok"));
+                        if (entry is null || TemperatureHistory.Seat(entry.PcNumber) != entry.PcNumber || entry.AtUtc < cutoff || entry.AtUtc > DateTime.UtcNow.AddMinutes(1)) continue;
+                        var snapshot = BatteryValidation.Normalize(new ClientBatterySnapshot(entry.AtUtc, new[] { entry.Device }, "ok"));
                         if (snapshot?.Devices.Count != 1) continue;
                         // Loaded rows are not queued for writing since they are already on disk.
-                        Add(e with { Device = snapshot.Devices[0] }, false);
+                        Add(entry with { Device = snapshot.Devices[0] }, false);
                     }
                     catch (JsonException exception) { ReadFailed(file + ": " + exception.Message); }
                 }
@@ -128,22 +128,22 @@ public sealed partial class BatteryHistory : IDisposable
             return true;
         }
     }
-    void Add(Entry e, bool persist)
+    void Add(Entry entry, bool persist)
     {
-        var key = e.PcNumber + ":" + e.Device.DeviceId;
+        var key = entry.PcNumber + ":" + entry.Device.DeviceId;
         if (!devices.ContainsKey(key) && devices.Count >= 32768) { CapacityFailed(); return; }
-        if (devices.TryGetValue(key, out var current) && e.AtUtc <= current.AtUtc) return;
-        devices[key] = e;
+        if (devices.TryGetValue(key, out var current) && entry.AtUtc <= current.AtUtc) return;
+        devices[key] = entry;
         if (!points.TryGetValue(key, out var list)) points[key] = list = [];
         var last = list.LastOrDefault();
         // Points closer than 5 minutes apart are not stored, and an unchanged reading is stored at
         // most once an hour; the device's latest reading is still updated above.
-        if (last is not null && e.AtUtc - last.AtUtc < TimeSpan.FromMinutes(5)) return;
-        if (last is not null && e.AtUtc - last.AtUtc < TimeSpan.FromHours(1) && last.Percent == e.Device.Percent && last.Level == e.Device.Level && last.Charging == e.Device.Charging) return;
+        if (last is not null && entry.AtUtc - last.AtUtc < TimeSpan.FromMinutes(5)) return;
+        if (last is not null && entry.AtUtc - last.AtUtc < TimeSpan.FromHours(1) && last.Percent == entry.Device.Percent && last.Level == entry.Device.Level && last.Charging == entry.Device.Charging) return;
         // Past the global point limit or the pending write limit, new points are dropped and
         // capacity is marked failed instead of growing memory.
         if (pointCount >= 1000000 || persist && pending.Count >= 10000) { CapacityFailed(); return; }
-        list.Add(new(e.AtUtc, e.Device.Percent, e.Device.Level, e.Device.Charging)); pointCount++; if (persist) pending.Add(e);
+        list.Add(new(entry.AtUtc, entry.Device.Percent, entry.Device.Level, entry.Device.Charging)); pointCount++; if (persist) pending.Add(entry);
     }
     public BatteryReport Read(DateTime? now = null)
     {
@@ -172,11 +172,11 @@ public sealed partial class BatteryHistory : IDisposable
     static double? Estimate(List<BatteryPoint> points, BatteryDevice device, DateTime now)
     {
         if (device.Percent is not int percent || device.Charging == true) return null;
-        var p = points.Where(p => p.AtUtc >= now.AddDays(-30) && p.Percent is not null).ToArray();
+        var readings = points.Where(p => p.AtUtc >= now.AddDays(-30) && p.Percent is not null).ToArray();
         // The estimate starts after the last recharge, taken as a rise of more than 5 points or a
         // charging point, and needs at least 8 points from there on.
-        int restore = 0; for (int i = 1; i < p.Length; i++) if (p[i].Percent > p[i - 1].Percent + 5 || p[i].Charging == true) restore = i; if (p.Length - restore < 8) return null;
-        var first = p[restore]; var last = p[^1]; double hours = (last.AtUtc - first.AtUtc).TotalHours; int drop = first.Percent!.Value - last.Percent!.Value;
+        int restore = 0; for (int i = 1; i < readings.Length; i++) if (readings[i].Percent > readings[i - 1].Percent + 5 || readings[i].Charging == true) restore = i; if (readings.Length - restore < 8) return null;
+        var first = readings[restore]; var last = readings[^1]; double hours = (last.AtUtc - first.AtUtc).TotalHours; int drop = first.Percent!.Value - last.Percent!.Value;
         // Days left assume the drop rate since the recharge holds. Example: a 40-point drop over
         // 48 hours with 60% left gives 60/40*48/24 = 3.0 days; results are capped at 365.
         return hours >= 24 && drop >= 5 ? Math.Min(365, Math.Round(device.Percent.Value / (double)drop * hours / 24, 1)) : null;

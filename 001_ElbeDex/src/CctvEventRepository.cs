@@ -287,14 +287,14 @@ internal sealed class CctvEventRepository
         return TryResolveMediaPath(item.VideoFileName, out fullPath);
     }
 
-    public int Prune(int retentionDays, int maxStorageSizeGb = 100)
+    public int Prune(int retentionDays, int maxStorageSizeGb = CctvIntegrationDefaults.DefaultMaxStorageSizeGb)
     {
         // Retention is clamped to 1..365 days, so zero or negative input still keeps at least one
         // day.
         var cutoff = DateTime.UtcNow.AddDays(-Math.Clamp(retentionDays, 1, 365));
         // Widened to long before multiplying; for example 100 GB becomes 107,374,182,400 bytes,
         // which would overflow int.
-        var maxBytes = (long)Math.Clamp(maxStorageSizeGb, 1, 2048) * 1024L * 1024L * 1024L;
+        var maxBytes = (long)Math.Clamp(maxStorageSizeGb, 1, CctvIntegrationDefaults.MaximumStorageSizeGb) * 1024L * 1024L * 1024L;
         lock (Sync)
         {
             var catalog = LoadCatalogUnsafe();

@@ -50,6 +50,6 @@ public static class CctvEventStore
     /// When maxStorageSizeGb is omitted, pruning caps the recordings at 100 GB in addition to the
     /// age limit.
     /// </summary>
-    public static int Prune(int retentionDays, int maxStorageSizeGb = 100) =>
+    public static int Prune(int retentionDays, int maxStorageSizeGb = CctvIntegrationDefaults.DefaultMaxStorageSizeGb) =>
         Repository.Prune(retentionDays, maxStorageSizeGb);
 }

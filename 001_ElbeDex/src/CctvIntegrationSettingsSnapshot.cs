@@ -17,7 +17,7 @@ public sealed record CctvIntegrationSettingsSnapshot(
     int Revision = 0,
     string UpdatedAtUtc = "",
     IReadOnlyList<CctvRecorderSettingsSnapshot>? Recorders = null,
-    int MaxStorageSizeGb = 100,
+    int MaxStorageSizeGb = CctvIntegrationDefaults.DefaultMaxStorageSizeGb,
     bool IsStoreControlled = false,
     bool IsLockLivePreviewActive = false,
     string LockLivePreviewRecorderId = "",

@@ -20,7 +20,7 @@ public sealed record CentralMobileOwnerStoreSnapshot(
     string ComputerName,
     bool IsAllowed,
     string CounterServerEndpoint = "",
-    int ApiPort = 18778,
+    int ApiPort = LocalServerDefaults.Port,
     string CertificateThumbprint = "",
     IReadOnlyList<string>? Endpoints = null,
     bool MonitorOnly = false,

@@ -46,11 +46,11 @@ public sealed partial class CentralServerClient
             var fallbackReceiverCount = CountSmsReceiversForQuote(centralRequest.Receiver);
             // Per-receiver fallback rates: for example 3 distinct LMS receivers cost 80 × 3 = 240
             // credits, and any type other than LMS or MMS is priced as 30.
-            var fallbackRate = fallbackMessageType switch
+            decimal fallbackRate = fallbackMessageType switch
             {
-                "LMS" => 80m,
-                "MMS" => 150m,
-                _ => 30m
+                "LMS" => CentralServerDefaults.DefaultLmsCreditCost,
+                "MMS" => CentralServerDefaults.DefaultMmsCreditCost,
+                _ => CentralServerDefaults.DefaultSmsCreditCost
             };
             var fallbackCharge = fallbackRate * fallbackReceiverCount;
             return new CentralSmsQuoteResult(
@@ -143,7 +143,7 @@ public sealed partial class CentralServerClient
         }
 
         var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-        var message2 = CreateServerErrorMessage($"중앙 문자 전송이 HTTP {(int)response.StatusCode}로 실패했습니다.", body);
+        var errorMessage = CreateServerErrorMessage($"중앙 문자 전송이 HTTP {(int)response.StatusCode}로 실패했습니다.", body);
 
         // Keep provider/component refusals distinguishable from other failures.
         if (response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict
@@ -153,7 +153,7 @@ public sealed partial class CentralServerClient
             return parsed is null
                 ? new CentralSmsSendResult(
                     false,
-                    message2,
+                    errorMessage,
                     CentralSmsMessageTypes.Normalize(messageType),
                     0m,
                     null,
@@ -167,7 +167,7 @@ public sealed partial class CentralServerClient
                 {
                     Success = false,
                     ChargedCredits = 0m,
-                    Message = string.IsNullOrWhiteSpace(parsed.Message) ? message2 : parsed.Message
+                    Message = string.IsNullOrWhiteSpace(parsed.Message) ? errorMessage : parsed.Message
                 };
         }
 
@@ -182,12 +182,12 @@ public sealed partial class CentralServerClient
                 {
                     Success = false,
                     ChargedCredits = 0m,
-                    Message = string.IsNullOrWhiteSpace(parsed.Message) ? message2 : parsed.Message
+                    Message = string.IsNullOrWhiteSpace(parsed.Message) ? errorMessage : parsed.Message
                 };
             }
         }
 
-        throw new InvalidOperationException(message2);
+        throw new InvalidOperationException(errorMessage);
     }
 
     /// <summary>

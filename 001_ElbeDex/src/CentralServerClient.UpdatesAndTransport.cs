@@ -500,8 +500,7 @@ public sealed partial class CentralServerClient
                 return null;
             }
 
-            var profile = _localProfileStore.LoadOrCreate();
-            return ResolveStoreAuthenticationToken(profile);
+            return ResolveStoreAuthenticationToken(_localProfileStore.LoadOrCreate());
         }
         catch
         {
@@ -553,8 +552,7 @@ public sealed partial class CentralServerClient
 
         // Used only when the in-memory profile has no store id. Without a profile store, the
         // default store is loaded or created.
-        var store = (_profileStore ?? new CentralServerConnectionProfileStore()).LoadOrCreate();
-        return store.StoreId;
+        return (_profileStore ?? new CentralServerConnectionProfileStore()).LoadOrCreate().StoreId;
     }
 
     private bool HasCentralAuthenticationToken(string? storeAuthenticationToken = null)

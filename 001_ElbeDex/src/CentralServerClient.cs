@@ -37,10 +37,10 @@ public sealed partial class CentralServerClient
         CustomerAutomaticPushRequest request,
         LocalServerConnectionProfile local)
     {
-        var store = (_profile.StoreId ?? "").Trim();
+        var storeId = (_profile.StoreId ?? "").Trim();
         // The store id must be 1 to 100 characters after trimming and the local API token must be
         // present; otherwise the call fails as 503 without contacting the server.
-        if (!IsEnabled || store.Length is < 1 or > 100 || string.IsNullOrWhiteSpace(local.ApiToken))
+        if (!IsEnabled || storeId.Length is < 1 or > 100 || string.IsNullOrWhiteSpace(local.ApiToken))
         {
             throw new CustomerAutomaticPushException(503, CustomerPushDeliveryReason.None);
         }
@@ -48,7 +48,7 @@ public sealed partial class CentralServerClient
         // failure body itself instead of having Send throw.
         using var response = Send(
             client => client.PostAsJsonAsync(
-                "api/stores/" + Uri.EscapeDataString(store) + "/customer-push/automatic",
+                "api/stores/" + Uri.EscapeDataString(storeId) + "/customer-push/automatic",
                 request, SerializerOptions).GetAwaiter().GetResult(),
             TimeSpan.FromSeconds(145),
             retryWithLatestTokenOnUnauthorized: false,

@@ -21,9 +21,9 @@ public sealed record CentralSmsSettingsSnapshot(
     string UserId = "",
     string ApiKey = "",
     string Sender = "",
-    int SmsCreditCost = 30,
-    int LmsCreditCost = 80,
-    int MmsCreditCost = 150,
+    int SmsCreditCost = CentralServerDefaults.DefaultSmsCreditCost,
+    int LmsCreditCost = CentralServerDefaults.DefaultLmsCreditCost,
+    int MmsCreditCost = CentralServerDefaults.DefaultMmsCreditCost,
     CentralSmsSendLimits? SendLimits = null,
     CentralMobileVerificationLimits? VerificationLimits = null
 );

@@ -13,6 +13,6 @@ public sealed record CentralStoreLinkRequestHandle(
     string RequestId = "",
     string Status = "unconfirmed",
     string CounterServerEndpoint = "",
-    int ApiPort = 18778,
+    int ApiPort = LocalServerDefaults.Port,
     IReadOnlyList<string>? Endpoints = null,
     string RemoteDeviceKey = "");

@@ -56,7 +56,7 @@ public sealed class CentralStoreLinkRequestStore
         string machine,
         string certificate,
         string counterServerEndpoint = "",
-        int apiPort = 18778,
+        int apiPort = LocalServerDefaults.Port,
         IReadOnlyList<string>? endpoints = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(loginId);

@@ -131,8 +131,7 @@ public static class YouthRestrictionPolicy
 
     public static int GetAdultEligibleBirthYear(DateTime? localNow = null)
     {
-        var now = localNow?.Date ?? DateTime.Today;
-        return now.Year - AdultEligibleAgeByYear;
+        return (localNow?.Date ?? DateTime.Today).Year - AdultEligibleAgeByYear;
     }
 
     public static bool IsYouthBirthDate(DateTime birthDate, DateTime? localNow = null)
@@ -284,8 +283,7 @@ public static class MemberIdentityVerificationPolicy
             return YouthRestrictionPolicy.IsYouthBirthDate(parsedBirthDate, localNow);
         }
 
-        var normalizedAgeCategory = (ageCategory ?? string.Empty).Trim();
-        return ContainsYouthAgeCategory(normalizedAgeCategory);
+        return ContainsYouthAgeCategory((ageCategory ?? string.Empty).Trim());
     }
 
     private static bool ContainsYouthAgeCategory(string normalizedAgeCategory)
