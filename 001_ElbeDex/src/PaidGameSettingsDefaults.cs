@@ -227,7 +227,6 @@ public static class PaidGameSettingsDefaults
         var normalizedEdited = Normalize(edited);
         var currentByKey = Index(normalizedLatest);
         var baselineByKey = Index(normalizedBaseline);
-        _ = Index(normalizedEdited);
         var games = new List<PaidGameRuleSnapshot>();
         var mergedKeys = new HashSet<string>(StringComparer.Ordinal);
 

@@ -181,7 +181,7 @@ public static class ParkingTicketPlanner
         }
 
         public static ExactCost Zero => FromInteger(0);
-        public static ExactCost FromInteger(long value) => new((BigInteger)value, BigInteger.One);
+        public static ExactCost FromInteger(long value) => new(value, BigInteger.One);
 
         public static ExactCost FromOption(ParkingTicketOption option)
         {

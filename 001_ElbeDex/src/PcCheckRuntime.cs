@@ -92,9 +92,9 @@ public static partial class PcCheckReportFile
         // The mutex name comes from a hash of the upper-cased full path. Different spellings of
         // the same file then share one mutex, and the name has a fixed length and only hex
         // characters.
-        var owned = Convert.ToHexString(SHA256.HashData(
+        var pathHash = Convert.ToHexString(SHA256.HashData(
             Encoding.UTF8.GetBytes(Path.GetFullPath(path).ToUpperInvariant())));
-        using var writer = new Mutex(false, @"Local\PcCafe-PcCheck-Report-" + owned);
+        using var writer = new Mutex(false, @"Local\PcCafe-PcCheck-Report-" + pathHash);
         bool owner;
         try { owner = writer.WaitOne(TimeSpan.FromSeconds(1)); }
         catch (AbandonedMutexException) { owner = true; }

@@ -210,7 +210,7 @@ public static class PlatformStorageCleaner
         }
 
         var cutoff = now - ComponentUpdateLeftoverRetention;
-        var entriesByBaseName = new List<(string Path, string BaseName, bool IsBackup, DateTime Updated)>();
+        var leftovers = new List<(string Path, string BaseName, bool IsBackup, DateTime Updated)>();
         foreach (var path in SafeEnumerateDirectories(componentsDirectory))
         {
             var name = Path.GetFileName(path);
@@ -219,12 +219,12 @@ public static class PlatformStorageCleaner
                 continue;
             }
 
-            entriesByBaseName.Add((path, baseName, isBackup, SafeGetDirectoryLastWriteTimeUtc(path)));
+            leftovers.Add((path, baseName, isBackup, SafeGetDirectoryLastWriteTimeUtc(path)));
         }
 
         // Names are grouped case-insensitively, so "Foo.staging-…" and "foo.backup-…" share a base
         // name.
-        foreach (var group in entriesByBaseName.GroupBy(entry => entry.BaseName, StringComparer.OrdinalIgnoreCase))
+        foreach (var group in leftovers.GroupBy(entry => entry.BaseName, StringComparer.OrdinalIgnoreCase))
         {
             var baseDirectoryExists = Directory.Exists(Path.Combine(componentsDirectory, group.Key));
             foreach (var entry in group)

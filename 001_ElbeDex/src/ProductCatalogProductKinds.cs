@@ -11,18 +11,18 @@ public static class ProductCatalogProductKinds
     {
         // Null becomes empty and surrounding whitespace is trimmed, so " OPTION " matches while
         // null never throws.
-        var s = (productKind ?? string.Empty).Trim();
-        return string.Equals(s, Option, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(s, "option-product", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(s, "옵션상품", StringComparison.OrdinalIgnoreCase);
+        var kind = (productKind ?? string.Empty).Trim();
+        return string.Equals(kind, Option, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(kind, "option-product", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(kind, "옵션상품", StringComparison.OrdinalIgnoreCase);
     }
 
     public static bool IsSet(string? productKind)
     {
-        var s = (productKind ?? string.Empty).Trim();
-        return string.Equals(s, Set, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(s, "set-product", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(s, "세트상품", StringComparison.OrdinalIgnoreCase);
+        var kind = (productKind ?? string.Empty).Trim();
+        return string.Equals(kind, Set, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(kind, "set-product", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(kind, "세트상품", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace ElbeDex;
 public sealed record ProductDisplaySettingsSnapshot(
     string BankAccountNumber,
     string DisplayMode = "normal",
-    double CustomFontScale = 1.12,
+    double CustomFontScale = ProductDisplayDefaults.DefaultCustomFontScale,
     bool CustomBoldText = false,
     string DisplayTheme = "default",
     bool ShowSoldOutProductsInClient = true,

@@ -317,12 +317,12 @@ public static class ProductMenuTileLayout
         // When a plain reflow of the tiles already puts every one where it is stored, the layout
         // counts as compact and the tiles are not reordered. Zip works here because Arrange
         // returns one placement per tile, in input order.
-        var alreadyReadable = originalTiles
+        var alreadyCompact = originalTiles
             .Zip(currentOrder.Placements)
             .All(pair => pair.First.Page == pair.Second.Page
                          && pair.First.Row == pair.Second.Row
                          && pair.First.Column == pair.Second.Column);
-        var arranged = preservePositionOrder && !alreadyReadable
+        var arranged = preservePositionOrder && !alreadyCompact
             ? Arrange(
                 Arrange(
                         originalTiles,

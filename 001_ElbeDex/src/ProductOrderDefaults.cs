@@ -97,7 +97,6 @@ public static class ProductOrderDefaults
     {
         var normalizedOrders = (orders ?? [])
             .Where(order => order is not null && !string.IsNullOrWhiteSpace(order.OrderId))
-            .Select(order => order)
             .OrderByDescending(GetOrderTimestampUtc)
             .ToList();
 

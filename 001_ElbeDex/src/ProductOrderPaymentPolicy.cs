@@ -256,8 +256,7 @@ namespace ElbeDex
 
         public static bool IsUnpaidInProgress(ProductOrderRecordSnapshot order)
         {
-            var facts = CreateFacts(order);
-            return IsUnpaidInProgress(facts);
+            return IsUnpaidInProgress(CreateFacts(order));
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ public static class RemoteControlDefaults
 
             // Two distinct seat names can land on the same port; probe forward
             // through the extended slots from the desired slot for a free one.
-            var startSlot = extendedLogicalSlot ?? 1088;
+            var startSlot = extendedLogicalSlot ?? SunshineExtendedHashedSlotStart;
             // Probing wraps over 1466 usable logical slots, 0..1465.
             var slotDomain = SunshineExtendedSlotCount - 1; // the RustDesk-reserved slot is skipped.
             var assignedPort = desiredPort;
@@ -239,7 +239,7 @@ public static class RemoteControlDefaults
 
             // Seats above the base ceiling wrap into the 256 overflow slots at the
             // start of the extended block.
-            var overflowSlot = (pcSeatNumber - maxBaseSlot - 1) % 256;
+            var overflowSlot = (pcSeatNumber - maxBaseSlot - 1) % SunshineExtendedOverflowSlotCount;
             extendedLogicalSlot = overflowSlot;
             return ResolveExtendedSunshineBasePortFromSlot(overflowSlot);
         }
@@ -264,7 +264,7 @@ public static class RemoteControlDefaults
             {
                 // Level 1A: single uppercase letter + suffix 1–32.
                 // Each letter owns 32 slots, so 26 × 32 = 832 entries fill the 256–1087 zone.
-                if (prefix.Length == 1 && prefix[0] >= 'A' && prefix[0] <= 'Z' && suffixNumber <= 32)
+                if (prefix.Length == 1 && prefix[0] >= 'A' && prefix[0] <= 'Z' && suffixNumber <= SunshineExtendedSingleLetterZoneStride)
                 {
                     // Example: "B7" maps to slot 256 + 32 + 6 = 294.
                     var letterSlot = SunshineExtendedSingleLetterZoneSlotStart
@@ -277,7 +277,7 @@ public static class RemoteControlDefaults
                 // Level 1B (suffix > 32 or multi-char prefix): the FNV hash of the
                 // prefix picks a start slot within 1088..1465, and suffix N then
                 // occupies start+N-1, wrapping inside that range.
-                var prefixHash = (int)(ComputeFnvaHash(prefix) % (uint)SunshineExtendedHashedSlotCount);
+                var prefixHash = (int)(ComputeFnv1aHash(prefix) % (uint)SunshineExtendedHashedSlotCount);
                 var slotWithinHashedRange = SunshineExtendedHashedSlotStart
                     + ((int)((uint)(prefixHash + (suffixNumber - 1)) % (uint)SunshineExtendedHashedSlotCount));
                 extendedLogicalSlot = slotWithinHashedRange;
@@ -286,7 +286,7 @@ public static class RemoteControlDefaults
         }
 
         // Other identifiers use the FNV hash into 1088..1465.
-        var generalHash = ComputeFnvaHash(NormalizeSeatIdentifierForPortMap(text));
+        var generalHash = ComputeFnv1aHash(NormalizeSeatIdentifierForPortMap(text));
         var generalSlot = SunshineExtendedHashedSlotStart
             + (int)(generalHash % (uint)SunshineExtendedHashedSlotCount);
         extendedLogicalSlot = generalSlot;
@@ -311,7 +311,7 @@ public static class RemoteControlDefaults
     }
 
     /// <summary>FNV-1a 32-bit over the string's characters — deterministic across processes and platforms.</summary>
-    private static uint ComputeFnvaHash(string value)
+    private static uint ComputeFnv1aHash(string value)
     {
         const uint fnvOffsetBasis = 2_166_136_261;
         const uint fnvPrime = 16_777_619;

@@ -6,7 +6,7 @@ public static class RemoteControlVncSettingsDefaults
     public const int MinPort = 1024;
     public const int MaxPort = 65535;
 
-    public static IReadOnlyList<int> ReservedPorts { get; } = [18778, 3389, 5900, 5800];
+    public static IReadOnlyList<int> ReservedPorts { get; } = [LocalServerDefaults.Port, 3389, 5900, 5800];
 
     public static RemoteControlVncSettingsSnapshot CreateDefaultSettings()
     {
@@ -43,9 +43,9 @@ public static class RemoteControlVncSettingsDefaults
 
         // Checked before the reserved list, which also contains 18778, so that port gets the
         // database-server message.
-        if (port == 18778)
+        if (port == LocalServerDefaults.Port)
         {
-            errorMessage = $"{18778} 포트는 DB서버가 쓰고 있어 원격제어에 쓸 수 없습니다.";
+            errorMessage = $"{LocalServerDefaults.Port} 포트는 DB서버가 쓰고 있어 원격제어에 쓸 수 없습니다.";
             return false;
         }
 

@@ -166,7 +166,7 @@ public static class RestrictedHoursSeatReservationPolicy
             // When the seat carries none of our markers, it is returned unchanged so that a
             // snapshot that does not change triggers no update.
             if (!hadRuntimeReservation && !hasRelease && !hasReleaseRequest) return seat;
-            var cleared = seat with
+            return seat with
             {
                 // A seat keeps its authoritative IsReserved so the web/PC-room
                 // hold display never silently evaporates, also while someone is
@@ -174,7 +174,6 @@ public static class RestrictedHoursSeatReservationPolicy
                 GameUsageInfo = RemoveLines(info, IsOwnedMarkerLine),
                 IsReserved = !hadRuntimeReservation && seat.IsReserved
             };
-            return cleared;
         }
 
         // A member-reserved seat is approved appointment inventory. Never clear

@@ -118,12 +118,12 @@ public static class RewardMarketingAttendance
         var visitedDays = new HashSet<DateTime>();
         foreach (var observation in observations)
         {
-            var soldAt = RewardMarketingRules.Utc(
+            var observedAt = RewardMarketingRules.Utc(
                 RewardMarketingRules.Text(observation, "at", ""));
             // Observations with no time, a time after now, or a time at or before retiredAtUtc are
             // skipped.
-            if (soldAt == DateTime.MinValue || soldAt > nowUtc
-                || soldAt <= retiredAtUtc)
+            if (observedAt == DateTime.MinValue || observedAt > nowUtc
+                || observedAt <= retiredAtUtc)
             {
                 continue;
             }
@@ -131,9 +131,9 @@ public static class RewardMarketingAttendance
             {
                 // A visit marks its day with 0 minutes, so that day appears in the result even
                 // without usage.
-                if (soldAt >= afterUtc)
+                if (observedAt >= afterUtc)
                 {
-                    visitedDays.Add(RewardMarketingRules.Korean(soldAt).Date);
+                    visitedDays.Add(RewardMarketingRules.Korean(observedAt).Date);
                 }
                 continue;
             }
@@ -307,8 +307,8 @@ public static class RewardMarketingAttendance
         {
             // Monthly completion is judged only on the last day of the month. Every day of that
             // month must qualify.
-            var month = DateTime.DaysInMonth(day.Year, day.Month);
-            if (day.Day != month)
+            var daysInMonth = DateTime.DaysInMonth(day.Year, day.Month);
+            if (day.Day != daysInMonth)
             {
                 return false;
             }
@@ -324,7 +324,7 @@ public static class RewardMarketingAttendance
                            out var end)
                        && start <= DateOnly.FromDateTime(first)
                        && end >= DateOnly.FromDateTime(day))
-                   && Enumerable.Range(0, month).All(n =>
+                   && Enumerable.Range(0, daysInMonth).All(n =>
                        dates.Contains(first.AddDays(n)));
         }
         var days = RewardMarketingRules.Number(

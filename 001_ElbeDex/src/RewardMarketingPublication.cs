@@ -194,7 +194,7 @@ public static class RewardMarketingPublication
             && RewardMarketingRules.Text(latestLog, "status") == "done"
             && IsWithinCampaignLimitWindow(campaign, logAt, nowUtc);
 
-        var (value, max, unit, remain, nextWait) = EvaluateProgress(
+        var (value, max, unit, remain, statusText) = EvaluateProgress(
             campaign,
             triggerType,
             activated,
@@ -223,7 +223,7 @@ public static class RewardMarketingPublication
             unit,
             progress,
             remain,
-            nextWait,
+            statusText,
             met,
             claim,
             claimed,
@@ -240,7 +240,7 @@ public static class RewardMarketingPublication
         DateTime nowUtc)
     {
         if (logAtUtc == DateTime.MinValue) return false;
-        var matchingWindow = RewardMarketingRules.Text(campaign, "limit", "once") switch
+        return RewardMarketingRules.Text(campaign, "limit", "once") switch
         {
             "daily" or "day" => RewardMarketingRules.LimitBucket("day", logAtUtc) == RewardMarketingRules.LimitBucket("day", nowUtc),
             "weekly" or "week" => RewardMarketingRules.LimitBucket("week", logAtUtc) == RewardMarketingRules.LimitBucket("week", nowUtc),
@@ -248,10 +248,9 @@ public static class RewardMarketingPublication
             "none" => false,
             _ => true,
         };
-        return matchingWindow;
     }
 
-    private static (double Value, double Max, string Unit, string Remain, string Next) EvaluateProgress(
+    private static (double Value, double Max, string Unit, string Remain, string Status) EvaluateProgress(
         JsonObject campaign,
         string triggerType,
         DateTime activatedAtUtc,
@@ -331,12 +330,12 @@ public static class RewardMarketingPublication
             case "playtime":
             {
                 var goal = Math.Max(1, RewardMarketingRules.Number(trigger, "hours", 20));
-                var let = new DateTime(kstNow.Year, kstNow.Month, 1);
+                var monthStart = new DateTime(kstNow.Year, kstNow.Month, 1);
                 // Month start in Korean local time shifted back 9 hours gives its UTC instant,
                 // e.g. 1 March 00:00 KST becomes 28/29 February 15:00 UTC, so playtime counts from
                 // the Korean month start or the activation time, whichever is later.
-                var cap = DateTime.SpecifyKind(let.AddHours(-9), DateTimeKind.Utc);
-                var start = activatedAtUtc > cap ? activatedAtUtc : cap;
+                var monthStartUtc = DateTime.SpecifyKind(monthStart.AddHours(-9), DateTimeKind.Utc);
+                var start = activatedAtUtc > monthStartUtc ? activatedAtUtc : monthStartUtc;
                 // Minutes are floored to tenths of an hour: 125 minutes gives floor(125/6)=20,
                 // then 2.0 hours; 131 minutes gives 21, so 2.1 hours.
                 var value = Math.Floor(RewardMarketingRules.UsageMinutes(observations, start, nowUtc) / 6d) / 10d;
@@ -389,9 +388,9 @@ public static class RewardMarketingPublication
             {
                 // Other triggers have no measurable progress: 1 of 1 once granted or pending,
                 // otherwise 0 of 1.
-                var one = hasGrantedInCycle || hasPendingApproval ? 1d : 0d;
+                var value = hasGrantedInCycle || hasPendingApproval ? 1d : 0d;
                 var progress = hasPendingApproval ? "승인 대기 · 카운터 확인" : hasGrantedInCycle ? "지급 완료" : "진행 중 · 자동 적용";
-                return (one, 1, "건", hasGrantedInCycle || hasPendingApproval ? "조건 달성 완료" : "조건 달성 시 카운터 자동 지급", progress);
+                return (value, 1, "건", hasGrantedInCycle || hasPendingApproval ? "조건 달성 완료" : "조건 달성 시 카운터 자동 지급", progress);
             }
         }
     }

@@ -308,7 +308,7 @@ public static class RewardMarketingRules
         var local = Korean(atUtc); var date = local.Date;
         // Weeks start on Monday: for a Sunday, (0 + 6) % 7 = 6 days back gives the Monday before.
         // An unknown limit, including "none", yields an empty bucket.
-        return limit switch { "once" => "once", "day" => date.ToString("yyyy-MM-dd"), "week" => (local = date.AddDays(-(((int)date.DayOfWeek + 6) % 7))).ToString("yyyy-MM-dd"), "month" => date.ToString("yyyy-MM"), _ => "" };
+        return limit switch { "once" => "once", "day" => date.ToString("yyyy-MM-dd"), "week" => date.AddDays(-(((int)date.DayOfWeek + 6) % 7)).ToString("yyyy-MM-dd"), "month" => date.ToString("yyyy-MM"), _ => "" };
     }
     public static void ValidateDailyLimits(JsonObject state, string memberId, JsonArray rewards, DateTime nowUtc, string exceptLogId = "")
     {

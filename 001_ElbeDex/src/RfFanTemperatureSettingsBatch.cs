@@ -30,7 +30,7 @@ public static class RfFanTemperatureSettingsBatch
         settings = RfFanTemperaturePlanner.Normalize(settings);
         // Ids are trimmed and compared ignoring case, so " A1" and "a1" count as one remote and
         // produce only one result.
-        var ids = profileIds.Where(static q => !string.IsNullOrWhiteSpace(q)).Select(static r => r.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var ids = profileIds.Where(static id => !string.IsNullOrWhiteSpace(id)).Select(static id => id.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var results = new Dictionary<string, RfFanTemperatureSettingsApplyResult>(StringComparer.OrdinalIgnoreCase);
         var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var id in ids)
@@ -89,7 +89,7 @@ public static class RfFanTemperatureSettingsBatch
 
         // Only remotes with no recorded failure are read back; success requires that a fresh load
         // also matches.
-        foreach (var id in ids.Where(v => !results.ContainsKey(v)))
+        foreach (var id in ids.Where(id => !results.ContainsKey(id)))
         {
             try
             {
@@ -104,7 +104,7 @@ public static class RfFanTemperatureSettingsBatch
             report?.Invoke(results[id]);
         }
 
-        return ids.Select(w => results[w]).ToArray();
+        return ids.Select(id => results[id]).ToArray();
     }
 
     private static void ValidateTarget(string id, RfRemoteProfileSnapshot profile, RfFanTemperatureAutomationSnapshot settings)
