@@ -150,9 +150,8 @@ public static class SeatAnnouncementScripts
 
     public static SeatAnnouncementSettingsSnapshot Normalize(SeatAnnouncementSettingsSnapshot? settings)
     {
-        // Despite the name, this set holds the disabled keys that are known; unknown keys are
-        // dropped.
-        var enabled = new HashSet<string>(
+        // This set holds the disabled keys that are known; unknown keys are dropped.
+        var disabled = new HashSet<string>(
             (settings?.DisabledKeys ?? [])
                 .Where(IsKnownKey),
             StringComparer.Ordinal);
@@ -175,7 +174,7 @@ public static class SeatAnnouncementScripts
         // Output lists follow the order of Keys, so the same settings always normalize to the same
         // snapshot regardless of input order or duplicates.
         return new SeatAnnouncementSettingsSnapshot(
-            DisabledKeys: Keys.Where(enabled.Contains).ToList(),
+            DisabledKeys: Keys.Where(disabled.Contains).ToList(),
             Scripts: Keys
                 .Where(byKey.ContainsKey)
                 .Select(key => new SeatAnnouncementScriptSnapshot(key, byKey[key]))

@@ -58,7 +58,7 @@ public static class SeatIdentityCheckPolicy
 
     // Lead time passed to the restriction-window check when deciding whether
     // the warning fires.
-    public static readonly TimeSpan WarningLeadTime = TimeSpan.FromMinutes(20);
+    public static readonly TimeSpan WarningLeadTime = TimeSpan.FromMinutes(WarningLeadMinutes);
 
     // Identity checks run only when the operation settings switch them on.
     public static bool IsEnabled(ClientOperationSettingsSnapshot? settings)

@@ -82,7 +82,7 @@ public static class TeamRoomAggregation
         }
 
         // A grace of zero or less falls back to 5 minutes.
-        var grace = settings.GraceMinutes <= 0 ? 5 : settings.GraceMinutes;
+        var grace = settings.GraceMinutes <= 0 ? TeamRoomDefaults.DefaultGraceMinutes : settings.GraceMinutes;
         var rooms = new List<TeamRoomSnapshot>();
         // Auto seat numbering starts at 101 and is pushed past every numeric seat already bound,
         // in room order.
@@ -271,7 +271,7 @@ public static class TeamRoomAggregation
                 // and 30 extra seconds, 200 elapsed seconds leave 300 + 30 - 200 = 130.
                 var graceSeconds = Math.Clamp(grace, 1, 60) * 60;
                 state.UnderMinOwnerKeys[room.RoomId] = currentOwnerKeys;
-                var extra = state.ExtraGraceSeconds.TryGetValue(room.RoomId, out var ev) ? ev : 0;
+                var extra = state.ExtraGraceSeconds.TryGetValue(room.RoomId, out var extraSeconds) ? extraSeconds : 0;
                 var elapsed = Math.Max(0, (int)Math.Floor((utcNow - prevStarted).TotalSeconds));
                 underMinRemainSeconds = Math.Max(0, graceSeconds + extra - elapsed);
                 // Expiry is only reported once remaining time reaches zero; IsAutoSettleDue reads

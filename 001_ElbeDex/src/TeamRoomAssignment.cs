@@ -64,7 +64,7 @@ public static class TeamRoomPhoneReservations
         var normalized = NormalizePhone(phone);
         return normalized.Length > 0
             ? normalized
-            : InputSecurity.NormalizePlainText(phone, 20, true)!;
+            : InputSecurity.NormalizePlainText(phone, TeamRoomDefaults.MaxPhoneLength, true)!;
     }
 
     public static bool HasActive(

@@ -13,15 +13,15 @@ public sealed class TeamRoomCustomerSnapshotConverter : JsonConverter<TeamRoomCl
         // A null JSON literal deserializes to null, so it falls back to a Wire whose defaults fill
         // every field; absent properties also take the Wire defaults, e.g. PaymentMode becomes
         // "none".
-        Wire w = JsonSerializer.Deserialize<Wire>(ref reader, options) ?? new();
+        Wire wire = JsonSerializer.Deserialize<Wire>(ref reader, options) ?? new();
         // The two positional arguments 0 and "" are never read from JSON, and Write does not emit
         // them, so they always come back as zero and empty after a round trip.
         return new(
-            w.Enabled, w.Rooms, w.MyEntry, w.MyRank, w.WaitingCount, w.Pools,
-            0, "", w.MyTargetHasFreeRoom, w.MyTargetIsUsing, w.RemoteQueueEnabled,
-            w.AutoSettleEnabled, w.SeatZeroBalanceLoginAllowed, w.CompanionEntry,
-            w.MyEntryPaymentKind, w.MyEntryPaymentAmount, w.MyEntryRefundNote,
-            w.PaymentMode, w.SeatLoginLocked);
+            wire.Enabled, wire.Rooms, wire.MyEntry, wire.MyRank, wire.WaitingCount, wire.Pools,
+            0, "", wire.MyTargetHasFreeRoom, wire.MyTargetIsUsing, wire.RemoteQueueEnabled,
+            wire.AutoSettleEnabled, wire.SeatZeroBalanceLoginAllowed, wire.CompanionEntry,
+            wire.MyEntryPaymentKind, wire.MyEntryPaymentAmount, wire.MyEntryRefundNote,
+            wire.PaymentMode, wire.SeatLoginLocked);
     }
     public override void Write(
         Utf8JsonWriter writer, TeamRoomClientSnapshot value, JsonSerializerOptions options)
@@ -29,7 +29,7 @@ public sealed class TeamRoomCustomerSnapshotConverter : JsonConverter<TeamRoomCl
         // Rooms, Pools and Seats are written as empty arrays when null, but MyEntry is written as
         // JSON null; Read keeps Rooms and Pools null only when the property itself is absent or
         // null.
-        TeamRoomQueueEntrySnapshot e = value.MyEntry;
+        TeamRoomQueueEntrySnapshot entry = value.MyEntry;
         JsonSerializer.Serialize(writer, new
         {
             value.Enabled, value.MyRank, value.WaitingCount,
@@ -51,12 +51,12 @@ public sealed class TeamRoomCustomerSnapshotConverter : JsonConverter<TeamRoomCl
                 p.PoolId, p.Name, p.Capacity, p.TotalRoomCount, p.FreeRoomCount,
                 p.WaitingCount, p.HeldRoomCount, p.MinUsers
             }),
-            MyEntry = e != null ? new
+            MyEntry = entry != null ? new
             {
-                e.EntryId, e.RoomId, e.RoomName, e.PcNumber, e.PartySize, e.Status,
-                e.RegisteredAtUtc, e.CalledAtUtc, e.CompletedAtUtc, e.TargetType,
-                e.TargetCapacity, e.CompanionSeats, e.DeferCount, e.CancelReason, e.Source,
-                e.IsRemote, e.EtaAtUtc, e.ArrivedAtUtc, e.ArrivalMethod, e.TicketNo
+                entry.EntryId, entry.RoomId, entry.RoomName, entry.PcNumber, entry.PartySize, entry.Status,
+                entry.RegisteredAtUtc, entry.CalledAtUtc, entry.CompletedAtUtc, entry.TargetType,
+                entry.TargetCapacity, entry.CompanionSeats, entry.DeferCount, entry.CancelReason, entry.Source,
+                entry.IsRemote, entry.EtaAtUtc, entry.ArrivedAtUtc, entry.ArrivalMethod, entry.TicketNo
             } : null
         }, options);
     }

@@ -94,7 +94,7 @@ public static class TeamRoomDefaults
             Enabled: false,
             Rooms: new List<TeamRoomSnapshot>
             {
-                new("ROOM_4A", "4인실 A", 4, 0, DefaultCallExpireMinutes, true, 0, 3, 5, new List<string> { "101", "102", "103", "104" }, "101~104번 (4좌석)"),
+                new("ROOM_4A", "4인실 A", 4, 0, 10, true, 0, 3, 5, new List<string> { "101", "102", "103", "104" }, "101~104번 (4좌석)"),
                 new("ROOM_4B", "4인실 B", 4, 0, 20, true, 0, 3, 5, new List<string> { "105", "106", "107", "108" }, "105~108번 (4좌석)"),
                 new("ROOM_5A", "5인실 A", 5, 0, 30, true, 0, 4, 5, new List<string> { "109", "110", "111", "112", "113" }, "109~113번 (5좌석)"),
                 new("ROOM_5B", "5인실 B", 5, 0, 40, true, 0, 4, 5, new List<string> { "114", "115", "116", "117", "118" }, "114~118번 (5좌석)")
@@ -102,7 +102,7 @@ public static class TeamRoomDefaults
             LockByDefault: true,
             SendScreenMessage: true,
             SendTts: true,
-            GraceMinutes: 5,
+            GraceMinutes: DefaultGraceMinutes,
             TtsTemplate: DefaultTtsTemplate,
             AutoSettleEnabled: false,
             SendStartTts: false,
@@ -290,7 +290,7 @@ public static class TeamRoomDefaults
             : entry.TargetCapacity > 0
             ? Math.Clamp(entry.TargetCapacity, 1, MaxCapacity)
             : isPoolTarget
-                ? TeamRoomPoolIds.ResolvePoolCapacity(roomId, partySize > 0 ? partySize : 4)
+                ? TeamRoomPoolIds.ResolvePoolCapacity(roomId, partySize > 0 ? partySize : DefaultCapacity)
                 : Math.Max(DefaultCapacity, partySize);
         var roomName = InputSecurity.NormalizePlainText(entry.RoomName, MaxNameLength);
         // A pool entry with no name gets a display name derived from the target capacity resolved
@@ -310,7 +310,7 @@ public static class TeamRoomDefaults
             RoomId = roomId,
             RoomName = roomName,
             PcNumber = InputSecurity.NormalizePlainText(entry.PcNumber, MaxPcNumberLength),
-            MemberId = InputSecurity.NormalizePlainText(entry.MemberId, 100),
+            MemberId = InputSecurity.NormalizePlainText(entry.MemberId, ServiceDefaults.MemberRecordIdMaxLength),
             CustomerName = InputSecurity.NormalizePlainText(entry.CustomerName, MaxNameLength),
             PartySize = partySize,
             PhoneNumber = InputSecurity.NormalizePlainText(entry.PhoneNumber, MaxPhoneLength),
@@ -349,7 +349,7 @@ public static class TeamRoomDefaults
             CompanionOwners = entry.CompanionOwners?
                 .Where(p => companionSeats.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
                 .Take(MaxCompanionCount)
-                .ToDictionary(p => p.Key, p => InputSecurity.NormalizePlainText(p.Value, 100), StringComparer.OrdinalIgnoreCase),
+                .ToDictionary(p => p.Key, p => InputSecurity.NormalizePlainText(p.Value, ServiceDefaults.MemberRecordIdMaxLength), StringComparer.OrdinalIgnoreCase),
             AssignedFrom = status == TeamRoomQueueStatuses.Called
                 ? NormalizeAssignOrigin(entry.AssignedFrom)
                 : null
@@ -381,7 +381,7 @@ public static class TeamRoomDefaults
                     cleaned = cleaned[2..].Trim();
                 if (cleaned.EndsWith("번", StringComparison.Ordinal))
                     cleaned = cleaned[..^1].Trim();
-                cleaned = InputSecurity.NormalizePlainText(cleaned, 8);
+                cleaned = InputSecurity.NormalizePlainText(cleaned, MaxSeatTokenLength);
                 if (cleaned.Length == 0)
                     continue;
                 if (!cleaned.Any(char.IsLetterOrDigit))
@@ -413,27 +413,27 @@ public static class TeamRoomDefaults
             return Math.Max(0, (int)Math.Round(span.TotalSeconds));
         // A two-part value is read as hours:minutes, not minutes:seconds, so "1:30" gives 5400
         // seconds.
-        if (TimeSpan.TryParseExact(cleaned, ["hh\\:mm", @"h\:mm"], CultureInfo.InvariantCulture, out var span2))
-            return Math.Max(0, (int)Math.Round(span2.TotalSeconds));
+        if (TimeSpan.TryParseExact(cleaned, ["hh\\:mm", @"h\:mm"], CultureInfo.InvariantCulture, out var hoursMinutes))
+            return Math.Max(0, (int)Math.Round(hoursMinutes.TotalSeconds));
         // The Korean text form is tried only after both TimeSpan patterns fail. Text with neither
         // "시간" nor "분" yields 0, the same as an empty value.
-        var totalSeconds = 0;
+        var totalMinutes = 0;
         var any = false;
-        var h = Regex.Match(cleaned, @"(\d+)\s*시간");
-        if (h.Success && int.TryParse(h.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var hv))
+        var hoursMatch = Regex.Match(cleaned, @"(\d+)\s*시간");
+        if (hoursMatch.Success && int.TryParse(hoursMatch.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var hours))
         {
-            totalSeconds += Math.Max(0, hv) * 60;
+            totalMinutes += Math.Max(0, hours) * 60;
             any = true;
         }
-        var m = Regex.Match(cleaned, @"(\d+)\s*분");
-        if (m.Success && int.TryParse(m.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var mv))
+        var minutesMatch = Regex.Match(cleaned, @"(\d+)\s*분");
+        if (minutesMatch.Success && int.TryParse(minutesMatch.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var minutes))
         {
-            totalSeconds += Math.Max(0, mv);
+            totalMinutes += Math.Max(0, minutes);
             any = true;
         }
         // The hour and minute matches are summed as whole minutes and converted to seconds once
         // here; for example "1시간 30분" gives (60 + 30) * 60 = 5400.
-        return any ? Math.Max(0, totalSeconds) * 60 : 0;
+        return any ? Math.Max(0, totalMinutes) * 60 : 0;
     }
 
     public static List<string> ExcludeSeatToken(IEnumerable<string> seats, string ownSeat)

@@ -50,7 +50,7 @@ public static class TeamRoomPoolIds
         }
 
         // The fallback is clamped to 1..50, but a parsed suffix above 50 is returned unclamped.
-        return Math.Clamp(fallbackCapacity, 1, 50);
+        return Math.Clamp(fallbackCapacity, 1, TeamRoomDefaults.MaxCapacity);
     }
 
     public static string ResolvePoolDisplayName(string? roomId, int fallbackCapacity = 4)
@@ -66,7 +66,7 @@ public static class TeamRoomPoolIds
     {
         // Clamping keeps the id within 1..50; 4 and 5 map to the named constants, so
         // ForCapacity(4) equals Pool4 exactly.
-        var normalized = Math.Clamp(capacity, 1, 50);
+        var normalized = Math.Clamp(capacity, 1, TeamRoomDefaults.MaxCapacity);
         return normalized switch
         {
             4 => Pool4,

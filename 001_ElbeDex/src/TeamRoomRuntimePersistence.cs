@@ -71,15 +71,15 @@ public static class TeamRoomRuntimePersistence
             // Cleanup and in-use times are kept for every configured room, including inactive
             // ones, but only when they are not in the future.
             if (snapshot.CleanupRequiredAtUtc?.TryGetValue(room.RoomId, out var cleanup) == true && cleanup <= utcNow) state.CleanupRequiredAtUtc[room.RoomId] = cleanup;
-            if (snapshot.UsingSinceUtc?.TryGetValue(room.RoomId, out var using_) == true && using_ <= utcNow) state.UsingSinceUtc[room.RoomId] = using_;
+            if (snapshot.UsingSinceUtc?.TryGetValue(room.RoomId, out var usingSince) == true && usingSince <= utcNow) state.UsingSinceUtc[room.RoomId] = usingSince;
         }
         // Passed by ref to seat resolution, which can overwrite it; this method never reads it
         // afterward.
-        int failCode = 101;
+        int nextAutoSeatNumber = 101;
         foreach (var room in settings.Rooms ?? new())
         {
             if (!room.IsActive) continue;
-            var resolvedSeats = TeamRoomAggregation.ResolveRoomSeatNumbers(room, liveSeats, ref failCode, settings.Rooms);
+            var resolvedSeats = TeamRoomAggregation.ResolveRoomSeatNumbers(room, liveSeats, ref nextAutoSeatNumber, settings.Rooms);
             var seats = resolvedSeats.ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Rooms that resolve to no seats restore nothing beyond the cleanup and in-use times
             // above.

@@ -91,7 +91,7 @@ public sealed class TeamRoomRuntimeState
         // Minutes are capped at 60, so 90 gives a deadline of utcNow plus 60 minutes. Zero or a
         // negative value removes any deadline instead of setting one in the past.
         if (minutes > 0)
-            UnlockDeadlineAtUtc[roomId] = utcNow.AddMinutes(Math.Min(minutes, 60));
+            UnlockDeadlineAtUtc[roomId] = utcNow.AddMinutes(Math.Min(minutes, TeamRoomDefaults.MaxUnlockExpireMinutes));
         else
             UnlockDeadlineAtUtc.Remove(roomId);
     }

@@ -231,7 +231,7 @@ public static class TeamRoomSmsPolicy
     {
         var shop=InputSecurity.NormalizePlainText(storeName,40,allowLineBreaks:true);
         if(shop.Length==0)shop="PC방";
-        var room=InputSecurity.NormalizePlainText(entry.RoomName,40,allowLineBreaks:true);
+        var room=InputSecurity.NormalizePlainText(entry.RoomName,TeamRoomDefaults.MaxNameLength,allowLineBreaks:true);
         var ticket=string.IsNullOrWhiteSpace(entry.TicketNo)
             ?""
             :"\n접수번호: "+entry.TicketNo;

@@ -14,11 +14,11 @@ public static class TeamRoomWalkInRequests
         // requester's own seat.
         var payload = new
         {
-            RoomId = Norm(request.RoomId, 64), CustomerName = Norm(request.CustomerName, 40),
-            request.PartySize, PhoneNumber = Norm(request.PhoneNumber, 20), PcNumber = seat,
-            CompanionSeats = TeamRoomDefaults.ExcludeSeatToken(TeamRoomDefaults.NormalizeSeatNumberList(request.CompanionSeats, 12), seat),
-            Memo = Norm(request.Memo, 200), RequestedBy = Norm(request.RequestedBy, 40),
-            request.LinkSeatMember, ExpectedSeatMemberId = Norm(request.ExpectedSeatMemberId, 100)
+            RoomId = Norm(request.RoomId, TeamRoomDefaults.MaxRoomIdLength), CustomerName = Norm(request.CustomerName, TeamRoomDefaults.MaxNameLength),
+            request.PartySize, PhoneNumber = Norm(request.PhoneNumber, TeamRoomDefaults.MaxPhoneLength), PcNumber = seat,
+            CompanionSeats = TeamRoomDefaults.ExcludeSeatToken(TeamRoomDefaults.NormalizeSeatNumberList(request.CompanionSeats, TeamRoomDefaults.MaxCompanionCount), seat),
+            Memo = Norm(request.Memo, TeamRoomDefaults.MaxMemoLength), RequestedBy = Norm(request.RequestedBy, 40),
+            request.LinkSeatMember, ExpectedSeatMemberId = Norm(request.ExpectedSeatMemberId, ServiceDefaults.MemberRecordIdMaxLength)
         };
         // Property order of the anonymous object fixes the JSON, so reordering or renaming fields
         // changes every fingerprint and makes stored retries look like conflicts.

@@ -43,18 +43,18 @@ public static class TeamRoomWidgetPlanner
     {
         var ordered = TeamRoomAggregation.OrderActive(queue);
         var cleanRooms = rooms.Where(room => !room.CleanupRequired).ToList();
-        // Entry ids are compared case-insensitively here and in the taken and local sets, matching
+        // Entry ids are compared case-insensitively here and in the taken and paired sets, matching
         // the comparisons in FirstAhead.
         var skip = new HashSet<string>(skipEntryIds ?? [], StringComparer.OrdinalIgnoreCase);
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var local = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var paired = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var pairs = new List<TeamRoomWidgetAutoPair>();
         foreach (var candidate in ordered)
         {
             if (candidate.Status != "waiting"
                 || !DranedorTeamRoomRules.IsOnsite(candidate)
                 || skip.Contains(candidate.EntryId)
-                || local.Contains(candidate.EntryId))
+                || paired.Contains(candidate.EntryId))
             {
                 continue;
             }
@@ -69,7 +69,7 @@ public static class TeamRoomWidgetPlanner
             }
 
             taken.Add(room.RoomId);
-            local.Add(candidate.EntryId);
+            paired.Add(candidate.EntryId);
             pairs.Add(new TeamRoomWidgetAutoPair(candidate, room));
         }
 

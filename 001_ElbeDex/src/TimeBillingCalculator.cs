@@ -449,8 +449,7 @@ public static class TimeBillingCalculator
     {
         // Only the reported settled minutes are used, clamped to between 0 and actual use. The
         // coupon, owner and start-value arguments play no part.
-        var actualUsedValueSpan = Math.Max(0, actualUsedMinutes);
-        return Math.Clamp(Math.Max(0, reportedSettledMinutes), 0, actualUsedValueSpan);
+        return Math.Clamp(Math.Max(0, reportedSettledMinutes), 0, Math.Max(0, actualUsedMinutes));
     }
 
     public static string FormatRemainingTimeText(int totalMinutes)
@@ -1601,8 +1600,7 @@ public static class TimeBillingCalculator
 
         // Converts an amount to seconds in proportion to the grant, rounding half away from zero.
         // Example: value 6000, 3600 s, amount 100 gives 60 s.
-        var seconds = (int)Math.Round((decimal)Math.Max(0, amount) * grantedSeconds / totalAmount, MidpointRounding.AwayFromZero);
-        return seconds;
+        return (int)Math.Round((decimal)Math.Max(0, amount) * grantedSeconds / totalAmount, MidpointRounding.AwayFromZero);
     }
 
     public static TimeCouponSnapshot WithRemainingSeconds(TimeCouponSnapshot coupon, int remainingSeconds)
@@ -1840,13 +1838,12 @@ public static class TimeBillingCalculator
             // target. This relies on the charge never falling as more minutes are used.
             var middle = lowerBound + ((upperBound - lowerBound) / 2);
             var remainingAfter = Math.Max(0, availableMinutes - middle);
-            // Despite its name, this holds the used minutes that would result after deducting
-            // "middle" minutes.
-            var grantedMinutes = Math.Max(0, coupon.GrantedMinutes - remainingAfter - Math.Max(0, coupon.VoidedMinutes));
+            // This holds the used minutes that would result after deducting "middle" minutes.
+            var newUsedMinutes = Math.Max(0, coupon.GrantedMinutes - remainingAfter - Math.Max(0, coupon.VoidedMinutes));
             var newUsedAmount = CalculateValueAmount(
                 GetCouponValueAmount(coupon),
                 coupon.GrantedMinutes,
-                grantedMinutes,
+                newUsedMinutes,
                 forceFullAmount: coupon.VoidedAmount > 0 && remainingAfter == 0);
             var reducedAmount = Math.Max(0, newUsedAmount - oldUsedAmount);
             if (reducedAmount <= remainingTargetAmount)
@@ -1888,11 +1885,11 @@ public static class TimeBillingCalculator
         {
             var middle = lowerBound + ((upperBound - lowerBound) / 2);
             var remainingAfter = Math.Max(0, availableMinutes - middle);
-            var grantedMinutes = Math.Max(0, coupon.GrantedMinutes - remainingAfter - Math.Max(0, coupon.VoidedMinutes));
+            var newUsedMinutes = Math.Max(0, coupon.GrantedMinutes - remainingAfter - Math.Max(0, coupon.VoidedMinutes));
             var newUsedAmount = CalculateValueAmount(
                 GetCouponValueAmount(coupon),
                 coupon.GrantedMinutes,
-                grantedMinutes,
+                newUsedMinutes,
                 forceFullAmount: coupon.VoidedAmount > 0 && remainingAfter == 0);
             var reducedAmount = Math.Max(0, newUsedAmount - oldUsedAmount);
             if (reducedAmount >= remainingTargetAmount)
