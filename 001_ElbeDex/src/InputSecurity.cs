@@ -1494,8 +1494,8 @@ public static class InputSecurity
                 .ToList();
             // Paragraph elements are used as blocks joined by newlines. Without any paragraph, all
             // text under the root is joined in one block.
-            var builder = paragraphs.Count > 0 ? paragraphs : new List<XElement> { document.Root };
-            var raw = string.Join("\n", builder.Select(block =>
+            var blocks = paragraphs.Count > 0 ? paragraphs : new List<XElement> { document.Root };
+            var raw = string.Join("\n", blocks.Select(block =>
                 string.Concat(block.DescendantNodes().Select(node =>
                     node is XText text ? text.Value :
                     node is XElement element && element.Name.LocalName is "LineBreak" or "br" ? "\n" :

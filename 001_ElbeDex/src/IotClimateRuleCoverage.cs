@@ -84,8 +84,8 @@ public static class IotClimateRuleCoverage
         // from 0.0 to 10.0 adds edges 0 and 101.
         var temperaturePlanes = rectangles
             .SelectMany(rect => new[] { rect.MinTenths, rect.MaxTenths + 1 })
-            .Append(-500)
-            .Append(601)
+            .Append(IotClimateRuleShape.MinimumTenths)
+            .Append(IotClimateRuleShape.MaximumTenths + 1)
             .Distinct()
             .OrderBy(edge => edge)
             .ToList();
@@ -261,10 +261,10 @@ public static class IotClimateRuleCoverage
             var rule = rules[index];
             if (rule is null)
                 continue;
-            var minimumTenths = Tenths(rule.MinTemperature, -500);
+            var minimumTenths = Tenths(rule.MinTemperature, IotClimateRuleShape.MinimumTenths);
             // Raising the maximum to the minimum turns an inverted rule into a single-point range
             // instead of an empty one.
-            var maximumTenths = Math.Max(minimumTenths, Tenths(rule.MaxTemperature, 600));
+            var maximumTenths = Math.Max(minimumTenths, Tenths(rule.MaxTemperature, IotClimateRuleShape.MaximumTenths));
             var minimumSeats = Math.Clamp(rule.MinOccupiedSeats, 0, MaximumSeats);
             // The same applies to seats: the maximum is never below the clamped minimum.
             var maximumSeats = Math.Clamp(rule.MaxOccupiedSeats, minimumSeats, MaximumSeats);

@@ -155,7 +155,7 @@ public static class IotIntegrationDefaults
             Source = source,
             Comparison = IrRemoteTemperatureRuleComparisons.Normalize(rule.Comparison),
             ThresholdCelsius = threshold,
-            SignalNumber = Math.Clamp(rule.SignalNumber, 1, 250),
+            SignalNumber = Math.Clamp(rule.SignalNumber, 1, IotDeviceCommandBuilder.MaxIrSignalNumber),
             CooldownMinutes = Math.Clamp(rule.CooldownMinutes, 1, 1440),
             LastTriggeredAtUtc = NormalizeTimestamp(rule.LastTriggeredAtUtc),
             LastError = NormalizeShortText(rule.LastError, 300),
@@ -294,7 +294,7 @@ public static class IotIntegrationDefaults
             LastError = NormalizeShortText(schedule.LastError, 500),
             CreatedAtUtc = NormalizeTimestamp(schedule.CreatedAtUtc),
             UpdatedAtUtc = NormalizeTimestamp(schedule.UpdatedAtUtc),
-            IrSignalNumber = Math.Clamp(schedule.IrSignalNumber, 0, 250),
+            IrSignalNumber = Math.Clamp(schedule.IrSignalNumber, 0, IotDeviceCommandBuilder.MaxIrSignalNumber),
         };
     }
 

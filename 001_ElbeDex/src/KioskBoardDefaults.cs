@@ -9,15 +9,15 @@ public static class KioskBoardDefaults
     public const string AllCategoryId = "all";
     public static KioskBoardSnapshot CreateDefault()
     {
-        var event1 = new KioskBoardCategorySnapshot("event", "이벤트", 10, "#2678F2", true);
-        var guide1 = new KioskBoardCategorySnapshot("guide", "안내", 20, "#22C55E", true);
-        var inspect1 = new KioskBoardCategorySnapshot("inspection", "점검", 30, "#F59E0B", true);
-        var etc1 = new KioskBoardCategorySnapshot("etc", "기타", 40, "#8B5CF6", true);
+        var eventCategory = new KioskBoardCategorySnapshot("event", "이벤트", 10, "#2678F2", true);
+        var guideCategory = new KioskBoardCategorySnapshot("guide", "안내", 20, "#22C55E", true);
+        var inspectionCategory = new KioskBoardCategorySnapshot("inspection", "점검", 30, "#F59E0B", true);
+        var etcCategory = new KioskBoardCategorySnapshot("etc", "기타", 40, "#8B5CF6", true);
         var posts = new[]{new KioskBoardPostSnapshot(
-Guid.NewGuid().ToString("N"), event1.CategoryId, "주말 프리미엄 시간 2시간 무료 이벤트!", "이벤트", "카운터에서 이벤트 조건을 확인해 주세요.", DateTime.Today.ToString("yyyy.MM.dd", System.Globalization.CultureInfo.InvariantCulture), 10, true, IsHighlighted: true),
-new KioskBoardPostSnapshot(Guid.NewGuid().ToString("N"), guide1.CategoryId, "음식물 반입 및 흡연 관련 이용 규정 안내", "안내", "흡연은 지정된 장소를 이용해 주세요.", DateTime.Today.AddDays(-1).ToString("yyyy.MM.dd", System.Globalization.CultureInfo.InvariantCulture), 20, true, false),
-new KioskBoardPostSnapshot(Guid.NewGuid().ToString("N"), inspect1.CategoryId, "정기 점검 안내", "점검", "점검 시간에는 카운터로 문의해 주세요.", DateTime.Today.AddDays(-2).ToString("yyyy.MM.dd", System.Globalization.CultureInfo.InvariantCulture), 30, true, false)};
-        return new KioskBoardSnapshot(new[] { event1, guide1, inspect1, etc1 }, posts, CreateDefaultEquipmentRentals()) { EquipmentRentalEnabled = true };
+Guid.NewGuid().ToString("N"), eventCategory.CategoryId, "주말 프리미엄 시간 2시간 무료 이벤트!", "이벤트", "카운터에서 이벤트 조건을 확인해 주세요.", DateTime.Today.ToString("yyyy.MM.dd", System.Globalization.CultureInfo.InvariantCulture), 10, true, IsHighlighted: true),
+new KioskBoardPostSnapshot(Guid.NewGuid().ToString("N"), guideCategory.CategoryId, "음식물 반입 및 흡연 관련 이용 규정 안내", "안내", "흡연은 지정된 장소를 이용해 주세요.", DateTime.Today.AddDays(-1).ToString("yyyy.MM.dd", System.Globalization.CultureInfo.InvariantCulture), 20, true, false),
+new KioskBoardPostSnapshot(Guid.NewGuid().ToString("N"), inspectionCategory.CategoryId, "정기 점검 안내", "점검", "점검 시간에는 카운터로 문의해 주세요.", DateTime.Today.AddDays(-2).ToString("yyyy.MM.dd", System.Globalization.CultureInfo.InvariantCulture), 30, true, false)};
+        return new KioskBoardSnapshot(new[] { eventCategory, guideCategory, inspectionCategory, etcCategory }, posts, CreateDefaultEquipmentRentals()) { EquipmentRentalEnabled = true };
     }
     public static IReadOnlyList<KioskEquipmentRentalSnapshot> CreateDefaultEquipmentRentals()
     {
@@ -135,7 +135,7 @@ new KioskBoardPostSnapshot(Guid.NewGuid().ToString("N"), inspect1.CategoryId, "�
             CategoryId = categoryId,
             Title = NormalizeText(post.Title, 90),
             Badge = NormalizeText(post.Badge, 18),
-            Detail = InputSecurity.NormalizeRichTextPayload(richDetail, 6291456),
+            Detail = InputSecurity.NormalizeRichTextPayload(richDetail, InputSecurity.MaxReviewBodyLength),
             PublishedDate = NormalizeText(post.PublishedDate, 20),
             SortOrder = post.SortOrder <= 0 ? fallbackSortOrder : post.SortOrder
         };

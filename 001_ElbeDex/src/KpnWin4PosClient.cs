@@ -485,7 +485,7 @@ public sealed partial class KpnWin4PosClient
         // A context can be bound only once; a reused or finished context fails with -2.
         if (cancellationContext is not null && !cancellationContext.TryBind(this, request))
         {
-            return KpnWin4PosTransactionResult.CreateFailure("context", -2, "종료되었거나 이미 사용한 서명 요청입니다.", rawRequestSummary, null);
+            return KpnWin4PosTransactionResult.CreateFailure("context", KpnWin4PosReturnCodes.InvalidState, "종료되었거나 이미 사용한 서명 요청입니다.", rawRequestSummary, null);
         }
 
         if (cancellationContext?.IsCancellationRequested == true)
@@ -503,7 +503,7 @@ public sealed partial class KpnWin4PosClient
             cancellationContext?.Complete();
             return KpnWin4PosTransactionResult.CreateFailure(
                 "busy",
-                -210,
+                KpnWin4PosReturnCodes.Busy,
                 "이전 KPN 카드결제 요청이 아직 처리 중입니다. 단말기의 결제 대기 화면이 끝난 뒤 다시 시도해 주세요.",
                 rawRequestSummary,
                 null);
@@ -574,7 +574,7 @@ public sealed partial class KpnWin4PosClient
     private static KpnWin4PosTransactionResult CreateScopedCancellation(string rawRequestSummary)
         => KpnWin4PosTransactionResult.CreateFailure(
             "cancelled",
-            -203,
+            KpnWin4PosReturnCodes.UserCancel,
             "서명 입력 요청이 취소되었습니다.",
             rawRequestSummary,
             null);

@@ -92,7 +92,7 @@ public static class MobileOwnerOperations
                 // Base64 errors surface as FormatException and a corrupt archive as
                 // InvalidDataException; both land in the catch below.
                 var raw = Convert.FromBase64String(content["XamlPackageBase64:".Length..]);
-                if (raw.Length > 8388608) return "[본문을 카운터에서 확인해 주세요.]";
+                if (raw.Length > InputSecurity.MaxRichTextPackageBytes) return "[본문을 카운터에서 확인해 주세요.]";
                 using var package = new System.IO.Compression.ZipArchive(
                     new MemoryStream(raw), System.IO.Compression.ZipArchiveMode.Read);
                 var entry = package.Entries.FirstOrDefault(e =>
@@ -100,14 +100,14 @@ public static class MobileOwnerOperations
                 // The declared entry length is checked here, but the read loop below still counts
                 // the bytes actually inflated, since the header value is not enforced while
                 // decompressing.
-                if (entry == null || entry.Length > 8388608) return "[본문을 카운터에서 확인해 주세요.]";
+                if (entry == null || entry.Length > InputSecurity.MaxRichTextPackageBytes) return "[본문을 카운터에서 확인해 주세요.]";
                 using var stream = entry.Open();
                 using var decoded = new MemoryStream();
                 var buffer = new byte[8192]; var total = 0; int read;
                 while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     total += read;
-                    if (total > 8388608) return "[본문을 카운터에서 확인해 주세요.]";
+                    if (total > InputSecurity.MaxRichTextPackageBytes) return "[본문을 카운터에서 확인해 주세요.]";
                     decoded.Write(buffer, 0, read);
                 }
                 decoded.Position = 0;
@@ -123,7 +123,7 @@ public static class MobileOwnerOperations
             {
                 DtdProcessing = System.Xml.DtdProcessing.Prohibit,
                 XmlResolver = null,
-                MaxCharactersInDocument = 8388608
+                MaxCharactersInDocument = InputSecurity.MaxRichTextPackageBytes
             };
             using var xml = System.Xml.XmlReader.Create(new StringReader(content), settings);
             var document = System.Xml.Linq.XDocument.Load(xml);

@@ -421,13 +421,13 @@ public sealed class MonitorSeatHardwareTracker
                     {
                         // Changes are concatenated in queue order, so history keeps its sequence
                         // within the merged row.
-                        var thread = next with
+                        var combined = next with
                         {
                             // The later write keeps its profile and carries
                             // the earlier changes first.
                             Changes = new ValueList<SeatHardwareChange>(held.Changes.Concat(next.Changes).ToArray())
                         };
-                        merged[next.PcNumber] = thread;
+                        merged[next.PcNumber] = combined;
                     }
                     else merged[next.PcNumber] = next;
                 }

@@ -39,7 +39,7 @@ public static class MyRecipeSyncApplier
     /// <summary>상품 특성 비교용 키 — 순서와 대소문자만 다른 특성은 같은 것으로 봅니다.</summary>
     private static string TagKey(ProductCatalogItemSnapshot product)
     {
-        var tags = (product.FeatureTags ?? Array.Empty<string>()).Select(tag => Canon((tag ?? string.Empty).Replace('#', ' ').Replace(',', ' '), MaxOptionGroups));
+        var tags = (product.FeatureTags ?? Array.Empty<string>()).Select(tag => Canon((tag ?? string.Empty).Replace('#', ' ').Replace(',', ' '), CommunityRecipeLimits.MaxFeatureTagLength));
         if (product.IsNew) tags = tags.Append("NEW");
         if (product.IsBest) tags = tags.Append("베스트");
         if (product.IsRecommended) tags = tags.Append("추천");
@@ -64,7 +64,7 @@ public static class MyRecipeSyncApplier
     }
 
     /// <summary>이전 상품이 있으면 고른 값을 캐노니컬 규칙으로 정리해 돌려주고, 없으면 빈 글을 돌려줍니다.</summary>
-    private static string AddCatalog(Func<ProductCatalogItemSnapshot, string> pick, int maxLength, ref SyncSummaryState s, bool lineBreaks = false)
+    private static string PreviousText(Func<ProductCatalogItemSnapshot, string> pick, int maxLength, ref SyncSummaryState s, bool lineBreaks = false)
         => s.before is null ? string.Empty : Canon(pick(s.before), maxLength, lineBreaks);
 
     /// <summary>앞뒤 공백과 대소문자를 무시하고 두 값을 비교합니다.</summary>
@@ -114,7 +114,7 @@ public static class MyRecipeSyncApplier
         {
             // 같은 가져오기를 다시 적용해도 같은 상품 ID를 씁니다.
             productId = CreatedProductId(storeId, job.RecipeId); existing = products.FirstOrDefault(item => string.Equals(item.ProductId, productId, StringComparison.OrdinalIgnoreCase));
-            if (existing is null && products.Count >= 2000) return new Applied(null!, Fail($"상품이 이미 {2000}개라 새 상품을 만들 수 없습니다. 안 쓰는 상품을 지운 뒤 다시 가져와 주세요."));
+            if (existing is null && products.Count >= ProductCatalogDefaults.MaxProducts) return new Applied(null!, Fail($"상품이 이미 {ProductCatalogDefaults.MaxProducts}개라 새 상품을 만들 수 없습니다. 안 쓰는 상품을 지운 뒤 다시 가져와 주세요."));
         }
         else if (string.Equals(job.Mode, "update", StringComparison.Ordinal))
         {
@@ -125,9 +125,9 @@ public static class MyRecipeSyncApplier
         else return new Applied(null!, Fail());
 
         var kind = ProductCatalogProductKinds.Normalize(product.ProductKind);
-        var productName = Text(product.ProductName, 120);
+        var productName = Text(product.ProductName, CommunityRecipeLimits.MaxProductNameLength);
         // 상품 설명은 줄바꿈을 그대로 둡니다.
-        var description = Text(product.Description, 1000, allowLineBreaks: true);
+        var description = Text(product.Description, CommunityRecipeLimits.MaxDescriptionLength, allowLineBreaks: true);
         if (productName.Length == 0) return new Applied(null!, Fail());
 
         var others = products.Where(item => !string.Equals(item.ProductId, productId, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -141,8 +141,8 @@ public static class MyRecipeSyncApplier
                 var items = new List<ProductOptionItemSnapshot>();
                 foreach (var option in group.Options ?? Array.Empty<CommunityRecipeOptionItem>())
                 {
-                    var option2 = ResolveProductForSync(option.ProductName, others, item => ProductCatalogProductKinds.IsOption(item.ProductKind), unresolved);
-                    if (option2 is not null) items.Add(new ProductOptionItemSnapshot(option2.ProductId, option2.ProductName, Math.Clamp(option.MinRequiredQuantity, 0, 99), Math.Clamp(Math.Max(1, option.MaxRequiredQuantity), 0, 99), 0));
+                    var optionProduct = ResolveProductForSync(option.ProductName, others, item => ProductCatalogProductKinds.IsOption(item.ProductKind), unresolved);
+                    if (optionProduct is not null) items.Add(new ProductOptionItemSnapshot(optionProduct.ProductId, optionProduct.ProductName, Math.Clamp(option.MinRequiredQuantity, 0, CommunityRecipeLimits.MaxOptionQuantity), Math.Clamp(Math.Max(1, option.MaxRequiredQuantity), 0, CommunityRecipeLimits.MaxOptionQuantity), 0));
                 }
                 var existingGroup = (existing?.OptionGroups ?? Array.Empty<ProductOptionGroupSnapshot>()).FirstOrDefault(item => ValuesEqual(item.GroupName, group.GroupName));
                 var minimum = Math.Clamp(group.MinRequiredQuantity, 0, 99);
@@ -163,7 +163,7 @@ public static class MyRecipeSyncApplier
             foreach (var component in product.SetComponents ?? Array.Empty<CommunityRecipeSetComponent>())
             {
                 var resolved = ResolveProductForSync(component.ProductName, others, item => !ProductCatalogProductKinds.IsSet(item.ProductKind), unresolved);
-                if (resolved is not null) components.Add(new ProductSetComponentSnapshot(resolved.ProductId, resolved.ProductName, Math.Clamp(component.Quantity, 1, 999)));
+                if (resolved is not null) components.Add(new ProductSetComponentSnapshot(resolved.ProductId, resolved.ProductName, Math.Clamp(component.Quantity, 1, CommunityRecipeLimits.MaxComponentQuantity)));
             }
         }
         if (options.Count > MaxOptionGroups) return new Applied(null!, Fail($"옵션 그룹이 {MaxOptionGroups}개를 넘습니다(꺼 둔 그룹 포함). 매장 상품의 안 쓰는 옵션 그룹을 지운 뒤 다시 가져와 주세요."));
@@ -173,20 +173,20 @@ public static class MyRecipeSyncApplier
         var categories = (catalog.Categories ?? Array.Empty<string>()).ToList();
         var catalogTags = (catalog.FeatureTags ?? Array.Empty<string>()).ToList();
         var added = new List<string>();
-        var category = Text(product.Category, MaxCatalogFeatureTags);
+        var category = Text(product.Category, CommunityRecipeLimits.MaxCategoryLength);
         if (category.Length > 0 && !categories.Any(item => ValuesEqual(item, category)))
         {
             if (categories.Count >= MaxCategories) return new Applied(null!, Fail($"상품 분류가 이미 {MaxCategories}개라 '{category}' 분류를 더할 수 없습니다."));
             categories.Add(category); added.Add("분류 " + category);
         }
-        var tags = (product.FeatureTags ?? Array.Empty<string>()).Select(tag => Text(tag, MaxOptionGroups)).Where(tag => tag.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Take(MaxCatalogFeatureTags).ToList();
+        var tags = (product.FeatureTags ?? Array.Empty<string>()).Select(tag => Text(tag, CommunityRecipeLimits.MaxFeatureTagLength)).Where(tag => tag.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Take(MaxCatalogFeatureTags).ToList();
         // 매장의 상품 특성이 가득 차 있으면 새 특성을 몰래 버리지 않고 멈춥니다.
         foreach (var tag in tags.Where(tag => !catalogTags.Any(item => ValuesEqual(item, tag))))
         {
             if (catalogTags.Count >= MaxCatalogFeatureTags) return new Applied(null!, Fail($"상품 특성이 이미 {MaxCatalogFeatureTags}개라 '{tag}' 특성을 더할 수 없습니다."));
             catalogTags.Add(tag); added.Add("특성 " + tag);
         }
-        var distributorName = Text(product.DistributorName, 120);
+        var distributorName = Text(product.DistributorName, CommunityRecipeLimits.MaxDistributorNameLength);
         var distributorSiteUrl = Text(product.DistributorSiteUrl, 300);
         var distributorPhone = existing?.DistributorPhoneNumber ?? string.Empty; var distributorMemo = existing?.DistributorMemo ?? string.Empty;
         var distributor = (catalog.Distributors ?? Array.Empty<ProductDistributorSnapshot>()).FirstOrDefault(item => ValuesEqual(item.DistributorName, distributorName));
@@ -261,21 +261,21 @@ public static class MyRecipeSyncApplier
     {
         var s = new SyncSummaryState { rows = new(), before = before };
         if (before is null) s.rows.Add(new MyRecipeSyncChange("new", "새 상품", string.Empty, after.ProductName + " (" + KindLabel(after.ProductKind) + ")"));
-        var name = AddCatalog(item => item.ProductName, 120, ref s);
-        var previousCategory = AddCatalog(item => item.Category, MaxCatalogFeatureTags, ref s);
-        var nextCategory = Canon(after.Category, MaxCatalogFeatureTags);
-        var summary = AddCatalog(item => item.Description, 1000, ref s, true);
-        var description = Canon(after.Description, 1000, true);
-        var distributor = AddCatalog(item => item.DistributorName, 120, ref s);
-        var nextDistributor = Canon(after.DistributorName, 120);
-        var link = AddCatalog(item => item.DistributorSiteUrl, 300, ref s);
+        var name = PreviousText(item => item.ProductName, CommunityRecipeLimits.MaxProductNameLength, ref s);
+        var previousCategory = PreviousText(item => item.Category, CommunityRecipeLimits.MaxCategoryLength, ref s);
+        var nextCategory = Canon(after.Category, CommunityRecipeLimits.MaxCategoryLength);
+        var previousDescription = PreviousText(item => item.Description, CommunityRecipeLimits.MaxDescriptionLength, ref s, true);
+        var description = Canon(after.Description, CommunityRecipeLimits.MaxDescriptionLength, true);
+        var distributor = PreviousText(item => item.DistributorName, CommunityRecipeLimits.MaxDistributorNameLength, ref s);
+        var nextDistributor = Canon(after.DistributorName, CommunityRecipeLimits.MaxDistributorNameLength);
+        var link = PreviousText(item => item.DistributorSiteUrl, 300, ref s);
         var nextLink = Canon(after.DistributorSiteUrl, 300);
-        AddChangedRow("상품 이름", name, Canon(after.ProductName, 120), ref s);
+        AddChangedRow("상품 이름", name, Canon(after.ProductName, CommunityRecipeLimits.MaxProductNameLength), ref s);
         AddChangedRow("상품 구분", s.before is null ? string.Empty : KindLabel(s.before.ProductKind), KindLabel(after.ProductKind), ref s);
         AddChangedRow("분류", Short(previousCategory), Short(nextCategory), ref s, previousCategory, nextCategory);
         AddChangedRow("판매금액", s.before is null ? string.Empty : Won(s.before.SalePrice), Won(after.SalePrice), ref s);
         AddChangedRow("할인금액", s.before is null ? string.Empty : Won(s.before.DiscountPrice), Won(after.DiscountPrice), ref s);
-        AddChangedRow("상품 설명", Short(summary, MaxOptionGroups), Short(description, MaxOptionGroups), ref s, summary, description);
+        AddChangedRow("상품 설명", Short(previousDescription, MaxOptionGroups), Short(description, MaxOptionGroups), ref s, previousDescription, description);
         // 상품 특성은 표시 글과 함께 TagKey로도 비교합니다.
         AddChangedRow("상품 특성", s.before is null ? string.Empty : Tags(s.before.FeatureTags), Tags(after.FeatureTags), ref s, s.before is null ? string.Empty : TagKey(s.before), TagKey(after));
         AddChangedRow("옵션", s.before is null ? string.Empty : Options(s.before), Options(after), ref s);

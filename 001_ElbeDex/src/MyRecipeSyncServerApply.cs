@@ -75,7 +75,7 @@ public static class MyRecipeSyncServerApply
         // would make rejects it, so altered text is never stored.
         if (recipeDocument.Length > 0
             && !string.Equals(
-                InputSecurity.NormalizeRichTextPayload(recipeDocument, 6 * 1024 * 1024),
+                InputSecurity.NormalizeRichTextPayload(recipeDocument, InputSecurity.MaxReviewBodyLength),
                 recipeDocument,
                 StringComparison.Ordinal))
         {
@@ -101,7 +101,7 @@ public static class MyRecipeSyncServerApply
 
             // Requires the FF D8 FF byte prefix and at most 16 MiB. For example, a 2-byte payload
             // is rejected.
-            if (photoBytes.Length < 3 || photoBytes.Length > 16 * 1024 * 1024
+            if (photoBytes.Length < 3 || photoBytes.Length > InputSecurity.MaxProductImageBytes
                 || photoBytes[0] != 0xFF || photoBytes[1] != 0xD8 || photoBytes[2] != 0xFF)
             {
                 return (null, new MyRecipeSyncApplyResponse(
