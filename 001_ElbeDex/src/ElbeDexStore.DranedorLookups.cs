@@ -51,7 +51,7 @@ public sealed partial class ElbeDexStore
             }
             // The starting cursor must match the key column's type: 0 for the bigint audit id and
             // an empty string for text ids. Every real key sorts after it.
-            var lastId = table.Item3 ? (object)0L : (object)string.Empty;
+            var lastId = table.Item3 ? (object)0L : string.Empty;
             while (true)
             {
                 var rows = new List<(object Id, string Payload)>();

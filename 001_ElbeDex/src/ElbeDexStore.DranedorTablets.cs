@@ -145,7 +145,7 @@ CREATE TABLE IF NOT EXISTS dranedor_staff_requests (request_id text PRIMARY KEY,
             // are set both or neither. Each pin must be finite and lie within ±100000, so NaN and
             // infinity are rejected. An empty seat list is allowed.
             if (tablet.Color is not { Length: 7 } color || color[0] != '#' || !color[1..].All(char.IsAsciiHexDigit)
-                || tablet.SeatNumbers is null || tablet.SeatNumbers.Count > 500
+                || tablet.SeatNumbers is null || tablet.SeatNumbers.Count > DranedorPolicy.MaxSeats
                 || tablet.SeatNumbers.Distinct(StringComparer.OrdinalIgnoreCase).Count() != tablet.SeatNumbers.Count
                 || tablet.SeatNumbers.Any(s => !validSeats.Contains(s))
                 || tablet.PinX.HasValue != tablet.PinY.HasValue

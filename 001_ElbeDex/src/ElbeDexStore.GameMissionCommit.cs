@@ -279,7 +279,7 @@ public sealed partial class ElbeDexStore
                 SourceDataId = verifiedMember.LastDataId,
                 PcNumber = verifiedMember.PcNumber
             };
-            var ack = GameMissionGrantSlotId(
+            var slotId = GameMissionGrantSlotId(
                 gameKind,
                 current.EventId,
                 candidate.PeriodKey,
@@ -288,7 +288,7 @@ public sealed partial class ElbeDexStore
                 candidate.PrizeRank);
             // A grant slot already in the ledger is skipped, so repeating a commit for the same
             // period, member and tier or rank never pays twice.
-            if (grants[ack] is not null)
+            if (grants[slotId] is not null)
             {
                 continue;
             }
@@ -332,7 +332,7 @@ public sealed partial class ElbeDexStore
             }).ToArray());
             var grant = new JsonObject
             {
-                ["id"] = ack,
+                ["id"] = slotId,
                 ["memberId"] = member.MemberId,
                 ["camp"] = current.MissionTitle,
                 ["cid"] = current.EventId,
@@ -367,7 +367,7 @@ public sealed partial class ElbeDexStore
             {
                 var reward = candidate.Rewards[day];
                 var rewardJson = rewardsArray[day];
-                var resourceId = "rwr" + RewardMarketingRules.Id(ack + "|" + day);
+                var resourceId = "rwr" + RewardMarketingRules.Id(slotId + "|" + day);
                 // The resource id depends only on the grant slot and reward index, so a rewritten
                 // payout replaces any earlier row with the same id instead of adding a second one.
                 payouts.RemoveAll(existing => existing.PayoutId == resourceId);
@@ -405,7 +405,7 @@ public sealed partial class ElbeDexStore
                     now.ToString("O"),
                     "granted",
                     $"게임 미션 {candidate.PeriodKey} / {(isRanking ? $"{candidate.PrizeRank}위" : candidate.TierId)}",
-                    RewardGrantChatMessage.CreateNoticeId(ack),
+                    RewardGrantChatMessage.CreateNoticeId(slotId),
                     resourceId + "g",
                     rewardType is "product" or "time" or "coupon" ? resourceId : "",
                     rewardType == "mileage" ? mileageId + "g" : "",
@@ -423,13 +423,13 @@ public sealed partial class ElbeDexStore
                 connection,
                 transaction,
                 encryptionKey,
-                ack,
+                slotId,
                 granted_items,
                 catalog,
                 isRanking
                     ? $"최종 순위 {candidate.PrizeRank}위 달성"
                     : $"{GameMissionMetrics.DisplayName(current.GameMission.ProgressMetric)} {(current.GameMission.Tiers ?? []).First(tier => tier.TierId == candidate.TierId).TargetValue.ToString("#,0.########", System.Globalization.CultureInfo.GetCultureInfo("ko-KR"))}{GameMissionMetrics.Unit(current.GameMission.ProgressMetric)} 달성");
-            grants[ack] = new JsonObject
+            grants[slotId] = new JsonObject
             {
                 ["gameKind"] = gameKind,
                 ["eventId"] = current.EventId,

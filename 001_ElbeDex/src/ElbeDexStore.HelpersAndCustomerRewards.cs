@@ -24,7 +24,7 @@ public sealed partial class ElbeDexStore
     // When the end is missing or cannot be parsed it defaults to now, and the start defaults to 30
     // days before that end.
     var endAtUtc = TryParseTimestampUtc(request?.EndAtUtc, out var requestedEnd) ? requestedEnd : utcNow;
-    var startAtUtc = TryParseTimestampUtc(request?.StartAtUtc, out var requestedStart) ? requestedStart : endAtUtc.AddDays(-30);
+    var startAtUtc = TryParseTimestampUtc(request?.StartAtUtc, out var requestedStart) ? requestedStart : endAtUtc.AddDays(-MaxCashVaultEntryRangeDays);
     // Reversed bounds are swapped instead of rejected, so a request with start after end still
     // gets a valid window.
     if (startAtUtc > endAtUtc)
@@ -32,7 +32,7 @@ public sealed partial class ElbeDexStore
       (startAtUtc, endAtUtc) = (endAtUtc, startAtUtc);
     }
 
-    var maximumRange = TimeSpan.FromDays(30);
+    var maximumRange = TimeSpan.FromDays(MaxCashVaultEntryRangeDays);
     // The window is capped at 30 days by moving the start and keeping the end. For example, a
     // request for 1 Jan to 31 Mar becomes 1 Mar to 31 Mar.
     if (endAtUtc - startAtUtc > maximumRange)
@@ -61,7 +61,7 @@ public sealed partial class ElbeDexStore
       .ToArray();
     // A missing page size falls back to 100, and the result always stays within 20 to 200. A page
     // below 1 is raised to 1.
-    var pageSize = Math.Clamp(request?.PageSize ?? 100, 20, 200);
+    var pageSize = Math.Clamp(request?.PageSize ?? DefaultCashVaultEntryPageSize, 20, MaxCashVaultEntryPageSize);
     var page = Math.Max(1, request?.Page ?? 1);
     return new CashVaultEntryQuery(
       startAtUtc,

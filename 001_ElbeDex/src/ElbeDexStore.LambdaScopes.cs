@@ -158,14 +158,14 @@ public sealed partial class ElbeDexStore
         /// </summary>
         internal DateTime DatabaseLocalDate(SeatSettlementDetailSnapshot item)
         {
-            DateTime a = ParseTimestampUtc(item.SettledAtUtc);
-            if (!databaseLocalDateCache.TryGetValue(a, out DateTime b))
+            DateTime settledAtUtc = ParseTimestampUtc(item.SettledAtUtc);
+            if (!databaseLocalDateCache.TryGetValue(settledAtUtc, out DateTime localDate))
             {
-                b = store.ConvertUtcToDatabaseLocal(a).Date;
-                databaseLocalDateCache[a] = b;
+                localDate = store.ConvertUtcToDatabaseLocal(settledAtUtc).Date;
+                databaseLocalDateCache[settledAtUtc] = localDate;
             }
 
-            return b;
+            return localDate;
         }
     }
 
@@ -288,7 +288,7 @@ public sealed partial class ElbeDexStore
             int exchangePoint = RewardMarketingRules.Number(
                 policy,
                 "exPoint",
-                MaxFirstMemberDirectoryPageExcludedIds);
+                1000);
             int exchangeMinutes = RewardMarketingRules.Number(policy, "exMin", 60);
             // Each unit must cost at least one point and grant 1 to 43200 minutes. At the largest
             // values, 100 units grant 4,320,000 minutes, which is why the products are computed as

@@ -413,7 +413,7 @@ ORDER BY sort_order ASC, row_key ASC;";
                         deletedMember ??= DeserializeMemberProfile(json, includeHistoryFields: true);
                         // More than 5 matching rows aborts the delete. The exception rolls back
                         // the transaction when it is disposed, so nothing is removed.
-                        if (matchingRowKeys.Count > 5)
+                        if (matchingRowKeys.Count > MaxMemberRowsDeletedBySingleMemberDelete)
                         {
                             throw new InvalidOperationException("Member delete matched too many rows for member id '" + normalizedMemberId + "'.");
                         }

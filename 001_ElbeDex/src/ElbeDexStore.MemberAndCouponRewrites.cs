@@ -115,7 +115,7 @@ WHERE row_key = @rowKey;";
         // Normalising first means both cutoffs are computed from the same UTC instant. For
         // example, a now of 2024-06-01 gives an age cutoff of 2024-03-03.
         var now = NormalizeTimestampUtc(utcNow);
-        var applicationRetentionCutoff = now.AddDays(-90d);
+        var applicationRetentionCutoff = now.AddDays(-PubgGameDataRetentionDays);
         var marketingParticipantStaleSyncCutoff = GetMarketingParticipantStaleSyncCutoffUtc(now);
         var deletedRows = PruneStalePubgGameData(connection, transaction, marketingParticipantStaleSyncCutoff);
 
@@ -146,7 +146,7 @@ WHERE pubg_game_data.row_key = ranked.row_key
         {
             deleteCommand.Transaction = transaction;
             deleteCommand.CommandText = command;
-            deleteCommand.Parameters.AddWithValue("maxRows", 200000);
+            deleteCommand.Parameters.AddWithValue("maxRows", MaxRetainedPubgGameDataRows);
             return deletedRows + deleteCommand.ExecuteNonQuery();
         }
     }

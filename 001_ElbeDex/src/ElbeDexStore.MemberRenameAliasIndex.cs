@@ -12,7 +12,7 @@ public sealed partial class ElbeDexStore
         // Both keys are lowercased, so upserts always store lowercase values. The DELETE branch
         // relies on this by comparing lower(session_key) with the already lowered parameter.
         var memberId = InputSecurity.NormalizeMemberIdentifier(change.MemberId, 100, "").ToLowerInvariant();
-        var sessionKey = TruncateMemberIdentityText(change.SessionKey, 200).ToLowerInvariant();
+        var sessionKey = TruncateMemberIdentityText(change.SessionKey, MaxMemberIdentityCheckSessionKeyLength).ToLowerInvariant();
         // A change with an empty member ID or session key is dropped without error, in both the
         // check and uncheck cases.
         if (string.IsNullOrWhiteSpace(memberId) || string.IsNullOrWhiteSpace(sessionKey))
@@ -183,11 +183,11 @@ public sealed partial class ElbeDexStore
         // Page size is clamped to 1 to 10. Page numbers below 1 are treated as 1. The offset is
         // computed in long and capped at int.MaxValue, so a large page number can't overflow; it
         // just yields an empty page.
-        var boundedPageSize = System.Math.Clamp(pageSize, 1, 10);
+        var boundedPageSize = System.Math.Clamp(pageSize, 1, MaxExactMemberNameResults);
         var normalizedKeyword = InputSecurity.NormalizeMemberNameForExactLookup(keyword);
         // Keywords shorter than two characters after normalization return an empty result without
         // scanning members.
-        if (normalizedKeyword.Length < 2)
+        if (normalizedKeyword.Length < MinimumExactMemberNameLength)
         {
             return new MemberProfileQueryResult(new System.Collections.Generic.List<MemberProfileSnapshot>(), 0, pageNumber, boundedPageSize, assignedTickets, false, false);
         }
@@ -384,7 +384,7 @@ public sealed partial class ElbeDexStore
         var index = MemberPayloadAliasIndexes.GetOrAdd(GetMemberPayloadAliasIndexKey(connection), _ => new MemberPayloadAliasIndex());
         // Caps the written-rows overlay at 4096 lookup keys. Once full, both the overlay and the
         // snapshot are dropped, so the next lookup rebuilds from the table.
-        if (index.Written.Count >= 4096)
+        if (index.Written.Count >= MemberPayloadAliasWrittenEntryLimit)
         {
             index.Written.Clear();
             index.Current = null;

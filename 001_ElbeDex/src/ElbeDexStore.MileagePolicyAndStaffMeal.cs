@@ -27,31 +27,31 @@ public sealed partial class ElbeDexStore
         /// </summary>
         internal JsonObject Apply(NpgsqlConnection connection, NpgsqlTransaction transaction, string key, JsonObject state)
         {
-            RewardMileagePolicyScope a = new RewardMileagePolicyScope();
-            a.pass = this;
-            a.state = state;
-            JsonNode? policy = a.state["policy"];
-            a.exchange = RewardMarketingRules.Flag(policy, "exchange");
-            a.notify = RewardMarketingRules.Flag(policy, "notifyExpire");
+            RewardMileagePolicyScope policyScope = new RewardMileagePolicyScope();
+            policyScope.pass = this;
+            policyScope.state = state;
+            JsonNode? policy = policyScope.state["policy"];
+            policyScope.exchange = RewardMarketingRules.Flag(policy, "exchange");
+            policyScope.notify = RewardMarketingRules.Flag(policy, "notifyExpire");
             // With both exchange and notices off there is nothing to expire or queue, so no locks
             // are taken and nothing is read.
-            if (!a.exchange && !a.notify) return a.state;
-            a.points = RewardMarketingRules.Number(policy, "exPoint", MaxFirstMemberDirectoryPageExcludedIds);
+            if (!policyScope.exchange && !policyScope.notify) return policyScope.state;
+            policyScope.points = RewardMarketingRules.Number(policy, "exPoint", 1000);
             int minutes = RewardMarketingRules.Number(policy, "exMin", 60);
             // Checked only when exchange is on, so a bad exchange setting does not stop
             // notice-only runs. For example, 0 points or 43,201 minutes throws and rolls back the
             // caller's transaction.
-            if (a.exchange && (a.points <= 0 || minutes < 1 || minutes > 43200))
+            if (policyScope.exchange && (policyScope.points <= 0 || minutes < 1 || minutes > 43200))
                 throw new ArgumentException("자동 교환 마일리지는 1P 이상, 이용시간은 1~43,200분이어야 합니다.");
-            committedVersion = couponScope.store.ReadRewardMileagePolicyInputVersion(connection, transaction, a.state);
+            committedVersion = couponScope.store.ReadRewardMileagePolicyInputVersion(connection, transaction, policyScope.state);
             committedPolicy = policy?.ToJsonString() ?? "";
             // A policy text that differs from the last applied one makes every near-due grant and
             // pending notice a candidate again.
-            a.policyChanged = couponScope.store._rewardMileagePolicyConfiguration != committedPolicy;
+            policyScope.policyChanged = couponScope.store._rewardMileagePolicyConfiguration != committedPolicy;
             couponScope.store._rewardMileageChangedOwners.Clear();
             IReadOnlyList<MemberProfileSnapshot> members = couponScope.store.LoadRewardMileagePolicyMembers(connection, transaction, key);
             IReadOnlyList<MemberMileageGrantSnapshot> grants = couponScope.store.LoadRewardMileagePolicyGrants(connection, transaction, key)
-                .Where(a.IsCurrentMemberGrant)
+                .Where(policyScope.IsCurrentMemberGrant)
                 .ToList();
             couponScope.store._rewardMileagePolicyEvaluations++;
             foreach (MemberMileageGrantSnapshot grant in grants.Where(i => i.RemainingAmount > 0))
@@ -61,17 +61,17 @@ public sealed partial class ElbeDexStore
                 // A notice falls due 30 days before expiry. DateTime.MinValue marks a grant with
                 // no expiry, which never schedules a notice.
                 DateTime notice = due == DateTime.MinValue ? DateTime.MinValue : due.AddDays(-30);
-                if (a.notify && notice > couponScope.nowUtc && notice < nextDue) nextDue = notice;
+                if (policyScope.notify && notice > couponScope.nowUtc && notice < nextDue) nextDue = notice;
             }
-            HashSet<string> exchangeOwners = members.Where(a.CanExchange).Select(m => m.MemberId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> exchangeOwners = members.Where(policyScope.CanExchange).Select(m => m.MemberId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Candidates are members with a grant already expired or due for a notice, plus every
             // member who can afford an exchange.
-            IEnumerable<string> candidates = grants.Where(a.IsCandidateGrant).Select(i => i.MemberId).Concat(exchangeOwners);
-            if (a.notify)
-                candidates = candidates.Concat(RewardMarketingRules.Array(a.state, "mileageExpiryNotices").Where(a.ShouldReopenNotice).Select(n => RewardMarketingRules.Text(n, "memberId")));
+            IEnumerable<string> candidates = grants.Where(policyScope.IsCandidateGrant).Select(i => i.MemberId).Concat(exchangeOwners);
+            if (policyScope.notify)
+                candidates = candidates.Concat(RewardMarketingRules.Array(policyScope.state, "mileageExpiryNotices").Where(policyScope.ShouldReopenNotice).Select(n => RewardMarketingRules.Text(n, "memberId")));
             HashSet<string> targets = candidates.ToHashSet(StringComparer.OrdinalIgnoreCase);
             // When no member needs work, the state goes back unchanged and no locks are taken.
-            if (targets.Count == 0) return a.state;
+            if (targets.Count == 0) return policyScope.state;
             // Exchange owners are locked in a fixed ordinal, case-insensitive order, so concurrent
             // runs take these locks in the same sequence.
             AcquireFinalSettlementCommitLocks(connection, transaction, exchangeOwners.OrderBy(i => i, StringComparer.OrdinalIgnoreCase).Select(SharedLambdas.Instance.ExchangeOwnerLockKey));
@@ -96,7 +96,7 @@ public sealed partial class ElbeDexStore
                 long expiredTotal = 0;
                 // The positions are collected with ToArray before any entry is replaced, so the
                 // loop writes into allGrants while walking a fixed list.
-                foreach (int index in allGrants.Select((g, n) => (Grant: g, Position: n)).Where(new ExpiredGrantScope { memberId = memberId, policyScope = a }.IsExpiredGrant).Select(p => p.Position).ToArray())
+                foreach (int index in allGrants.Select((g, n) => (Grant: g, Position: n)).Where(new ExpiredGrantScope { memberId = memberId, policyScope = policyScope }.IsExpiredGrant).Select(p => p.Position).ToArray())
                 {
                     expiredTotal += allGrants[index].RemainingAmount;
                     // The entry is replaced with a zeroed copy. The exchange below and the notice
@@ -116,7 +116,7 @@ public sealed partial class ElbeDexStore
                 }
                 // Eligibility is checked again against the balance after expiry, because the list
                 // of exchange owners was built from balances read before expiry.
-                if (exchangeOwners.Contains(memberId) && RewardMarketingRules.IsGrantEligible(member) && member.MileageBalance >= a.points)
+                if (exchangeOwners.Contains(memberId) && RewardMarketingRules.IsGrantEligible(member) && member.MileageBalance >= policyScope.points)
                 {
                     IReadOnlyList<TimeCouponSnapshot> coupons = LoadTimeCouponsForOwnerForSettlementCommit(connection, transaction, key, "Member", memberId);
                     long activeMinutes = coupons.Where(couponScope.activeCouponFilter).Sum(i => (long)i.RemainingMinutes);
@@ -129,13 +129,13 @@ public sealed partial class ElbeDexStore
                     // active minutes. For example, a 2,500P balance at 1,000P gives 2 by points.
                     // With 35,791,000 minutes active and 60 minutes per coupon, the room is 393 /
                     // 60 = 6, so 2 coupons are issued.
-                    long couponCount = Math.Min(member.MileageBalance / a.points, Math.Max(0L, 35791393L - activeMinutes) / minutes);
+                    long couponCount = Math.Min(member.MileageBalance / policyScope.points, Math.Max(0L, 35791393L - activeMinutes) / minutes);
                     // A member who can afford coupons but has no minute room left sets a flag to
                     // watch for coupon changes.
                     if (couponCount == 0) watchTimeCouponChanges = true;
                     if (couponCount > 0)
                     {
-                        (member, bool exchangeGrantChanged) = couponScope.store.ApplyRewardMileageExchange(connection, transaction, key, a.state, member, allGrants, couponCount, a.points, minutes, couponScope.nowUtc, $"mx{Guid.NewGuid():N}", "마일리지 자동 시간교환");
+                        (member, bool exchangeGrantChanged) = couponScope.store.ApplyRewardMileageExchange(connection, transaction, key, policyScope.state, member, allGrants, couponCount, policyScope.points, minutes, couponScope.nowUtc, $"mx{Guid.NewGuid():N}", "마일리지 자동 시간교환");
                         grantChanged |= exchangeGrantChanged;
                         memberChanged = true;
                         stateChanged = true;
@@ -159,16 +159,16 @@ public sealed partial class ElbeDexStore
                     ElbeDexStore.UpsertMeta(connection, transaction, ElbeDexStore.LastMembersSavedKey, nowText);
                     stateChanged = true;
                 }
-                if (a.notify)
+                if (policyScope.notify)
                 {
                     // Notice checks use the grants after expiry and exchange, so a lot already
                     // spent does not get a notice.
-                    IReadOnlyList<MemberMileageGrantSnapshot> currentGrants = allGrants.Where(a.IsCurrentGrantForNotice).ToList();
-                    stateChanged |= ElbeDexStore.ReconcileRewardMileageNoticeSuppression(a.state, member, currentGrants, couponScope.nowUtc);
+                    IReadOnlyList<MemberMileageGrantSnapshot> currentGrants = allGrants.Where(policyScope.IsCurrentGrantForNotice).ToList();
+                    stateChanged |= ElbeDexStore.ReconcileRewardMileageNoticeSuppression(policyScope.state, member, currentGrants, couponScope.nowUtc);
                     // Notices are queued only for eligible members who still hold points.
                     // Suppression is reconciled for every member first.
                     if (RewardMarketingRules.IsGrantEligible(member) && member.MileageBalance > 0)
-                        stateChanged |= ElbeDexStore.EnqueueRewardMileageExpiryNotices(a.state, member, currentGrants, couponScope.nowUtc);
+                        stateChanged |= ElbeDexStore.EnqueueRewardMileageExpiryNotices(policyScope.state, member, currentGrants, couponScope.nowUtc);
                 }
             }
             if (grantChanged)
@@ -179,8 +179,8 @@ public sealed partial class ElbeDexStore
                 stateChanged = true;
             }
             if (stateChanged)
-                a.state["revision"] = checked(RewardMarketingRules.Number(a.state, "revision") + 1);
-            return a.state;
+                policyScope.state["revision"] = checked(RewardMarketingRules.Number(policyScope.state, "revision") + 1);
+            return policyScope.state;
         }
     }
 
@@ -308,7 +308,7 @@ public sealed partial class ElbeDexStore
         /// </summary>
         internal StaffMealPlan Register(List<StaffMealPlan> plans)
         {
-            StaffMealScope a = new StaffMealScope();
+            StaffMealScope mealScope = new StaffMealScope();
             // Total quantity across the lines is limited to 500, and the order id to 90
             // characters.
             if (string.IsNullOrWhiteSpace(request.OrderId) || request.OrderId.Length > 90 || string.IsNullOrWhiteSpace(request.StaffName) || request.Items is null || request.Items.Count == 0 || request.Items.Any(i => i.Quantity == 0) || request.Items.Sum(i => (long)i.Quantity) > 500)
@@ -326,27 +326,27 @@ public sealed partial class ElbeDexStore
                     throw new InvalidOperationException("기존 결제 결과 확인이 필요한 신청입니다. 처음 신청한 상품으로 다시 확인해 주세요.");
                 return existing;
             }
-            a.shifts = store.LoadCashVaultShiftSnapshots();
-            a.name = request.StaffName.Trim();
-            if (!a.shifts.Any(a.IsOpenShift))
+            mealScope.shifts = store.LoadCashVaultShiftSnapshots();
+            mealScope.name = request.StaffName.Trim();
+            if (!mealScope.shifts.Any(mealScope.IsOpenShift))
                 throw new InvalidOperationException("출근 중인 근무자만 직원식사를 등록할 수 있습니다.");
             // A staff member with no dailyMealAllowance gives null. Null passes the negative check
             // below, and the allowance is then applied by the meal policy.
-            int? allowance = (((JsonArray)StaffSettingsProtocol.Parse(store.LoadStaffSettingsJson(), false)["staffMembers"]!).OfType<JsonObject>().FirstOrDefault(a.IsStaffRow) ?? throw new InvalidOperationException("근무자 정보를 찾을 수 없습니다."))["dailyMealAllowance"]?.GetValue<int?>();
+            int? allowance = (((JsonArray)StaffSettingsProtocol.Parse(store.LoadStaffSettingsJson(), false)["staffMembers"]!).OfType<JsonObject>().FirstOrDefault(mealScope.IsStaffRow) ?? throw new InvalidOperationException("근무자 정보를 찾을 수 없습니다."))["dailyMealAllowance"]?.GetValue<int?>();
             if (allowance < 0) throw new InvalidOperationException("식대 한도를 확인해 주세요.");
             DateTime now = DateTime.UtcNow;
-            a.day = StaffMealPolicy.WorkDate(now, a.shifts, a.name);
-            a.knownIds = plans.Select(p => p.OrderId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            mealScope.day = StaffMealPolicy.WorkDate(now, mealScope.shifts, mealScope.name);
+            mealScope.knownIds = plans.Select(p => p.OrderId).ToHashSet(StringComparer.OrdinalIgnoreCase);
             // "used" adds up today's spending already recorded in order history plus meal plans
             // not yet recorded, so the allowance cannot be counted twice.
-            long used = store.QueryProductOrderHistory(null, null, null, null, null, null, 0, false, null, false).Orders.Where(a.IsUncountedMealOrder).Where(a.IsOnWorkDay).Sum(o => Math.Max(0L, o.TotalAmount));
-            used += plans.Where(a.IsPlanOnWorkDay).Sum(p => (long)p.AllowanceAmount);
+            long used = store.QueryProductOrderHistory(null, null, null, null, null, null, 0, false, null, false).Orders.Where(mealScope.IsUncountedMealOrder).Where(mealScope.IsOnWorkDay).Sum(o => Math.Max(0L, o.TotalAmount));
+            used += plans.Where(mealScope.IsPlanOnWorkDay).Sum(p => (long)p.AllowanceAmount);
             // checked makes an order total above int.MaxValue throw instead of wrapping.
             int amount = checked((int)request.Items.Sum(i => (long)i.Quantity * i.UnitPrice));
             int discount = StaffMealPolicy.Allowance(amount, allowance, used);
             // The amount charged is the total minus the allowance discount. For example, 9,000
             // with a 6,000 discount charges 3,000.
-            StaffMealPlan plan = new(request.OrderId, a.name, a.day, now.ToString("O"), amount, discount, amount - discount, request.Items, false, false, "");
+            StaffMealPlan plan = new(request.OrderId, mealScope.name, mealScope.day, now.ToString("O"), amount, discount, amount - discount, request.Items, false, false, "");
             plans.Add(plan);
             return plan;
         }

@@ -400,12 +400,12 @@ public sealed partial class ElbeDexStore
     {
         var nowUtc = DateTime.UtcNow;
         var endAtUtc = TryParseTimestampUtc(request?.EndAtUtc, out var parsedEnd) ? parsedEnd : nowUtc;
-        var startAtUtc = TryParseTimestampUtc(request?.StartAtUtc, out var parsedStart) ? parsedStart : endAtUtc.AddDays(-30);
+        var startAtUtc = TryParseTimestampUtc(request?.StartAtUtc, out var parsedStart) ? parsedStart : endAtUtc.AddDays(-MaxOperationLogRangeDays);
         if (startAtUtc > endAtUtc)
         {
             (startAtUtc, endAtUtc) = (endAtUtc, startAtUtc);
         }
-        var maximumRange = TimeSpan.FromDays(30);
+        var maximumRange = TimeSpan.FromDays(MaxOperationLogRangeDays);
         // Spans longer than 30 days keep the end and move the start. For example, Jan 1 to Mar 1
         // becomes Jan 30 to Mar 1.
         if (endAtUtc - startAtUtc > maximumRange)
@@ -425,7 +425,7 @@ public sealed partial class ElbeDexStore
             .ToArray();
         // Page size defaults to 100 and is clamped to 20..200. Page is at least 1, so the offset
         // is never negative.
-        var pageSize = Math.Clamp(request?.PageSize ?? 100, 20, 200);
+        var pageSize = Math.Clamp(request?.PageSize ?? DefaultOperationLogPageSize, 20, MaxOperationLogPageSize);
         var page = Math.Max(1, request?.Page ?? 1);
         return new OperationLogQuery(startAtUtc, endAtUtc, logKind, searchTerms, page, pageSize);
     }

@@ -85,8 +85,8 @@ public sealed partial class ElbeDexStore
         var cashVaultShifts = LoadCashVaultShiftSnapshots();
         // The empty filters with a 200000 limit are meant to pull all stored Riot game data, so it
         // can be rewritten under the new key.
-        var riotLeagueGameData = LoadRiotLeagueGameData("", 200000, "");
-        var riotValorantGameData = LoadRiotValorantGameData("", 200000, "");
+        var riotLeagueGameData = LoadRiotLeagueGameData("", MaxRetainedRiotLeagueGameDataRows, "");
+        var riotValorantGameData = LoadRiotValorantGameData("", MaxRetainedRiotValorantGameDataRows, "");
 
         // The new key is stored before any rewrite, so the Rewrite helpers and anything they call
         // that reads the current key already see the new one. Every snapshot above was decrypted
@@ -538,12 +538,12 @@ public sealed partial class ElbeDexStore
     {
         EnsureCreated();
         var normalizedActiveSince = NormalizeTimestampUtc(activeSinceUtc);
-        // maxCount is clamped to at least 1 and at most MaxFirstMemberDirectoryPageExcludedIds.
+        // maxCount is clamped to at least 1 and at most 1000.
         // For example, 0 becomes 1.
         var normalizedMax = Math.Clamp(
             maxCount,
             1,
-            MaxFirstMemberDirectoryPageExcludedIds);
+            1000);
         var targets = new List<NetworkPingTargetSnapshot>();
         using var connection = OpenConnection();
         using var command = connection.CreateCommand();

@@ -21,7 +21,7 @@ public sealed partial class ElbeDexStore
             .Select(orderId => InputSecurity.NormalizeIdentifier(orderId, 80))
             .Where(orderId => !string.IsNullOrWhiteSpace(orderId))
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Take(200)
+            .Take(MaxProductOrderUsageEndMarkRows)
             .ToArray();
         // An empty or all-blank id list returns before touching the database.
         if (distinctOrderIds.Length == 0) return [];

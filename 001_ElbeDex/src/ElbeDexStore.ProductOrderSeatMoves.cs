@@ -124,7 +124,7 @@ public sealed partial class ElbeDexStore
                        SerializerOptions) ?? [])
                 .Where(move => move != null && !string.IsNullOrWhiteSpace(move.PreviousSeatLabel)
                                && !string.IsNullOrWhiteSpace(move.NewSeatLabel))
-                .Take(200)
+                .Take(MaxPendingProductOrderSeatMoveRows)
                 .ToList();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
@@ -141,7 +141,7 @@ public sealed partial class ElbeDexStore
         // 200.
         List<ProductOrderSeatMoveRequest> normalized = (moves ?? Array.Empty<ProductOrderSeatMoveRequest>())
             .Where(move => move != null)
-            .Take(200)
+            .Take(MaxPendingProductOrderSeatMoveRows)
             .ToList();
         using NpgsqlConnection connection = OpenConnection();
         using NpgsqlTransaction transaction = connection.BeginTransaction();
@@ -335,7 +335,7 @@ LIMIT @limit;";
             command.Parameters.AddWithValue("since", settledSinceUtc);
             command.Parameters.AddWithValue("until", settledUntilUtc);
             command.Parameters.AddWithValue("memberId", memberId);
-            command.Parameters.AddWithValue("limit", 200);
+            command.Parameters.AddWithValue("limit", MaxSettledProductOrderLookupSettlements);
             using NpgsqlDataReader reader = command.ExecuteReader();
             while (reader.Read())
             {
@@ -427,7 +427,7 @@ FOR UPDATE;";
                 command.Parameters.AddWithValue("previousSeat", move.PreviousSeatLabel);
                 if (orderedByMemberId.Length > 0)
                     command.Parameters.AddWithValue("orderedByMemberId", orderedByMemberId);
-                command.Parameters.AddWithValue("limit", 500);
+                command.Parameters.AddWithValue("limit", ProductOrderSeatRelabelBatchRows);
                 using NpgsqlDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
@@ -444,7 +444,7 @@ FOR UPDATE;";
             foreach (EncryptedRow row in rows) visit(row);
             // A page shorter than 500 is the last one. A full page always costs one more query,
             // which may return no rows.
-            if (rows.Count < 500) break;
+            if (rows.Count < ProductOrderSeatRelabelBatchRows) break;
         }
     }
 

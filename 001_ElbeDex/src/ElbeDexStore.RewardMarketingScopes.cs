@@ -329,27 +329,27 @@ public sealed partial class ElbeDexStore
         {
             // A source is invalid when its amount is zero or negative, or when its Kind is outside
             // the fixed list of food, topup and team kinds.
-            bool num = s.Amount <= 0L;
-            if (!num)
+            bool isInvalid = s.Amount <= 0L;
+            if (!isInvalid)
             {
                 string kind = s.Kind;
-                bool flag;
+                bool isKnownKind;
                 switch (kind)
                 {
                     default:
-                        flag = false;
+                        isKnownKind = false;
                         break;
                     case "food":
                     case "topup":
                     case "team-deposit":
                     case "team-fee":
                     case "team-extend":
-                        flag = true;
+                        isKnownKind = true;
                         break;
                 }
-                num = !flag;
+                isInvalid = !isKnownKind;
             }
-            return num;
+            return isInvalid;
         }
 
         internal bool IsTeamSource(DranedorPaymentSource s)
@@ -418,15 +418,15 @@ public sealed partial class ElbeDexStore
                 {
                     if (query.expiresAfter.HasValue)
                     {
-                        DateTime? dateTime = ElbeDexStore.HistoryDate(row, "expiresAtUtc");
-                        DateTime? dateTime2 = query.expiresAfter;
+                        DateTime? expiresAt = ElbeDexStore.HistoryDate(row, "expiresAtUtc");
+                        DateTime? expiresAfter = query.expiresAfter;
                         // When filtering by expiry, a row with no parseable expiresAtUtc is
                         // excluded. It is never treated as unexpired.
-                        if (!(dateTime.HasValue & dateTime2.HasValue))
+                        if (!(expiresAt.HasValue & expiresAfter.HasValue))
                         {
                             return false;
                         }
-                        return dateTime.GetValueOrDefault() > dateTime2.GetValueOrDefault();
+                        return expiresAt.GetValueOrDefault() > expiresAfter.GetValueOrDefault();
                     }
                     return true;
                 }
@@ -453,23 +453,23 @@ public sealed partial class ElbeDexStore
         {
             LogScope logScope = new LogScope();
             logScope.log = RewardMarketingRules.Array(state, "logs").OfType<JsonObject>().FirstOrDefault(logFilter ?? (logFilter = IsTargetLog)) ?? throw new ArgumentException("지급 내역을 찾을 수 없습니다.");
-            string text = RewardMarketingRules.Text(logScope.log, "status");
-            RewardMarketingRules.NextLogStatus(text, operation);
+            string status = RewardMarketingRules.Text(logScope.log, "status");
+            RewardMarketingRules.NextLogStatus(status, operation);
             // Repeating an operation that already reached its target status returns the state
             // unchanged, so a retried approve, reject or revoke does not pay out or reverse twice.
             // NextLogStatus is called before this check.
-            if ((operation == "approve" && text == "done") || (operation == "reject" && text == "rej") || (operation == "revoke" && text == "back"))
+            if ((operation == "approve" && status == "done") || (operation == "reject" && status == "rej") || (operation == "revoke" && status == "back"))
             {
                 return state;
             }
 
             // Rejecting a waiting log only flips its status. No member row is loaded and no
             // accounting runs, because nothing was granted yet.
-            if (operation == "reject" && text == "wait")
+            if (operation == "reject" && status == "wait")
             {
                 logScope.log["status"] = "rej";
             }
-            else if ((operation == "approve" && text == "wait") || (operation == "revoke" && text == "done"))
+            else if ((operation == "approve" && status == "wait") || (operation == "revoke" && status == "done"))
             {
                 MemberScope memberScope = new MemberScope();
                 memberScope.memberId = RewardMarketingRules.Text(logScope.log, "memberId");
@@ -530,11 +530,11 @@ public sealed partial class ElbeDexStore
                         {
                             ObservationScope observationScope = new ObservationScope();
                             observationScope.member = memberScope;
-                            bool num = RewardMarketingRules.Text(campaign["trigger"], "type") == "attendance";
+                            bool isAttendance = RewardMarketingRules.Text(campaign["trigger"], "type") == "attendance";
                             // Attendance takes its achievement time from the stored attendance
                             // record. Playtime uses eligibleAtUtc and falls back to the log's
                             // "at".
-                            observationScope.at = (num ? ElbeDexStore.RewardMarketingStoredAttendanceAt(state, logScope.log) : RewardMarketingRules.Utc(RewardMarketingRules.Text(logScope.log, "eligibleAtUtc", RewardMarketingRules.Text(logScope.log, "at"))));
+                            observationScope.at = (isAttendance ? ElbeDexStore.RewardMarketingStoredAttendanceAt(state, logScope.log) : RewardMarketingRules.Utc(RewardMarketingRules.Text(logScope.log, "eligibleAtUtc", RewardMarketingRules.Text(logScope.log, "at"))));
                             // An unparseable time (DateTime.MinValue), a time later than now, or
                             // invalid campaign numbers all reject approval. Later steps rely on a
                             // real past instant.
@@ -549,27 +549,27 @@ public sealed partial class ElbeDexStore
                             observationScope.retired = RewardMarketingRules.Utc(state["retiredMemberCutoffs"]?[observationScope.member.memberId.ToUpperInvariant()]?.ToString());
                             // Usage rows running past the achievement time are clipped to it, so
                             // usage after eligibility does not count toward the threshold.
-                            IEnumerable<JsonNode> enumerable = RewardMarketingRules.Array(state, "observations").Where(observationScope.IsMemberObservation).Select(observationScope.ClipUsage);
-                            if (num && !RewardMarketingAttendance.IsComplete(campaign, RewardMarketingAttendance.QualifiedDates(campaign, enumerable, observationScope.at), observationScope.at))
+                            IEnumerable<JsonNode> observations = RewardMarketingRules.Array(state, "observations").Where(observationScope.IsMemberObservation).Select(observationScope.ClipUsage);
+                            if (isAttendance && !RewardMarketingAttendance.IsComplete(campaign, RewardMarketingAttendance.QualifiedDates(campaign, observations, observationScope.at), observationScope.at))
                             {
                                 throw new RewardMarketingConflictException("출석 근거가 변경되어 보상을 승인할 수 없습니다. 출석 기록을 확인해 주세요.");
                             }
 
-                            if (!num)
+                            if (!isAttendance)
                             {
                                 // The playtime window starts at the first of the achievement month
                                 // in Korean local time, converted back to UTC by subtracting 9
                                 // hours. Example: achieving on 17 March local gives 1 March 00:00
                                 // local, which is 28 Feb 15:00 UTC.
-                                DateTime dateTime = RewardMarketingRules.Korean(observationScope.at);
-                                DateTime dateTime2 = new DateTime(dateTime.Year, dateTime.Month, 1);
-                                DateTime dateTime3 = DateTime.SpecifyKind(dateTime2.AddHours(-9.0), DateTimeKind.Utc);
-                                DateTime value = RewardMarketingRules.Utc(RewardMarketingRules.Text(campaign, "activatedAtUtc"));
+                                DateTime achievedLocal = RewardMarketingRules.Korean(observationScope.at);
+                                DateTime monthStartLocal = new DateTime(achievedLocal.Year, achievedLocal.Month, 1);
+                                DateTime monthStartUtc = DateTime.SpecifyKind(monthStartLocal.AddHours(-9.0), DateTimeKind.Utc);
+                                DateTime activatedAt = RewardMarketingRules.Utc(RewardMarketingRules.Text(campaign, "activatedAtUtc"));
                                 // The window start is the later of campaign activation and month
                                 // start. The required minutes are hours × 60, with hours
                                 // defaulting to 30 and floored at 1. Example: 30 hours means 1800
                                 // minutes.
-                                if (RewardMarketingRules.UsageMinutes(enumerable, (value > dateTime3) ? value : dateTime3, observationScope.at) < (double)Math.Max(1, RewardMarketingRules.Number(campaign["trigger"], "hours", 30)) * 60.0)
+                                if (RewardMarketingRules.UsageMinutes(observations, (activatedAt > monthStartUtc) ? activatedAt : monthStartUtc, observationScope.at) < Math.Max(1, RewardMarketingRules.Number(campaign["trigger"], "hours", 30)) * 60.0)
                                 {
                                     throw new RewardMarketingConflictException("이용시간 근거가 변경되어 보상을 승인할 수 없습니다. 이용 기록을 확인해 주세요.");
                                 }
@@ -590,10 +590,10 @@ public sealed partial class ElbeDexStore
                 if (operation == "approve")
                 {
                     // effectiveAtUtc is set only on approval. The delivery is queued even when no
-                    // campaign matches, in which case campaign2 is null.
+                    // campaign matches, in which case logCampaign is null.
                     logScope.log["effectiveAtUtc"] = nowUtc.ToString("O");
-                    JsonNode campaign2 = RewardMarketingRules.Array(state, "campaigns").FirstOrDefault(logScope.MatchesCampaign);
-                    RewardMarketingDelivery.EnqueueGrantedReward(state, logScope.log, campaign2, nowUtc);
+                    JsonNode logCampaign = RewardMarketingRules.Array(state, "campaigns").FirstOrDefault(logScope.MatchesCampaign);
+                    RewardMarketingDelivery.EnqueueGrantedReward(state, logScope.log, logCampaign, nowUtc);
                 }
             }
             else
@@ -678,12 +678,12 @@ public sealed partial class ElbeDexStore
                 return o;
             }
 
-            JsonObject jsonObject3 = (JsonObject)o.DeepClone();
-            jsonObject3["at"] = at.ToString("O");
+            JsonObject clipped = (JsonObject)o.DeepClone();
+            clipped["at"] = at.ToString("O");
             // The usage end time falls back to "at" and is capped at the achievement time.
-            DateTime dateTime8 = RewardMarketingRules.Utc(RewardMarketingRules.Text(o, "usageEndedAtUtc", RewardMarketingRules.Text(o, "at")));
-            jsonObject3["usageEndedAtUtc"] = ((dateTime8 > at) ? at : dateTime8).ToString("O");
-            return jsonObject3;
+            DateTime usageEnd = RewardMarketingRules.Utc(RewardMarketingRules.Text(o, "usageEndedAtUtc", RewardMarketingRules.Text(o, "at")));
+            clipped["usageEndedAtUtc"] = ((usageEnd > at) ? at : usageEnd).ToString("O");
+            return clipped;
         }
     }
 
@@ -727,12 +727,12 @@ public sealed partial class ElbeDexStore
             return false;
         }
 
-        internal double RewardUnits(JsonArray list)
+        internal double RewardUnits(JsonArray rewards)
         {
             // Unit rules: "시간" counts only time rewards, converting minutes to hours (90 becomes
             // 1.5). "P" counts mileage and product-mileage amounts. "개" counts the product amount,
             // or 1 per coupon. Any other unit throws.
-            return list.Sum((JsonNode r) => unit switch
+            return rewards.Sum((JsonNode r) => unit switch
             {
                 "시간" => (!(RewardMarketingRules.Text(r, "type") == "time")) ? 0.0 : (RewardMarketingRules.Number(r, "amount", 0) / 60.0),
                 "P" => (RewardMarketingRules.Text(r, "type") is "mileage" or "product-mileage") ? RewardMarketingRules.Number(r, "amount", 0) : 0,

@@ -8,19 +8,14 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Win32;
 using Npgsql;
-using BulkCopy = Npgsql.NpgsqlBinaryImporter;
-using SqlCommand = Npgsql.NpgsqlCommand;
-using SqlConnection = Npgsql.NpgsqlConnection;
-using SqlDataReader = Npgsql.NpgsqlDataReader;
-using SqlTransaction = Npgsql.NpgsqlTransaction;
 
 namespace ElbeDex;
 
 public sealed partial class ElbeDexStore
 {
     private IReadOnlyList<MemberProfileSnapshot> LoadRewardMileagePolicyMembers(
-        SqlConnection connection,
-        SqlTransaction transaction,
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
         string key)
     {
         var versions = ReadRewardMileageInputRows(
@@ -77,8 +72,8 @@ WHERE row_key = ANY(@ids);";
 
     private IReadOnlyList<MemberMileageGrantSnapshot>
         LoadRewardMileagePolicyGrants(
-            SqlConnection connection,
-            SqlTransaction transaction,
+            NpgsqlConnection connection,
+            NpgsqlTransaction transaction,
             string key)
     {
         var versions = ReadRewardMileageInputRows(
@@ -153,8 +148,8 @@ WHERE row_key = ANY(@ids);";
 
     private static Dictionary<string, DateTime>
         ReadRewardMileageInputRows(
-            SqlConnection connection,
-            SqlTransaction transaction,
+            NpgsqlConnection connection,
+            NpgsqlTransaction transaction,
             string table)
     {
         using var command = connection.CreateCommand();
@@ -174,8 +169,8 @@ FROM member_mileage_grants;
     }
 
     private static void SaveRewardMileageChangedGrants(
-        SqlConnection connection,
-        SqlTransaction transaction,
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
         string key,
         IReadOnlyList<MemberMileageGrantSnapshot> before,
         IReadOnlyList<MemberMileageGrantSnapshot> after)
@@ -216,8 +211,8 @@ WHERE row_key=@id;";
 
     private static IReadOnlyList<MemberProfileSnapshot>
         LoadRewardMileageMemberSnapshot(
-            SqlConnection connection,
-            SqlTransaction transaction,
+            NpgsqlConnection connection,
+            NpgsqlTransaction transaction,
             string key)
     {
         var result = new List<MemberProfileSnapshot>();
@@ -244,7 +239,7 @@ ORDER BY sort_order ASC, row_key ASC;
 
     private static IReadOnlyList<MemberProfileSnapshot>
         LoadRewardMileageMembersByRowKeys(
-            SqlConnection connection,
+            NpgsqlConnection connection,
             string key,
             IReadOnlyList<string> rowKeys)
     {
@@ -275,10 +270,10 @@ ORDER BY sort_order ASC, row_key ASC;
 
     private static IReadOnlyList<MemberMileageGrantSnapshot>
         LoadRewardMileageOwnerGrants(
-            SqlConnection connection,
+            NpgsqlConnection connection,
             string key,
             string[] owners,
-            SqlTransaction transaction = null)
+            NpgsqlTransaction transaction = null)
     {
         var result = new List<MemberMileageGrantSnapshot>();
         using var command = connection.CreateCommand();
@@ -324,8 +319,8 @@ WHERE lower(member_id) = ANY(@owners);
     }
 
     private static void RetireRewardMileageMemberGrants(
-        SqlConnection connection,
-        SqlTransaction transaction,
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
         string key,
         IEnumerable<string> retiredIds)
     {
@@ -376,8 +371,8 @@ WHERE lower(member_id) = ANY(@owners);
     }
 
     private static void AcquireRewardMileageExchangeRetirementLocks(
-        SqlConnection connection,
-        SqlTransaction transaction,
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
         string key,
         IEnumerable<string> retiredIds)
     {
@@ -405,8 +400,8 @@ WHERE lower(member_id) = ANY(@owners);
     }
 
     private static void RetireRewardMileageExchangeCoupons(
-        SqlConnection connection,
-        SqlTransaction transaction,
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
         string key,
         JsonObject state,
         IEnumerable<string> retiredIds)
@@ -542,8 +537,8 @@ WHERE lower(member_id) = ANY(@owners);
     }
 
     private static string ReadRewardObservationJournalDigest(
-        SqlConnection connection,
-        SqlTransaction transaction)
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction)
     {
         using var command = connection.CreateCommand();
         command.Transaction = transaction;
@@ -571,8 +566,8 @@ WHERE area='reward' AND section='observations';
     /// storedRows, so callers can reuse both whatever the result.
     /// </summary>
     private static bool RewardMarketingObservationsEqualStoredHashes(
-        SqlConnection connection,
-        SqlTransaction transaction,
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
         string key,
         JsonArray replacement,
         out Dictionary<string, string> validatedUnchangedHashes,

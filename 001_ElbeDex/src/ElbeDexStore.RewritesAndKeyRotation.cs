@@ -501,7 +501,7 @@ WHERE time_coupons.owner_type = EXCLUDED.owner_type
                     $"SELECT {keyColumnName}, payload FROM {tableName} WHERE {keyColumnName} > @lastRowKey "
                     + $"ORDER BY {keyColumnName} LIMIT @pageSize FOR UPDATE;";
                 selectCommand.Parameters.AddWithValue("lastRowKey", lastRowKey);
-                selectCommand.Parameters.AddWithValue("pageSize", 500);
+                selectCommand.Parameters.AddWithValue("pageSize", KeyRotationRowPageSize);
                 using var reader = selectCommand.ExecuteReader();
                 while (reader.Read())
                 {

@@ -337,7 +337,7 @@ WHERE row_key <> @rowKey
         // MinValue.AddMinutes(-10) would throw, so MinValue is kept as is and caught by the
         // check below.
         var parsedStartedAtUtc = ParseTimestampUtc(snapshot.StartedAtUtc);
-        var startedAtUtc = parsedStartedAtUtc == DateTime.MinValue ? DateTime.MinValue : parsedStartedAtUtc.AddMinutes(-10);
+        var startedAtUtc = parsedStartedAtUtc == DateTime.MinValue ? DateTime.MinValue : parsedStartedAtUtc.AddMinutes(-RiotGameDataDuplicateOverlapToleranceMinutes);
         var endedAtUtc = ParseTimestampUtc(snapshot.EndedAtUtc);
         if (startedAtUtc == DateTime.MinValue || endedAtUtc == DateTime.MinValue || endedAtUtc < startedAtUtc)
         {
@@ -544,7 +544,7 @@ LIMIT 1;
     /// </summary>
     private static DateTime GetMarketingParticipantStaleSyncCutoffUtc(DateTime utcNow)
     {
-        return NormalizeTimestampUtc(utcNow).AddHours(-6);
+        return NormalizeTimestampUtc(utcNow).AddHours(-MarketingParticipantStaleSyncCleanupHours);
     }
 
     /// <summary>
@@ -770,7 +770,7 @@ WHERE riot_league_game_data.row_key = ranked.row_key
         }
 
         var endedAtUtc = ParseTimestampUtc(snapshot.EndedAtUtc);
-        return endedAtUtc != DateTime.MinValue && nowUtc - endedAtUtc <= TimeSpan.FromDays(3);
+        return endedAtUtc != DateTime.MinValue && nowUtc - endedAtUtc <= TimeSpan.FromDays(RiotGameDataParticipantPendingVisibilityDays);
     }
 
     private static bool IsRiotLeagueGameDataProcessedWithMatchData(RiotLeagueGameDataSnapshot snapshot)

@@ -111,7 +111,7 @@ public sealed partial class ElbeDexStore
         var normalizedStoreId = InputSecurity.NormalizeIdentifier(storeId, 80);
         var normalizedUserName = InputSecurity.NormalizePlainText(userName, 120).Trim();
         // The read size is clamped to 1..200000. Zero or negative asks return one row.
-        var normalizedMax = Math.Clamp(maxCount, 1, 200000);
+        var normalizedMax = Math.Clamp(maxCount, 1, MaxRetainedRiotLeagueGameDataRows);
         var utcNow = DateTime.UtcNow;
         var staleCutoffUtc = GetMarketingParticipantStaleSyncCutoffUtc(utcNow);
         var results = new List<RiotLeagueGameDataSnapshot>();
@@ -330,7 +330,7 @@ public sealed partial class ElbeDexStore
             """;
         // The fallback scan reads at most the 20000 most recently updated rows. It decrypts each
         // one and compares SessionId case-insensitively, so an older match is not found.
-        command.Parameters.AddWithValue("limit", Math.Min(200000, 20000));
+        command.Parameters.AddWithValue("limit", Math.Min(MaxRetainedRiotLeagueGameDataRows, 20000));
         using var reader = command.ExecuteReader();
         using var crypto = EncryptionServices.JsonDecryptReader.ForGameData(encryptionKey);
         while (reader.Read())
@@ -408,7 +408,7 @@ public sealed partial class ElbeDexStore
         var utcNow = DateTime.UtcNow;
         // Pending, processing or api-unavailable rows stay visible for 3 days after ending when
         // they completed normally with local data and a participant id.
-        var pendingCutoffUtc = utcNow.AddDays(-3);
+        var pendingCutoffUtc = utcNow.AddDays(-RiotGameDataParticipantPendingVisibilityDays);
         var staleCutoffUtc = GetMarketingParticipantStaleSyncCutoffUtc(utcNow);
         var results = new List<RiotLeagueGameDataSnapshot>();
         var deletedRowKeys = new List<string>();
@@ -585,7 +585,7 @@ public sealed partial class ElbeDexStore
         EnsureCreated();
         var normalizedUtcNow = NormalizeTimestampUtc(utcNow ?? DateTime.UtcNow);
         // Logs older than 90 days from the given or current time are deleted first.
-        var cutoffUtc = normalizedUtcNow.AddDays(-90);
+        var cutoffUtc = normalizedUtcNow.AddDays(-OperationLogRetentionDays);
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         using var deleteExpired = connection.CreateCommand();
@@ -613,7 +613,7 @@ public sealed partial class ElbeDexStore
             WHERE operation_logs.row_key = ranked.row_key
               AND ranked.row_number > @maxRows;
             """;
-        deleteOverflow.Parameters.AddWithValue("maxRows", 200000);
+        deleteOverflow.Parameters.AddWithValue("maxRows", MaxRetainedOperationLogRows);
         deletedCount += deleteOverflow.ExecuteNonQuery();
         transaction.Commit();
         return deletedCount;

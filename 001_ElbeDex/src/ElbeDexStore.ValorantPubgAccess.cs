@@ -22,7 +22,7 @@ public sealed partial class ElbeDexStore
         // Example: utcNow 2000-03-31 00:00 gives a cutoff of 2000-03-01 00:00. The SQL filter only
         // narrows the candidate rows, and each decrypted snapshot is checked again against the
         // same cutoff.
-        var cutoffUtc = normalizedUtcNow.AddDays(-30);
+        var cutoffUtc = normalizedUtcNow.AddDays(-RiotLeagueReplayMetadataRetentionDays);
         // Rewrites are collected first and applied after the reader is disposed, because an Npgsql
         // connection cannot run the UPDATE while a reader on it is still open.
         var updates = new List<(string RowKey, RiotLeagueGameDataSnapshot Snapshot)>();
@@ -166,7 +166,7 @@ WHERE row_key = @rowKey;
         // as absent and does not filter.
         var normalizedUserName = InputSecurity.NormalizePlainText(userName, 120, false)
             .Trim();
-        var normalizedMaxCount = Math.Clamp(maxCount, 1, 200000);
+        var normalizedMaxCount = Math.Clamp(maxCount, 1, MaxRetainedRiotValorantGameDataRows);
         var now = DateTime.UtcNow;
         var staleSyncCutoffUtc = GetMarketingParticipantStaleSyncCutoffUtc(now);
         var results = new List<RiotValorantGameDataSnapshot>();
@@ -323,7 +323,7 @@ LIMIT 1;
         // Pending, processing and api-unavailable rows count as visible only for 3 days after they
         // end, and only when they completed normally, have local game data and have a participant
         // id.
-        var pendingCutoffUtc = now.AddDays(-3);
+        var pendingCutoffUtc = now.AddDays(-RiotGameDataParticipantPendingVisibilityDays);
         var staleSyncCutoffUtc = GetMarketingParticipantStaleSyncCutoffUtc(now);
         var results = new List<RiotValorantGameDataSnapshot>();
         using var connection = OpenConnection();
@@ -525,7 +525,7 @@ LIMIT @limit OFFSET @offset;
         var normalizedStoreId = InputSecurity.NormalizeIdentifier(storeId, 80, "");
         var normalizedUserName = InputSecurity.NormalizePlainText(userName, 120, false)
             .Trim();
-        var normalizedMaxCount = Math.Clamp(maxCount, 1, 200000);
+        var normalizedMaxCount = Math.Clamp(maxCount, 1, MaxRetainedPubgGameDataRows);
         var now = DateTime.UtcNow;
         var staleSyncCutoffUtc = GetMarketingParticipantStaleSyncCutoffUtc(now);
         var results = new List<PubgGameDataSnapshot>();

@@ -117,7 +117,7 @@ public sealed partial class ElbeDexStore
     private static int PruneRiotLeagueGameData(NpgsqlConnection connection, NpgsqlTransaction transaction, DateTime utcNow)
     {
         var currentUtc = NormalizeTimestampUtc(utcNow);
-        var cutoffUtc = currentUtc.AddDays(-90);
+        var cutoffUtc = currentUtc.AddDays(-RiotLeagueGameDataRetentionDays);
         var staleCutoffUtc = GetMarketingParticipantStaleSyncCutoffUtc(currentUtc);
         var deleted = PruneStaleRiotLeagueGameData(connection, transaction, staleCutoffUtc);
         // Deduplication runs once per identity column in a fixed order: participant_id, then
@@ -155,7 +155,7 @@ public sealed partial class ElbeDexStore
             WHERE riot_league_game_data.row_key = ranked.row_key
               AND ranked.row_number > @maxRows;
             """;
-        trimCommand.Parameters.AddWithValue("maxRows", 200000);
+        trimCommand.Parameters.AddWithValue("maxRows", MaxRetainedRiotLeagueGameDataRows);
         deleted += trimCommand.ExecuteNonQuery();
         return deleted;
     }
@@ -306,7 +306,7 @@ public sealed partial class ElbeDexStore
         // The start is moved 10 minutes earlier so local-only rows that began just before the
         // match are still caught. For example, a start of 12:00 matches local rows ending at 11:50
         // or later. An unknown start or end, or an end before the start, skips the overlap delete.
-        var startedAtUtc = parsedStartedAtUtc == DateTime.MinValue ? DateTime.MinValue : parsedStartedAtUtc.AddMinutes(-10);
+        var startedAtUtc = parsedStartedAtUtc == DateTime.MinValue ? DateTime.MinValue : parsedStartedAtUtc.AddMinutes(-RiotGameDataDuplicateOverlapToleranceMinutes);
         var endedAtUtc = ParseTimestampUtc(snapshot.EndedAtUtc);
         if (startedAtUtc == DateTime.MinValue || endedAtUtc == DateTime.MinValue || endedAtUtc < startedAtUtc)
         {
@@ -513,7 +513,7 @@ public sealed partial class ElbeDexStore
         }
 
         var endedAtUtc = ParseTimestampUtc(snapshot.EndedAtUtc);
-        return endedAtUtc != DateTime.MinValue && nowUtc - endedAtUtc <= TimeSpan.FromDays(3);
+        return endedAtUtc != DateTime.MinValue && nowUtc - endedAtUtc <= TimeSpan.FromDays(RiotGameDataParticipantPendingVisibilityDays);
     }
 
     private static bool IsRiotValorantGameDataProcessedWithMatchData(RiotValorantGameDataSnapshot snapshot) =>
@@ -535,7 +535,7 @@ public sealed partial class ElbeDexStore
         DateTime utcNow)
     {
         var currentUtc = NormalizeTimestampUtc(utcNow);
-        var cutoffUtc = currentUtc.AddDays(-90);
+        var cutoffUtc = currentUtc.AddDays(-RiotValorantGameDataRetentionDays);
         var staleCutoffUtc = GetMarketingParticipantStaleSyncCutoffUtc(currentUtc);
         var deleted = PruneStaleRiotValorantGameData(connection, transaction, staleCutoffUtc);
 
@@ -563,7 +563,7 @@ public sealed partial class ElbeDexStore
             WHERE riot_valorant_game_data.row_key = ranked.row_key
               AND ranked.row_number > @maxRows;
             """;
-        trimCommand.Parameters.AddWithValue("maxRows", 200000);
+        trimCommand.Parameters.AddWithValue("maxRows", MaxRetainedRiotValorantGameDataRows);
         deleted += trimCommand.ExecuteNonQuery();
         return deleted;
     }
@@ -700,7 +700,7 @@ public sealed partial class ElbeDexStore
         }
 
         var parsedStartedAtUtc = ParseTimestampUtc(snapshot.StartedAtUtc);
-        var startedAtUtc = parsedStartedAtUtc == DateTime.MinValue ? DateTime.MinValue : parsedStartedAtUtc.AddMinutes(-10);
+        var startedAtUtc = parsedStartedAtUtc == DateTime.MinValue ? DateTime.MinValue : parsedStartedAtUtc.AddMinutes(-RiotGameDataDuplicateOverlapToleranceMinutes);
         var endedAtUtc = ParseTimestampUtc(snapshot.EndedAtUtc);
         if (startedAtUtc == DateTime.MinValue || endedAtUtc == DateTime.MinValue || endedAtUtc < startedAtUtc)
         {

@@ -208,8 +208,8 @@ public static class HvacSeatMapGeometry
     /// stable order.
     /// </summary>
     private static readonly (int X, int Y)[] PinOffsets = (
-        from y in Enumerable.Range(-12, 25)
-        from x in Enumerable.Range(-12, 25)
+        from y in Enumerable.Range(-SearchRadius, SearchRadius * 2 + 1)
+        from x in Enumerable.Range(-SearchRadius, SearchRadius * 2 + 1)
         orderby x * x + y * y, y, x
         select (x, y)).ToArray();
 }

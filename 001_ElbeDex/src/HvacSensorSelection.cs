@@ -109,8 +109,7 @@ public static class HvacSensorSelection
         if(!selected)
         {
             if(!exists)return draft;
-            IReadOnlyList<string> next=draft.Where(id=>!string.Equals(NormalizeId(id),key,StringComparison.OrdinalIgnoreCase)).ToList();
-            return next;
+            return draft.Where(id=>!string.Equals(NormalizeId(id),key,StringComparison.OrdinalIgnoreCase)).ToList();
         }
         // The limit counts distinct normalized keys, so duplicate spellings in the draft take one
         // slot.
