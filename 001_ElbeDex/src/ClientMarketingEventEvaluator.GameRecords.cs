@@ -118,7 +118,7 @@ public static partial class ClientMarketingEventEvaluator
         return metrics
             .OrderByDescending(item => item.EndedAtUtc)
             .ThenBy(item => item.DataId, StringComparer.OrdinalIgnoreCase)
-            .Take(5)
+            .Take(MaxVisibleGameRecordsPerGame)
             .Select(item => BuildRiotGameRecord(gameKind, item))
             .ToList();
     }
@@ -621,10 +621,10 @@ public static partial class ClientMarketingEventEvaluator
             int playMinutes = (int)(Math.Max(0d, GetDouble(statsElement, "timeSurvived")) / 60d);
             // Any death type other than "alive" counts as one death, since a battle royale player
             // dies at most once.
-            bool deadOrSurvived = !string.Equals(GetString(statsElement, "deathType"), "alive", StringComparison.OrdinalIgnoreCase);
+            bool died = !string.Equals(GetString(statsElement, "deathType"), "alive", StringComparison.OrdinalIgnoreCase);
             stats = new PubgParticipantStats(
                 GetInt(statsElement, "kills"),
-                deadOrSurvived ? 1 : 0,
+                died ? 1 : 0,
                 GetInt(statsElement, "assists"),
                 Math.Max(0d, Math.Round(GetDouble(statsElement, "damageDealt"))),
                 winPlace,

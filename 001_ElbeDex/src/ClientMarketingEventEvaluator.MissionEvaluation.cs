@@ -215,13 +215,13 @@ public static partial class ClientMarketingEventEvaluator
             // This falls back to a scan using IsSameUser when the dictionary's own comparer
             // misses. The result is treated as absent when no key matches, because the default
             // pair has a null key.
-            var exact = cutoffs.FirstOrDefault(pair =>
+            var fallbackMatch = cutoffs.FirstOrDefault(pair =>
                 IsSameUser(pair.Key, memberId));
-            if (string.IsNullOrWhiteSpace(exact.Key))
+            if (string.IsNullOrWhiteSpace(fallbackMatch.Key))
             {
                 return false;
             }
-            cutoff = exact.Value;
+            cutoff = fallbackMatch.Value;
         }
 
         cutoff = GameMissionDefaults.AsUtc(cutoff);
@@ -330,13 +330,13 @@ public static partial class ClientMarketingEventEvaluator
         IReadOnlyList<ClientMarketingMatchMetrics> metrics)
     {
         var definition = eventItem.GameMission!;
-        var rank = definition.Structure == "rank";
+        var isRankMission = definition.Structure == "rank";
         var unit = GameMissionMetrics.Unit(definition.ProgressMetric);
-        var progressLabel = rank
+        var progressLabel = isRankMission
             ? $"{GameMissionMetrics.DisplayName(definition.Ranking?.ScoreMetric)} 순위 · 최소 {definition.Ranking?.MinimumGames ?? 1}판"
             : string.Join(" · ", (definition.Tiers ?? Array.Empty<GameMissionRewardTierSnapshot>())
                 .Select(tier => $"{tier.TargetValue:N0}{unit}"));
-        var result = rank
+        var rewardText = isRankMission
             ? string.Join(" · ", (definition.Ranking?.Prizes ?? Array.Empty<GameMissionRankPrizeSnapshot>())
                 .Select(prize => $"{prize.Rank}위 {BuildRewardText(prize.Rewards)}"))
             : string.Join(" · ", (definition.Tiers ?? Array.Empty<GameMissionRewardTierSnapshot>())
@@ -345,10 +345,10 @@ public static partial class ClientMarketingEventEvaluator
             eventItem.EventId,
             eventItem.MissionTitle,
             eventItem.MissionDescription,
-            rank ? "순위 서버 확인 필요" : "진행 서버 확인 필요",
+            isRankMission ? "순위 서버 확인 필요" : "진행 서버 확인 필요",
             "진행 현황은 서버 연결 후 확인할 수 있습니다.",
             progressLabel,
-            result,
+            rewardText,
             BuildDateRangeText(eventItem),
             "달성 보상은 서버에서 자동 지급합니다.",
             0,

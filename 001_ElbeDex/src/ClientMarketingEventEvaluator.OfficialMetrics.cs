@@ -176,8 +176,8 @@ namespace ElbeDex
                 {
                     // A puuid that appears in no players entry, or a missing players array,
                     // rejects the match.
-                    if (!TryGetProperty(root, "players", out var requestedPlayers)
-                        || !requestedPlayers.EnumerateArray().Any(player => EqualsIgnoreCase(
+                    if (!TryGetProperty(root, "players", out var players)
+                        || !players.EnumerateArray().Any(player => EqualsIgnoreCase(
                             GetString(player, "puuid"), snapshot.PlayerPuuid)))
                     {
                         return metric with { HasMatchData = false };

@@ -812,7 +812,7 @@ public static partial class ClientMarketingEventEvaluator
             var eventMode = PubgMarketingGameModes.Normalize(eventItem.GameMode);
             // A PUBG game counts when the event mode is "all" or both modes normalize to the same
             // value.
-            var pubgGameMode = metrics.TextStats.TryGetValue("gameMode", out var rawQueueId) ? rawQueueId : metrics.RiotGameMode;
+            var pubgGameMode = metrics.TextStats.TryGetValue("gameMode", out var rawGameMode) ? rawGameMode : metrics.RiotGameMode;
             return string.Equals(eventMode, "all", StringComparison.OrdinalIgnoreCase) ||
                    string.Equals(PubgMarketingGameModes.Normalize(pubgGameMode), eventMode, StringComparison.OrdinalIgnoreCase);
         }

@@ -33,7 +33,7 @@ public static class ClientOperationSettingsDefaults
             GeneralLinePopupDesign = ClientLinePopupDesignDefaults.Normalize(settings?.GeneralLinePopupDesign),
             ScreenLockRemoteControlSmsMessage = ClientScreenLockRemoteControlSettings.NormalizeSmsMessage(settings?.ScreenLockRemoteControlSmsMessage),
             ScreenLockRemoteControlSmsChargeToCustomer = settings?.ScreenLockRemoteControlSmsChargeToCustomer ?? false,
-            ScreenLockRemoteControlSmsChargeAmount = ClientScreenLockRemoteControlSettings.NormalizeSmsChargeAmount(settings?.ScreenLockRemoteControlSmsChargeAmount ?? 50),
+            ScreenLockRemoteControlSmsChargeAmount = ClientScreenLockRemoteControlSettings.NormalizeSmsChargeAmount(settings?.ScreenLockRemoteControlSmsChargeAmount ?? ClientScreenLockRemoteControlSettings.DefaultSmsChargeAmount),
             YouthRestrictionAutoShutdownEnabled = settings?.YouthRestrictionAutoShutdownEnabled,
             GuestRestrictionAutoShutdownEnabled = settings?.GuestRestrictionAutoShutdownEnabled,
             IdentityCheckEnabled = settings?.IdentityCheckEnabled,
@@ -76,9 +76,9 @@ public static class ClientOperationSettingsDefaults
         var parkingGuidance = ParkingSettingsDefaults.NormalizeFeeGuidance(settings.FreeParkingGuidance, settings.PaidParkingGuidance);
         var memberSignUpTermsText = ClientMemberSignUpAgreementDefaults.NormalizeTermsText(settings.MemberSignUpTermsText);
         var memberSignUpPrivacyConsentText = ClientMemberSignUpAgreementDefaults.NormalizePrivacyConsentText(settings.MemberSignUpPrivacyConsentText);
-        var rawWifiName = ClientWifiInfoSettings.NormalizeWifiName(settings.WifiName);
-        var rawWifiPassword = ClientWifiInfoSettings.NormalizeWifiPassword(settings.WifiPassword);
-        var rawRestroomPassword = ClientWifiInfoSettings.NormalizeRestroomPassword(settings.RestroomPassword);
+        var wifiName = ClientWifiInfoSettings.NormalizeWifiName(settings.WifiName);
+        var wifiPassword = ClientWifiInfoSettings.NormalizeWifiPassword(settings.WifiPassword);
+        var restroomPassword = ClientWifiInfoSettings.NormalizeRestroomPassword(settings.RestroomPassword);
         var postLoginImages = ClientPostLoginImageSettings.NormalizeImages(settings.PostLoginImages);
         var steamDownloadLimitMbps = ClientSteamDownloadLimitSettings.NormalizeLimitMbps(settings.SteamDownloadLimitMbps);
 
@@ -115,9 +115,9 @@ public static class ClientOperationSettingsDefaults
                 recentEntryBadgeDisplayMinutes,
                 disconnectedUsageAutoShutdownExcludedSeatNumbers,
                 settings.WifiInfoDisplayEnabled,
-                rawWifiName,
-                rawWifiPassword,
-                rawRestroomPassword,
+                wifiName,
+                wifiPassword,
+                restroomPassword,
                 settings.RestroomPasswordDisplayEnabled,
                 settings.ScreenLockRemoteControlEnabled,
                 screenLockRemoteControlLifetimeMinutes,
@@ -166,9 +166,9 @@ public static class ClientOperationSettingsDefaults
                 recentEntryBadgeDisplayMinutes,
                 disconnectedUsageAutoShutdownExcludedSeatNumbers,
                 settings.WifiInfoDisplayEnabled,
-                rawWifiName,
-                rawWifiPassword,
-                rawRestroomPassword,
+                wifiName,
+                wifiPassword,
+                restroomPassword,
                 settings.RestroomPasswordDisplayEnabled,
                 settings.ScreenLockRemoteControlEnabled,
                 screenLockRemoteControlLifetimeMinutes,
@@ -214,9 +214,9 @@ public static class ClientOperationSettingsDefaults
             recentEntryBadgeDisplayMinutes,
             disconnectedUsageAutoShutdownExcludedSeatNumbers,
             settings.WifiInfoDisplayEnabled,
-            rawWifiName,
-            rawWifiPassword,
-            rawRestroomPassword,
+            wifiName,
+            wifiPassword,
+            restroomPassword,
             settings.RestroomPasswordDisplayEnabled,
             settings.ScreenLockRemoteControlEnabled,
             screenLockRemoteControlLifetimeMinutes,
@@ -272,7 +272,7 @@ public static class ClientOperationSettingsDefaults
         string? postSettlementAction = null,
         int postSettlementDelayMinutes = 0,
         bool loginScreenIdleShutdownEnabled = false,
-        int loginScreenIdleShutdownDelayMinutes = 30,
+        int loginScreenIdleShutdownDelayMinutes = ClientLoginScreenIdleShutdownSettings.DefaultDelayMinutes,
         bool youthRestrictionEnabled = true,
         string? youthRestrictionStartTime = null,
         string? youthRestrictionEndTime = null,
@@ -290,7 +290,7 @@ public static class ClientOperationSettingsDefaults
         string? memberSignUpTermsText = null,
         string? memberSignUpPrivacyConsentText = null,
         bool recentEntryBadgeEnabled = true,
-        int recentEntryBadgeDisplayMinutes = 3,
+        int recentEntryBadgeDisplayMinutes = RecentEntryBadgeSettings.DefaultDisplayMinutes,
         IEnumerable<string>? disconnectedUsageAutoShutdownExcludedSeatNumbers = null,
         bool wifiInfoDisplayEnabled = false,
         string? wifiName = null,
@@ -298,13 +298,13 @@ public static class ClientOperationSettingsDefaults
         string? restroomPassword = null,
         bool restroomPasswordDisplayEnabled = true,
         bool screenLockRemoteControlEnabled = true,
-        int screenLockRemoteControlLifetimeMinutes = 720,
+        int screenLockRemoteControlLifetimeMinutes = ClientScreenLockRemoteControlSettings.DefaultLifetimeMinutes,
         bool screenLockRemoteControlHidModeAllowed = true,
         IEnumerable<ClientPostLoginImageSnapshot>? postLoginImages = null,
         bool youthNightBlinkEnabled = false,
         bool steamAutoUpdateBlockEnabled = false,
         bool steamDownloadLimitEnabled = false,
-        int steamDownloadLimitMbps = 100,
+        int steamDownloadLimitMbps = ClientSteamDownloadLimitSettings.DefaultLimitMbps,
         bool? autoSettlementActionEnabled = null,
         string? autoSettlementAction = null,
         int? autoSettlementDelayMinutes = null)

@@ -249,6 +249,6 @@ public static class ClientScreenDesigns
 """;
     }
 
-    internal static IEnumerable<List<ClientScreenSlideSnapshot>?> SlideLists(ClientScreenDesignsSnapshot? d) =>
-        [d?.Login, d?.Lock, d?.Reserved, d?.TeamRoomLock, d?.TeamRoomOpen];
+    internal static IEnumerable<List<ClientScreenSlideSnapshot>?> SlideLists(ClientScreenDesignsSnapshot? designs) =>
+        [designs?.Login, designs?.Lock, designs?.Reserved, designs?.TeamRoomLock, designs?.TeamRoomOpen];
 }

@@ -8,7 +8,7 @@ public sealed record ClientSecureSessionResult(
     string Message,
     string SessionToken = "",
     string PcNumber = "",
-    int Port = 18778,
+    int Port = LocalServerDefaults.Port,
     string CertificateThumbprint = "",
     string ExpiresAtUtc = "",
     string ServerUtcNow = "",

@@ -87,7 +87,7 @@ namespace ElbeDex
                 NormalizeText(settings.RepresentativeName),
                 NormalizeText(settings.BusinessRegistrationNumber),
                 NormalizeText(settings.EmailAddress),
-                InputSecurity.NormalizePhoneNumberText(settings.MobilePhoneNumber, 32),
+                InputSecurity.NormalizePhoneNumberText(settings.MobilePhoneNumber, InputSecurity.MaxPhoneNumberTextLength),
                 NormalizeText(settings.BusinessAddress),
                 NormalizeText(settings.NoHardSystem),
                 NormalizeText(settings.LineCarrierAndSpeed));

@@ -96,7 +96,7 @@ public sealed partial class CounterServerClient
         return response.Content.ReadFromJsonAsync<RfBoardProvisioningDefaultsSnapshot>(SerializerOptions).GetAwaiter().GetResult()
             ?? new RfBoardProvisioningDefaultsSnapshot(
                 string.Empty,
-                18782,
+                IotServerCoreProtocol.DefaultRfBoardPort,
                 string.Empty,
                 Array.Empty<RfSerialPortSnapshot>());
     }

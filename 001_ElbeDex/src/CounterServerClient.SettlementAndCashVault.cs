@@ -194,7 +194,7 @@ public sealed partial class CounterServerClient
     {
         // The id is normalized before encoding, so the fallback result carries the normalized id
         // rather than the raw argument.
-        var normalizedDeviceId = InputSecurity.NormalizeIdentifier(deviceId, MaxEndpointBackoffEntries);
+        var normalizedDeviceId = InputSecurity.NormalizeIdentifier(deviceId, 128);
         var encodedDeviceId = Uri.EscapeDataString(normalizedDeviceId);
         using var response = Send(client =>
         {
@@ -266,8 +266,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.PostAsJsonAsync("api/kiosk-heartbeat", request, SerializerOptions).GetAwaiter().GetResult();
-            return result;
+            return client.PostAsJsonAsync("api/kiosk-heartbeat", request, SerializerOptions).GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         // When the body is empty, the snapshot is built from the request that was just sent, so
@@ -283,8 +282,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var httpResult = client.PostAsJsonAsync("api/field-logs/result", result, SerializerOptions).GetAwaiter().GetResult();
-            return httpResult;
+            return client.PostAsJsonAsync("api/field-logs/result", result, SerializerOptions).GetAwaiter().GetResult();
         }, requestTimeout: TimeSpan.FromSeconds(6), allowAlternateEndpoints: false);
         response.EnsureSuccessStatusCode();
     }
@@ -296,8 +294,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.PostAsJsonAsync("api/counter-heartbeat", request, SerializerOptions).GetAwaiter().GetResult();
-            return result;
+            return client.PostAsJsonAsync("api/counter-heartbeat", request, SerializerOptions).GetAwaiter().GetResult();
         }, requestTimeout: TimeSpan.FromSeconds(5), allowAlternateEndpoints: false);
         response.EnsureSuccessStatusCode();
         // A 204 or any other non-200 success, or a declared zero-length body, means the server has
@@ -323,12 +320,11 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.PostAsJsonAsync("api/remote-support/identity", new
+            return client.PostAsJsonAsync("api/remote-support/identity", new
             {
                 appId,
                 machineName
             }, SerializerOptions).GetAwaiter().GetResult();
-            return result;
         }, requestTimeout: TimeSpan.FromSeconds(5), allowAlternateEndpoints: false);
         // These statuses are treated as "no identity available" and return null rather than
         // throwing. Every other failure status still throws below.
@@ -345,8 +341,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.PostAsJsonAsync("api/kiosk-critical-errors", request, SerializerOptions).GetAwaiter().GetResult();
-            return result;
+            return client.PostAsJsonAsync("api/kiosk-critical-errors", request, SerializerOptions).GetAwaiter().GetResult();
         }, requestTimeout: TimeSpan.FromSeconds(10));
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CentralCriticalErrorReportResult>(SerializerOptions).GetAwaiter().GetResult()
@@ -357,8 +352,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.GetAsync("api/seat-settlement-details").GetAwaiter().GetResult();
-            return result;
+            return client.GetAsync("api/seat-settlement-details").GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         // Each row goes through SeatSettlementDetailDefaults.Normalize. A null body yields an
@@ -373,8 +367,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.PostAsJsonAsync("api/seat-settlement-details/query", request, SerializerOptions).GetAwaiter().GetResult();
-            return result;
+            return client.PostAsJsonAsync("api/seat-settlement-details/query", request, SerializerOptions).GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         // The fallback echoes the requested paging, clamped: page is at least 1 and page size is
@@ -394,8 +387,7 @@ public sealed partial class CounterServerClient
         var encodedMemberId = Uri.EscapeDataString(memberId ?? string.Empty);
         using var response = Send(client =>
         {
-            var result = client.GetAsync($"api/seat-settlement-details/member-summary/{encodedMemberId}").GetAwaiter().GetResult();
-            return result;
+            return client.GetAsync($"api/seat-settlement-details/member-summary/{encodedMemberId}").GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         // The fallback uses the trimmed member id with zero counts. The path uses the untrimmed
@@ -409,8 +401,7 @@ public sealed partial class CounterServerClient
         var encodedSettlementId = Uri.EscapeDataString(settlementId ?? string.Empty);
         using var response = Send(client =>
         {
-            var result = client.GetAsync($"api/seat-settlement-details/exists/{encodedSettlementId}").GetAwaiter().GetResult();
-            return result;
+            return client.GetAsync($"api/seat-settlement-details/exists/{encodedSettlementId}").GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         // The body must be a JSON boolean. An empty body makes the read throw instead of returning
@@ -422,8 +413,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.GetAsync("api/cash-vault/entries").GetAwaiter().GetResult();
-            return result;
+            return client.GetAsync("api/cash-vault/entries").GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<CashVaultEntrySnapshot>>(SerializerOptions).GetAwaiter().GetResult()
@@ -434,8 +424,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.PostAsJsonAsync("api/cash-vault/entries/query", request, SerializerOptions).GetAwaiter().GetResult();
-            return result;
+            return client.PostAsJsonAsync("api/cash-vault/entries/query", request, SerializerOptions).GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         // Uses the same paging clamp as the seat settlement query: page at least 1, size within
@@ -448,8 +437,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.GetAsync("api/cash-vault/current-balance").GetAwaiter().GetResult();
-            return result;
+            return client.GetAsync("api/cash-vault/current-balance").GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CashVaultCurrentBalanceSnapshot>(SerializerOptions).GetAwaiter().GetResult()
@@ -460,8 +448,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.GetAsync("api/cash-vault/shifts").GetAwaiter().GetResult();
-            return result;
+            return client.GetAsync("api/cash-vault/shifts").GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<CashVaultShiftSnapshot>>(SerializerOptions).GetAwaiter().GetResult()
@@ -480,10 +467,9 @@ public sealed partial class CounterServerClient
 
         using var response = Send(client =>
         {
-            var result = client.GetAsync($"api/cash-vault/shifts/{Uri.EscapeDataString(normalizedShiftId)}/detail")
+            return client.GetAsync($"api/cash-vault/shifts/{Uri.EscapeDataString(normalizedShiftId)}/detail")
                 .GetAwaiter()
                 .GetResult();
-            return result;
         });
 
         // A missing shift is reported as null, not as an exception. This check must come before
@@ -502,8 +488,7 @@ public sealed partial class CounterServerClient
         using var response = Send(client =>
         {
             // The request has no body, so only the path selects the action.
-            var result = client.PostAsync("api/cash-vault/shifts/recalculate-cash-flows", null).GetAwaiter().GetResult();
-            return result;
+            return client.PostAsync("api/cash-vault/shifts/recalculate-cash-flows", null).GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<CashVaultShiftCashFlowRecalculationResult>(SerializerOptions).GetAwaiter().GetResult()
@@ -514,8 +499,7 @@ public sealed partial class CounterServerClient
     {
         using var response = Send(client =>
         {
-            var result = client.GetAsync("api/kiosk-runtime-status").GetAwaiter().GetResult();
-            return result;
+            return client.GetAsync("api/kiosk-runtime-status").GetAwaiter().GetResult();
         });
         response.EnsureSuccessStatusCode();
         return response.Content.ReadFromJsonAsync<List<KioskRuntimeStatusSnapshot>>(SerializerOptions).GetAwaiter().GetResult()

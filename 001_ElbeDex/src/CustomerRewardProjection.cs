@@ -88,7 +88,7 @@ public static class CustomerRewardProjection
         var source = grants.Where(g => string.Equals(g.MemberId, memberId, StringComparison.OrdinalIgnoreCase) && g.RemainingAmount > 0 && RewardMarketingRules.Utc(g.ExpiresAtUtc) > nowUtc && RewardMarketingRules.Utc(g.ExpiresAtUtc) <= (untilUtc ?? nowUtc.AddDays(30))).ToArray();
         // Grant remainders can exceed the balance if other deductions were not applied per grant,
         // so the total is clamped to the balance. A balance of 500 with 800 expiring reports 500.
-        var amount = (int)Math.Min(Math.Max(0, balance), source.Sum(g => g.RemainingAmount));
+        var amount = Math.Min(Math.Max(0, balance), source.Sum(g => g.RemainingAmount));
         return new CustomerRewardExpiring(amount, amount == 0 ? null : source.MinBy(g => RewardMarketingRules.Utc(g.ExpiresAtUtc))!.ExpiresAtUtc);
     }
 
@@ -131,7 +131,7 @@ public static class CustomerRewardProjection
         var ranks = (document?.Grades ?? new List<MemberGradeSettingsSnapshot>()).Take(200).OrderBy(g => g.Rank).Select(g => new CustomerRewardGrade(g.Rank, g.GradeName, MemberGradeIconCatalog.NormalizeIconKey(g.IconKey), Math.Min(100, Whole(g.PcUsageDiscountRateInput)), MemberGradeSettingsDocument.ResolveProductPurchaseDiscountPercent(document, g.GradeName), MemberGradeSettingsDocument.ResolveRatePlanPurchaseDiscountPercent(document, g.GradeName), Whole(g.BonusMinutesInput), RewardMarketingRules.Number(state["policy"]?["grade"], g.GradeName), g.IsPrioritySeatEnabled, g.IsEventBenefitEnabled, g.IsUsageTimeAutoUpgradeEnabled ? Whole(g.UsageTimeThresholdHoursInput) : 0, g.IsProductPurchaseAutoUpgradeEnabled ? WholeMoney(g.ProductPurchaseThresholdAmountInput) : 0)).ToArray();
         var current = ranks.FirstOrDefault(g => string.Equals(g.Name, member.MembershipGrade, StringComparison.OrdinalIgnoreCase));
         // Minutes become fractional hours; 90 minutes gives 1.5.
-        return new(Stamp(nowUtc), current is null ? null : new CustomerRewardGradeIdentity(current.Rank, current.Name, current.IconKey), ranks, new(Math.Max(0, progress.TotalUsageMinutes) / 60d, (long)Math.Max(0, progress.TotalSpentAmount)));
+        return new(Stamp(nowUtc), current is null ? null : new CustomerRewardGradeIdentity(current.Rank, current.Name, current.IconKey), ranks, new(Math.Max(0, progress.TotalUsageMinutes) / 60d, Math.Max(0, progress.TotalSpentAmount)));
     }
 
     /// <summary>
@@ -153,9 +153,9 @@ public static class CustomerRewardProjection
             if (position is null || position.Scope != scope || position.At?.Length > 50 || position.Id is null || position.Id.Length > 220) throw new ArgumentException("조회 위치를 확인해 주세요.");
         }
         // Timestamps compare ordinally, which assumes all rows use the same ISO format.
-        var rows2 = rows.OrderByDescending(r => timestamp(r.Row), StringComparer.Ordinal).ThenBy(r => r.Id, StringComparer.Ordinal).Where(r => position is null || string.CompareOrdinal(timestamp(r.Row), position.At) < 0 || (timestamp(r.Row) == position.At && string.CompareOrdinal(r.Id, position.Id) > 0)).Take(101).ToArray();
-        var page = rows2.Take(100).ToArray();
-        next = rows2.Length > 100 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new PagePosition(scope, timestamp(page[^1].Row), page[^1].Id)))).TrimEnd('=').Replace('+', '-').Replace('/', '_') : null;
+        var afterCursor = rows.OrderByDescending(r => timestamp(r.Row), StringComparer.Ordinal).ThenBy(r => r.Id, StringComparer.Ordinal).Where(r => position is null || string.CompareOrdinal(timestamp(r.Row), position.At) < 0 || (timestamp(r.Row) == position.At && string.CompareOrdinal(r.Id, position.Id) > 0)).Take(101).ToArray();
+        var page = afterCursor.Take(100).ToArray();
+        next = afterCursor.Length > 100 ? Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new PagePosition(scope, timestamp(page[^1].Row), page[^1].Id)))).TrimEnd('=').Replace('+', '-').Replace('/', '_') : null;
         return page;
     }
 
