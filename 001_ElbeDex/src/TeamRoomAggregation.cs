@@ -5,7 +5,7 @@ namespace ElbeDex;
 public static class TeamRoomAggregation
 {
     /// <summary>
-    /// v94: 자동 사용종료 집행 판정의 유일한 기준.
+    /// 자동 사용종료 집행 판정의 유일한 기준.
     /// 이미 시작된 유예(UnderMinExpired) 그대로 + 룸·좌석 바인딩이 유효할 때만.
     /// state.UnderMinStartedAtUtc는 유예 과정에서 Build()가 정리+재계산해 집행 허가 증거로 삼으면 안 된다.
     /// expectedGraceStartedAtUtc가 주어지면 그 유예가 그대로인지도 확인해 별개 유예의 정산을 막는다.
@@ -41,7 +41,7 @@ public static class TeamRoomAggregation
     }
 
     /// <summary>
-    /// v108: 잠금 좌석 수명 검사용 '이 PC 점유' 키. 예전엔 SeatKey로 소유자를 따지지 않아 남의 새 이용이 붙은 PC를 '내 대기'로 착각해 잠금이 안 풀렸다.
+    /// 잠금 좌석 수명 검사용 '이 PC 점유' 키. 예전엔 SeatKey로 소유자를 따지지 않아 남의 새 이용이 붙은 PC를 '내 대기'로 착각해 잠금이 안 풀렸다.
     /// </summary>
     public static string RuntimeOwnerKey(string roomId, TeamRoomLiveSeat seat)
     {
@@ -132,7 +132,7 @@ public static class TeamRoomAggregation
                 assignment = null;
             }
 
-            // v94: 모든 것(예약 포함)이 정리된 방만 배정 잠금을 푼다. 예약 중인 손님을 위해 잠금은 유지된다.
+            // 모든 것(예약 포함)이 정리된 방만 배정 잠금을 푼다. 예약 중인 손님을 위해 잠금은 유지된다.
             // 보완: 회수됐지만 풀린 PC로 세션이 재개되기 전 잠금 만료(5분)가 먼저 나면
             // 드랍돼 배정을 잃고 빈 룸이 프리패스에 묶이던 문제 → 직전 정리 시각을 기억해
             // 최근에 정리됐던 방은 유예까지 보류하고, 지속적으로 비어 있는 방만 푼다.
@@ -386,7 +386,7 @@ public static class TeamRoomAggregation
     }
 
     public static readonly TimeSpan AssignmentTimeout = TimeSpan.FromMinutes(60);
-    // v94: 최근 정리된 방의 배정 잠금은 60초 대신 3분 — PC 재개→세션 시작 직전 공백(로그인 레이스/재부팅)
+    // 최근 정리된 방의 배정 잠금은 60초 대신 3분 — PC 재개→세션 시작 직전 공백(로그인 레이스/재부팅)
     // 동안 잠금이 사라져 배정을 잃던 문제 방지. 3분 이상 보유(배정/대기줄/활성 좌석)가 없을 때만 풀림.
     public static readonly TimeSpan UnlockReleaseDelay = TimeSpan.FromMinutes(3);
 
@@ -488,7 +488,7 @@ public static class TeamRoomAggregation
         TeamRoomQueueEntrySnapshot entry,
         DateTime utcNow)
     {
-        // v97: 통합 룸 - 배정된 인원수만큼만 잠금해서 나머지 좌석은 일반 회원이 자유롭게
+        // 통합 룸 - 배정된 인원수만큼만 잠금해서 나머지 좌석은 일반 회원이 자유롭게
         // 들어올 수 있게 둔다. 예전에는 그룹 전체를 잠가 예약 2명짜리 통합 룸에 T3가
         // 들어와도 잠금돼 있어 막혔다. 잠금 좌석 목록의 첫 N좌석만 배정 손님에게 배정한다.
         state.ClearExpiredSeatReentries(enrichedRoom.RoomId); // 새 배정이 이전 이름표와 충돌하지 않게 정리
