@@ -152,7 +152,7 @@ public static class TeamRoomAggregation
 
             var seats = new List<TeamRoomSeatSnapshot>();
 
-            // 좌석 상태 판정 — v13.5.17: 에이전트가 보낸 MemberState를 강제 사용하지 않고 직접 판정.
+            // 좌석 상태 판정 — 에이전트가 보낸 MemberState를 강제 사용하지 않고 직접 판정.
             //   1) 세션 활성 → using
             //   2) 잠금된 좌석 → login_wait (대기 또는 입장 예정 손님)
             //   3) 그 외 → empty (회원이 T1 로그인 자유롭게)
@@ -229,7 +229,6 @@ public static class TeamRoomAggregation
                 .OrderBy(s => s.RemainingSeconds)
                 .ThenBy(s => s.SeatNo, StringComparer.OrdinalIgnoreCase)
                 .FirstOrDefault();
-            // v13.5.29: null 조건 연산자(?.) 반환형 안티패턴 정리.
             var minRemainingSeconds = minRemaining?.RemainingSeconds ?? 0;
             var minRemainingSeatNo = minRemaining?.SeatNo ?? string.Empty;
             var minimumUsers = room.MinUsers > 0
@@ -240,7 +239,7 @@ public static class TeamRoomAggregation
             string underMinStartedAtUtc = string.Empty;
             if (settings.Enabled && room.IsActive && isUsing && currentUsers < minimumUsers)
             {
-                // v13.5.5 — 좌석별 만료(TailSeconds) 대신 무인원 시작 시각 + 그레이스 방식으로 전환.
+                // 좌석별 만료(TailSeconds) 대신 무인원 시작 시각 + 그레이스 방식으로 전환.
                 // 마지막 슬롯(minimumUsers 인원차리)에 손님이 들어왔을 때,
                 // 다른 PC가 곧 user-end로 사라지면 남은 단일 손님의 좌석만 강제만료(goDark)되던
                 // 결함을 차단한다. 룸 단위로 판단하여 인원이 충족되면 즉시 유예 취소.
