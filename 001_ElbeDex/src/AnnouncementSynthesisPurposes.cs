@@ -6,17 +6,17 @@ namespace ElbeDex;
 /// </summary>
 public static class AnnouncementSynthesisPurposes
 {
-    /// <summary>첫 오전 10시 청소년·비회원 이용 제한 안내 (2차에서 배선).</summary>
+    /// <summary>첫 오전 10시 청소년·비회원 이용 제한 안내.</summary>
     public const string EntryRestriction = "entry-restriction";
-    /// <summary>카운터 안내방송 첫 음성 (3차에서 배선).</summary>
+    /// <summary>카운터 안내방송 첫 음성.</summary>
     public const string CounterAnnouncement = "counter-announcement";
-    /// <summary>좌석 안내방송 첫 음성 (3차에서 배선).</summary>
+    /// <summary>좌석 안내방송 첫 음성.</summary>
     public const string SeatAnnouncement = "seat-announcement";
-    /// <summary>팀룸 안내방송 첫 음성 (3차에서 배선).</summary>
+    /// <summary>팀룸 안내방송 첫 음성.</summary>
     public const string TeamRoomAnnouncement = "team-room-announcement";
-    /// <summary>엔플무선결제 안내방송 첫 음성 (3차에서 배선).</summary>
+    /// <summary>엔플무선결제 안내방송 첫 음성.</summary>
     public const string WirelessPaymentAnnouncement = "wireless-payment-announcement";
-    /// <summary>엔플보조결제 안내방송 첫 음성 (3차에서 배선).</summary>
+    /// <summary>엔플보조결제 안내방송 첫 음성.</summary>
     public const string DranedorAnnouncement = "dranedor-announcement";
 
     /// <summary>엔진별 음성 식별자의 길이 한도 (합성기 계약과 같은 상수).</summary>
