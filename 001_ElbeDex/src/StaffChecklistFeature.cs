@@ -223,9 +223,7 @@ public static class StaffChecklistStore
         // The base directory may not exist yet on first save, so it is created before writing.
         Directory.CreateDirectory(StoragePaths.BaseDirectory);
         var json = JsonSerializer.Serialize(document, JsonOptions);
-        var tempPath = ChecklistPath + ".tmp";
-        File.WriteAllText(tempPath, json);
-        File.Move(tempPath, ChecklistPath, true);
+        SettingsFileStore.WriteAllText(ChecklistPath, json);
     }
 
     private static StaffChecklistDocument NormalizeDocument(StaffChecklistDocument document, bool seedDefaults = true)
