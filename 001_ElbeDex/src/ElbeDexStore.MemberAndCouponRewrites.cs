@@ -461,7 +461,7 @@ VALUES (@rowKey, @sortOrder, @payload, @updatedAtUtc);";
         EnsureTimeCouponRewriteSnapshotIsCurrent(existing, timeCoupons);
         var existingIgnoringCase = existing.Values
             .GroupBy(row => row.RowKey, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
+            .ToDictionary(group => group.Key, group => group.Last(), StringComparer.OrdinalIgnoreCase);
         var desiredRowKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var index = 0; index < timeCoupons.Count; index++)
         {
