@@ -191,15 +191,7 @@ public static class AppUpdateManager
             // This must come after package verification: a rejected package returns before any
             // hook runs or any ACL changes.
             PrepareInstallDirectoryForUpdate(displayName, installDirectory, options, normalizedAppId);
-            try
-            {
-                var scriptPath = WriteUpdaterScript(normalizedAppId);
-                StartUpdaterScript(scriptPath, installDirectory, packagePath, executablePath, targetProcessName, remoteManifest, options, updateLease);
-            }
-            catch (Exception exception) when (!RestoreInstallDirectoryAfterFailedInstallerStart(displayName, installDirectory, options))
-            {
-                throw new InvalidOperationException(exception.Message + " (설치 폴더 권한을 되돌리지 못했습니다. 관리자 권한으로 다시 실행해 주세요.)", exception);
-            }
+            StartUpdaterScriptOrRestoreProtection(displayName, normalizedAppId, installDirectory, packagePath, executablePath, targetProcessName, remoteManifest, options, updateLease);
 
             statusMessage = displayName + " update started: " + remoteManifest.Version;
             AppendUpdateLog(statusMessage);
@@ -628,15 +620,7 @@ public static class AppUpdateManager
 
             ReportProgress(options, "업데이트 설치 준비 중", 90, true, remoteManifest);
             PrepareInstallDirectoryForUpdate(displayName, installDirectory, options, normalizedAppId);
-            try
-            {
-                var scriptPath = WriteUpdaterScript(normalizedAppId);
-                StartUpdaterScript(scriptPath, installDirectory, packagePath, executablePath, targetProcessName, remoteManifest, options, updateLease);
-            }
-            catch (Exception exception) when (!RestoreInstallDirectoryAfterFailedInstallerStart(displayName, installDirectory, options))
-            {
-                throw new InvalidOperationException(exception.Message + " (설치 폴더 권한을 되돌리지 못했습니다. 관리자 권한으로 다시 실행해 주세요.)", exception);
-            }
+            StartUpdaterScriptOrRestoreProtection(displayName, normalizedAppId, installDirectory, packagePath, executablePath, targetProcessName, remoteManifest, options, updateLease);
 
             statusMessage = displayName + " central update started: " + remoteManifest.Version;
             AppendUpdateLog(statusMessage);
@@ -1561,6 +1545,32 @@ public static class AppUpdateManager
         // ids.
         var normalized = AppUpdateIds.Normalize(appId);
         return normalized == "client" || normalized == "kiosk";
+    }
+
+    /// <summary>
+    /// Writes and starts the updater script. When that throws after the install folder was opened
+    /// for the update, the folder's protection is restored, or the error says it could not be.
+    /// </summary>
+    private static void StartUpdaterScriptOrRestoreProtection(
+        string displayName,
+        string normalizedAppId,
+        string installDirectory,
+        string packagePath,
+        string executablePath,
+        string targetProcessName,
+        AppUpdateManifestSnapshot remoteManifest,
+        AppUpdateStartOptions? options,
+        AppUpdateRunLease updateLease)
+    {
+        try
+        {
+            var scriptPath = WriteUpdaterScript(normalizedAppId);
+            StartUpdaterScript(scriptPath, installDirectory, packagePath, executablePath, targetProcessName, remoteManifest, options, updateLease);
+        }
+        catch (Exception exception) when (!RestoreInstallDirectoryAfterFailedInstallerStart(displayName, installDirectory, options))
+        {
+            throw new InvalidOperationException(exception.Message + " (설치 폴더 권한을 되돌리지 못했습니다. 관리자 권한으로 다시 실행해 주세요.)", exception);
+        }
     }
 
     private static bool RestoreInstallDirectoryAfterFailedInstallerStart(string displayName, string installDirectory, AppUpdateStartOptions? options)
