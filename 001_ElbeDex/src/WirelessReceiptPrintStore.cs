@@ -79,8 +79,8 @@ public sealed class WirelessReceiptPrintStore
                 return existing;
             }
             // At the limit the oldest job that is no longer queued or printing is dropped first.
-            var stale = state.Jobs.FindIndex(j => j.Status is not ("queued" or "printing"));
-            if (state.Jobs.Count >= 5000 && stale >= 0) state.Jobs.RemoveAt(stale);
+            var stale = state.Jobs.Count >= 5000 ? state.Jobs.FindIndex(j => j.Status is not ("queued" or "printing")) : -1;
+            if (stale >= 0) state.Jobs.RemoveAt(stale);
             if (state.Jobs.Count >= 5000)
                 throw new InvalidOperationException("영수증 작업 보관 한도에 도달했습니다. 관리자에게 문의해 주세요.");
             var now = _clock().ToString("O");
