@@ -476,19 +476,13 @@ public static class IotIntegrationDefaults
     }
 
     /// <summary>
-    /// Accepts a full date-time first (read as local), then a bare time of day. A bare time that is
+    /// Accepts a bare time of day first, then a full date-time (read as local). A bare time that is
     /// already past or equal to now rolls to tomorrow: at 14:00, "09:30" becomes tomorrow 09:30.
     /// Anything else yields empty.
     /// </summary>
     private static string NormalizeScheduleTime(string value)
     {
         var normalized = (value ?? string.Empty).Trim();
-        if (!TimeSpan.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, out _)
-            && DateTime.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var dateTimeValue))
-        {
-            return dateTimeValue.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
-        }
-
         if (TimeSpan.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, out var timeValue))
         {
             var todayAt = DateTime.Today.Add(timeValue);
@@ -498,6 +492,11 @@ public static class IotIntegrationDefaults
             }
 
             return todayAt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        if (DateTime.TryParse(normalized, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out var dateTimeValue))
+        {
+            return dateTimeValue.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         return string.Empty;
