@@ -11,7 +11,7 @@ public class StoreTests
         var cs = Environment.GetEnvironmentVariable("PCCAFE_TEST_PG");
         Assert.False(string.IsNullOrWhiteSpace(cs), "PCCAFE_TEST_PG is not set: run `bash .ci/test`, which starts a throwaway PostgreSQL and sets it.");
         var server = new NpgsqlConnectionStringBuilder(cs);
-        var database = "store_" + test.ToLowerInvariant();
+        var database = DatabaseOf(test);
         using (var connection = new NpgsqlConnection(cs))
         {
             connection.Open();
@@ -29,6 +29,8 @@ public class StoreTests
         });
         return new ElbeDexStore(profiles, Path.Combine(folder, "key.dat"));
     }
+
+    private static string DatabaseOf(string test) => "store_" + test.ToLowerInvariant();
 
     private static string PathOf(ElbeDexStore store) => Path.Combine(Path.GetDirectoryName(store.EncryptionKeyPath)!, "postgres-profile.dat");
 
@@ -118,9 +120,9 @@ public class StoreTests
         Assert.Equal("홍길동", Assert.Single(reopened.LoadSeatLayouts()).CurrentUserName);
     }
 
-    private static void Sql(string test, string sql)
+    private static void Sql(string sql, [CallerMemberName] string test = "")
     {
-        var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PCCAFE_TEST_PG")) { Database = "store_" + test.ToLowerInvariant() };
+        var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PCCAFE_TEST_PG")) { Database = DatabaseOf(test) };
         using var connection = new NpgsqlConnection(cs.ConnectionString);
         connection.Open();
         using var command = connection.CreateCommand();
@@ -132,7 +134,7 @@ public class StoreTests
     public void Old_pubg_table_gets_its_new_columns()
     {
         var store = NewStore();
-        Sql(nameof(Old_pubg_table_gets_its_new_columns), """
+        Sql("""
             CREATE TABLE pubg_game_data (row_key TEXT PRIMARY KEY, store_id TEXT NOT NULL, pc_number TEXT NOT NULL,
                 account_id TEXT NOT NULL, player_name TEXT NOT NULL, shard TEXT NOT NULL, pubg_match_id TEXT NOT NULL,
                 payload TEXT NOT NULL, started_at_utc TIMESTAMPTZ NOT NULL, ended_at_utc TIMESTAMPTZ NOT NULL, updated_at_utc TIMESTAMPTZ NOT NULL);
@@ -147,7 +149,7 @@ public class StoreTests
         var store = NewStore();
         var member = new MemberProfileSnapshot("m1", "남", "홍길동", "", "일반", "성인", "", "", false, "", "", "", "", "", "", "", "", "", "", "", "", "", "", "");
         store.SaveMember(member);
-        Sql(nameof(Member_save_replaces_its_alias_row), "UPDATE members SET row_key = 'old-m1' WHERE row_key = 'm1';");
+        Sql("UPDATE members SET row_key = 'old-m1' WHERE row_key = 'm1';");
         ElbeDexStore.InvalidateMemberPayloadAliasIndexes();
         store.SaveMember(member with { MemberName = "김철수" });
         Assert.Equal("김철수", Assert.Single(store.LoadMembers()).MemberName);
