@@ -41,9 +41,10 @@ public static partial class ClientMarketingEventEvaluator
             .OrderBy(item => item.PlayedAt)
             .ThenBy(item => item.DataId, StringComparer.Ordinal)
             .ToList();
-        var contributorIds = scoredMetricGroups
-            .Where(group => group.Any(IsGameMissionRecordResolved))
-            .SelectMany(group => group)
+        // Members with a record in the period that is not resolved yet: it could still change the scores.
+        var contributorIds = allMetrics
+            .Where(metric => !IsGameMissionRecordResolved(metric) && starts <= metric.PlayedAt && metric.PlayedAt < ends &&
+                (!consentLookup.Enabled || consentLookup.Allows(metric.MemberId, metric.PlayedAt)))
             .Select(item => item.MemberId.Trim())
             .Where(memberId => memberId.Length > 0)
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -129,9 +130,8 @@ public static partial class ClientMarketingEventEvaluator
             {
                 Rank = item.IsRankEligible ? ++rank : 0
             }).ToList();
-            // Prizes are proposed only after the period has ended and only when no member has a
-            // resolved record. If anyone has one, ranking is left to the server and no local
-            // candidate is produced.
+            // Prizes are proposed only after the period has ended and only when no record in it is
+            // still unresolved, as such a record could still change the ranking.
             if (ended && !anyQualifiedContribution && eventItem.IsEnabled)
                 foreach (var member in members.Where(item => item.Rank > 0))
                 {

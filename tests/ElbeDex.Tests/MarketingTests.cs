@@ -123,6 +123,22 @@ public class MarketingTests
     }
 
     [Fact]
+    public void RankMissionProposesPrizesOnceThePeriodEnds()
+    {
+        var mission = KillEvent with
+        {
+            Goals = null,
+            Rewards = null,
+            GameMission = new("rank", "event", Ranking: new("kills", Prizes: [new(1, [new(1, "mileage", "m", 100, MileageAmount: 100)])]))
+        };
+        var records = new List<RiotLeagueGameDataSnapshot> { League("1", "member1", Start, 6) };
+        var ended = Assert.Single(ClientMarketingEventEvaluator.PrepareGameMissionRecords("league-of-legends", records).EvaluatePeriods(mission, Start.AddDays(40)));
+        Assert.Equal("member1", Assert.Single(ended.GrantCandidates).MemberId);
+        records.Add(League("2", "member2", Start, 1) with { ProcessingStatus = "pending" });
+        Assert.Empty(Assert.Single(ClientMarketingEventEvaluator.PrepareGameMissionRecords("league-of-legends", records).EvaluatePeriods(mission, Start.AddDays(40))).GrantCandidates);
+    }
+
+    [Fact]
     public void TeamfightTacticsIsNotLeague()
     {
         Assert.False(RiotLeagueGameClassifier.IsAllowedLeagueGameData(League("1", "member1", Start, 1, "TFT")));
