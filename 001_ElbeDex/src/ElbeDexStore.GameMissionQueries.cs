@@ -86,18 +86,17 @@ namespace ElbeDex
             {
                 while (countReader.Read())
                 {
-                    scanned += countReader.GetInt64(1);
                     // Names are matched ignoring case, but each stored spelling is collected as it
                     // is, so the later exact ANY match finds every variant.
                     if (!countReader.IsDBNull(0)
                         && string.Equals(countReader.GetString(0), memberId, System.StringComparison.OrdinalIgnoreCase))
                     {
+                        scanned += countReader.GetInt64(1);
                         exactAliases.Add(countReader.GetString(0));
                     }
                 }
             }
-            // The per-user counts are summed over the whole table, not just this member's rows, so
-            // the limit applies to the whole table. Reaching 200,000 rows refuses the read,
+            // Only this member's rows are counted, as only they are read. Reaching 200,000 rows refuses the read,
             // because the callers load at most 200,000 rows and a cut-off history would give an
             // incomplete score.
             if (scanned >= 200_000)

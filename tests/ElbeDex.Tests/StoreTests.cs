@@ -182,4 +182,16 @@ public class StoreTests
         });
         Assert.Equal(16, store.LoadKioskGuestWaitingTickets().Count);
     }
+
+    [Fact]
+    public void Mission_read_counts_only_the_members_own_game_records()
+    {
+        var store = NewStore();
+        store.EnsureCreated();
+        Sql("""
+            INSERT INTO riot_league_game_data (row_key, store_id, pc_number, user_name, summoner_puuid, riot_match_id, processing_status, payload, started_at_utc, ended_at_utc, updated_at_utc)
+            SELECT 'r' || g, 'st', '01', 'other', 'p', 'KR_' || g, 'processed', '{}', now(), now(), now() FROM generate_series(1, 200000) g;
+            """);
+        Assert.Equal(0, store.LoadGameMissionMemberRecords("league-of-legends", "member1").Count);
+    }
 }
