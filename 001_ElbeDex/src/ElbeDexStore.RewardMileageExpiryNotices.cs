@@ -185,7 +185,8 @@ public sealed partial class ElbeDexStore
         {
             var existing = notices.OfType<JsonObject>().FirstOrDefault(n =>
                 SameRewardMileageOwner(RewardMarketingRules.Text(n, "memberId"), member.MemberId)
-                && RewardMarketingRules.Text(n, "bucket") == group.Key);
+                && RewardMarketingRules.Text(n, "bucket") == group.Key
+                && !RewardMarketingRules.Flag(n, "memberDeleted", false));
             if (existing is not null)
             {
                 // A bucket that a café PC has already shown is frozen. It is not rebuilt, so the

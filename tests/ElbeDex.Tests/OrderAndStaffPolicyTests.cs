@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
 using ElbeDex;
 using Xunit;
 
@@ -39,5 +41,26 @@ public class OrderAndStaffPolicyTests
         Assert.True(context.IsRestricted);
         Assert.Equal(["주류"], context.ExcludedProductCategories);
         Assert.Equal(["p1"], context.ExcludedProductIds);
+    }
+
+    [Fact]
+    public void AMemberIdReusedAfterRetirementGetsANewExpiryNotice()
+    {
+        var member = new MemberProfileSnapshot("m1", "남", "홍길동", "", "일반", "성인", "", "", false, "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", MileageBalance: 500);
+        var expires = Night.AddDays(10);
+        var grant = new MemberMileageGrantSnapshot("g2", "m1", "", 500, 500, expires.ToString("O"), Night.ToString("O"));
+        var bucket = TimeZoneInfo.ConvertTimeFromUtc(expires, StaffMealPolicy.StoreZone).ToString("yyyy-MM-dd");
+        // The previous holder of m1 had a notice for the same date, marked deleted when m1 was retired.
+        var state = new JsonObject
+        {
+            ["retiredMemberCutoffs"] = new JsonObject { ["M1"] = Night.AddDays(-1).ToString("O") },
+            ["mileageExpiryNotices"] = new JsonArray(new JsonObject { ["id"] = "expiry:old", ["memberId"] = "m1", ["bucket"] = bucket, ["memberDeleted"] = true, ["amount"] = 900 })
+        };
+        var enqueue = typeof(ElbeDexStore).GetMethod("EnqueueRewardMileageExpiryNotices", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        Assert.True((bool)enqueue.Invoke(null, [state, member, new[] { grant }, Night])!);
+        var fresh = Assert.Single(state["mileageExpiryNotices"]!.AsArray(), n => n!["memberDeleted"] is null)!;
+        Assert.Equal(500, (int)fresh["amount"]!);
+        Assert.NotEqual("expiry:old", (string)fresh["id"]!);
     }
 }
