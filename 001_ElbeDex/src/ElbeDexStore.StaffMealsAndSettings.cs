@@ -226,9 +226,9 @@ ORDER BY sort_order,record_id;
         if (existing != null)
         {
             if (request.CardChargeRequested) throw new InvalidOperationException("오늘 식대는 이미 등록되었습니다.");
-            // The existing plan is removed from the ledger and returned. Because the ledger
-            // changed, it is saved, which frees that staff member's day for a new request.
-            return plans.Remove(existing) ? existing : existing;
+            // The existing plan stays in the ledger and is returned, so a repeated request
+            // neither books a second allowance nor drops a paid or completed plan.
+            return existing;
         }
         if (request.CardChargeRequested)
         {

@@ -194,4 +194,17 @@ public class StoreTests
             """);
         Assert.Equal(0, store.LoadGameMissionMemberRecords("league-of-legends", "member1").Count);
     }
+
+    [Fact]
+    public void Repeated_staff_meal_request_keeps_the_paid_plan()
+    {
+        var store = NewStore();
+        var request = new StaffMealRequest("meal1", "직원", [new("p1", "김밥", 1, 3000)]) { WorkDate = "2026-11-02", TotalAmount = 3000, AllowanceAmount = 3000 };
+        store.PrepareStaffMeal(request);
+        store.StartStaffMealPayment("meal1", "counter1");
+        store.PrepareStaffMeal(request);
+        // The plan is still in the ledger, so its payment can be resumed and not released.
+        Assert.Equal("counter1", store.StartStaffMealPayment("meal1", "counter1").PaymentDeviceId);
+        Assert.Throws<InvalidOperationException>(() => store.AbandonStaffMeal("meal1"));
+    }
 }
