@@ -250,7 +250,6 @@ ORDER BY sort_order ASC, row_key ASC;";
         public MemberProfileSnapshot SaveMember(MemberProfileSnapshot member, bool resetIdentityCheckHistory)
         {
             EnsureCreated();
-            var key = GetCurrentEncryptionKey();
             member = NormalizeMemberForStorage(member);
             var memberId = (member.MemberId ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(memberId))
@@ -266,6 +265,9 @@ ORDER BY sort_order ASC, row_key ASC;";
                 // Locks are taken before any reads, so the reads below see state that concurrent
                 // reward or mileage work cannot change before commit.
                 AcquireRewardMarketingTransactionLock(connection, transaction);
+                // The key is read under the lock, so a save that waited out a key rotation uses
+                // the key the rotation committed.
+                var key = GetCurrentEncryptionKey();
                 if (resetIdentityCheckHistory)
                 {
                     AcquireRewardMileageExchangeRetirementLocks(connection, transaction, key, new[] { memberId });

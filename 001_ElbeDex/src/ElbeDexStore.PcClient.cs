@@ -54,9 +54,16 @@ public sealed partial class ElbeDexStore
             }
         }
 
-        // Every snapshot is loaded and decrypted with the old key before the key is switched. The
-        // loads run outside the rewrite transaction, so writes made between here and the commit
-        // are not part of the snapshots.
+        // The rewrite transaction is opened and both locks are taken before any snapshot is loaded.
+        // This keeps reward/marketing and time coupon writers (member saves among them) from
+        // changing rows between the loads and the commit, where the stale snapshots would replace
+        // them.
+        using var connection = OpenConnection();
+        using var transaction = connection.BeginTransaction();
+        AcquireRewardMarketingTransactionLock(connection, transaction);
+        AcquireTimeCouponGlobalLock(connection, transaction, enforcementMode: false);
+
+        // Every snapshot is loaded and decrypted with the old key before the key is switched.
         var seats = LoadSeatLayouts();
         var members = LoadMembers(includeHistoryFields: true);
         var memberMileageGrants = LoadMemberMileageGrants();
@@ -95,6 +102,8 @@ public sealed partial class ElbeDexStore
         try
         {
             RewriteAllForKeyRotation(
+                connection,
+                transaction,
                 seats,
                 members,
                 memberMileageGrants,
@@ -137,6 +146,8 @@ public sealed partial class ElbeDexStore
     }
 
     private void RewriteAllForKeyRotation(
+        NpgsqlConnection connection,
+        NpgsqlTransaction transaction,
         IReadOnlyList<SeatLayoutSnapshot> seats,
         IReadOnlyList<MemberProfileSnapshot> members,
         IReadOnlyList<MemberMileageGrantSnapshot> memberMileageGrants,
@@ -168,19 +179,12 @@ public sealed partial class ElbeDexStore
         string currentKey,
         string trimmedKey)
     {
-        // Every write below shares this one connection and transaction, so the rotation commits
-        // fully or not at all.
-        using var connection = OpenConnection();
-        using var transaction = connection.BeginTransaction();
-
-        // Both locks are taken before any rewrite. This keeps reward/marketing and time coupon
-        // writers from adding rows under the old key while the transaction replaces them.
-        AcquireRewardMarketingTransactionLock(connection, transaction);
-        AcquireTimeCouponGlobalLock(connection, transaction, enforcementMode: false);
+        // Every write below shares the caller's connection and transaction, which already hold the
+        // reward/marketing and time coupon locks, so the rotation commits fully or not at all.
 
         // The lock check is repeated inside the transaction after the global locks are taken,
-        // because a cancel lock could have appeared since the first check. Throwing here disposes
-        // the transaction uncommitted, and the caller restores the old key.
+        // because a cancel lock could have appeared since the first check. Throwing here leaves
+        // the transaction uncommitted; the caller restores the old key and disposes it.
         var dranedorCancelLock = DranedorScalar(
             connection,
             transaction,
