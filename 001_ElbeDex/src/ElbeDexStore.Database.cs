@@ -694,11 +694,14 @@ public sealed partial class ElbeDexStore
     {
         EnsureCreated();
 
-        var encryptionKey = GetCurrentEncryptionKey();
         var normalizedMembers = members.ToList();
 
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
+        // RewriteMembers takes this lock as well; it is taken here first so that the key is read
+        // under it.
+        AcquireRewardMarketingTransactionLock(connection, transaction);
+        var encryptionKey = GetCurrentEncryptionKey();
         RewriteMembers(
             connection,
             transaction,

@@ -17,12 +17,12 @@ public sealed partial class ElbeDexStore
         using var operation = WorkAllocationTelemetry.Measure(MeasuredWork.GameCommit);
         EnsureCreated();
         var now = GameMissionDefaults.AsUtc(utcNow);
-        var encryptionKey = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         // The transaction-wide lock serializes reward commits so settings, ledger and payouts are
         // read and written consistently.
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        var encryptionKey = GetCurrentEncryptionKey();
         var marketing = ReadGameMissionMarketingSettings(connection, transaction, encryptionKey);
         var current = GameMissionEvents(marketing)
             .FirstOrDefault(item => string.Equals(

@@ -186,12 +186,12 @@ namespace ElbeDex
                 ValidateGameMissionEventForStorage(gameKind, item, catalog, false);
             }
             var normalized = MarketingSettingsDefaults.Normalize(settings);
-            var encryptionKey = GetCurrentEncryptionKey();
             using var connection = OpenConnection();
             using var transaction = connection.BeginTransaction();
             // The lock is taken before reading the ledger and the stored settings. This keeps the
             // hash comparison and the event-lock checks consistent with the rewrite that follows.
             AcquireRewardMarketingTransactionLock(connection, transaction);
+            var encryptionKey = GetCurrentEncryptionKey();
             var state = ReadGameMissionLedger(connection, transaction, encryptionKey);
             var storedSettings = ReadGameMissionMarketingSettings(connection, transaction, encryptionKey);
             // Optimistic concurrency: the caller's baseline must match the settings currently

@@ -365,11 +365,11 @@ ORDER BY sort_order ASC, row_key ASC;";
                 return null;
             }
 
-            var key = GetCurrentEncryptionKey();
             using (var connection = OpenConnection())
             using (var transaction = connection.BeginTransaction())
             {
                 AcquireRewardMarketingTransactionLock(connection, transaction);
+                var key = GetCurrentEncryptionKey();
                 // Retirement locks are taken for the id before any rows are read or deleted.
                 AcquireRewardMileageExchangeRetirementLocks(connection, transaction, key, new[] { normalizedMemberId });
                 var matchingRowKeys = new List<string>();

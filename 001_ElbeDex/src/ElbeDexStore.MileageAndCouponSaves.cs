@@ -464,7 +464,6 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
     public void SaveTimeCoupons(IEnumerable<TimeCouponSnapshot> timeCoupons)
     {
         EnsureCreated();
-        var key = GetCurrentEncryptionKey();
         var coupons = timeCoupons.ToList();
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
@@ -475,6 +474,7 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
         // Owner locks are taken before existing ids are read, so the new-or-existing decision
         // below holds until commit.
         AcquireTimeCouponOwnerLocks(connection, transaction, coupons);
+        var key = GetCurrentEncryptionKey();
         var existingCouponIds = LoadTimeCouponIdsForUpdate(connection, transaction);
 
         RewriteTimeCoupons(connection, transaction, coupons, key, false, null);
@@ -500,7 +500,6 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
     public TimeCouponSnapshot UpsertTimeCoupon(TimeCouponSnapshot coupon, bool createGuestWaitingTicket)
     {
         EnsureCreated();
-        var key = GetCurrentEncryptionKey();
         // A blank coupon id gets a new GUID with no dashes, so every stored coupon has a key.
         var normalized = string.IsNullOrWhiteSpace(coupon.CouponId)
             ? coupon with { CouponId = Guid.NewGuid().ToString("N") }
@@ -512,6 +511,7 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
         // PC charging uses this single-coupon path. Lock existing coupon rows
         // and their owners before reading the current coupon.
         AcquireTimeCouponOwnerLocks(connection, transaction, new[] { normalized });
+        var key = GetCurrentEncryptionKey();
 
         var existingCoupon = LoadTimeCouponForUpdate(connection, transaction, key, normalized.CouponId);
         // An update may not move a coupon to another owner; this check runs against the row locked
@@ -573,7 +573,6 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
     public IReadOnlyList<TimeCouponSnapshot> UpsertTimeCoupons(IEnumerable<TimeCouponSnapshot> coupons)
     {
         EnsureCreated();
-        var key = GetCurrentEncryptionKey();
         var normalized = coupons
             .Select(coupon => string.IsNullOrWhiteSpace(coupon.CouponId)
                 ? coupon with { CouponId = Guid.NewGuid().ToString("N") }
@@ -596,6 +595,7 @@ VALUES (@rowKey, @logKind, @source, @pcNumber, @payload, @createdAtUtc);
 
         var persistedAtUtc = DateTime.UtcNow;
         AcquireTimeCouponOwnerLocks(connection, transaction, normalized);
+        var key = GetCurrentEncryptionKey();
 
         var persisted = new List<TimeCouponSnapshot>(normalized.Count);
         var newlyInsertedCouponIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -13,13 +13,13 @@ public sealed partial class ElbeDexStore
     public void SaveProductOrderHistory(ProductOrderHistorySnapshot history, IEnumerable<string>? rowRewriteOrderIds = null)
     {
         EnsureCreated();
-        var encryptionKey = GetCurrentEncryptionKey();
         var normalized = ProductOrderDefaults.NormalizeHistory(history);
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         // The lock is taken before any order is read, so coupon, mileage and cash-ledger
         // accounting see a stable view for the whole transaction.
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        var encryptionKey = GetCurrentEncryptionKey();
         // One timestamp is shared by the accounting steps, the cash-vault entries and the
         // last-saved meta value, so they all carry the same instant.
         var persistedAtUtc = DateTime.UtcNow;

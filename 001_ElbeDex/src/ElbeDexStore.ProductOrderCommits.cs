@@ -229,7 +229,6 @@ public sealed partial class ElbeDexStore
         {
             return false;
         }
-        var currentKey = GetCurrentEncryptionKey();
 
         using var connection = OpenConnection();
         // Refuse to commit row-level updates while the product order rows
@@ -240,6 +239,7 @@ public sealed partial class ElbeDexStore
         }
         using var transaction = connection.BeginTransaction();
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        var currentKey = GetCurrentEncryptionKey();
         if (newTimeCoupon is not null)
         {
             AcquireTimeCouponOwnerLocks(connection, transaction, [newTimeCoupon]);
@@ -359,7 +359,6 @@ public sealed partial class ElbeDexStore
             .Select(ProductOrderDefaults.NormalizeRecord)
             .OrderBy(static order => order.OrderId, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var currentKey = GetCurrentEncryptionKey();
         var normalizedCatalog = ProductCatalogDefaults.NormalizeCatalog(
             ProductImageAssetStore.ExternalizeCatalogImages(
                 catalog,
@@ -373,6 +372,7 @@ public sealed partial class ElbeDexStore
 
         using var transaction = connection.BeginTransaction();
             AcquireRewardMarketingTransactionLock(connection, transaction);
+            var currentKey = GetCurrentEncryptionKey();
 
             var persistedAtUtc = DateTime.UtcNow;
 

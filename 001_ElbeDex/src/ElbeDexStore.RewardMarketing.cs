@@ -41,12 +41,12 @@ public sealed partial class ElbeDexStore
     {
         ArgumentNullException.ThrowIfNull(seats);
         EnsureCreated();
-        string key = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
         using NpgsqlTransaction transaction = connection.BeginTransaction();
         // The reward lock serializes delivery with grants, so a notice is not sent while its
         // payouts are changing.
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        string key = GetCurrentEncryptionKey();
         List<PendingRewardGrantChatNotice> notices = ReadPendingRewardGrantChatNotices(
             connection, transaction, key);
         if (notices.Count == 0)

@@ -37,12 +37,12 @@ public sealed partial class ElbeDexStore
     public void ValidateRewardMarketingSourceCancellation(string sourceId)
     {
         EnsureCreated();
-        var key = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         // Takes the same advisory lock as MutateRewardMarketing, so the logs read here cannot
         // change while they are checked.
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        var key = GetCurrentEncryptionKey();
         var state = ReadRewardMarketing(connection, transaction, key);
         var logs = RewardMarketingRules.Array(state, "logs").OfType<JsonObject>().Where(l =>
             RewardMarketingRules.IsRewardMarketingLogLinkedToSource(l, sourceId) &&
@@ -398,10 +398,10 @@ public sealed partial class ElbeDexStore
     private JsonObject MutateRewardMarketing(Func<NpgsqlConnection, NpgsqlTransaction, string, JsonObject, JsonObject> change, bool skipUnchanged = false, string[]? sections = null)
     {
         EnsureCreated();
-        var key = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        var key = GetCurrentEncryptionKey();
         var before = ReadRewardMarketing(connection, transaction, key, sections);
         var candidateBefore = skipUnchanged ? (JsonObject)before.DeepClone() : null;
         var after = change(connection, transaction, key, before);

@@ -30,13 +30,13 @@ namespace ElbeDex
             JsonArray? committedObservations = null)
         {
             EnsureCreated();
-            var key = GetCurrentEncryptionKey();
             var changed = false;
             using var connection = OpenConnection();
             using var transaction = connection.BeginTransaction();
             // The lock is taken before any read so the digest check, the state read and the write
             // all see one consistent store.
             AcquireRewardMarketingTransactionLock(connection, transaction);
+            var key = GetCurrentEncryptionKey();
             // Caller-supplied observations are trusted only when the row-format meta marker exists
             // and the journal digest still matches the verified one; otherwise they are dropped
             // and observations are read from the store instead.

@@ -311,10 +311,10 @@ public sealed partial class ElbeDexStore
         bool establishCanonicalGameSources, DateTime? canonicalGameBaselineAtUtc, bool copyInput)
     {
         EnsureCreated();
-        var key = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        var key = GetCurrentEncryptionKey();
         // The row-store marker decides whether observations are kept as separate rows or inside
         // the state document read here.
         var rowStore = HasRewardHistoryMeta(connection, transaction, "rewardMarketing.state.v1.rows.v2");

@@ -242,12 +242,12 @@ public sealed partial class ElbeDexStore
     public void SaveMarketingRewardPayoutHistory(MarketingRewardPayoutHistorySnapshot history)
     {
         EnsureCreated();
-        var encryptionKey = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         // The lock spans read, merge and write so that two concurrent merges cannot each drop the
         // other's new payouts.
         AcquireRewardMarketingTransactionLock(connection, transaction);
+        var encryptionKey = GetCurrentEncryptionKey();
         var existingPayouts = ReadRewardPayoutRows(connection, transaction, encryptionKey);
         // Supplied payouts win over stored ones with the same key, compared case-insensitively;
         // stored payouts absent from the input are kept, so a partial history never deletes

@@ -326,7 +326,6 @@ public sealed partial class ElbeDexStore
     public UnusedGuestExpirationResult ExpireUnusedGuests(IReadOnlyList<UnusedGuestExpirationTarget> targets, DateTime now)
     {
         EnsureCreated();
-        var key = GetCurrentEncryptionKey();
         using var connection = OpenConnection();
         using var transaction = connection.BeginTransaction();
         // These snapshot records exist only to carry the guest number into the owner lock call.
@@ -334,6 +333,7 @@ public sealed partial class ElbeDexStore
         var locks = targets.Select(target =>
             new TimeCouponSnapshot("lock", "Guest", target.GuestNumber, "", "Guest", "", 0, 0, 0, "", "", "", "", 0, 0, 0, 0, "")).ToList();
         AcquireTimeCouponOwnerLocks(connection, transaction, locks);
+        var key = GetCurrentEncryptionKey();
         var coupons = new List<TimeCouponSnapshot>();
         // Coupons are read after the owner locks are taken, so the set checked below cannot change
         // before commit.
