@@ -208,14 +208,10 @@ public class StoreTests
         Assert.Throws<InvalidOperationException>(() => store.AbandonStaffMeal("meal1"));
     }
 
-    [Fact]
-    public void Member_saved_while_key_rotation_loads_is_kept()
+    // A table the rotation loads last is held, so the rotation stops in its load phase while the save is made.
+    private static void SaveWhileKeyRotationLoads(ElbeDexStore store, Action save, [CallerMemberName] string test = "")
     {
-        var store = NewStore();
-        var member = new MemberProfileSnapshot("m1", "남", "홍길동", "", "일반", "성인", "", "", false, "", "", "", "", "", "", "", "", "", "", "", "", "", "", "");
-        store.SaveMember(member);
-        // A table the rotation loads last is held, so the rotation stops in its load phase.
-        var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PCCAFE_TEST_PG")) { Database = DatabaseOf(nameof(Member_saved_while_key_rotation_loads_is_kept)) };
+        var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PCCAFE_TEST_PG")) { Database = DatabaseOf(test) };
         using var holder = new NpgsqlConnection(cs.ConnectionString);
         holder.Open();
         using var hold = holder.BeginTransaction();
@@ -223,11 +219,20 @@ public class StoreTests
         var rotation = Task.Run(() => store.UpdateEncryptionKey("rotated-key-0123456789"));
         using (var waiting = new NpgsqlCommand("SELECT count(*) FROM pg_locks WHERE NOT granted AND relation = 'riot_valorant_game_data'::regclass;", holder, hold))
             for (var tries = 0; tries < 500 && Convert.ToInt64(waiting.ExecuteScalar()) == 0; tries++) Thread.Sleep(20);
-        var save = Task.Run(() => store.SaveMember(member with { MemberName = "김철수" }));
-        save.Wait(1000);
+        var saving = Task.Run(save);
+        saving.Wait(1000);
         hold.Commit();
         rotation.Wait();
-        save.Wait();
+        saving.Wait();
+    }
+
+    [Fact]
+    public void Member_saved_while_key_rotation_loads_is_kept()
+    {
+        var store = NewStore();
+        var member = new MemberProfileSnapshot("m1", "남", "홍길동", "", "일반", "성인", "", "", false, "", "", "", "", "", "", "", "", "", "", "", "", "", "", "");
+        store.SaveMember(member);
+        SaveWhileKeyRotationLoads(store, () => store.SaveMember(member with { MemberName = "김철수" }));
         Assert.Equal("김철수", Assert.Single(store.LoadMembers()).MemberName);
     }
 
@@ -237,20 +242,7 @@ public class StoreTests
         var store = NewStore();
         var coupon = new TimeCouponSnapshot("c1", "Member", "m1", "p1", "Member", "1시간", 60, 60, 0, "", "", "", "");
         store.UpsertTimeCoupon(coupon);
-        // A table the rotation loads last is held, so the rotation stops in its load phase.
-        var cs = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("PCCAFE_TEST_PG")) { Database = DatabaseOf(nameof(Time_coupon_upserted_while_key_rotation_loads_is_kept)) };
-        using var holder = new NpgsqlConnection(cs.ConnectionString);
-        holder.Open();
-        using var hold = holder.BeginTransaction();
-        using (var command = new NpgsqlCommand("LOCK TABLE riot_valorant_game_data IN ACCESS EXCLUSIVE MODE;", holder, hold)) command.ExecuteNonQuery();
-        var rotation = Task.Run(() => store.UpdateEncryptionKey("rotated-key-0123456789"));
-        using (var waiting = new NpgsqlCommand("SELECT count(*) FROM pg_locks WHERE NOT granted AND relation = 'riot_valorant_game_data'::regclass;", holder, hold))
-            for (var tries = 0; tries < 500 && Convert.ToInt64(waiting.ExecuteScalar()) == 0; tries++) Thread.Sleep(20);
-        var save = Task.Run(() => store.UpsertTimeCoupon(coupon with { RemainingMinutes = 30, MutationVersion = 1 }));
-        save.Wait(1000);
-        hold.Commit();
-        rotation.Wait();
-        save.Wait();
+        SaveWhileKeyRotationLoads(store, () => store.UpsertTimeCoupon(coupon with { RemainingMinutes = 30, MutationVersion = 1 }));
         Assert.Equal(30, Assert.Single(store.LoadTimeCoupons()).RemainingMinutes);
     }
 }
